@@ -1,0 +1,9 @@
+namespace CP_ChartAnalysis
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    public class FireworksConfig
+    {
+    }
+}

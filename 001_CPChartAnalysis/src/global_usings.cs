@@ -1,0 +1,11 @@
+global using System;
+global using System.IO;
+global using System.Linq;
+global using System.Text;
+global using System.Text.Json;
+global using System.Net.Http;
+global using System.Text.RegularExpressions;
+global using System.Threading;
+global using Microsoft.VisualBasic.Devices;
+global using Newtonsoft.Json;
+global using CommunityToolkit.Mvvm.ComponentModel;

@@ -1,0 +1,12 @@
+namespace TalleNia.Modules.Implements.Deduction;
+
+[Microsoft.Maui.Controls.Xaml.XamlFilePathAttribute("Modules/Implements/Deduction/AdvancedAnalyticsView.xaml")]
+public partial class AdvancedAnalyticsView : Microsoft.Maui.Controls.ContentView {
+    /// <summary>
+    /// Builds the controls declared in AdvancedAnalyticsView.xaml; named elements are unset until
+    /// InitializeComponent returns.
+    /// </summary>
+    public AdvancedAnalyticsView() {
+        InitializeComponent();
+    }
+}

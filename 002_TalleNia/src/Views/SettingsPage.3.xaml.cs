@@ -1,0 +1,6 @@
+namespace TalleNia.Views
+{
+  public partial class SettingsPage : ContentPage
+  {
+  }
+}

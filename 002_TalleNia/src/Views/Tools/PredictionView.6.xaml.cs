@@ -1,0 +1,11 @@
+using Microsoft.Maui.Controls;
+
+namespace TalleNia.Views.Tools
+{
+    public partial class PredictionView : ContentView
+    {
+        public PredictionView()
+        {
+        }
+    }
+}
