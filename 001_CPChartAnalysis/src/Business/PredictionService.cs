@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Data;
 using CP_ChartAnalysis.Business.Analysis;
-using CP_ChartAnalysis.Config;
 
 namespace CP_ChartAnalysis.Business
 {

@@ -1,4 +1,3 @@
-using CP_ChartAnalysis.Services;
 using System;
 using System.Collections.Generic;
 using System.Linq;

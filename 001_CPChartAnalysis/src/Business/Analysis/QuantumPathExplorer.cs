@@ -427,8 +427,8 @@ namespace CP_ChartAnalysis.Business.Analysis
             var candidateTail = candidate % 10;
             var tailMatch = candidateTail == expectedTail;
 
-            var expectedColor = ColorAnalysisService.Instance.GetColor(expected.ToString("D2"));
-            var candidateColor = ColorAnalysisService.Instance.GetColor(candidate.ToString("D2"));
+            var expectedColor = CP_ChartAnalysis.Core.Helpers.WaveColorHelper.GetColorName(expected.ToString("D2"));
+            var candidateColor = CP_ChartAnalysis.Core.Helpers.WaveColorHelper.GetColorName(candidate.ToString("D2"));
             var colorMatch = expectedColor != "未知" && candidateColor != "未知" && expectedColor == candidateColor;
 
             // The pull fades linearly to zero at a distance of 12: a candidate 3 away adds 0.75 *
@@ -998,12 +998,12 @@ namespace CP_ChartAnalysis.Business.Analysis
             var matched = new List<int>();
             foreach (var num in remaining)
             {
-                var color = ColorAnalysisService.Instance.GetColor(num.ToString("D2"));
+                var color = CP_ChartAnalysis.Core.Helpers.WaveColorHelper.GetColorName(num.ToString("D2"));
                 if (color == "未知") continue;
                 
                 foreach (var ball in allBalls)
                 {
-                    var ballColor = ColorAnalysisService.Instance.GetColor(ball.ToString("D2"));
+                    var ballColor = CP_ChartAnalysis.Core.Helpers.WaveColorHelper.GetColorName(ball.ToString("D2"));
                     if (ballColor == color)
                     {
                         matched.Add(num);

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using CP_ChartAnalysis.Business.Models;
 using CP_ChartAnalysis.Business.Services;
+using CP_ChartAnalysis.Business.CacheManagement;
 
 namespace CP_ChartAnalysis.Business.Analysis;
 

@@ -40,7 +40,7 @@ namespace CP_ChartAnalysis.Business.Analysis
 
             // 1. 寻找历史上所有包含该完整序列的片段
             var engine = new PatternSearchEngine();
-            var similarPatterns = engine.SearchAdvanced(selectedSequence, allIssues, minMatchPeriods: 1); // 近似匹配，提高命中率
+            var similarPatterns = engine.SearchAdvanced(selectedSequence, allIssues, tolerance: 1); // 近似匹配，提高命中率
             result.SimilarPatternCount = similarPatterns.Count;
 
             if (similarPatterns.Count == 0)

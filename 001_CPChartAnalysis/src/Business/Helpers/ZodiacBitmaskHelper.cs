@@ -72,7 +72,7 @@ namespace CP_ChartAnalysis.Business.Helpers
         /// <param name="periodMask">期属性位掩码</param>
         /// <param name="targetMask">目标生肖位掩码</param>
         /// <returns>是否包含目标生肖</returns>
-        public static bool ContainsZodiac(ZodiacBitmask periodMask, ZodiacBitmask targetMask)
+        public static bool ContainsZodiac(this ZodiacBitmask periodMask, ZodiacBitmask targetMask)
         {
             // True only when every bit of targetMask is set, so a combined target requires all of
             // its signs; a None target always returns true.

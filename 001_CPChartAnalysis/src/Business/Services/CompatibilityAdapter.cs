@@ -119,7 +119,11 @@ namespace CP_ChartAnalysis.Business.Services
     public class CardHitTracker
     {
         public void BatchUpdateFromResults(object results, string currentIssue = null) { }
-        public object FilterAndRank(object results) => results;
+        /// <summary>
+        /// 排除连续未命中（当前连错 ≥ 2 期）的卡片，其余按排名分降序
+        /// </summary>
+        public List<CP_ChartAnalysis.GarravanDialog.Models.FormulaAnalysisResult> FilterAndRank(List<CP_ChartAnalysis.GarravanDialog.Models.FormulaAnalysisResult> results)
+            => results.Where(r => r.CurLianWrong < 2).OrderByDescending(r => r.RankScore).ToList();
         
         public double CalculateRankScore(object result)
         {
@@ -143,6 +147,6 @@ namespace CP_ChartAnalysis.Business.Services
         }
 
         public string GetSummary() => "Card Tracking (AI Evolved: " + (ConfigService.Instance.AIWeights?.ToString() ?? "Standard") + ")";
-        public static object Instance { get; set; } = new CardHitTracker();
+        public static CardHitTracker Instance { get; set; } = new CardHitTracker();
     }
 }

@@ -86,7 +86,7 @@ namespace CP_ChartAnalysis.Business.Services
                     // A missing file leaves the list empty, and a JSON null gives an empty list.
                     // Unreadable or malformed content also yields an empty list, and the next Save
                     // overwrites the file with it.
-                    _customLotteries = JsonSerializer.Deserialize<List<CustomLotteryModel>>(json) ?? new List<CustomLotteryModel>();
+                    _customLotteries = System.Text.Json.JsonSerializer.Deserialize<List<CustomLotteryModel>>(json) ?? new List<CustomLotteryModel>();
                 }
             }
             catch (Exception)
@@ -106,7 +106,7 @@ namespace CP_ChartAnalysis.Business.Services
                 }
                 // Write errors are swallowed. After a failed write, memory and file differ until
                 // the next successful Save.
-                string json = JsonSerializer.Serialize(_customLotteries);
+                string json = System.Text.Json.JsonSerializer.Serialize(_customLotteries);
                 File.WriteAllText(FilePath, json);
             }
             catch (Exception)

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using CP_ChartAnalysis.Data.Models;
-using AppConfig = CP_ChartAnalysis.Business.AppConfig;
 
 namespace CP_ChartAnalysis.Business.Services
 {

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using CP_ChartAnalysis.Contract.Services;
 using CP_ChartAnalysis.Data.Services;
 
 namespace CP_ChartAnalysis.Business.Services

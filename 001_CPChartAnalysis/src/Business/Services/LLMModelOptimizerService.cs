@@ -276,7 +276,7 @@ namespace CP_ChartAnalysis.Business.Services
             try
             {
                 // 获取有效模式
-                var effectivePatterns = LLMSelfLearningService.Instance.GetEffectivePatterns(minObservations: 2);
+                var effectivePatterns = LLMSelfLearningService.Instance.GetEffectivePatterns(minSuccessCount: 2);
                 
                 // Reports only the first pattern, in the order GetEffectivePatterns returns them.
                 if (effectivePatterns.Count > 0)

@@ -173,13 +173,13 @@ using Newtonsoft.Json;
 
             // Colours are looked up from the padded ball strings, so the lookup sees "08", not
             // "8".
-            issue.Color1 = Services.ColorAnalysisService.Instance.GetColor(issue.Ball1);
-            issue.Color2 = Services.ColorAnalysisService.Instance.GetColor(issue.Ball2);
-            issue.Color3 = Services.ColorAnalysisService.Instance.GetColor(issue.Ball3);
-            issue.Color4 = Services.ColorAnalysisService.Instance.GetColor(issue.Ball4);
-            issue.Color5 = Services.ColorAnalysisService.Instance.GetColor(issue.Ball5);
-            issue.Color6 = Services.ColorAnalysisService.Instance.GetColor(issue.Ball6);
-            issue.Color7 = Services.ColorAnalysisService.Instance.GetColor(issue.Ball7);
+            issue.Color1 = CP_ChartAnalysis.Core.Helpers.WaveColorHelper.GetColorName(issue.Ball1);
+            issue.Color2 = CP_ChartAnalysis.Core.Helpers.WaveColorHelper.GetColorName(issue.Ball2);
+            issue.Color3 = CP_ChartAnalysis.Core.Helpers.WaveColorHelper.GetColorName(issue.Ball3);
+            issue.Color4 = CP_ChartAnalysis.Core.Helpers.WaveColorHelper.GetColorName(issue.Ball4);
+            issue.Color5 = CP_ChartAnalysis.Core.Helpers.WaveColorHelper.GetColorName(issue.Ball5);
+            issue.Color6 = CP_ChartAnalysis.Core.Helpers.WaveColorHelper.GetColorName(issue.Ball6);
+            issue.Color7 = CP_ChartAnalysis.Core.Helpers.WaveColorHelper.GetColorName(issue.Ball7);
         }
 
         /// <summary>

@@ -137,7 +137,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                 if (removed > 0)
                 {
                     SaveFavorites();
-                    CP_ChartAnalysis.GarravanDialog.Business.LogHelper.LogInfo($"[收藏服务] 已自动清理 {removed} 个残留的幽灵订阅源");
+                    CP_ChartAnalysis.LogHelper.LogInfo($"[收藏服务] 已自动清理 {removed} 个残留的幽灵订阅源");
                 }
             }
         }
@@ -172,7 +172,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                     AddedTime = DateTime.Now
                 });
                 SaveBlockedItems();
-                CP_ChartAnalysis.GarravanDialog.Business.LogHelper.LogInfo($"🚫 [屏蔽服务] 已屏蔽: {formulaName}");
+                CP_ChartAnalysis.LogHelper.LogInfo($"🚫 [屏蔽服务] 已屏蔽: {formulaName}");
             }
         }
 
@@ -182,7 +182,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
             {
                 _blockedItems.RemoveAll(b => b.UniqueId == uniqueId);
                 SaveBlockedItems();
-                CP_ChartAnalysis.GarravanDialog.Business.LogHelper.LogInfo($"⭕ [屏蔽服务] 已取消屏蔽: {uniqueId}");
+                CP_ChartAnalysis.LogHelper.LogInfo($"⭕ [屏蔽服务] 已取消屏蔽: {uniqueId}");
             }
         }
 
@@ -204,22 +204,22 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                     // A file holding JSON null deserializes to null, so it falls back to an empty
                     // list.
                     _favorites = JsonConvert.DeserializeObject<System.Collections.Generic.List<FavoriteItem>>(json) ?? new();
-                    CP_ChartAnalysis.GarravanDialog.Business.LogHelper.LogInfo($"📂 [收藏服务] 已加载 {_favorites.Count} 个收藏项");
+                    CP_ChartAnalysis.LogHelper.LogInfo($"📂 [收藏服务] 已加载 {_favorites.Count} 个收藏项");
                     // Logs at most five entries; FilePath is always empty for items added through
                     // AddFavorite.
                     foreach (var fav in _favorites.Take(5))
                     {
-                        CP_ChartAnalysis.GarravanDialog.Business.LogHelper.LogInfo($"  - {fav.FormulaName}: {fav.FilePath}");
+                        CP_ChartAnalysis.LogHelper.LogInfo($"  - {fav.FormulaName}: {fav.FilePath}");
                     }
                     if (_favorites.Count > 5)
                     {
-                        CP_ChartAnalysis.GarravanDialog.Business.LogHelper.LogInfo($"  ... 还有 {_favorites.Count - 5} 个");
+                        CP_ChartAnalysis.LogHelper.LogInfo($"  ... 还有 {_favorites.Count - 5} 个");
                     }
                 }
                 else
                 {
                     _favorites = new();
-                    CP_ChartAnalysis.GarravanDialog.Business.LogHelper.LogInfo($"📂 [收藏服务] 收藏文件不存在,创建空列表");
+                    CP_ChartAnalysis.LogHelper.LogInfo($"📂 [收藏服务] 收藏文件不存在,创建空列表");
                 }
             }
             catch (System.Exception ex)
@@ -227,7 +227,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                 // Any read or parse failure starts with an empty list; the bad file stays on disk
                 // until the next save overwrites it.
                 _favorites = new();
-                CP_ChartAnalysis.GarravanDialog.Business.LogHelper.LogError($"📂 [收藏服务] 加载失败: {ex.Message}");
+                CP_ChartAnalysis.LogHelper.LogError($"📂 [收藏服务] 加载失败: {ex.Message}");
             }
         }
 
@@ -252,7 +252,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                 {
                     var json = System.IO.File.ReadAllText(_blockedFilePath);
                     _blockedItems = Newtonsoft.Json.JsonConvert.DeserializeObject<System.Collections.Generic.List<BlockedItem>>(json) ?? new();
-                    CP_ChartAnalysis.GarravanDialog.Business.LogHelper.LogInfo($"📂 [屏蔽服务] 已加载 {_blockedItems.Count} 个屏蔽项");
+                    CP_ChartAnalysis.LogHelper.LogInfo($"📂 [屏蔽服务] 已加载 {_blockedItems.Count} 个屏蔽项");
                 }
                 else
                 {
@@ -262,7 +262,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
             catch (System.Exception ex)
             {
                 _blockedItems = new();
-                CP_ChartAnalysis.GarravanDialog.Business.LogHelper.LogError($"📂 [屏蔽服务] 加载失败: {ex.Message}");
+                CP_ChartAnalysis.LogHelper.LogError($"📂 [屏蔽服务] 加载失败: {ex.Message}");
             }
         }
 

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using CP_ChartAnalysis.GarravanDialog.Models;
 using CP_ChartAnalysis.Business.Helpers;
+using CP_ChartAnalysis.GarravanDialog.Services;
 
 namespace CP_ChartAnalysis.GarravanDialog.Business
 {

@@ -5,6 +5,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business;
 public static class XyAttributeNameRegistry
 {
     private static AttributeNameIndex[] s_SortedAttributes;
+    private static readonly System.Collections.Generic.Dictionary<int, string> s_NamesById = new();
 
     static XyAttributeNameRegistry()
     {
@@ -18,7 +19,11 @@ public static class XyAttributeNameRegistry
         var attrList = new System.Collections.Generic.List<AttributeNameIndex>();
 
         // --- 基础属性 ---
-        void Add(string name, int id) => attrList.Add(new AttributeNameIndex { Name = name, UniteID = (short)id });
+        void Add(string name, int id)
+        {
+            attrList.Add(new AttributeNameIndex { Name = name, UniteID = (short)id });
+            s_NamesById.TryAdd(id, name);
+        }
 
         Add("平码一", 0);
         Add("平一", 0);
@@ -279,6 +284,11 @@ public static class XyAttributeNameRegistry
     }
 
     public static int GetTotalCount() => s_SortedAttributes.Length;
+
+    /// <summary>
+    /// 按属性 ID 反查名称：取最先登记的名称；未登记的 ID 返回 null
+    /// </summary>
+    public static string? FindAttributeName(int attributeId) => s_NamesById.TryGetValue(attributeId, out var name) ? name : null;
 
     public class AttributeNameIndex
     {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using CP_ChartAnalysis.GarravanDialog.Models;
-using CP_ChartAnalysis.Core.Utils;
 
 namespace CP_ChartAnalysis.GarravanDialog.Business
 {

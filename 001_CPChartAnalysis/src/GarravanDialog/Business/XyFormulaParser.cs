@@ -4,7 +4,6 @@ using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
 using CP_ChartAnalysis.GarravanDialog.Models;
-using CP_ChartAnalysis.Core.Utils;
 
 namespace CP_ChartAnalysis.GarravanDialog.Business
 {

@@ -110,6 +110,17 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
         }
 
         /// <summary>
+        /// 按板块扫描最佳公式：sectionType 0=特肖 1=平肖 2=平尾（codeCount 与之对应）；得分低于 minScore 的剔除，保留前 topResults 条。
+        /// useHistoricalValidation 时以更长的历史窗口（100 期，默认 50 期）验证；endIndex 大于 0 为回测截点，此时不回写历史、追踪器和聚合器。
+        /// </summary>
+        public async Task<List<FormulaAnalysisResult>> AnalyzeBestSchemesAsync(string folderPath, int topResults, int sectionType, double minScore, int codeCount, int endIndex = -1, CancellationToken ct = default, bool useHistoricalValidation = false)
+        {
+            int periodCount = useHistoricalValidation ? 100 : 50;
+            var results = await AnalyzeBestSchemesAsync(folderPath, periodCount, 0, 0, sectionType, null, endIndex, endIndex <= 0, ct);
+            return results.Where(r => r.Score >= minScore).OrderByDescending(r => r.Score).Take(topResults).ToList();
+        }
+
+        /// <summary>
         /// [V6.0 核心夜校] 并行分析公式文件并计算精英指标
         /// </summary>
         public async Task<List<FormulaAnalysisResult>> AnalyzeSchemesAsync(List<string> files, int periodCount, int minStreak = 0, double minHitRate = 0, int targetType = 0, int analysisMode = 0, IProgress<int> progress = null, int endIndex = -1, bool enableSideEffects = true, CancellationToken ct = default)

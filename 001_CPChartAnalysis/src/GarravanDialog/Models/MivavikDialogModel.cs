@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 
-using CP_ChartAnalysis.GarravanDialog.ViewModels;
 
 namespace CP_ChartAnalysis.GarravanDialog.Models;
 /// <summary>

@@ -98,7 +98,7 @@ namespace CP_ChartAnalysis.Business.Services.AI
             sb.AppendLine("[格式要求]: 请以 `[LESSON] 类别:教训内容:指导建议` 的格式输出。");
 
             // Failed calls are dropped silently; no lesson is added and the playbook is not saved.
-            var response = await LLMService.Instance.ChatAsync(sb.ToString(), taskTag: "formatting");
+            var response = await LLMService.Instance.ChatAsync(sb.ToString(), taskType: "formatting");
             if (response.Success)
             {
                 ParseAndAddLesson(response.Content);

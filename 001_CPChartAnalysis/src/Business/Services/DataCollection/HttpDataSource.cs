@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using CP_ChartAnalysis.Data.Models;
+using CP_ChartAnalysis.Business.Interfaces;
 
 namespace CP_ChartAnalysis.Business.Services.DataCollection
 {
