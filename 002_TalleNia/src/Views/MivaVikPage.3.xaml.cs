@@ -14,7 +14,6 @@ using LiveChartsCore.SkiaSharpView;
 using LiveChartsCore.SkiaSharpView.Painting;
 using LiveChartsCore.SkiaSharpView.Painting.ImageFilters;
 using LiveChartsCore.SkiaSharpView.SKCharts;
-using LiveChartsCore.Themes.Default.Visuals;
 using LiveChartsCore.Themes;
 
 namespace TalleNia.Views
