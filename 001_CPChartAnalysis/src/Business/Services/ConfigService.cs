@@ -410,6 +410,26 @@ namespace CP_ChartAnalysis.Business.Services
             set => _settings.ApiBaseUrl = value?.Trim() ?? "";
         }
 
+        /// <summary>开奖历史接口基址（MobileLotteryApiClient 拼 /api/result）；空则回到默认地址。</summary>
+        public string DrawHistoryBaseUrl
+        {
+            get {
+                var u = _settings.DrawHistoryBaseUrl;
+                return (string.IsNullOrWhiteSpace(u) ? "https://cccpw.cc" : u).Trim().TrimEnd('/');
+            }
+            set => _settings.DrawHistoryBaseUrl = value?.Trim() ?? "";
+        }
+
+        /// <summary>最新一期接口基址（MobileLotteryApiClient 拼 /USR/API/Result/getNewResultNumber.jsp）；空则回到默认地址。</summary>
+        public string LatestDrawBaseUrl
+        {
+            get {
+                var u = _settings.LatestDrawBaseUrl;
+                return (string.IsNullOrWhiteSpace(u) ? "https://n9g7.ccgoin.com" : u).Trim().TrimEnd('/');
+            }
+            set => _settings.LatestDrawBaseUrl = value?.Trim() ?? "";
+        }
+
         /// <summary>空则与 <see cref="ApiBaseUrl"/> 共用；否则 Hub 模式拉取 api/v1/version/*。</summary>
         public string VersionManifestBaseUrl
         {
@@ -642,6 +662,8 @@ namespace CP_ChartAnalysis.Business.Services
             _settings.LLMBaseUrl = _settings.LLMBaseUrl?.Trim() ?? "";
             _settings.LLMModel = _settings.LLMModel?.Trim() ?? "";
             _settings.ApiBaseUrl = _settings.ApiBaseUrl?.Trim() ?? "";
+            _settings.DrawHistoryBaseUrl = _settings.DrawHistoryBaseUrl?.Trim() ?? "";
+            _settings.LatestDrawBaseUrl = _settings.LatestDrawBaseUrl?.Trim() ?? "";
             _settings.VersionManifestBaseUrl = _settings.VersionManifestBaseUrl?.Trim() ?? "";
             _settings.DataSyncServerUrl = _settings.DataSyncServerUrl?.Trim() ?? "";
             _settings.RobotScalePercent = Math.Clamp(_settings.RobotScalePercent, 50, 100);

@@ -81,6 +81,12 @@ namespace CP_ChartAnalysis.Business.Services
 
         public string ApiBaseUrl { get; set; } = "http://203.0.113.10:5041";
 
+        /// <summary>开奖历史接口基址（分页 /api/result）；空则用默认地址。</summary>
+        public string DrawHistoryBaseUrl { get; set; } = "https://cccpw.cc";
+
+        /// <summary>最新一期接口基址（/USR/API/Result/getNewResultNumber.jsp）；空则用默认地址。</summary>
+        public string LatestDrawBaseUrl { get; set; } = "https://n9g7.ccgoin.com";
+
         /// <summary>appsettings.Hub 里 Version.PublicBaseUrl；留空则清单请求与 <see cref="ApiBaseUrl"/> 同一基址。</summary>
         public string VersionManifestBaseUrl { get; set; } = "";
 

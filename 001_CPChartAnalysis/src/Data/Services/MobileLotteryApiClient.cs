@@ -69,8 +69,9 @@ namespace CP_ChartAnalysis.Data.Services
             { "NewValrelia", "新澳门" }
         };
 
-        private const string PAGE_API = "https://cccpw.cc/api/result?cbid={0}&page={1}&pagesize={2}";
-        private const string LATEST_API = "https://n9g7.ccgoin.com/USR/API/Result/getNewResultNumber.jsp?txtCBID={0}";
+        // Paths only: the hosts come from the settings DrawHistoryBaseUrl and LatestDrawBaseUrl.
+        private const string PAGE_API = "/api/result?cbid={0}&page={1}&pagesize={2}";
+        private const string LATEST_API = "/USR/API/Result/getNewResultNumber.jsp?txtCBID={0}";
         
         // 防止短时间内对同一源发起重复并发请求的机制
         private readonly ConcurrentDictionary<string, Task<List<LotteryIssue>>> _pendingRequests = new();
@@ -123,7 +124,7 @@ namespace CP_ChartAnalysis.Data.Services
                 // The timestamp is appended before string.Format; it contains no braces, so only
                 // {0} is replaced by the cbid. It makes each URL unique so that responses are not
                 // served from a cache.
-                string url = LATEST_API + $"&_t={DateTimeOffset.Now.ToUnixTimeMilliseconds()}";
+                string url = ConfigService.Instance.LatestDrawBaseUrl + LATEST_API + $"&_t={DateTimeOffset.Now.ToUnixTimeMilliseconds()}";
                 url = string.Format(url, cbid);
 
                 // 1. 优先直连网络，拿到最新一手数据
@@ -169,7 +170,7 @@ namespace CP_ChartAnalysis.Data.Services
             var cbid = GetCbid(lotteryType);
             try
             {
-                string page_url = PAGE_API + $"&_t={DateTimeOffset.Now.ToUnixTimeMilliseconds()}";
+                string page_url = ConfigService.Instance.DrawHistoryBaseUrl + PAGE_API + $"&_t={DateTimeOffset.Now.ToUnixTimeMilliseconds()}";
                 string url = string.Format(page_url, cbid, page, pageSize);
 
                 // 1. 优先直连
@@ -241,7 +242,7 @@ namespace CP_ChartAnalysis.Data.Services
                 {
                     if (ct.IsCancellationRequested)
                         break;
-                    string url = PAGE_API + $"&_t={DateTimeOffset.Now.ToUnixTimeMilliseconds()}";
+                    string url = ConfigService.Instance.DrawHistoryBaseUrl + PAGE_API + $"&_t={DateTimeOffset.Now.ToUnixTimeMilliseconds()}";
                     url = string.Format(url, cbid, page, pageSize);
 
                     List<LotteryIssue>? pageIssues = null;
@@ -345,9 +346,9 @@ namespace CP_ChartAnalysis.Data.Services
              try
              {
                   string endpoint = action == "latest" ? "/api/vote/proxy/latest" : "/api/vote/proxy/recent";
-                  // The proxy lives on the backend registered in ApiRegistry. "latest" takes only
+                  // The proxy lives on the own backend (setting ApiBaseUrl). "latest" takes only
                   // the cbid, while "recent" also passes page and pageSize.
-                  string url = ApiRegistry.GetFullUrl("", endpoint) + "?cbid=" + cbid;
+                  string url = ApiRegistry.GetFullUrl(ConfigService.Instance.ApiBaseUrl, endpoint) + "?cbid=" + cbid;
                   if (action == "recent")
                   {
                       url += $"&page={page}&pageSize={pageSize}";
@@ -364,7 +365,7 @@ namespace CP_ChartAnalysis.Data.Services
         {
              try 
              {
-                  var url = ApiRegistry.GetFullUrl("", "api/training/skills/report");
+                  var url = ApiRegistry.GetFullUrl(ConfigService.Instance.ApiBaseUrl, "/api/training/skills/report");
                   // A new random device id is generated on every post, so repeated reports from
                   // the same machine carry different ids.
                   var payload = JsonConvert.SerializeObject(new { LotteryType = lotteryType, SkillContent = content, WinRate = rate, DeviceId = "Device-" + Guid.NewGuid().ToString().Substring(0, 8) });
@@ -380,7 +381,7 @@ namespace CP_ChartAnalysis.Data.Services
              {
                   // lotteryType is appended without URL escaping, so a value containing & or #
                   // changes the query.
-                  var url = ApiRegistry.GetFullUrl("", "api/training/skills/global?lotteryType=" + lotteryType);
+                  var url = ApiRegistry.GetFullUrl(ConfigService.Instance.ApiBaseUrl, "/api/training/skills/global?lotteryType=" + lotteryType);
                   var resp = await _httpClient.GetStringAsync(url);
                   var arr = JsonConvert.DeserializeObject<List<JObject>>(resp);
                   // Entries without a skillContent field, or with an empty one, are dropped

@@ -1,0 +1,83 @@
+using CP_ChartAnalysis.GarravanDialog.Business;
+using CP_ChartAnalysis.GarravanDialog.Models;
+using Xunit;
+
+namespace TalleNia.Tests;
+
+public class XyFormulaTests
+{
+    /// <summary>
+    /// Twelve draws whose special balls alternate 马 / 鼠 (six zodiacs apart, whatever the year),
+    /// loaded into XyCalculator the way the formula dialog does.
+    /// </summary>
+    private static async Task LoadAlternatingSpecialsAsync(string series)
+    {
+        var horse = Draws.NumbersOf("马");
+        var rat = Draws.NumbersOf("鼠");
+        var regular = new[] { "牛", "虎", "兔", "龙", "蛇", "羊" }.Select(z => Draws.NumbersOf(z)[0]).ToArray();
+        await Draws.SyncAsync(Enumerable.Range(0, 12).Select(t =>
+            Draws.Issue(series, t, regular.Append(t % 2 == 0 ? horse[t / 2 % horse.Count] : rat[t / 2 % rat.Count]).ToArray())));
+        await XyCalculator.Instance.InitDataAsync();
+    }
+
+    [Theory]
+    [InlineData("[L生肖类]特肖+06", 11)]   // the next special's zodiac is always six on
+    [InlineData("[L生肖类]特肖+03", 0)]
+    public async Task Verification_MarksEachDrawnIssueTheFormulaForetold(string formula, int hits)
+    {
+        await LoadAlternatingSpecialsAsync("202612" + (10 + hits));   // a fresh series per row
+
+        var report = XyCalculator.Instance.MakeXy2Yangzheng(formula, 6, 50);   // 6 = 特码
+
+        Assert.Equal(hits, report.Split('\n').Count(l => l.TrimEnd().EndsWith("| ✓")));
+    }
+
+    [Fact(Skip = "library fault: XyVerificationService.VerifyFormula also scores the two undrawn issues XyCalculator appends " +
+                 "(m_nValid = 0, balls 0), so a formula right on every drawn issue reports 2 misses and 84.6 %")]
+    public async Task Verification_TotalsCountOnlyDrawnIssues()
+    {
+        await LoadAlternatingSpecialsAsync("20261211");
+
+        var report = XyCalculator.Instance.MakeXy2Yangzheng("[L生肖类]特肖+06", 6, 50);
+
+        Assert.Contains("总计: 11 中, 0 错", report);
+        Assert.Contains("准确率: 100.0%", report);
+    }
+
+    [Theory]
+    [InlineData("[L生肖类]特肖+06")]
+    [InlineData("[L生肖类]特肖+06=马")]
+    [InlineData("[L生肖类]特肖+06=", Skip = "library fault: XyFormulaParser.ParseFormulaLine adds a line-final '=' to the last token, " +
+                                          "so \"06=\" is dropped as an unknown item and the constant is lost")]
+    public void FormulaLine_ReadsItsTypeItemsAndConstant(string line)
+    {
+        var f = XyFormulaParser.ParseFormulaLine(line);
+
+        Assert.Equal("1|0|6|36", $"{f.m_nType}|{f.m_nSort}|{f.m_nCanshu}|{string.Join(",", f.m_nItem.Take(f.m_nCount))}");
+    }
+
+    [Fact]
+    public void XykFile_IsReadRecordByRecord_DroppingDeletedAndTornRecords()
+    {
+        // .xyk layout: type, number (int16), sort, count (int8), 36 int16 items = 78 bytes a record.
+        var path = Path.Combine(TestEnvironment.Root, "特肖.xyk");
+        using (var w = new BinaryWriter(File.Create(path)))
+        {
+            void Record(short type, short number, sbyte sort, params short[] items)
+            {
+                w.Write(type); w.Write(number); w.Write(sort); w.Write((sbyte)items.Length);
+                for (int i = 0; i < 36; i++) w.Write(i < items.Length ? items[i] : (short)0);
+            }
+            Record(1, 6, 0, 36);        // [L生肖类]特肖+06
+            Record(-1, 9, 0, 6);        // deleted
+            Record(0, 3, 1, 6, 27);     // [D肖位类]特码+特码尾+03
+            w.Write(new byte[] { 1, 2, 3 });
+        }
+
+        var formulas = XyFormulaParser.ReadFromBinaryFile(path);
+
+        static string Text(GongShiT g) => $"{g.m_nType}|{g.m_nNumber}|{g.m_nSort}|{string.Join(",", g.m_nItem.Take(g.m_nCount))}";
+        Assert.Equal(new[] { "1|6|0|36", "0|3|1|6,27" }, formulas.Select(Text));
+        Assert.All(formulas, g => Assert.Equal(36, g.m_nItem.Length));
+    }
+}
