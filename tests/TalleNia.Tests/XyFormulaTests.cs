@@ -32,8 +32,7 @@ public class XyFormulaTests
         Assert.Equal(hits, report.Split('\n').Count(l => l.TrimEnd().EndsWith("| ✓")));
     }
 
-    [Fact(Skip = "library fault: XyVerificationService.VerifyFormula also scores the two undrawn issues XyCalculator appends " +
-                 "(m_nValid = 0, balls 0), so a formula right on every drawn issue reports 2 misses and 84.6 %")]
+    [Fact]
     public async Task Verification_TotalsCountOnlyDrawnIssues()
     {
         await LoadAlternatingSpecialsAsync("20261211");
@@ -47,8 +46,7 @@ public class XyFormulaTests
     [Theory]
     [InlineData("[L生肖类]特肖+06")]
     [InlineData("[L生肖类]特肖+06=马")]
-    [InlineData("[L生肖类]特肖+06=", Skip = "library fault: XyFormulaParser.ParseFormulaLine adds a line-final '=' to the last token, " +
-                                          "so \"06=\" is dropped as an unknown item and the constant is lost")]
+    [InlineData("[L生肖类]特肖+06=")]
     public void FormulaLine_ReadsItsTypeItemsAndConstant(string line)
     {
         var f = XyFormulaParser.ParseFormulaLine(line);

@@ -68,8 +68,7 @@ public class ZodiacTests
         }
     }
 
-    [Fact(Skip = "library fault: the table keeps the API's newest-first order, but ZodiacAnalysisServiceNew.GetZodiacFrequency " +
-                 "(and ZodiacCalculationService, XyCalculator, SnapshotRecentZodiacRows) read the LAST rows as the newest")]
+    [Fact]
     public async Task Statistics_CountTheNewest30OfThe50DrawsTheAppLoads()
     {
         // TemaViewModel loads 50 draws; 马 is in each of the newest 30 and in none of the 20 before.
@@ -80,8 +79,7 @@ public class ZodiacTests
         Assert.Equal(30, new ZodiacEngines().Analysis.GetZodiacFrequency("马"));
     }
 
-    [Fact(Skip = "library fault: ZodiacAnalysisServiceNew.EnsureCache rebuilds its row masks only when the row count changes, " +
-                 "so the DI singleton keeps the old draws' zodiacs after the next 50-draw sync")]
+    [Fact]
     public async Task Statistics_FollowTheNextSync_WhenTheRowCountStaysTheSame()
     {
         var stats = new ZodiacEngines().Analysis;   // one instance, as the app's DI singleton

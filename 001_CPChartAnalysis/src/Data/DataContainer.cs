@@ -189,13 +189,12 @@ namespace CP_ChartAnalysis.Data
                 int rowCount = Math.Min(maxIssues, table.Rows.Count);
                 var result = new List<IReadOnlyList<string>>(rowCount);
 
-                // 从后往前反向读取，取得一个近期的截面快照
+                // 从前往后读取（第0行为最新一期），取得一个近期的截面快照
                 for (int i = 0; i < rowCount; i++)
                 {
-                    // Index 0 of the result is the last row in insertion order. DefaultView
+                    // Index 0 of the result is the first row, the newest draw. DefaultView
                     // sorting is not applied here.
-                    int rowIndex = table.Rows.Count - 1 - i;
-                    var row = table.Rows[rowIndex];
+                    var row = table.Rows[i];
 
                     // 7个column: sx1 ... sx7
                     var rowSx = new List<string>(7);

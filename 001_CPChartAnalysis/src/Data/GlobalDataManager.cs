@@ -287,14 +287,10 @@ namespace CP_ChartAnalysis.Data
         {
             string currentIssue = LatestKnownIssueNumber;
             
-            // Fallback to the last row of the view, which is the highest displayissue in string
-            // order.
+            // Fallback to the first row, the newest draw.
             if (string.IsNullOrEmpty(currentIssue) && MainData != null && MainData.Rows.Count > 0)
             {
-                if (MainData.DefaultView.Count > 0)
-                    currentIssue = MainData.DefaultView[MainData.DefaultView.Count - 1]["displayissue"]?.ToString() ?? "";
-                else
-                    currentIssue = MainData.Rows[MainData.Rows.Count - 1]["displayissue"]?.ToString() ?? "";
+                currentIssue = MainData.Rows[0]["displayissue"]?.ToString() ?? "";
             }
 
             // With no known issue, the result is today's local date as yyyyMMdd followed by

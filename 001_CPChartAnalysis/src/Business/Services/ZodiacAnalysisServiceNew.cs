@@ -13,8 +13,8 @@ namespace CP_ChartAnalysis.Business.Services
     public class ZodiacAnalysisServiceNew : IZodiacAnalysisService
     {
         /// <summary>
-        /// Rows are addressed by data-source index, with the newest draw at index rowCount - 1; the
-        /// recent-period loops count backwards from there.
+        /// Rows are addressed by data-source index, with the newest draw at index 0; the
+        /// recent-period loops count forwards from there.
         /// </summary>
         private readonly IZodiacDataProvider _dataProvider;
         private readonly IZodiacConfigService _configService;
@@ -33,9 +33,10 @@ namespace CP_ChartAnalysis.Business.Services
 
         // 列式缓存
         private int _cachedRowCount = -1;
+        private DataTable? _cachedTable;
         /// <summary>
         /// One mask per row, indexed like the data source; rebuilt whenever the row count differs
-        /// from _cachedRowCount.
+        /// from _cachedRowCount or the table differs from _cachedTable.
         /// </summary>
         private ZodiacBitmask[] _rowMasks = Array.Empty<ZodiacBitmask>();
         private readonly object _cacheLock = new object();
@@ -76,9 +77,9 @@ namespace CP_ChartAnalysis.Business.Services
                 // 遍历最近几期的数据
                 for (int i = 0; i < periodsToCheck; i++)
                 {
-                    // i = 0 is the newest draw, so with 100 rows and 30 periods rows 99 down to 70
-                    // are read.
-                    int rowIndex = totalRows - 1 - i;
+                    // i = 0 is the newest draw, so with 100 rows and 30 periods rows 0 to 29 are
+                    // read.
+                    int rowIndex = i;
                     if (rowIndex >= 0)
                     {
                         ZodiacBitmask mask = GetPeriodZodiacMask(rowIndex);
@@ -269,16 +270,17 @@ namespace CP_ChartAnalysis.Business.Services
             if (!_dataProvider.IsDataAvailable()) return;
 
             int currentCount = _dataProvider.GetRowCount();
-            // Change is detected only by row count; rows edited in place without a count change
-            // keep their old masks.
-            if (currentCount == _cachedRowCount) return;
+            // Change is detected by row count and table reference; rows edited in place without a
+            // count change keep their old masks.
+            if (currentCount == _cachedRowCount && _dataProvider.GetMainData() == _cachedTable) return;
 
             lock (_cacheLock)
             {
                 // Count re-read under the lock so a thread that waited does not rebuild a cache
                 // another thread already finished.
                 currentCount = _dataProvider.GetRowCount();
-                if (currentCount == _cachedRowCount) return;
+                var currentTable = _dataProvider.GetMainData();
+                if (currentCount == _cachedRowCount && currentTable == _cachedTable) return;
 
                 _rowMasks = new ZodiacBitmask[currentCount];
                 for (int i = 0; i < currentCount; i++)
@@ -288,6 +290,7 @@ namespace CP_ChartAnalysis.Business.Services
                 // Set after the array is filled, so the unlocked count check cannot see a new
                 // count with an unfilled array.
                 _cachedRowCount = currentCount;
+                _cachedTable = currentTable;
                 
                 LogHelper.LogInfo($"【ZodiacAnalysisService】列式缓存重载完成: 行数 = {currentCount}");
             }

@@ -232,7 +232,7 @@ namespace CP_ChartAnalysis.Business.Services
                     var recentPeriods = Math.Min(5, GlobalDataManager.MainData.Rows.Count);
                     for (int i = 0; i < recentPeriods; i++)
                     {
-                        int rowIndex = GlobalDataManager.MainData.Rows.Count - 1 - i;
+                        int rowIndex = i;
                         if (rowIndex >= 0)
                         {
                             var periodZodiacs = new List<string>();
@@ -313,7 +313,7 @@ namespace CP_ChartAnalysis.Business.Services
                 
                 for (int i = 0; i < actualPeriods; i++)
                 {
-                    int rowIndex = GlobalDataManager.MainData.Rows.Count - 1 - i;
+                    int rowIndex = i;
                     if (rowIndex >= 0)
                     {
                         var periodZodiacs = new List<string>();
@@ -368,7 +368,7 @@ namespace CP_ChartAnalysis.Business.Services
 
                 for (int i = 0; i < actualPeriods; i++)
                 {
-                    int rowIndex = mainData.Rows.Count - 1 - i;
+                    int rowIndex = i;
                     // rowIndex stays in range because actualPeriods never exceeds the row count.
                     var dataRow = mainData.Rows[rowIndex];
 
@@ -508,7 +508,7 @@ namespace CP_ChartAnalysis.Business.Services
                 }
 
                 // 取第0期（最新一期）
-                var latestRow = GlobalDataManager.MainData.Rows[GlobalDataManager.MainData.Rows.Count - 1];
+                var latestRow = GlobalDataManager.MainData.Rows[0];
 
                 // 遍历列查找号码（普通格式）
                 for (int i = 2; i <= 8; i++) // 球号列开始于2

@@ -142,10 +142,8 @@ namespace CP_ChartAnalysis.Business.Services
             // 从最新一期往回找
             for (int i = 0; i < mainData.Rows.Count; i++)
             {
-                // MainData is read as oldest first, with the newest draw in the last row, so the
-                // scan starts from the end.
-                int rowIdx = mainData.Rows.Count - 1 - i;
-                var row = mainData.Rows[rowIdx];
+                // MainData is newest first, so the scan starts from row 0.
+                var row = mainData.Rows[i];
                 bool found = false;
                 
                 // 检查所有 7 个生肖字段

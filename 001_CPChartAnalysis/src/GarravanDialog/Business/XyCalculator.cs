@@ -267,7 +267,8 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                 {
                     LogHelper.LogInfo($"[XyCalculator] Sync Loading from GlobalDataManager.MainData ({dt.Rows.Count} rows)");
                     int loadedCount = 0;
-                    foreach (DataRow row in dt.Rows)
+                    // MainData is newest first; the list is built oldest first.
+                    foreach (DataRow row in dt.Rows.Cast<DataRow>().Reverse())
                     {
                         try
                         {
@@ -1038,17 +1039,18 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                     // 简易验证逻辑
                     // Use provided periodCount or default to 50
                     int per = periodCount > 0 ? periodCount : 50; 
-                    // Clamp to available data
-                    per = Math.Min(m_Tx50DataDA1.Count - 1, per);
+                    // Clamp to available data: only drawn issues (the undrawn ones follow them)
+                    int drawn = m_Tx50DataDA1.Count(d => d.m_nValid == 1);
+                    per = Math.Min(drawn - 1, per);
 
-                    int verifyStart = m_Tx50DataDA1.Count - per;
+                    int verifyStart = drawn - 1 - per;
                     if (verifyStart < 0) verifyStart = 0;
                     
                     int rights = 0;
                     int maxLian = 0;
                     int curLian = 0;
                     
-                    for (int i = verifyStart; i < m_Tx50DataDA1.Count - 1; i++)
+                    for (int i = verifyStart; i < drawn - 1; i++)
                     {
                         int xy = 0;
                         if (m_AttributeCalculator != null) {
@@ -1069,8 +1071,6 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                         int predicted = (xy + gt.m_nCanshu - 1) % 12 + 1;
                         if (predicted <= 0) predicted += 12;
                         
-                        // A placeholder target with special 0 folds to 0 and can never be hit, so
-                        // the trailing pending rows always count as misses.
                         int actual = (m_Tx50DataDA1[i + 1].m_nS1 - 1) % 12 + 1;
                          
                         if (predicted == actual)
@@ -1085,8 +1085,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                         }
                     }
                     
-                    // The denominator is per, but the loop covers Count - 1 - verifyStart rows.
-                    // These match only when verifyStart was not clamped to 0.
+                    // The loop checks exactly per pairs (i, i + 1), the denominator.
                     double rate = (double)rights * 100.0 / per;
                     sb.AppendLine($"#{index:D3} | 准确: {rate:F1}% ({rights}/{per}) | 连对: {maxLian} | 当前: {curLian}");
                     index++;

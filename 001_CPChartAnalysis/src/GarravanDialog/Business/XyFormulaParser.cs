@@ -224,7 +224,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                         if (c <= ' ' || c == '=' || c == '[' || i == len || c == '+' || c == '(')
                         {
                             // 追加尾部最后一个字符并处理 token
-                            if (i == len && c != '+' && c != '(')
+                            if (i == len && c != '+' && c != '(' && c != '=')
                             {
                                 token += c;
                             }

@@ -50,9 +50,12 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
             var line = list[0];
             // A period count of zero or less falls back to 50 draws.
             int periods = periodCount > 0 ? periodCount : 50;
-            // Capped at Count - 1 because each checked draw needs a following draw. With 30 rows
-            // and 50 requested, 29 periods are checked.
-            periods = Math.Min(dataList.Count - 1, periods);
+            // Only drawn issues are verified; XyCalculator appends its undrawn ones (m_nValid 0)
+            // after them.
+            int total = dataList.Count(d => d.m_nValid == 1);
+            // Capped at total - 1 because each checked draw needs a following draw. With 30 drawn
+            // rows and 50 requested, 29 periods are checked.
+            periods = Math.Min(total - 1, periods);
 
             int correct = 0;
             int consecutiveWins = 0;
@@ -60,7 +63,6 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
             int consecutiveLosses = 0;
             int maxConsecutiveLosses = 0;
 
-            int total = dataList.Count;
             // The loop covers the last `periods` pairs (i, i+1). With 100 rows and 50 periods, i
             // runs from 49 to 98, so the loop runs exactly `periods` times.
             int start = total - 1 - periods;
