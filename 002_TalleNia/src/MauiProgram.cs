@@ -35,6 +35,9 @@ namespace TalleNia;
 
 public static class MauiProgram
 {
+    /// <summary>应用的服务容器（构建完成后可用）</summary>
+    public static IServiceProvider Services { get; private set; } = null!;
+
     public static MauiApp CreateMauiApp()
     {
         LogHelper.LogInfo("【MauiProgram】- 正在构建 MAUI 应用程序实例...");
@@ -152,7 +155,7 @@ public static class MauiProgram
             builder.Services.AddSingleton<IAppLogger, AppLoggerService>();
             
             // 业务服务工厂注册
-            builder.Services.AddSingleton<IDataContainer, DataContainer>();
+            builder.Services.AddSingleton<IDataContainer>(_ => GlobalDataManager.DataContainer);
             
             // A. 基础备选与配置
             builder.Services.AddSingleton<DataContainerZodiacProvider>();
@@ -182,6 +185,7 @@ public static class MauiProgram
             builder.Services.AddSingleton<TrainingAutoSyncService>();
 
             var app = builder.Build();
+            Services = app.Services;
 
             // 初始化核心服务定位器（供 CP_ChartAnalysis.dll 使用）
             CP_ChartAnalysis.Business.Helpers.CoreServiceProvider.Initialize(app.Services);
