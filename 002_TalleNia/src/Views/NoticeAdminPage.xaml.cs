@@ -16,6 +16,7 @@ public partial class NoticeAdminPage : ContentPage
     public NoticeAdminPage()
     {
         InitializeComponent();
+        BindingContext = new NoticeAdminViewModel();
     }
 
     protected override async void OnAppearing()

@@ -1,0 +1,11 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace TalleNia.ViewModels
+{
+    /// <summary>
+    /// 幸运卡片视图模型。只有 MauiProgram 的 DI 注册用到它，故只保留可解析的空类。
+    /// </summary>
+    public class LuckyCardsViewModel : ObservableObject
+    {
+    }
+}
