@@ -9,6 +9,7 @@ using System.Net.Http.Json;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
 using CP_ChartAnalysis.Core;
 using CP_ChartAnalysis.Models;
 #if ANDROID
@@ -18,6 +19,7 @@ using LiveChartsCore;
 using LiveChartsCore.Painting;
 using LiveChartsCore.SkiaSharpView;
 using LiveChartsCore.SkiaSharpView.Painting;
+using TalleNia.AppMessages;
 using TalleNia.Modules.Core;
 using TalleNia.Services;
 using TalleNia.Views;
@@ -31,6 +33,18 @@ namespace TalleNia.ViewModels
 {
     public partial class PanoramaViewModel : ObservableObject, IDisposable
     {
+        public PanoramaViewModel()
+        {
+            // 一键推演完成后的 AI 研判报告（Top 码等）
+            WeakReferenceMessenger.Default.Register<AdvancedReportChangedMessage>(this, (r, m) => AdvancedReport = m.Value);
+        }
+
+        public void Dispose()
+        {
+            WeakReferenceMessenger.Default.UnregisterAll(this);
+            GC.SuppressFinalize(this);
+        }
+
         private List<string> BuildSmartRobotPrompts()
         {
             var prompts = new List<string>(6);
@@ -286,5 +300,8 @@ namespace TalleNia.ViewModels
 
         [ObservableProperty]
         private ObservableCollection<string> coreRecommendations = new();
+
+        [ObservableProperty]
+        private CP_ChartAnalysis.Business.Services.AI.AIJudgmentReport? advancedReport;
     }
 }

@@ -1,6 +1,5 @@
 namespace TalleNia.Modules.Implements.Deduction;
 
-[Microsoft.Maui.Controls.Xaml.XamlFilePathAttribute("Modules/Implements/Deduction/AdvancedAnalyticsView.xaml")]
 public partial class AdvancedAnalyticsView : Microsoft.Maui.Controls.ContentView {
     /// <summary>
     /// Builds the controls declared in AdvancedAnalyticsView.xaml; named elements are unset until

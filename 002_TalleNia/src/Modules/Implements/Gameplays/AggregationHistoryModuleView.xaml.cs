@@ -6,8 +6,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Networking;
 using Microsoft.Maui.Storage;
-using TalleNia.Modules.Base;
-using TalleNia.Modules.Interfaces;
 using TalleNia.Modules.Implements;
 using SkiaSharp;
 using SkiaSharp.Views.Maui;

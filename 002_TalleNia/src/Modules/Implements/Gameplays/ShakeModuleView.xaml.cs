@@ -4,8 +4,6 @@ using Microsoft.Maui.Graphics;
 using TalleNia.Models;
 using TalleNia.Modules.Implements.Gameplays;
 using TalleNia.Services;
-using TalleNia.Services.Audio;
-using TalleNia.Shared.Models;
 
 namespace TalleNia.Modules.Implements.Gameplays;
 
