@@ -49,6 +49,9 @@ public partial class ModuleManager : ObservableObject
     private readonly HashSet<string> _activated = new(StringComparer.Ordinal);
     private readonly Task _loadTask;
 
+    /// <summary>保存依次进行，后一次保存总是写入最新状态</summary>
+    private readonly System.Threading.SemaphoreSlim _saveGate = new(1, 1);
+
     private ModuleManager()
     {
         var modules = new ModuleBase[]
@@ -263,6 +266,19 @@ public partial class ModuleManager : ObservableObject
     }
 
     private async Task SaveSettingsAsync()
+    {
+        await _saveGate.WaitAsync();
+        try
+        {
+            await SaveSettingsCoreAsync();
+        }
+        finally
+        {
+            _saveGate.Release();
+        }
+    }
+
+    private async Task SaveSettingsCoreAsync()
     {
         foreach (var module in AllModules.ToList())
         {

@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using TalleNia.Helpers;
 
 namespace TalleNia.Modules.Implements.Gameplays;
 

@@ -1,5 +1,3 @@
-using TalleNia.Helpers;
-
 namespace TalleNia.Modules.Implements.Gameplays;
 
 public partial class DragonTigerView : ContentView

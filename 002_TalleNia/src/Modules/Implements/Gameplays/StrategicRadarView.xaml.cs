@@ -1,6 +1,5 @@
 using CommunityToolkit.Maui.Behaviors;
 using LiveChartsCore.SkiaSharpView.Maui;
-using TalleNia.Helpers;
 using TalleNia.Services;
 using TalleNia.ViewModels;
 using Microsoft.Maui.Graphics;
