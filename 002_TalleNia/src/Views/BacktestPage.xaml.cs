@@ -5,15 +5,14 @@ namespace TalleNia.Views;
 
 public partial class BacktestPage : ContentPage
 {
-    public BacktestPage()
+    public BacktestPage(BacktestViewModel viewModel)
     {
         InitializeComponent();
+        BindingContext = viewModel;
         
         // 頁面卸載時清理資源
         Unloaded += (s, e) => 
         {
-            // Nothing here sets BindingContext, so disposal applies only if whoever sets it
-            // supplies an IDisposable view model.
             if (BindingContext is IDisposable disposable)
             {
                 disposable.Dispose();

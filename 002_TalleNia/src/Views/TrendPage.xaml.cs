@@ -10,11 +10,12 @@ namespace TalleNia.Views;
 public partial class TrendPage : ContentPage
 {
 	/// <summary>
-	/// Constructor - disposes the BindingContext when the page is unloaded
+	/// Constructor - binds the injected view model and disposes it when the page is unloaded
 	/// </summary>
-	public TrendPage()
+	public TrendPage(TrendViewModel viewModel)
 	{
 		InitializeComponent();
+		BindingContext = viewModel;
 
 		// Proper cleanup when Page is destroyed (use Unloaded instead of Disappearing)
 		this.Unloaded += (s, e) =>

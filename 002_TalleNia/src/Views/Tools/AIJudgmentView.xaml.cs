@@ -11,6 +11,12 @@ namespace TalleNia.Views.Tools;
 
 public partial class AIJudgmentView : ContentView
 {
+    public AIJudgmentView()
+    {
+        InitializeComponent();
+        BacktestList.ItemTemplate = CreateBacktestResultTemplate();
+    }
+
     /// <summary>
     /// Builds the row template for one BacktestResult; every binding path is a property name taken
     /// with nameof, so renaming a property on BacktestResult keeps the row in step.

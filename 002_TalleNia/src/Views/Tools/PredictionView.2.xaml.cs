@@ -1,5 +1,3 @@
-using CP_ChartAnalysis.Core.Models;
-using TalleNia.Interfaces;
 using TalleNia.ViewModels;
 namespace TalleNia.Views.Tools;
 

@@ -4,8 +4,5 @@ namespace TalleNia.Views.Tools
 {
     public partial class PredictionView : ContentView
     {
-        public PredictionView()
-        {
-        }
     }
 }

@@ -4,6 +4,7 @@ using CP_ChartAnalysis.Business;
 using CP_ChartAnalysis.Business.Models;
 using TalleNia.Models;
 using TalleNia.Services;
+using TalleNia.ViewModels;
 using Microsoft.Maui.Graphics;
 using SkiaSharp;
 
@@ -24,6 +25,14 @@ public partial class PredictionView : ContentView
                                    ?? new NumberTranslationService();
         ApplyLanguageTexts();
         ShowPlaceholder();
+        ShareHistoryList.ItemTemplate = CreateShareHistoryItemTemplate();
+
+        // 重新渲染图表
+        if (BindingContext is PredictionViewModel vm && vm.HistoryAccuracyChart != null)
+        {
+            // Skipped when no view model or chart is bound at construction.
+            vm.HistoryAccuracyChart.RenderChart();
+        }
     }
 
     public void ApplyLanguageTexts()
