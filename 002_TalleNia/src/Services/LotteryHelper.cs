@@ -44,7 +44,8 @@ public static class LotteryHelper
     public static string GetPropertyFor(string number) => WaveColorHelper.GetColorName(number);
 
     /// <summary>
-    /// 号码所属生肖
+    /// 号码所属生肖；传入的已是生肖名时原样返回
     /// </summary>
-    public static string GetZodiacFor(string number) => ZodiacMappingHelper.GetZodiac(number);
+    public static string GetZodiacFor(string number)
+        => ZodiacMappingHelper.GetAllZodiacs().Contains(number) ? number : ZodiacMappingHelper.GetZodiac(number);
 }

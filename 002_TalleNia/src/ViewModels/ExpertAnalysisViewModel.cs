@@ -81,7 +81,7 @@ public partial class ExpertAnalysisViewModel : BaseViewModel
             ApplyReport(report);
             StatusMessage = report == null
                 ? "智囊评分完成；AI 研判暂无结果"
-                : $"研判完成（{report.Status}）";
+                : string.IsNullOrEmpty(report.Status) ? "研判完成" : $"研判完成（{report.Status}）";
         }
         catch (OperationCanceledException)
         {

@@ -333,8 +333,10 @@ public partial class PredictionAccuracyChart : ObservableObject
         {
             foreach (var item in _source().OrderBy(h => h.CreatedAt))
             {
+                // 数据表的期号可能带彩种前缀（如 CBMO5HK-20261213-222），目标期号不带
                 var row = table.Rows.Cast<System.Data.DataRow>()
-                    .FirstOrDefault(r => r["displayissue"]?.ToString() == item.TargetIssue);
+                    .FirstOrDefault(r => r["displayissue"]?.ToString() is { } issue
+                                         && (issue == item.TargetIssue || issue.EndsWith("-" + item.TargetIssue, StringComparison.Ordinal)));
                 if (row == null)
                 {
                     continue;
