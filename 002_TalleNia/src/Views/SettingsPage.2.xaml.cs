@@ -9,6 +9,8 @@ namespace TalleNia.Views;
 
 public partial class SettingsPage : ContentPage
 {
+    private readonly SettingsViewModel _vm;
+
     /// <summary>
     /// Partial class; the controls it refers to (RobotGrid) come from the XAML half loaded by
     /// InitializeComponent.
@@ -27,6 +29,8 @@ public partial class SettingsPage : ContentPage
         // themed resources.
         _vm = new SettingsViewModel();
         this.BindingContext = _vm;
+        SettingsControlsHost.Content = BuildSettingsControls();
+        SettingsLayoutHost.Content = BuildSettingsLayout();
 
         // Dispose the InfiniteCanvasView when the page is unloaded from the visual tree.
         Unloaded += SettingsPage_OnUnloaded;

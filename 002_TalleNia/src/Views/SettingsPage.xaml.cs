@@ -2,6 +2,7 @@ using System.Diagnostics;
 using TalleNia.ViewModels;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
+using Switch = Microsoft.Maui.Controls.Switch;
 
 namespace TalleNia.Views
 {
@@ -16,7 +17,11 @@ namespace TalleNia.Views
             InitializeComponent();
             // This is set after InitializeComponent, so bindings declared in the markup and those
             // made in BuildSettingsControls all resolve against this view model.
+            _vm = vm;
             BindingContext = vm;
+            SettingsControlsHost.Content = BuildSettingsControls();
+            SettingsLayoutHost.Content = BuildSettingsLayout();
+            Unloaded += SettingsPage_OnUnloaded;
         }
 
         /// <summary>
