@@ -9,6 +9,7 @@ using System.Linq;
 using Microsoft.Maui.Devices;
 using System.Diagnostics;
 using TalleNia.Services.Core;
+using CommunityToolkit.Mvvm.Messaging;
 
 namespace TalleNia.Views
 {
@@ -24,14 +25,15 @@ namespace TalleNia.Views
             _viewModel = viewModel;
             BindingContext = _viewModel;
 
+            _viewModel.MatchResults.CollectionChanged += OnListCollectionChanged;
+
             // 註冊刷新事件
-            MessagingCenter.Subscribe<PatternStatisticsCacheManager, bool>(this, 
-                PatternStatisticsCacheManager.RefreshStatisticsMessage, 
-                async (sender, force) => 
+            WeakReferenceMessenger.Default.Register<PatternStatisticsCacheManager.RefreshStatisticsMessage>(this, 
+                async (recipient, message) => 
                 {
                     // Only a forced refresh shows the busy indicator and reloads; a message
                     // carrying false is ignored.
-                    if (force)
+                    if (message.Value)
                     {
                         LoadingIndicator.IsVisible = true;
                         // No try/catch here, so if the update throws, the indicator stays visible
