@@ -6,14 +6,6 @@ namespace TalleNia.Views
 {
     public partial class MivaVikPage : ContentPage
     {
-        public MivaVikPage()
-        {
-            InitializeComponent();
-            // BindingContext is set after InitializeComponent, so bindings in the XAML resolve
-            // against a fresh MivaVikViewModel each time the page is built.
-            BindingContext = new MivaVikViewModel();
-        }
-
         private sealed partial class SelectionHelper
         {
             /// <summary>
