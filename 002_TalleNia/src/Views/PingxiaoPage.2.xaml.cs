@@ -1,7 +1,6 @@
 using Microsoft.Maui.Controls;
 using TalleNia.ViewModels;
 using CP_ChartAnalysis.Models;
-using CP_ChartAnalysis.Services;
 
 namespace TalleNia.Views
 {

@@ -13,7 +13,6 @@ using Microsoft.Maui.Graphics;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Layouts;
-using AppDataItem = TalleNia.Models.AppData;
 using Microsoft.Maui.Animations;
 using System.Data.Common;
 using Microsoft.Maui.ApplicationModel.DataTransfer;

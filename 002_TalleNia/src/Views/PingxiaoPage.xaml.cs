@@ -1,4 +1,3 @@
-using TalleNia.Collections;
 using TalleNia.Controls;
 using TalleNia.Services;
 using TalleNia.ViewModels;
@@ -9,7 +8,6 @@ using System.Threading.Channels;
 
 namespace TalleNia.Views;
 
-[global::Microsoft.Maui.Controls.Xaml.XamlFilePathAttribute("Views/PingxiaoPage.xaml")]
 public partial class PingxiaoPage : ContentPage
 {
     /// <summary>
@@ -22,6 +20,7 @@ public partial class PingxiaoPage : ContentPage
         // against this view model.
         InitializeComponent();
         BindingContext = viewModel;
+        Content = BuildAnalysisContent();
 
         // Dispose the ViewModel when leaving the page.
         Unloaded += (s, e) => (BindingContext as IDisposable)?.Dispose();
