@@ -41,6 +41,7 @@ public partial class InteractiveRoadmapPage : ContentPage
     {
         InitializeComponent();
         BindingContext = viewModel;
+        HostRoadmapControls(viewModel);
         // Hide the Shell tab bar on this page
         Shell.SetTabBarIsVisible(this, false);
     }
