@@ -44,7 +44,7 @@ namespace TalleNia.Views
         private View BuildSettingsControls()
         {
             // Anomaly alert duration
-            var anomalyDurationSlider = new Slider();
+            var anomalyDurationSlider = new Slider(1, 15, 1);
             // Slider and label share one property: the slider writes it back two-way and the label
             // only reads it, so the label shows each value as soon as the slider moves.
             anomalyDurationSlider.SetBinding(Slider.ValueProperty, nameof(SettingsViewModel.AnomalyAlertDurationSeconds), BindingMode.TwoWay);
@@ -65,13 +65,13 @@ namespace TalleNia.Views
             // means, and -1 shows no selection.
             magnifierModePicker.SetBinding(Picker.SelectedIndexProperty, nameof(SettingsViewModel.AutoDrawMagnifierMode), BindingMode.TwoWay);
 
-            var magnifierScaleSlider = new Slider();
+            var magnifierScaleSlider = new Slider(120, 220, 120);
             magnifierScaleSlider.SetBinding(VisualElement.IsEnabledProperty, nameof(SettingsViewModel.EnableAutoDrawMagnifier));
             magnifierScaleSlider.SetBinding(Slider.ValueProperty, nameof(SettingsViewModel.AutoDrawMagnifierScalePercent), BindingMode.TwoWay);
             var magnifierScaleLabel = new Label();
             magnifierScaleLabel.SetBinding(Label.TextProperty, nameof(SettingsViewModel.AutoDrawMagnifierScalePercent));
 
-            var magnifierDurationSlider = new Slider();
+            var magnifierDurationSlider = new Slider(1, 8, 1);
             magnifierDurationSlider.SetBinding(VisualElement.IsEnabledProperty, nameof(SettingsViewModel.EnableAutoDrawMagnifier));
             magnifierDurationSlider.SetBinding(Slider.ValueProperty, nameof(SettingsViewModel.AutoDrawMagnifierDurationSeconds), BindingMode.TwoWay);
             var magnifierDurationLabel = new Label();
@@ -89,12 +89,12 @@ namespace TalleNia.Views
             var aiPopupSwitch = new Switch();
             aiPopupSwitch.SetBinding(Switch.IsToggledProperty, nameof(SettingsViewModel.EnableAiPopup), BindingMode.TwoWay);
 
-            var zodiacThresholdSlider = new Slider();
+            var zodiacThresholdSlider = new Slider(0, 100, 0);
             zodiacThresholdSlider.SetBinding(Slider.ValueProperty, nameof(SettingsViewModel.CustomZodiacThreshold), BindingMode.TwoWay);
             var zodiacThresholdLabel = new Label();
             zodiacThresholdLabel.SetBinding(Label.TextProperty, nameof(SettingsViewModel.CustomZodiacThreshold));
 
-            var numberThresholdSlider = new Slider();
+            var numberThresholdSlider = new Slider(0, 300, 0);
             numberThresholdSlider.SetBinding(Slider.ValueProperty, nameof(SettingsViewModel.CustomNumberThreshold), BindingMode.TwoWay);
             var numberThresholdLabel = new Label();
             numberThresholdLabel.SetBinding(Label.TextProperty, nameof(SettingsViewModel.CustomNumberThreshold));
@@ -133,7 +133,7 @@ namespace TalleNia.Views
             fireworksStylePicker.SetBinding(Picker.ItemsSourceProperty, nameof(SettingsViewModel.FireworksStyleLevels));
             fireworksStylePicker.SetBinding(Picker.SelectedIndexProperty, nameof(SettingsViewModel.FireworksStyle), BindingMode.TwoWay);
 
-            var fireworksLaunchCountSlider = new Slider();
+            var fireworksLaunchCountSlider = new Slider(1, 20, 1);
             fireworksLaunchCountSlider.SetBinding(VisualElement.IsEnabledProperty, nameof(SettingsViewModel.EnableFireworks));
             fireworksLaunchCountSlider.SetBinding(Slider.ValueProperty, nameof(SettingsViewModel.FireworksLaunchCount), BindingMode.TwoWay);
             var fireworksLaunchCountLabel = new Label();
