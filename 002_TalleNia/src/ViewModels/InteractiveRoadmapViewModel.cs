@@ -234,7 +234,8 @@ namespace TalleNia.ViewModels
             LayoutNodes(path);
             CurrentPathIndex = index;
             CurrentRoadmapMode = path.PrimaryDimension.ToString();
-            PathNavigationDisplay = $"{index + 1}/{_paths.Count} {path.DisplayName} · 得分 {path.QuantumScore:F2}";
+            var name = string.IsNullOrEmpty(path.DisplayName) ? path.PrimaryDimension.ToString() : path.DisplayName;
+            PathNavigationDisplay = $"{index + 1}/{_paths.Count} {name} · 得分 {path.QuantumScore:F2}";
             // Reassigned even when it is the same path, so the page repaints the new layout.
             Section6_Data = null;
             Section6_Data = path;
