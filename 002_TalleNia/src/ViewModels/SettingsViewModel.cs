@@ -100,8 +100,7 @@ namespace TalleNia.ViewModels
             RobotMotionSpeedPercent = cfg.RobotMotionSpeedPercent;
             SchoolTheme = cfg.SchoolTheme;
             EnableSound = cfg.EnableSound;
-            // Set last so the theme is not re-applied while the fields above are loaded.
-            selectedThemeIndex = _themeService.CurrentIndex;
+            SelectedThemeIndex = _themeService.CurrentIndex;
 
             CurrentVersion = VersionManagementService.Instance.ShortVersionString;
             CurrentLogPath = LogHelper.GetTodayLogFilePath();

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using CommunityToolkit.Mvvm.Messaging;
 using CommunityToolkit.Mvvm.Messaging.Messages;
+using Microsoft.Maui.ApplicationModel;
 using CP_ChartAnalysis.Data;
 using TalleNia.Models;
 
@@ -41,11 +42,11 @@ namespace TalleNia.Services.Core
 
         public static void Remove(string lotteryType) => _cache.TryRemove(lotteryType, out _);
 
-        /// <summary>清空缓存并通知统计页强制刷新。</summary>
+        /// <summary>清空缓存并通知统计页强制刷新（消息在主线程发出，页面可直接改控件）。</summary>
         public static void Invalidate()
         {
             _cache.Clear();
-            WeakReferenceMessenger.Default.Send(new RefreshStatisticsMessage(true));
+            MainThread.BeginInvokeOnMainThread(() => WeakReferenceMessenger.Default.Send(new RefreshStatisticsMessage(true)));
         }
     }
 }
