@@ -134,6 +134,9 @@ public static class MauiProgram
             builder.Services.AddTransient<VipPaymentPage>();
             builder.Services.AddTransient<AuthWebViewPage>();
             builder.Services.AddTransient<Views.AI.EvolutionPage>();
+            builder.Services.AddTransient<TalleNia.ViewModels.AI.EvolutionViewModel>();
+            builder.Services.AddTransient<InteractiveRoadmapViewModel>();
+            builder.Services.AddTransient<InteractiveRoadmapPage>();
 
             builder.Services.AddTransient<ToolsHubViewModel>();
             builder.Services.AddTransient<PredictionViewModel>();
@@ -171,6 +174,7 @@ public static class MauiProgram
             builder.Services.AddSingleton<IAnomalyDetectionService, AnomalyDetectionService>();
             // C. 后续辅助/集成服务
             builder.Services.AddSingleton<IAIPredictionEngine, TrajectoryPredictionEngine>();
+            builder.Services.AddSingleton<ISmartLearner>(_ => CP_ChartAnalysis.Business.Services.AI.SmartLearningSystem.AISmartLearningService.Instance);
             builder.Services.AddSingleton<AIEnsembleService>();
             builder.Services.AddSingleton<CrossPlatformCollisionService>(_ => new CrossPlatformCollisionService 
             { 
@@ -186,6 +190,8 @@ public static class MauiProgram
 
             var app = builder.Build();
             Services = app.Services;
+            // 监控服务需常驻：应答模块的刷新请求
+            app.Services.GetRequiredService<MonitorService>();
 
             // 初始化核心服务定位器（供 CP_ChartAnalysis.dll 使用）
             CP_ChartAnalysis.Business.Helpers.CoreServiceProvider.Initialize(app.Services);

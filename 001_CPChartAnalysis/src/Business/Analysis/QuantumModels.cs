@@ -217,6 +217,38 @@ public class PathNode
     /// 🎯 形态匹配所发生的球位索引 (0-indexed)
     /// </summary>
     public int BallIndex { get; set; }
+
+    // ── 路图布局（InteractiveRoadmapPage 绘制用，由路图视图模型填写） ──
+
+    /// <summary>走势形态：同位连出为 Dragon</summary>
+    public CP_ChartAnalysis.Core.RoadType Mode { get; set; }
+
+    /// <summary>所在同位连出段的长度（单点为 1）</summary>
+    public int StreakLength { get; set; } = 1;
+
+    /// <summary>路图列位 1-12</summary>
+    public int Position { get; set; }
+
+    /// <summary>所属分组（区间）起始期索引</summary>
+    public int StartIssueIndex { get; set; }
+
+    /// <summary>电子模式下同组同列的叠放层 0-5</summary>
+    public int ElectronicOverlapIndex { get; set; }
+
+    /// <summary>电子追踪状态；未追踪为 null</summary>
+    public CP_ChartAnalysis.Core.Analysis.TrackingStatus? TrackingStatus { get; set; }
+
+    /// <summary>传统路图中的列 0-11</summary>
+    public int VisualColumn { get; set; }
+
+    /// <summary>传统路图中的行 0-5</summary>
+    public int VisualRow { get; set; }
+
+    /// <summary>截至本节点的连续主路数</summary>
+    public int BankerStreak { get; set; }
+
+    /// <summary>所属路径的总跨度（期数）</summary>
+    public int? TotalSpan { get; set; }
 }
 
 /// <summary>

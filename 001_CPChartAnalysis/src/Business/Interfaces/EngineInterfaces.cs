@@ -20,12 +20,12 @@ namespace CP_ChartAnalysis.Business.Interfaces
         List<AnomalyResult> DetectAnomalies(int periodWindow = 30);
     }
 
-    public interface IAprioriMiningService
+    public interface IAprioriMiningService : IAIPredictionEngine
     {
         List<AprioriRule> MineTopRules(double minConfidence = 0.35, int topN = 5);
     }
 
-    public interface IMarkovPredictionService
+    public interface IMarkovPredictionService : IAIPredictionEngine
     {
         List<PredictionResult> PredictNextZodiacs(int topN = 3);
     }

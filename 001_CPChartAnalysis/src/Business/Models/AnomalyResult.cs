@@ -13,5 +13,9 @@ namespace CP_ChartAnalysis.Business.Models
         /// Two decimals in the current culture, so 1.234 shows as "1.23".
         /// </summary>
         public string FormattedZScore => ZScore.ToString("F2");
+        /// <summary>
+        /// A result names a zodiac; one without it carries nothing to show.
+        /// </summary>
+        public bool IsValid => !string.IsNullOrWhiteSpace(Zodiac);
     }
 }

@@ -1,6 +1,4 @@
 using CP_ChartAnalysis;
-using CP_ChartAnalysis.Core.DataProviders;
-using CP_ChartAnalysis.Core.Models;
 using CP_ChartAnalysis.Data;
 using CP_ChartAnalysis.Models;
 using Microsoft.Maui.Controls;
@@ -19,7 +17,6 @@ using LiveChartsCore.SkiaSharpView.Painting.Effects;
 using CommunityToolkit.Mvvm.ComponentModel;
 using System.Text.Json;
 using CP_ChartAnalysis.Core;
-using static CP_ChartAnalysis.AiChartHandle;
 
 using CommunityToolkit.Maui.Views;
 

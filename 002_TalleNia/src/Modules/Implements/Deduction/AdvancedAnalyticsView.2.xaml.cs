@@ -1,6 +1,5 @@
 using CommunityToolkit.Maui.Extensions;
 using CommunityToolkit.Maui.Views;
-using CP_ChartAnalysis.Business.Logic.Services;
 using CP_ChartAnalysis.Business.Models;
 using Microsoft.AspNetCore.SignalR.Client;
 using UraniumUI.Icons.MaterialSymbols;

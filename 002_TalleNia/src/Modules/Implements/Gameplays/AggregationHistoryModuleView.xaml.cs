@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using CP_ChartAnalysis.Core;
-using CP_ChartAnalysis.Core.Services.Scraper;
 using CP_ChartAnalysis.Models;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Maui.Controls;
