@@ -58,7 +58,7 @@ namespace TalleNia.Services
         public async Task<List<LotteryResultModel>> EnsureDataDepthAsync(string id, int depth)
         {
             var issues = await GetRecentIssuesAsync(id, depth).ConfigureAwait(false);
-            return issues.Select(i => ToResultModel(id, i)).ToList();
+            return issues.Select(i => TalleNia.ViewModels.MultiSeedLatestResultViewModel.MapToLotteryResultModel(id, i)).ToList();
         }
 
         /// <summary>
@@ -148,37 +148,6 @@ namespace TalleNia.Services
             {
                 return list.ToList();
             }
-        }
-
-        private static LotteryResultModel ToResultModel(string lotteryType, LotteryIssue issue)
-        {
-            return new LotteryResultModel
-            {
-                LotteryType = lotteryType,
-                IssueNumber = issue.IssueNumber,
-                DrawTime = issue.DrawTime.ToString("yyyy-MM-dd HH:mm"),
-                Ball1 = issue.Ball1,
-                Ball2 = issue.Ball2,
-                Ball3 = issue.Ball3,
-                Ball4 = issue.Ball4,
-                Ball5 = issue.Ball5,
-                Ball6 = issue.Ball6,
-                Ball7 = issue.Ball7,
-                Animal1 = issue.Animal1,
-                Animal2 = issue.Animal2,
-                Animal3 = issue.Animal3,
-                Animal4 = issue.Animal4,
-                Animal5 = issue.Animal5,
-                Animal6 = issue.Animal6,
-                Animal7 = issue.Animal7,
-                Color1 = issue.Color1,
-                Color2 = issue.Color2,
-                Color3 = issue.Color3,
-                Color4 = issue.Color4,
-                Color5 = issue.Color5,
-                Color6 = issue.Color6,
-                Color7 = issue.Color7
-            };
         }
     }
 }

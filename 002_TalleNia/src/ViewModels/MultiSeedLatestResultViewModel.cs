@@ -547,7 +547,7 @@ namespace TalleNia.ViewModels
             return issueNumber + "期";
         }
 
-        private static LotteryResultModel MapToLotteryResultModel(string lotteryType, LotteryIssue issue)
+        internal static LotteryResultModel MapToLotteryResultModel(string lotteryType, LotteryIssue issue)
         {
             return new LotteryResultModel
             {
