@@ -45,7 +45,7 @@ internal static class TestEnvironment
               "LLMBaseUrl": "http://127.0.0.1:5041/v1",
               "ApiBaseUrl": "http://127.0.0.1:5041",
               "EnableDataSync": false,
-              "DataSyncServerUrl": "http://127.0.0.1:5041/sync"
+              "DataSyncServerUrl": "http://127.0.0.1:5041"
             }
             """);
         AppDomain.CurrentDomain.ProcessExit += (_, _) =>
