@@ -9,8 +9,7 @@ public class ExportTests
 {
     [Theory]
     [InlineData("zh-CN")]
-    [InlineData("de-DE", Skip = "library fault: ExportService.ExportToCsv formats HitRate and Score with the current culture, " +
-                                "so a comma decimal separator (de-DE, fr-FR, vi-VN...) splits them into extra columns")]
+    [InlineData("de-DE")]
     public void Csv_HasTheHeaderAndOneRowPerResult(string culture)
     {
         var results = new List<FormulaAnalysisResult>

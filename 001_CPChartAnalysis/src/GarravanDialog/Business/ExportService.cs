@@ -87,8 +87,8 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                     : "";
                 
                 // Names are wrapped in quotes but embedded quotes are not doubled. HitRate is
-                // printed as stored with one decimal, so a value of 62.5 appears as 62.5.
-                sb.AppendLine($"{rank},\"{result.FileName}\",\"{result.FormulaName}\",{result.HitRate:F1},{result.CurLianRight},{result.MaxLianRight},{result.Score:F2},\"{hitsStr}\",\"{predictionStr}\"");
+                // printed as stored with one decimal and a '.' in every culture, so 62.5 appears as 62.5.
+                sb.AppendLine($"{rank},\"{result.FileName}\",\"{result.FormulaName}\",{result.HitRate.ToString("F1", System.Globalization.CultureInfo.InvariantCulture)},{result.CurLianRight},{result.MaxLianRight},{result.Score.ToString("F2", System.Globalization.CultureInfo.InvariantCulture)},\"{hitsStr}\",\"{predictionStr}\"");
                 rank++;
             }
 
