@@ -465,23 +465,11 @@ namespace CP_ChartAnalysis.Business.Services
 
                     // 直接根据日期判断当前生肖年份，而不从JSON数据判断
                     // 因为JSON数据可能不够新或不完整
-                    DateTime now = DateTime.Now;
-                    DateTime year2026Start = new DateTime(2026, 2, 14); // 自此日期起按马年映射
-
-                    // The date alone picks the anchor: on or after this date 01 takes index 6,
-                    // before it index 5.
-                    if (now >= year2026Start)
-                    {
-                        // 当前是2026年，01号是马
-                        LoadZodiacDictFixed(6); // 马的索引=6
-                        LogHelper.LogInfo("[ZodiacService] ✅ 2026马年映射已生成 (01=马，锚点索引=6)");
-                    }
-                    else
-                    {
-                        // 当前是2025年，01号是蛇
-                        LoadZodiacDictFixed(5); // 蛇的索引=5
-                        LogHelper.LogInfo("[ZodiacService] ✅ 2025蛇年映射已生成 (01=蛇，锚点索引=5)");
-                    }
+                    // 01 号是当年（农历）生肖：按干支纪年的地支取锚点，子=鼠=0 … 午=马=6（2026 马年 01=马，2025 蛇年 01=蛇）
+                    var lunar = new System.Globalization.ChineseLunisolarCalendar();
+                    int anchor = lunar.GetTerrestrialBranch(lunar.GetSexagenaryYear(DateTime.Now)) - 1;
+                    LoadZodiacDictFixed(anchor);
+                    LogHelper.LogInfo($"[ZodiacService] ✅ 生肖映射已生成 (锚点索引={anchor})");
 
                     // Left false when building throws, so the next call tries again.
                     _isInitialized = true;
