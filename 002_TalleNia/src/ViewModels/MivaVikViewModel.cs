@@ -6,8 +6,8 @@ using CP_ChartAnalysis.Business.Models;
 using CP_ChartAnalysis.Business.Services;
 using CP_ChartAnalysis.Business.Services.AI;
 using CP_ChartAnalysis.Data;
-using CP_ChartAnalysis.Data.Services;
 using Microsoft.Maui.ApplicationModel;
+using TalleNia.Helpers;
 
 namespace TalleNia.ViewModels
 {
@@ -52,15 +52,14 @@ namespace TalleNia.ViewModels
             IsBusy = true;
             try
             {
-                var type = GlobalDataManager.CurrentLotteryType ?? "Valrelia5Min";
-                var issues = await MobileLotteryApiClient.Instance.FetchRecentAsync(type, HistoryDepth, _cts.Token);
-                if (issues == null || issues.Count == 0)
+                var type = DrawDataHelper.CurrentLotteryType;
+                var issues = await DrawDataHelper.LoadRecentAsync(HistoryDepth, _cts.Token);
+                if (issues.Count == 0)
                 {
                     StatusText = "未获取到开奖数据";
                     return;
                 }
 
-                await GlobalDataManager.SyncDataFromIssuesAsync(issues);
                 var anomalies = DetectAnomalies();
                 var current = issues[0].IssueNumber;
                 var next = GlobalDataManager.CalculateNextIssue(current, type, true);

@@ -19,9 +19,10 @@ public class QuantumPredictor
         if (values.Count < 2) return result;
 
         var diffs = values.Zip(values.Skip(1), (a, b) => b - a).ToList();
-        var meanDiff = (int)Math.Round(diffs.Average());
+        var average = diffs.Average();
+        var meanDiff = (int)Math.Round(average);
         var lastDiff = diffs[^1];
-        var spread = Math.Sqrt(diffs.Average(d => Math.Pow(d - diffs.Average(), 2)));
+        var spread = Math.Sqrt(diffs.Average(d => Math.Pow(d - average, 2)));
         var consistency = 1.0 / (1.0 + spread);
         var last = values[^1];
 
