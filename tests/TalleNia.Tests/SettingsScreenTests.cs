@@ -1,0 +1,103 @@
+// Settings and About, from the app's container: settings saved through ConfigService, the update
+// check against the stand-in's own backend, today's log exported, the About page's links and legal page.
+using System.Net.Http.Json;
+using CP_ChartAnalysis;
+using CP_ChartAnalysis.Business.Models;
+using CP_ChartAnalysis.Business.Services;
+using Microsoft.Maui.Controls;
+using TalleNia.Platform;
+using TalleNia.ViewModels;
+using TalleNia.Views;
+using Xunit;
+
+namespace TalleNia.Tests;
+
+[Collection(StandInCollection.Name)]
+public class SettingsScreenTests(StandInServerFixture server)
+{
+    readonly IServiceProvider _app = TestApp.Services; // installs the dispatcher before OnMain
+
+    [Fact]
+    public async Task Saved_settings_survive_a_new_ConfigService_load_and_out_of_range_values_come_back_clamped()
+    {
+        var cfg = ConfigService.Instance;
+        var saved = (cfg.FireworksLaunchCount, cfg.SchoolTheme, cfg.RobotScalePercent);
+        var vm = await TestApp.OnMain(() => TestApp.Get<SettingsViewModel>());
+        try
+        {
+            await TestApp.OnMain(async () =>
+            {
+                vm.FireworksLaunchCount = saved.FireworksLaunchCount + 3;
+                vm.SchoolTheme = 2;
+                vm.RobotScalePercent = 30;
+                await vm.SaveSettingsCommand.ExecuteAsync(null);
+            });
+
+            Assert.Equal(50, vm.RobotScalePercent);
+            var reloaded = (ConfigService)Activator.CreateInstance(typeof(ConfigService), nonPublic: true)!;
+            Assert.Equal((saved.FireworksLaunchCount + 3, 2, 50), (reloaded.FireworksLaunchCount, reloaded.SchoolTheme, reloaded.RobotScalePercent));
+        }
+        finally
+        {
+            (cfg.FireworksLaunchCount, cfg.SchoolTheme, cfg.RobotScalePercent) = saved;
+            await cfg.SaveConfigAsync();
+        }
+    }
+
+    [Fact]
+    public async Task Update_check_reports_what_the_own_backend_offers()
+    {
+        var vm = await TestApp.OnMain(() => TestApp.Get<SettingsViewModel>());
+        await TestApp.OnMain(() => vm.ManualCheckUpdateCommand.ExecuteAsync(null));
+
+        var offer = await new HttpClient().GetFromJsonAsync<VersionInfo>(server.BaseUrl + "/api/version/check?currentVersion=" + vm.CurrentVersion);
+        var newer = Version.Parse(offer.LatestVersion) > Version.Parse(vm.CurrentVersion);
+        Assert.Equal(newer, vm.IsUpdateAvailable);
+        Assert.StartsWith(newer ? $"发现新版本 v{offer.LatestVersion}（{offer.ReleaseDate}）" : $"已是最新版本 v{vm.CurrentVersion}", vm.LatestVersionInfo);
+        server.AssertOnlyLoopback();
+    }
+
+    [Fact]
+    public async Task Todays_log_is_exported_as_a_copy()
+    {
+        LogHelper.LogInfo("[SettingsScreenTests] 导出日志 " + Guid.NewGuid());
+        var vm = await TestApp.OnMain(() => TestApp.Get<SettingsViewModel>());
+        await TestApp.OnMain(() => vm.ExportTodayLogCommand.ExecuteAsync(null));
+
+        var exported = Path.Combine(PlatformStubs.AppDataDirectory, "Exports", Path.GetFileName(vm.CurrentLogPath));
+        Assert.Equal(LogHelper.GetTodayLogFilePath(), vm.CurrentLogPath);
+        Assert.StartsWith(File.ReadAllText(exported), File.ReadAllText(vm.CurrentLogPath));
+        Assert.Contains("[SettingsScreenTests] 导出日志", File.ReadAllText(exported));
+    }
+}
+
+[Collection(StandInCollection.Name)]
+public class AboutPageTests
+{
+    readonly IServiceProvider _app = TestApp.Services; // installs the dispatcher before OnMain
+
+    [Fact]
+    public async Task Links_reach_the_launcher_and_privacy_opens_the_legal_page()
+    {
+        var opened = PlatformStubs.OpenedUris.Count;
+        var (nav, about) = await TestApp.OnMain(() =>
+        {
+            var page = TestApp.Get<AboutPage>();
+            return (new NavigationPage(page), page);
+        });
+        await TestApp.OnMain(() =>
+        {
+            var views = about.GetVisualTreeDescendants();
+            views.OfType<Button>().Single(b => b.Text == "去评分支持我们").SendClicked();
+            foreach (var label in views.OfType<Label>().Where(l => l.GestureRecognizers.Count > 0))
+                typeof(TapGestureRecognizer).GetMethod("SendTapped", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public)!
+                    .Invoke(label.GestureRecognizers[0], new object[] { label, null });
+            views.OfType<Button>().Single(b => b.Text == "用户协议与隐私政策").SendClicked();
+        });
+        await TestApp.OnMain(() => { });
+
+        Assert.Equal(new[] { "https://jiayiai.example/mobile.html", "https://www.jiayiai.example", "mqqwpa://im/chat?chat_type=wpa&uin=10001000&version=1&src_type=web" },
+                     PlatformStubs.OpenedUris.Skip(opened).Select(u => u.OriginalString));
+        Assert.IsType<LegalPage>(nav.CurrentPage);
+    }
+}
