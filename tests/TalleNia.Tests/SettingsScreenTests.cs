@@ -60,7 +60,7 @@ public class SettingsScreenTests(StandInServerFixture server)
     [Fact]
     public async Task Todays_log_is_exported_as_a_copy()
     {
-        LogHelper.LogInfo("[SettingsScreenTests] 导出日志 " + Guid.NewGuid());
+        LogHelper.LogCriticalSync("[SettingsScreenTests] 导出日志 " + Guid.NewGuid());
         var vm = await TestApp.OnMain(() => TestApp.Get<SettingsViewModel>());
         await TestApp.OnMain(() => vm.ExportTodayLogCommand.ExecuteAsync(null));
 
