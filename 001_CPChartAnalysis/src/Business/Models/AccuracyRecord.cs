@@ -11,7 +11,7 @@ namespace CP_ChartAnalysis.Business.Models
         public string ModelName { get; set; } = string.Empty;
         public string IssueNumber { get; set; } = string.Empty;
         public List<int> Predicted { get; set; } = new();
-        public List<int> Actual { get; set; } = new();
+        public List<int>? Actual { get; set; }
         public double Accuracy { get; set; }
         public int CorrectCount { get; set; }
         public DateTime PredictedAt { get; set; } = DateTime.Now;

@@ -60,6 +60,11 @@ namespace CP_ChartAnalysis.Business.Models
         public List<LearningIteration> Iterations { get; set; } = [];
 
         /// <summary>
+        /// 待开奖评估的各数据源预测（按数据源名称）
+        /// </summary>
+        public Dictionary<string, SourcePrediction> PendingPredictions { get; set; } = [];
+
+        /// <summary>
         /// 会话总耗时
         /// </summary>
         public TimeSpan TotalLearningTime => (EndTime ?? DateTime.Now) - StartTime;

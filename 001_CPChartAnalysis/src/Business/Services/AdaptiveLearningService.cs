@@ -140,6 +140,8 @@ namespace CP_ChartAnalysis.Business.Services
         public LearningProgress RunAdaptiveLearning(BacktestResult backtestResult, ZodiacFeatureConfig initialConfig)
         {
             LogHelper.LogInfo("[自适应学习] 开始自适应学习优化");
+            // 尚无已学权重（无权重文件）时，从给定配置的特征权重起步
+            if (_currentWeights.Count == 0) _currentWeights = new Dictionary<string, double>(initialConfig.FeatureWeights);
             
             var progress = new LearningProgress
             {

@@ -343,6 +343,12 @@ namespace CP_ChartAnalysis.Business.Services
                         HitRateHistory = new List<double>()
                     };
                 }
+                session.PendingPredictions[sourceName] = new SourcePrediction
+                {
+                    SourceName = sourceName,
+                    RecommendedNumbers = new List<int>(predictedNumbers ?? new List<int>()),
+                    Confidence = confidence
+                };
 
                 // Together with the save inside StartLearningSessionAsync, each call writes the
                 // file twice.
@@ -391,7 +397,8 @@ namespace CP_ChartAnalysis.Business.Services
                 int hitCount = 0;
 
                 // Every registered source gets one entry and one added prediction per evaluation;
-                // Confidence and AppliedWeight both copy the current weight.
+                // it hits when its recorded numbers hold the special number. A source with no
+                // recorded numbers takes the current weight as its confidence.
                 foreach (var kvp in _learningData.CurrentSession.SourceMetrics)
                 {
                     var sourceName = kvp.Key;
@@ -400,14 +407,21 @@ namespace CP_ChartAnalysis.Business.Services
                     metrics.TotalPredictions++;
                     metrics.LastPredictionTime = DateTime.Now;
 
-                    var prediction = new SourcePrediction
+                    var prediction = _learningData.CurrentSession.PendingPredictions.GetValueOrDefault(sourceName) ?? new SourcePrediction
                     {
                         SourceName = sourceName,
                         RecommendedNumbers = new List<int>(),
                         RecommendedZodiacs = new List<string>(),
-                        Confidence = metrics.CurrentWeight,
-                        AppliedWeight = metrics.CurrentWeight
+                        Confidence = metrics.CurrentWeight
                     };
+                    prediction.AppliedWeight = metrics.CurrentWeight;
+                    prediction.IsHit = prediction.RecommendedNumbers.Contains(actualSpecialCode);
+                    prediction.HitType = prediction.IsHit ? "Number" : "NoHit";
+                    if (prediction.IsHit)
+                    {
+                        hitCount++;
+                        metrics.TotalHits++;
+                    }
                     
                     iteration.Predictions.Add(prediction);
                 }

@@ -235,8 +235,9 @@ namespace CP_ChartAnalysis.Business.Services.AI.SmartLearningSystem
                     _learningData.CurrentSession = CreateNewSession();
                 }
 
-                // 评估每个预测的命中情况
-                foreach (var pred in predictions)
+                // 评估每个预测的命中情况；尚未开奖的预测留给 EvaluatePendingAsync 评估，此处不计为未命中
+                bool pending = actualSpecialCode == null && string.IsNullOrEmpty(actualZodiac);
+                foreach (var pred in pending ? new List<SourcePrediction>() : predictions)
                 {
                     bool isHit = false;
                     string hitTypeStr = "未命中";
@@ -556,10 +557,9 @@ namespace CP_ChartAnalysis.Business.Services.AI.SmartLearningSystem
                     it.DepthScore = it.Predictions.Any(p => p.RecommendedNumbers?.Count <= 10) ? 0.9 : 0.6; // 模拟深度评分
 
                     // Only hits are added here, because the predictions were already counted when
-                    // the iteration was recorded. Global TotalHits also rises inside
-                    // UpdateGlobalStatistics, so this adds to it a second time.
+                    // the iteration was recorded. Global TotalHits rises inside
+                    // UpdateGlobalStatistics.
                     session.TotalHits += hitCount;
-                    _learningData.Statistics.TotalHits += hitCount;
                     
                     evaluated++;
                     totalCorrect += hitCount;
@@ -708,6 +708,7 @@ namespace CP_ChartAnalysis.Business.Services.AI.SmartLearningSystem
                         Issue = i.IssueNumber,
                         HitLabel = (byte)(i.HitCount > 0 ? 1 : 0),
                         CreatedUtc = i.Timestamp,
+                        LotteryType = CP_ChartAnalysis.Data.GlobalDataManager.CurrentLotteryType,
                         ScoreJson = Newtonsoft.Json.JsonConvert.SerializeObject(i.WeightAdjustments) // 包含权重调整快照
                     })
                     .ToList();

@@ -45,6 +45,9 @@ namespace CP_ChartAnalysis.Business.Services.AI.SmartLearningSystem
                 var report = await _learner.EvaluatePendingAsync(recentIssues);
                 LogHelper.LogInfo($"[SystemFlow] 步骤1: 评估完成。命中率: {report.AverageHitRate:F2}%, 深度评分: {report.AnalysisDepthScore:F2}");
 
+                // 神经网络在线训练：用本次同步到的开奖数据
+                await DeepLearningService.Instance.TrainAsync(recentIssues);
+
                 if (report.IsAnomalyDetected)
                 {
                     LogHelper.LogWarning($"[SystemFlow] 🚨 触发异常防护: {report.AnomalyDescription}");

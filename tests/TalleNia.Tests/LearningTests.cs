@@ -1,0 +1,155 @@
+// The learning services after a result arrives: the self-learning loop that every table sync starts
+// (AISystemFlowController), the neural network it trains, and the learners no screen calls
+// (AccuracyTracker, LLMSelfLearningService, AdaptiveLearningService), each on draws the test makes.
+using System.Text.RegularExpressions;
+using CP_ChartAnalysis.Business.Models;
+using CP_ChartAnalysis.Business.Services;
+using CP_ChartAnalysis.Business.Services.AI;
+using CP_ChartAnalysis.Business.Services.AI.SmartLearningSystem;
+using CP_ChartAnalysis.Data;
+using CP_ChartAnalysis.Data.Models;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
+using TalleNia.StubServers;
+using Xunit;
+
+namespace TalleNia.Tests;
+
+[Collection(StandInCollection.Name)]
+public class LearningTests(StandInServerFixture server)
+{
+    /// <summary>Draw t has the balls 7t+1 … 7t+7 (mod 49), so its special number is (7t+6) mod 49 + 1; newest first.</summary>
+    static List<LotteryIssue> Arrived(string series, int count) => Enumerable.Range(0, count)
+        .Select(t => Draws.Issue(series, t, Enumerable.Range(0, 7).Select(k => (7 * t + k) % 49 + 1).ToArray()))
+        .Reverse().ToList();
+
+    /// <summary>
+    /// Runs the loop on the arrived draws as a table sync does; a loop already running (another
+    /// sync's) drops the call, so it is repeated until <paramref name="done"/>.
+    /// </summary>
+    static async Task ArriveAsync(List<LotteryIssue> issues, Func<bool> done)
+    {
+        for (int i = 0; i < 100 && !done(); i++)
+        {
+            await AISystemFlowController.Instance.ProcessResultArrivalAsync(issues);
+            if (!done()) await Task.Delay(200);
+        }
+        Assert.True(done(), "the learning loop did not run");
+    }
+
+    [Fact]
+    public async Task A_result_scores_each_pending_prediction_once_and_uploads_its_audit_with_the_lottery_type()
+    {
+        var config = ConfigService.Instance;
+        var (sync, weights) = (config.EnableDataSync, config.AIWeights);
+        config.EnableDataSync = true;
+        int mark = server.Received.Count;
+        try
+        {
+            var issues = Arrived("20991201", 10);
+            var learner = AISmartLearningService.Instance;
+            // The newest draw, 010, has the special number (7·9+6) mod 49 + 1 = 21.
+            learner.RecordPrediction(issues[0].IssueNumber, new List<SourcePrediction>
+            {
+                new() { SourceName = "学习测试甲", RecommendedNumbers = new() { 21, 22 } },
+                new() { SourceName = "学习测试乙", RecommendedNumbers = new() { 40, 41 } },
+            });
+            var iteration = learner.GetLearningData().CurrentSession!.Iterations.Last();
+
+            await ArriveAsync(issues, () => iteration.ActualSpecialCode != 0);
+
+            var metrics = learner.GetLearningData().CurrentSession!.SourceMetrics;
+            Assert.Equal((1, 1, 100.0), (metrics["学习测试甲"].TotalPredictions, metrics["学习测试甲"].TotalHits, metrics["学习测试甲"].HitRate));
+            Assert.Equal((1, 0, 0.0), (metrics["学习测试乙"].TotalPredictions, metrics["学习测试乙"].TotalHits, metrics["学习测试乙"].HitRate));
+            Assert.Equal((21, 1, 50.0), (iteration.ActualSpecialCode, iteration.HitCount, iteration.OverallHitRate));
+            var stats = learner.GetCurrentStatistics();
+            Assert.Equal(stats.SourceStatistics.Values.Sum(s => s.TotalHits), stats.TotalHits);
+
+            Assert.Contains("/api/training/audit/batch", server.ReceivedSince(mark));
+            var byLottery = server.Server.Services.GetRequiredService<TrainingStore>().Weights(null).GlobalWeights;
+            Assert.Contains(GlobalDataManager.CurrentLotteryType, byLottery.Keys);
+            Assert.DoesNotContain("?", byLottery.Keys);
+        }
+        finally
+        {
+            (config.EnableDataSync, config.AIWeights) = (sync, weights);
+            await config.SaveConfigAsync();
+        }
+        server.AssertOnlyLoopback();
+    }
+
+    [Fact]
+    public async Task The_loop_trains_the_neural_network_the_internal_engine_quotes()
+    {
+        var issues = Arrived("20991202", 60);
+        await ArriveAsync(issues, () => DeepLearningService.Instance.IsReady);
+
+        Assert.All(DeepLearningService.Instance.Predict(issues), p => Assert.InRange(p, 1e-6, 1.0));
+        var r = await LLMService.Instance.ChatAsync("神经网络研判 " + Guid.NewGuid(), taskType: "fast_stats");
+        Assert.Equal("InternalEngine", r.Provider);
+        var line = r.Content.Split('\n').Single(l => l.Contains("高概率聚焦于"));
+        var percents = Regex.Matches(line, @"\((\d+\.\d)%\)").Select(m => double.Parse(m.Groups[1].Value)).ToList();
+        Assert.Equal(5, percents.Count);
+        Assert.All(percents, p => Assert.True(p > 0, line));
+        server.AssertOnlyLoopback();
+    }
+
+    [Fact]
+    public void The_accuracy_tracker_scores_a_prediction_when_its_draw_is_verified()
+    {
+        var tracker = AccuracyTracker.Instance;
+        tracker.RecordPrediction("准确率测试", "CBMO5HK-20991203-001", new List<int> { 3, 9, 17, 30 });
+        int pending = tracker.GetGlobalStats().PendingRecords;
+
+        tracker.VerifyPrediction("CBMO5HK-20991203-001", new List<int> { 1, 3, 5, 9, 11, 13, 15 });
+
+        Assert.Equal(0.5, tracker.GetModelAccuracy("准确率测试"));
+        Assert.Equal(new List<double> { 0.5 }, tracker.GetAccuracyTrend("准确率测试"));
+        Assert.Equal(pending - 1, tracker.GetGlobalStats().PendingRecords);
+    }
+
+    [Fact]
+    public async Task LLM_self_learning_counts_the_sources_whose_numbers_hold_the_special_number()
+    {
+        var svc = LLMSelfLearningService.Instance;
+        var before = svc.GetAllLearningData();
+        svc.SetLotteryType("学习测试彩种");
+        // The switch reloads the (new, empty) store in the background.
+        Assert.True(SpinWait.SpinUntil(() => !ReferenceEquals(svc.GetAllLearningData(), before), 5000));
+        try
+        {
+            await svc.RecordSourcePredictionAsync("2099120401", "s1", "甲", new List<int> { 7, 12, 30 }, 0.8);
+            await svc.RecordSourcePredictionAsync("2099120401", "s2", "乙", new List<int> { 1, 2 }, 0.6);
+            await svc.EvaluateAndUpdateAsync("2099120401", new List<int> { 5, 8, 19, 23, 33, 41, 12 }, 12, "马");
+
+            var it = Assert.Single(Assert.Single(svc.GetRecentLearningSessions()).Iterations);
+            Assert.Equal(1, it.HitCount);
+            var p = it.Predictions.ToDictionary(x => x.SourceName);
+            Assert.Equal(("7,12,30", true, 0.8), (string.Join(",", p["甲"].RecommendedNumbers), p["甲"].IsHit, p["甲"].Confidence));
+            Assert.Equal(("1,2", false), (string.Join(",", p["乙"].RecommendedNumbers), p["乙"].IsHit));
+            Assert.Equal((2, 1), (svc.GetStatistics().TotalPredictions, svc.GetStatistics().TotalHits));
+        }
+        finally { svc.SetLotteryType("Valrelia"); }
+    }
+
+    [Fact]
+    public void Adaptive_learning_starts_from_the_given_configuration_without_a_weights_file()
+    {
+        // Three periods whose top-scored zodiacs were drawn in two.
+        var backtest = new CP_ChartAnalysis.Business.Models.BacktestResult { Accuracy = 2 / 3.0 };
+        foreach (var (top, drawn) in new[] { ("马", "马"), ("牛", "鼠"), ("龙", "龙") })
+            backtest.PeriodResults.Add(new PeriodBacktestResult
+            {
+                ActualZodiacs = new() { drawn },
+                FeatureScores = Draws.Zodiacs.ToDictionary(z => z, z => z == top ? 0.9 : 0.1 + Array.IndexOf(Draws.Zodiacs, z) / 100.0),
+            });
+        var config = new ZodiacFeatureConfig();
+
+        var progress = AdaptiveLearningService.Instance.RunAdaptiveLearning(backtest, config);
+
+        Assert.Equal(config.FeatureWeights, progress.OptimizedWeights);
+        Assert.Equal(config.FeatureWeights, AdaptiveLearningService.Instance.GetOptimizedWeights());
+        var saved = Path.Combine(TestEnvironment.LocalAppData, "Data", "AdaptiveLearning", "OptimizedWeights.json");
+        Assert.Equal(config.FeatureWeights, JsonConvert.DeserializeObject<Dictionary<string, double>>(File.ReadAllText(saved)));
+    }
+}
