@@ -354,6 +354,9 @@ namespace CP_ChartAnalysis.Business.Services
         {
             lock (_lock)
             {
+                // 当前会话尚未归档，直接返回其消息
+                if (_currentSession?.SessionId == sessionId) return _currentSession.Messages;
+
                 // 优先从内存缓存获取
                 if (_loadedSessions.ContainsKey(sessionId))
                 {

@@ -54,10 +54,14 @@ namespace CP_ChartAnalysis.Business.Services.AI
             var config = ConfigService.Instance;
             if (!config.EnableLLM) return Fail("AI 服务未启用，请在设置页开启。", LLMErrorType.NoConfig);
 
-            // The lookup uses the configured provider and the context before skills are added,
-            // while Set uses the actual provider and the context after. A stored answer is
-            // therefore found again only when those match, such as no skills and the provider name
-            // matching the responding provider.
+            string skills = LLMSkillsManager.LoadSkills();
+            // Saved skills go after any existing context, or become the whole context when
+            // none was given.
+            if (!string.IsNullOrEmpty(skills)) systemContext = string.IsNullOrWhiteSpace(systemContext) ? "已掌握的经验规律:\n" + skills : systemContext + "\n\n已掌握的经验规律:\n" + skills;
+
+            // The lookup uses the configured provider and Set the responding one, so a stored
+            // answer is found again when the provider name matches the responding provider; both
+            // use the context with the skills added.
             string? cached = LLMResponseCache.Get(userMessage, systemContext ?? "", config.LLMProvider);
             if (cached != null) return new LLMResponse { Success = true, Content = cached, Provider = "Cache" };
 
@@ -68,11 +72,6 @@ namespace CP_ChartAnalysis.Business.Services.AI
             {
                 if (linkedCts != null && timeoutSec.HasValue) linkedCts.CancelAfter(TimeSpan.FromSeconds(timeoutSec.Value));
                 var token = linkedCts?.Token ?? ct;
-
-                string skills = LLMSkillsManager.LoadSkills();
-                // Saved skills go after any existing context, or become the whole context when
-                // none was given.
-                if (!string.IsNullOrEmpty(skills)) systemContext = string.IsNullOrWhiteSpace(systemContext) ? "已掌握的经验规律:\n" + skills : systemContext + "\n\n已掌握的经验规律:\n" + skills;
 
                 var route = await LLMHybridRouter.DetermineRouteAsync(userMessage, systemContext ?? string.Empty, taskType);
                 LLMResponse result;
@@ -96,8 +95,13 @@ namespace CP_ChartAnalysis.Business.Services.AI
                     }
                     else
                     {
-                        if (isGemini) result = await CallGeminiAsync(config, userMessage, sysForCall, taskType, token);
-                        else result = await CallOpenAICompatAsync(config, userMessage, sysForCall, taskType, isOllama, token);
+                        // An unreachable host counts as a failed cloud call, so the fallback below applies.
+                        try
+                        {
+                            if (isGemini) result = await CallGeminiAsync(config, userMessage, sysForCall, taskType, token);
+                            else result = await CallOpenAICompatAsync(config, userMessage, sysForCall, taskType, isOllama, token);
+                        }
+                        catch (HttpRequestException ex) { result = Fail("AI 请求失败: " + ex.Message, LLMErrorType.NetworkError); }
 
                         // When LLMLocalFallbackToCloud is set, a failed cloud call is retried on
                         // the built-in engine, not on another cloud provider.
