@@ -18,6 +18,7 @@ public partial class App : Application
     {
         _services = services;
         InitializeComponent();
+        IThemeService.ApplyFromPreferences();
     }
 
     /// <summary>

@@ -18,7 +18,7 @@ public partial class AppShell : Shell
         typeof(BacktestPage), typeof(VotingPage), typeof(EvolutionLabPage), typeof(ExpertAnalysisPage), typeof(MonitorPage),
         typeof(MivaVikPage), typeof(PingxiaoPage), typeof(TemaPage), typeof(GlobalChatPage), typeof(ModuleManagementPage),
         typeof(StatsPage), typeof(PatternStatisticsPage), typeof(AboutPage), typeof(VipPaymentPage), typeof(AuthWebViewPage),
-        typeof(Views.AI.EvolutionPage), typeof(InteractiveRoadmapPage)
+        typeof(Views.AI.EvolutionPage), typeof(InteractiveRoadmapPage), typeof(AdminDashboardPage)
     };
 
     static AppShell()

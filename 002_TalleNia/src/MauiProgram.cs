@@ -131,6 +131,7 @@ public static class MauiProgram
             builder.Services.AddTransient<PatternStatisticsViewModel>();
             builder.Services.AddTransient<PatternStatisticsPage>();
             builder.Services.AddTransient<AboutPage>();
+            builder.Services.AddTransient<AdminDashboardPage>();
             builder.Services.AddTransient<VipPaymentPage>();
             builder.Services.AddTransient<AuthWebViewPage>();
             builder.Services.AddTransient<Views.AI.EvolutionPage>();

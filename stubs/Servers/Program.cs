@@ -2,7 +2,7 @@
 // (http://127.0.0.1:5041 unless --urls says otherwise; loopback addresses only):
 //   H1 draw history   setting DrawHistoryBaseUrl       GET /api/result
 //   H2 latest draw    setting LatestDrawBaseUrl        GET /USR/API/Result/getNewResultNumber.jsp
-//   H3 own backend    setting ApiBaseUrl               draw proxy, licence, chat, skills, version
+//   H3 own backend    setting ApiBaseUrl               draw proxy, licence, chat, skills, version, admin, feedback
 //   H4 training sync  setting DataSyncServerUrl        /api/training/audit/batch, /api/training/weights
 //   H5 LLM            setting LLMBaseUrl (…/v1)        POST /v1/chat/completions (OpenAI-compatible)
 // Shapes follow the code that reads them (see the comment on each group).
@@ -41,6 +41,9 @@ namespace TalleNia.StubServers
             builder.Services.Configure<JsonOptions>(o => o.SerializerOptions.Encoder = Json.Options.Encoder);
             builder.Services.AddSingleton<TrainingStore>();
             builder.Services.AddSingleton<SkillStore>();
+            builder.Services.AddSingleton<CustomerStore>();
+            builder.Services.AddSingleton<NoticeStore>();
+            builder.Services.AddSingleton<FeedbackStore>();
             var app = builder.Build();
 
             // ---- H1 / H2 / H3 draw proxy: read by MobileLotteryApiClient.ParsePageIssues / ParseSingleIssue ----
@@ -110,14 +113,15 @@ namespace TalleNia.StubServers
             });
             app.MapGet("/api/training/skills/global", (string? lotteryType, SkillStore skills) => skills.Global(lotteryType));
 
-            // ---- H3 version: no caller parses it; answers with the library's VersionInfo fields ----
+            // ---- H3 version: SettingsViewModel.ManualCheckUpdateAsync reads the library's VersionInfo ----
+            // The latest version is the setting LatestVersion (--LatestVersion 9.9.9), by default this build's own.
             app.MapGet("/api/version/check", (HttpRequest http, string? currentVersion) =>
             {
                 var v = typeof(TrainingStore).Assembly.GetName().Version!.ToString(3);
                 return new VersionInfo
                 {
                     CurrentVersion = currentVersion ?? "",
-                    LatestVersion = v,
+                    LatestVersion = app.Configuration["LatestVersion"] ?? v,
                     MinRequiredVersion = v,
                     ReleaseDate = File.GetLastWriteTimeUtc(typeof(TrainingStore).Assembly.Location).ToString("yyyy-MM-dd"),
                     DownloadUrl = $"{http.Scheme}://{http.Host}/Download/",
@@ -125,6 +129,31 @@ namespace TalleNia.StubServers
                     IsMandatory = false,
                 };
             });
+
+            // ---- H3 feedback: SettingsViewModel.SubmitFeedbackAsync posts {content, machineCode, appVersion, platform, lotteryType} ----
+            app.MapPost("/api/feedback", (Feedback f, FeedbackStore store) =>
+                string.IsNullOrWhiteSpace(f.Content)
+                    ? Results.BadRequest(new { success = false, message = "content is empty" })
+                    : Results.Ok(new { success = true, id = store.Add(f) }));
+
+            // ---- H3 admin: TalleNia CustomerAdminService and NoticeAdminService (System.Net.Http.Json, camelCase) ----
+            // customers → {items:[CustomerListItemDto]}; revoke → 404 for an unknown licence. Generating a licence
+            // is a licence request and is refused like all of them: no licence or registration code is made.
+            app.MapGet("/api/admin/customers", (int? page, int? pageSize, string? search, int? daysToExpire, CustomerStore store) =>
+                new { items = store.Page(page ?? 1, pageSize ?? 20, search, daysToExpire) });
+            app.MapPost("/api/admin/customers/{licenseId}/revoke", (string licenseId, CustomerStore store) =>
+                store.Revoke(licenseId) ? Results.Ok(new { success = true }) : Results.NotFound(new { success = false, message = $"没有授权 {licenseId}" }));
+            app.MapPost("/api/admin/licenses/generate", () => new
+            {
+                success = false,
+                message = "授权服务器不签发授权。",
+            });
+            // notices → [NoticeMessageDto]; POST with Id 0 adds, another id updates (404 when it does not exist).
+            app.MapGet("/api/admin/notices", (NoticeStore store) => store.All());
+            app.MapPost("/api/admin/notices", (Notice n, NoticeStore store) =>
+                store.Upsert(n) is { } saved ? Results.Ok(saved) : Results.NotFound(new { success = false, message = $"没有消息 #{n.Id}" }));
+            app.MapDelete("/api/admin/notices/{id:int}", (int id, NoticeStore store) =>
+                store.Delete(id) ? Results.Ok(new { success = true }) : Results.NotFound(new { success = false, message = $"没有消息 #{id}" }));
 
             // ---- H5 LLM, OpenAI-compatible: LLMService.CallOpenAICompatAsync reads choices[0].message.content ----
             app.MapPost("/v1/chat/completions", (ChatCompletionRequest req) =>

@@ -103,7 +103,7 @@ public partial class NoticeAdminViewModel : BaseViewModel
             $"分类={msg.Category}  排序={msg.DisplayOrder}",
             "保存",
             "取消",
-            placeholder: msg.Content,
+            initialValue: msg.Content,
             maxLength: -1,
             keyboard: Microsoft.Maui.Keyboard.Text);
         // A null result means the prompt was cancelled, and nothing is saved.
@@ -114,7 +114,7 @@ public partial class NoticeAdminViewModel : BaseViewModel
             "DisplayOrder（数字，越小越靠前）",
             "保存",
             "取消",
-            placeholder: msg.DisplayOrder.ToString(),
+            initialValue: msg.DisplayOrder.ToString(),
             maxLength: -1,
             keyboard: Microsoft.Maui.Keyboard.Numeric);
         if (orderStr == null) return;

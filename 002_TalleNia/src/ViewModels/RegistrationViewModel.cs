@@ -367,6 +367,8 @@ namespace TalleNia.ViewModels
                         SecureStorage.Remove("LicenseExpiry");
                         SecureStorage.Remove("IsPermanent");
                         IsRegistered = false;
+                        GlobalDataManager.CurrentUser?.IsVip = false;
+                        GlobalDataManager.NotifyDataRefreshed();
                         StatusMessage = result?.Message ?? "授权已失效";
                         return false;
                     }
@@ -397,6 +399,8 @@ namespace TalleNia.ViewModels
                     SecureStorage.Remove("LicenseExpiry");
                     SecureStorage.Remove("IsPermanent");
                     IsRegistered = false;
+                    GlobalDataManager.CurrentUser?.IsVip = false;
+                    GlobalDataManager.NotifyDataRefreshed();
                     var suffix2 = MachineCode?.Length >= 4 ? " (" + MachineCode.Substring(MachineCode.Length - 4).ToUpper() + ")" : "";
                     MachineCodeStatus = "未验证" + suffix2;
                     MachineCodeStatusColor = Color.FromArgb("#F87171");

@@ -142,6 +142,7 @@ namespace TalleNia.ViewModels
             cfg.AutoDrawMagnifierScalePercent = AutoDrawMagnifierScalePercent;
             cfg.AutoDrawMagnifierDurationSeconds = AutoDrawMagnifierDurationSeconds;
             cfg.IsAiHostingEnabled = EnableAiHosting;
+            ServiceHelper.GetService<MonitorService>()?.HostingConfig.IsAi托管Enabled = EnableAiHosting;
             cfg.ZodiacThreshold = CustomZodiacThreshold;
             cfg.NumberThreshold = CustomNumberThreshold;
             cfg.AiSensitivity = (float)AiSensitivity;
@@ -247,7 +248,7 @@ namespace TalleNia.ViewModels
 
             try
             {
-                var url = ApiRegistry.GetFullUrl(ConfigService.Instance.ApiBaseUrl, "/api/feedback");
+                var url = ApiRegistry.GetFullUrl(ConfigService.Instance.ApiBaseUrl, ApiRegistry.Feedback.Submit);
                 var body = new
                 {
                     content,

@@ -25,7 +25,8 @@ public partial class ToolsHubViewModel : ObservableObject
         new ToolEntry("🧬", "AI 进化与同步", "进化训练、评分权重与云端同步", "EvolutionPage"),
         new ToolEntry("🧪", "进化实验室", "沙盒演化探索仲裁权重", "EvolutionLabPage"),
         new ToolEntry("🔬", "高级分析", "高级统计分析", "AdvancedPage"),
-        new ToolEntry("🤖", "智能托管", "AI 托管与模块设置", "IntelligencePage")
+        new ToolEntry("🤖", "智能托管", "AI 托管与模块设置", "IntelligencePage"),
+        new ToolEntry("🛡️", "客户管理", "客户授权列表、吊销与公告管理（管理员）", "AdminDashboardPage")
     };
 
     public ToolsHubViewModel(IServiceProvider services)

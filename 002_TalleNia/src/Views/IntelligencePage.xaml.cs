@@ -42,6 +42,7 @@ public partial class IntelligencePage : ContentPage
             }
 
             ConfigService.Instance.IsAiHostingEnabled = true;
+            await ConfigService.Instance.SaveConfigAsync();
 
             await DisplayAlert("智能托管已开启", "AI 托管已启用，后台将按配置进行实时监控与预警。", "知道了");
         }

@@ -53,8 +53,7 @@ public partial class SettingsPage : ContentPage
     private View BuildSettingsLayout()
     {
         var robotThemePicker = new Picker();
-        // No ItemsSource is bound here, so SelectedIndex has no items to index until a source is
-        // set elsewhere.
+        robotThemePicker.SetBinding(Picker.ItemsSourceProperty, nameof(SettingsViewModel.RobotThemeOptions));
         robotThemePicker.SetBinding(Picker.SelectedIndexProperty, nameof(SettingsViewModel.RobotTheme));
 
         var robotScaleEntry = new Entry { Keyboard = Keyboard.Numeric };

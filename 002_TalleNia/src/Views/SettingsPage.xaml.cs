@@ -146,9 +146,6 @@ namespace TalleNia.Views
             fireworksOptions.Children.Add(fireworksLaunchCountSlider);
             fireworksOptions.Children.Add(fireworksLaunchCountLabel);
 
-            // Robot theme
-            var robotThemePicker = new Picker();
-            robotThemePicker.SetBinding(Picker.ItemsSourceProperty, nameof(SettingsViewModel.RobotThemeOptions));
 
             // Controls are stacked top to bottom in the order they are added, so each slider sits
             // directly above the label that echoes its value.
@@ -173,7 +170,6 @@ namespace TalleNia.Views
             layout.Children.Add(themePicker);
             layout.Children.Add(fireworksSwitch);
             layout.Children.Add(fireworksOptions);
-            layout.Children.Add(robotThemePicker);
             return layout;
         }
     }

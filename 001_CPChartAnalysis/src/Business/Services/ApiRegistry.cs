@@ -60,6 +60,17 @@ public static class ApiRegistry
     }
 
     /// <summary>
+    /// 意见反馈 API
+    /// </summary>
+    public static class Feedback
+    {
+        /// <summary>
+        /// 提交反馈
+        /// </summary>
+        public const string Submit = "/api/feedback";
+    }
+
+    /// <summary>
     /// 授权 API
     /// </summary>
     public static class License
