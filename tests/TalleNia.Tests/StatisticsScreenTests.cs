@@ -1,6 +1,7 @@
 // Statistics, trend, pattern statistics and the think-tank card, from the app's container on the
 // stand-in's draws of the default lottery (Valrelia5Min, served as CBMO5HK).
 using CP_ChartAnalysis.Business.Services;
+using CP_ChartAnalysis.Data;
 using LiveChartsCore.SkiaSharpView;
 using TalleNia.ViewModels;
 using Served = TalleNia.StubServers.Draws;
@@ -42,6 +43,12 @@ public class StatisticsScreenTests(StandInServerFixture server)
         Assert.Equal(served.GroupBy(d => d.Zodiacs[6]).ToDictionary(g => g.Key, g => g.Count()),
                      vm.TopZodiacs.ToDictionary(z => z.Key, z => z.Value));
         Assert.Equal("基于近 200 期真实开奖数据分析", vm.SubHeaderText);
+
+        // Once its page is closed (disposed), a data refresh no longer starts a 200-draw reload.
+        vm.Dispose();
+        await TestApp.OnMain(GlobalDataManager.NotifyDataRefreshedImmediate);
+        await TestApp.OnMain(() => { });
+        Assert.False(vm.IsRefreshing);
         server.AssertOnlyLoopback();
     }
 
@@ -58,6 +65,7 @@ public class StatisticsScreenTests(StandInServerFixture server)
         Assert.Equal(last50.Select(d => d.Balls.Take(6).Average()), ((LineSeries<double>)trend.Series[1]).Values);
         Assert.Equal(last50.Select(IssueNumber), trend.XAxes[0].Labels);
         Assert.Equal("最近 50 期走势", trend.StatusMessage);
+        trend.Dispose();
         server.AssertOnlyLoopback();
     }
 

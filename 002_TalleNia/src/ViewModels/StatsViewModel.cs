@@ -24,11 +24,19 @@ public partial class StatsViewModel : BaseViewModel
         TopNumbers = new ObservableCollection<NumberStatistics>();
         TopZodiacs = new ObservableCollection<ZodiacCountPair>();
 
-        // The reload event may be raised off the UI thread, so the command is run on the main
-        // thread.
-        GlobalDataManager.OnDataRefreshed += (_, _) =>
-            MainThread.BeginInvokeOnMainThread(() => LoadDataCommand.Execute(null));
+        GlobalDataManager.OnDataRefreshed += OnDataRefreshed;
         LoadDataCommand.Execute(null);
+    }
+
+    // The reload event may be raised off the UI thread, so the command is run on the main
+    // thread.
+    private void OnDataRefreshed(object? sender, EventArgs e) =>
+        MainThread.BeginInvokeOnMainThread(() => LoadDataCommand.Execute(null));
+
+    public override void Dispose()
+    {
+        GlobalDataManager.OnDataRefreshed -= OnDataRefreshed;
+        base.Dispose();
     }
 
     [ObservableProperty]

@@ -11,5 +11,6 @@ public partial class StatsPage : ContentPage
     {
         InitializeComponent();
         BindingContext = viewModel;
+        Unloaded += (s, e) => viewModel.Dispose();
     }
 }
