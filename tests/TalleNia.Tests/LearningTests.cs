@@ -1,7 +1,9 @@
 // The learning services after a result arrives: the self-learning loop that every table sync starts
 // (AISystemFlowController), the neural network it trains, and the learners no screen calls
-// (AccuracyTracker, LLMSelfLearningService, AdaptiveLearningService), each on draws the test makes.
+// (AccuracyTracker with the weighted prediction model, LLMSelfLearningService with its optimizer,
+// AdaptiveLearningService, LearningHistoryService), each on draws or results the test makes.
 using System.Text.RegularExpressions;
+using CP_ChartAnalysis.Business.Analysis;
 using CP_ChartAnalysis.Business.Models;
 using CP_ChartAnalysis.Business.Services;
 using CP_ChartAnalysis.Business.Services.AI;
@@ -108,15 +110,30 @@ public class LearningTests(StandInServerFixture server)
         Assert.Equal(pending - 1, tracker.GetGlobalStats().PendingRecords);
     }
 
-    [Fact]
-    public async Task LLM_self_learning_counts_the_sources_whose_numbers_hold_the_special_number()
+    /// <summary>
+    /// Runs <paramref name="body"/> on LLMSelfLearningService's store of a lottery type of its own,
+    /// then switches back; each switch (and the first use) reloads the store in the background.
+    /// </summary>
+    static async Task InOwnStoreAsync(string lotteryType, Func<LLMSelfLearningService, Task> body)
     {
         var svc = LLMSelfLearningService.Instance;
-        var before = svc.GetAllLearningData();
-        svc.SetLotteryType("学习测试彩种");
-        // The switch reloads the (new, empty) store in the background.
-        Assert.True(SpinWait.SpinUntil(() => !ReferenceEquals(svc.GetAllLearningData(), before), 5000));
-        try
+        var data = svc.GetAllLearningData();
+        SpinWait.SpinUntil(() => !ReferenceEquals(svc.GetAllLearningData(), data), 500);
+        data = svc.GetAllLearningData();
+        svc.SetLotteryType(lotteryType);
+        Assert.True(SpinWait.SpinUntil(() => !ReferenceEquals(svc.GetAllLearningData(), data), 5000));
+        try { await body(svc); }
+        finally
+        {
+            data = svc.GetAllLearningData();
+            svc.SetLotteryType("Valrelia");
+            SpinWait.SpinUntil(() => !ReferenceEquals(svc.GetAllLearningData(), data), 5000);
+        }
+    }
+
+    [Fact]
+    public Task LLM_self_learning_counts_the_sources_whose_numbers_hold_the_special_number() =>
+        InOwnStoreAsync("学习测试彩种", async svc =>
         {
             await svc.RecordSourcePredictionAsync("2099120401", "s1", "甲", new List<int> { 7, 12, 30 }, 0.8);
             await svc.RecordSourcePredictionAsync("2099120401", "s2", "乙", new List<int> { 1, 2 }, 0.6);
@@ -128,8 +145,71 @@ public class LearningTests(StandInServerFixture server)
             Assert.Equal(("7,12,30", true, 0.8), (string.Join(",", p["甲"].RecommendedNumbers), p["甲"].IsHit, p["甲"].Confidence));
             Assert.Equal(("1,2", false), (string.Join(",", p["乙"].RecommendedNumbers), p["乙"].IsHit));
             Assert.Equal((2, 1), (svc.GetStatistics().TotalPredictions, svc.GetStatistics().TotalHits));
-        }
-        finally { svc.SetLotteryType("Valrelia"); }
+        });
+
+    [Fact]
+    public Task The_optimizer_rates_the_sources_by_the_hits_self_learning_counted() =>
+        InOwnStoreAsync("优化测试彩种", async svc =>
+        {
+            // Ten draws: special 12 in the first eight (甲 hits), 40 in the ninth, 1 in the tenth (乙 hits).
+            for (int i = 0; i < 10; i++)
+            {
+                var issue = $"20991206{i:D2}";
+                await svc.RecordSourcePredictionAsync(issue, "a", "甲", new List<int> { 12, 30 }, 0.8);
+                await svc.RecordSourcePredictionAsync(issue, "b", "乙", new List<int> { 1, 2 }, 0.5);
+                int special = i < 8 ? 12 : i == 8 ? 40 : 1;
+                await svc.EvaluateAndUpdateAsync(issue, new List<int> { 3, 5, 7, 9, 11, 13, special }, special);
+            }
+            var optimizer = LLMModelOptimizerService.Instance;
+
+            var recs = optimizer.GetSourceRecommendations().ToDictionary(r => r.SourceName);
+            Assert.Equal((10, 8, 80.0, "强烈推荐使用"), (recs["甲"].TotalPredictions, recs["甲"].TotalHits, recs["甲"].HitRate, recs["甲"].Recommendation));
+            Assert.Equal((10, 1, 10.0, "不推荐使用"), (recs["乙"].TotalPredictions, recs["乙"].TotalHits, recs["乙"].HitRate, recs["乙"].Recommendation));
+            // 0.8 hit rate × 1.2 (predicted this week) × 1.1 (ten predictions); 乙's 0.132 is raised to 0.5.
+            Assert.Equal((1.056, 0.5), (Math.Round(recs["甲"].DynamicWeight, 3), recs["乙"].DynamicWeight));
+
+            var result = await optimizer.PerformOptimizationAsync(force: true);
+            Assert.True(result.Success, result.Message);
+            Assert.Contains("甲: 命中率高(80.0%)，标记为高优先级源", result.Changes);
+            Assert.Contains("乙: 命中率低(10.0%)，不推荐使用", result.Changes);
+        });
+
+    [Fact]
+    public void Tracked_accuracies_reweight_the_prediction_sources()
+    {
+        // After the draw 12 30 3 4 5 6 19: 序列 [7,12] hit 1 of 2, 频率 [12,30] 2 of 2, 时间序列 [40] none.
+        var tracker = AccuracyTracker.Instance;
+        var predicted = new Dictionary<string, List<int>> { ["序列模式预测"] = new() { 7, 12 }, ["频率模式预测"] = new() { 12, 30 }, ["时间序列预测"] = new() { 40 } };
+        foreach (var (name, codes) in predicted) tracker.RecordPrediction(name, "CBMO5HK-20991205-001", codes);
+        tracker.VerifyPrediction("CBMO5HK-20991205-001", new List<int> { 12, 30, 3, 4, 5, 6, 19 });
+        var accuracies = predicted.Keys.ToDictionary(n => n, n => tracker.GetModelAccuracy(n));
+        var model = new WeightedPredictionModel();
+        foreach (var (name, codes) in predicted) model.GetSource(name).Predictions = codes;
+
+        model.UpdateWeights(accuracies);
+
+        // Accuracies floored at 0.1 over their sum 0.5 + 1 + 3 × 0.1 = 1.8.
+        Assert.Equal(new[] { 0.2778, 0.5556, 0.0556, 0.0556, 0.0556 }, model.Sources.Select(s => Math.Round(s.Weight, 4)));
+        Assert.Equal(new List<int> { 12, 30, 7 }, model.GenerateWeightedPrediction(3));
+        // 12 in two of five sources: 0.4 × 0.6 + mean accuracy 0.3 × 0.4.
+        Assert.Equal(0.36, model.CalculateEnsembleConfidence(), 6);
+
+        var adjuster = new WeightAdjuster();
+        adjuster.ApplyWeights(model, adjuster.AdjustWeights(model.Sources.ToDictionary(s => s.Name, s => s.Weight), accuracies, "Threshold"));
+        Assert.Equal(new[] { 0.3333, 0.6667, 0, 0, 0 }, model.Sources.Select(s => Math.Round(s.Weight, 4)));
+    }
+
+    [Fact]
+    public void Learning_history_gives_the_accuracy_trend_and_the_best_weights()
+    {
+        var history = LearningHistoryService.Instance;
+        bool wasEmpty = history.LoadHistory().Count == 0;
+        history.SaveHistory(new LearningHistory { Timestamp = new DateTime(2099, 1, 1), OverallAccuracy = 0.98, ModelWeights = new() { ["甲"] = 0.7, ["乙"] = 0.3 } });
+        history.SaveHistory(new LearningHistory { Timestamp = new DateTime(2099, 1, 2), OverallAccuracy = 0.97, ModelWeights = new() { ["甲"] = 0.4, ["乙"] = 0.6 } });
+
+        Assert.Equal(new List<double> { 0.98, 0.97 }, history.GetAccuracyTrend(2));
+        Assert.Equal(new Dictionary<string, double> { ["甲"] = 0.7, ["乙"] = 0.3 }, history.GetBestWeights());
+        if (wasEmpty) history.ClearHistory();
     }
 
     [Fact]
