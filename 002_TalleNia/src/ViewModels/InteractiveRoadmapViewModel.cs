@@ -146,7 +146,9 @@ namespace TalleNia.ViewModels
                 StatusText = "正在载入开奖历史...";
                 var type = GlobalDataManager.CurrentLotteryType ?? "Valrelia5Min";
                 int depth = Math.Clamp(SearchDepth, 20, 500);
-                var raw = await MobileLotteryApiClient.Instance.FetchRecentAsync(type, depth, ct);
+                // 区间杀号按“历史期数”取最近若干期，载入两者中较多的期数
+                int history = int.TryParse(HistoryValue, out int h) ? h : 0;
+                var raw = await MobileLotteryApiClient.Instance.FetchRecentAsync(type, Math.Max(depth, history), ct);
                 _issues = raw.Select(RoadmapIssue.FromLotteryIssue)
                              .Where(i => i != null && i.IsValid())
                              .Select(i => i!)
@@ -200,6 +202,7 @@ namespace TalleNia.ViewModels
             }
         }
 
+        /// <summary>_issues 新在前；追踪器要旧在前，只取最近 depth 期。</summary>
         private Task<QuantumPathResult> TraceAsync(List<int> seed, int depth, int gap, int tolerance)
         {
             var options = new QuantumSearchOptions
@@ -213,7 +216,7 @@ namespace TalleNia.ViewModels
             };
             // A fresh tracer per run: the tracer caches by numbers and depth only, so a shared one
             // would hand the wide run the tight run's result.
-            return new QuantumPathTracer().TraceQuantumPaths(seed, _issues, options);
+            return new QuantumPathTracer().TraceQuantumPaths(seed, _issues.Take(depth).Reverse().ToList(), options);
         }
 
         private static double TopScore(QuantumPathResult r) =>

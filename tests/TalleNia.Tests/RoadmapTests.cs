@@ -1,0 +1,35 @@
+using TalleNia.ViewModels;
+using Xunit;
+
+namespace TalleNia.Tests;
+
+[Collection(StandInCollection.Name)]
+public class RoadmapTests(StandInServerFixture server)
+{
+    [Fact]
+    public async Task QuantumTrace_PredictsFromTheNewestNodeOfThePath()
+    {
+        var vm = TestApp.Get<InteractiveRoadmapViewModel>();
+
+        await TestApp.OnMain(() => vm.ComputePatternsCommand.ExecuteAsync(null));
+
+        var path = vm.Section6_Data;
+        Assert.NotNull(path);
+        // QuantumPredictor's candidates: the last value plus the mean step (±1), plus the last step, and the last value.
+        var values = path.Nodes.Where(n => n.MatchedNumbers.Count > 0)
+            .OrderBy(n => n.IssueNumber, StringComparer.Ordinal).Select(n => n.MatchedNumbers[0]).ToList();
+        var steps = values.Zip(values.Skip(1), (a, b) => b - a).ToList();
+        int last = values[^1], mean = (int)Math.Round(steps.Average());
+        int Wrap(int n) => ((n - 1) % 49 + 49) % 49 + 1;
+        var expected = new[] { last + mean, last + mean + 1, last + mean - 1, last + steps[^1], last }.Select(Wrap).ToHashSet();
+        var shown = vm.StatusText[(vm.StatusText.IndexOf("下期参考 ") + 5)..].Split(' ').Select(int.Parse).ToHashSet();
+        Assert.Equal(expected, shown);
+        // The electronic layout keeps the newest runs: the newest node sits in the last column.
+        var newest = path.Nodes.MaxBy(n => n.IssueNumber, StringComparer.Ordinal)!;
+        Assert.Equal(path.Nodes.Max(n => n.VisualColumn), newest.VisualColumn);
+        // Range exclusion counts as many draws as "历史期数" asks (300), not only the traced depth (100).
+        vm.ExecuteRangeExclude(int.Parse(vm.HistoryValue));
+        Assert.StartsWith("近 300 期", vm.RangeExcludeResult);
+        server.AssertOnlyLoopback();
+    }
+}
