@@ -14,7 +14,8 @@ namespace CP_ChartAnalysis.Business.Models
 
     public enum SeverityLevel { Info, Warning, Critical }
 
-    public enum AnomalyStatus { Normal, Hot, Cold, Balanced }
+    /// <summary>Normal（检测器的写法）与 Balanced（MivaVik 的写法）是同一个“无异常”状态</summary>
+    public enum AnomalyStatus { Normal, Hot, Cold, Balanced = Normal }
 
     public enum ChartDisplayStyle { Classic = 0, Tech, Minimalist, HighContrast }
 
