@@ -1,0 +1,77 @@
+using CommunityToolkit.Mvvm.Messaging;
+using CP_ChartAnalysis.Business.Services;
+using CP_ChartAnalysis.Data.Services;
+using TalleNia.AppMessages;
+using TalleNia.Modules.Implements.History;
+using TalleNia.ViewModels;
+using Served = TalleNia.StubServers.Draws;
+using Xunit;
+
+namespace TalleNia.Tests;
+
+/// <summary>The latest-results module: one row per lottery, filled from the stand-in's newest draws.</summary>
+[Collection(StandInCollection.Name)]
+public class LatestResultsTests(StandInServerFixture server)
+{
+    [Fact]
+    public async Task One_row_per_lottery_with_the_newest_draw_and_a_custom_lottery_joins_on_its_message()
+    {
+        _ = TestApp.Services; // platform stand-ins installed, the app built
+        var module = new MultiSeedLatestResultModule();
+        var vm = await TestApp.OnMain(() => (MultiSeedLatestResultViewModel)((Microsoft.Maui.Controls.View)module.GetView()).BindingContext);
+        try
+        {
+            await AssertRowsShowNewestDraws(vm, new[] { "HK", "NewValrelia", "OldValrelia", "Valrelia5Min" });
+
+            CustomLotteryService.Instance.Add("私彩测试", "CBI12A");
+            WeakReferenceMessenger.Default.Send(new CustomLotteryChangedMessage());
+            await AssertRowsShowNewestDraws(vm, new[] { "CBI12A", "HK", "NewValrelia", "OldValrelia", "Valrelia5Min" });
+            Assert.Equal("私彩测试", vm.Rows[0].DisplayName);
+        }
+        finally
+        {
+            CustomLotteryService.Instance.Remove("CBI12A");
+            vm.Dispose();
+        }
+        server.AssertOnlyLoopback();
+    }
+
+    static async Task AssertRowsShowNewestDraws(MultiSeedLatestResultViewModel vm, string[] types)
+    {
+        await Wait.Until(() => vm.Rows.Select(r => r.LotteryTypeId).SequenceEqual(types) && vm.Rows.All(r => r.LatestResult.Ball7 != "--"));
+        foreach (var row in await TestApp.OnMain(() => vm.Rows.ToList()))
+        {
+            var r = row.LatestResult;
+            var balls = new[] { r.Ball1, r.Ball2, r.Ball3, r.Ball4, r.Ball5, r.Ball6, r.Ball7 };
+            // the newest draw when the row synced (an intraday lottery may have drawn again since)
+            var draw = Served.Newest(MobileLotteryApiClient.GetCbid(row.LotteryTypeId), 0, 2).Single(d => d.Balls.SequenceEqual(balls.Select(int.Parse)));
+            Assert.Equal(draw.Zodiacs, new[] { r.Ball1Zodiac, r.Ball2Zodiac, r.Ball3Zodiac, r.Ball4Zodiac, r.Ball5Zodiac, r.Ball6Zodiac, r.Ball7Zodiac });
+            Assert.Equal(draw.Balls.Select(Waves.Hex), new[] { r.Ball1Color, r.Ball2Color, r.Ball3Color, r.Ball4Color, r.Ball5Color, r.Ball6Color, r.Ball7Color });
+            Assert.Equal(r.IssueNumber.Split('-')[^1] + "期", row.IssueShortText);
+        }
+    }
+}
+
+/// <summary>Mark Six wave colours: the red and blue numbers, the rest green.</summary>
+internal static class Waves
+{
+    static readonly int[] Red = { 1, 2, 7, 8, 12, 13, 18, 19, 23, 24, 29, 30, 34, 35, 40, 45, 46 };
+    static readonly int[] Blue = { 3, 4, 9, 10, 14, 15, 20, 25, 26, 31, 36, 37, 41, 42, 47, 48 };
+
+    public static string Name(int n) => Red.Contains(n) ? "红波" : Blue.Contains(n) ? "蓝波" : "绿波";
+    public static string Hex(int n) => Name(n) switch { "红波" => "#E74C3C", "蓝波" => "#3498DB", _ => "#27AE60" };
+}
+
+internal static class Wait
+{
+    /// <summary>Polls a condition on the UI thread until it holds (bound values change there).</summary>
+    public static async Task Until(Func<bool> condition, int seconds = 30)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!await TestApp.OnMain(condition))
+        {
+            Assert.True(DateTime.UtcNow < end, "condition not met in time");
+            await Task.Delay(50);
+        }
+    }
+}
