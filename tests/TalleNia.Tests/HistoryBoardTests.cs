@@ -24,7 +24,7 @@ public class HistoryBoardTests(StandInServerFixture server)
         {
             await Wait.Until(() => vm.FullHistoryRows.Count == 100 && vm.HistoryRows.Count == 10);
             var cbid = MobileLotteryApiClient.GetCbid(GlobalDataManager.CurrentLotteryType);
-            var served = Served.Newest(cbid, 0, 150).ToDictionary(d => $"{cbid}-{d.DisplayIssue[..^3]}-{d.DisplayIssue[^3..]}");
+            var served = Served.Newest(cbid, 0, 1000).ToDictionary(d => $"{cbid}-{d.DisplayIssue[..^3]}-{d.DisplayIssue[^3..]}");
             var rows = vm.FullHistoryRows.ToList();
             Assert.Equal(rows.Take(10), vm.HistoryRows);
             foreach (var row in rows)

@@ -4,7 +4,7 @@ using CP_ChartAnalysis.Data.Services;
 using TalleNia.AppMessages;
 using TalleNia.Modules.Implements.History;
 using TalleNia.ViewModels;
-using Served = TalleNia.StubServers.Draws;
+using Served = TalleNia.StubServers;
 using Xunit;
 
 namespace TalleNia.Tests;
@@ -44,7 +44,7 @@ public class LatestResultsTests(StandInServerFixture server)
             var r = row.LatestResult;
             var balls = new[] { r.Ball1, r.Ball2, r.Ball3, r.Ball4, r.Ball5, r.Ball6, r.Ball7 };
             // the newest draw when the row synced (an intraday lottery may have drawn again since)
-            var draw = Served.Newest(MobileLotteryApiClient.GetCbid(row.LotteryTypeId), 0, 2).Single(d => d.Balls.SequenceEqual(balls.Select(int.Parse)));
+            var draw = Served.Draws.Newest(MobileLotteryApiClient.GetCbid(row.LotteryTypeId), 0, 2).Single(d => d.Balls.SequenceEqual(balls.Select(int.Parse)));
             Assert.Equal(draw.Zodiacs, new[] { r.Ball1Zodiac, r.Ball2Zodiac, r.Ball3Zodiac, r.Ball4Zodiac, r.Ball5Zodiac, r.Ball6Zodiac, r.Ball7Zodiac });
             Assert.Equal(draw.Balls.Select(Waves.Hex), new[] { r.Ball1Color, r.Ball2Color, r.Ball3Color, r.Ball4Color, r.Ball5Color, r.Ball6Color, r.Ball7Color });
             Assert.Equal(r.IssueNumber.Split('-')[^1] + "期", row.IssueShortText);
@@ -73,5 +73,16 @@ internal static class Wait
             Assert.True(DateTime.UtcNow < end, "condition not met in time");
             await Task.Delay(50);
         }
+    }
+}
+
+internal static class StandInDraws
+{
+    /// <summary>The stand-in's draw behind each issue the app holds (built-in lotteries' numbering).</summary>
+    public static List<Served.Draw> Of(string lotteryType, IEnumerable<CP_ChartAnalysis.Data.Models.LotteryIssue> issues)
+    {
+        var cbid = MobileLotteryApiClient.GetCbid(lotteryType);
+        var served = Served.Draws.Newest(cbid, 0, 1000).ToDictionary(d => $"{cbid}-{d.DisplayIssue[..^3]}-{d.DisplayIssue[^3..]}");
+        return issues.Select(i => served[i.IssueNumber]).ToList();
     }
 }

@@ -1285,8 +1285,10 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
             Dictionary<int, int> counts = new Dictionary<int, int>();
             for (int i = 1; i <= 49; i++) counts[i] = 0;
             
-            int scan = Math.Min(m_Tx50DataDA1.Count, 50);
-            for (int i = m_Tx50DataDA1.Count - scan; i < m_Tx50DataDA1.Count; i++)
+            // Only drawn issues count (the two undrawn ones follow them)
+            int drawn = m_Tx50DataDA1.Count(d => d.m_nValid == 1);
+            int scan = Math.Min(drawn, 50);
+            for (int i = drawn - scan; i < drawn; i++)
             {
                 var item = m_Tx50DataDA1[i];
                 if (item.m_nS1 >= 1 && item.m_nS1 <= 49) 

@@ -1,0 +1,119 @@
+using CP_ChartAnalysis.Data;
+using CP_ChartAnalysis.GarravanDialog.Business;
+using LiveChartsCore.SkiaSharpView;
+using TalleNia.Modules.Core;
+using TalleNia.Modules.Implements.Gameplays;
+using TalleNia.Modules.Implements.Trend;
+using TalleNia.Services;
+using Xunit;
+
+namespace TalleNia.Tests;
+
+/// <summary>
+/// The gameplay modules as the module manager feeds them: activated, then given the current lottery's
+/// newest 50 draws; their bound texts checked against the stand-in's draws behind those issues.
+/// </summary>
+[Collection(StandInCollection.Name)]
+public class GameplayModuleTests(StandInServerFixture server)
+{
+    static T Module<T>() => ModuleManager.Instance.AllModules.OfType<T>().Single();
+
+    [Fact]
+    public async Task Colour_wave_dragon_tiger_zhengte_and_trend_show_what_the_last_draws_say()
+    {
+        _ = TestApp.Services;
+        await TestApp.OnMain(() => ModuleManager.Instance.ActivateModulesAsync()); // as ModuleHostPage.OnAppearing
+        try
+        {
+            var type = GlobalDataManager.CurrentLotteryType;
+            var issues = await LotterySyncManager.Instance.GetRecentIssuesAsync(type, 50);
+            var draws = StandInDraws.Of(type, issues);
+
+            var wave = Module<ColorWaveModule>();
+            var waves = draws.Take(30).Select(d => Waves.Name(d.Balls[6])).ToList();
+            Assert.Equal($"红波 {waves.Count(w => w == "红波") * 100.0 / 30:0.#}%", wave.RedPercent);
+            Assert.Equal($"蓝波 {waves.Count(w => w == "蓝波") * 100.0 / 30:0.#}%", wave.BluePercent);
+            Assert.Equal($"绿波 {waves.Count(w => w == "绿波") * 100.0 / 30:0.#}%", wave.GreenPercent);
+            Assert.Equal(Enumerable.Reverse(waves).Select(w => w[..1]), wave.ColorRoadmap);
+
+            var dt = Module<DragonTigerModule>();
+            Assert.Equal(draws.Count(d => d.Balls[0] > d.Balls[6]), dt.DragonCount);
+            Assert.Equal(draws.Count(d => d.Balls[0] < d.Balls[6]), dt.TigerCount);
+            // the roadmap: the newest runs of one side each, oldest first (a draw's 7 balls differ, so no tie)
+            var sides = draws.Select(d => d.Balls[0] > d.Balls[6] ? "龙" : "虎").Reverse().ToList();
+            var road = dt.DragonTigerRoadmap.ToList();
+            Assert.Equal(sides.TakeLast(road.Sum(run => run.Count)), road.SelectMany(run => run));
+            Assert.All(road.Zip(road.Skip(1)), p => Assert.NotEqual(p.First[0], p.Second[0]));
+
+            var zt = Module<ZhengTeLianMaModule>();
+            int same = draws.Count(d => d.Zodiacs[..6].Contains(d.Zodiacs[6]));
+            Assert.Equal($"正特亲和度：{same * 100.0 / 50:0.#}%（近50期特肖落入正肖 {same} 次）", zt.AffinityScore);
+            var pairs = draws.SelectMany(d => from a in d.Balls from b in d.Balls where a < b select (a, b))
+                             .GroupBy(p => p).OrderByDescending(g => g.Count()).ThenBy(g => g.Key).Take(3);
+            Assert.Equal("常见连码：" + string.Join("  ", pairs.Select(g => $"{g.Key.a:D2}-{g.Key.b:D2}×{g.Count()}")), zt.CommonPairs);
+
+            var trend = Module<TrendModule>();
+            var line = Assert.IsType<LineSeries<int>>(Assert.Single(trend.TrendSeries));
+            Assert.Equal(draws.Take(30).Reverse().Select(d => d.Balls[6]), line.Values);
+            Assert.Equal(issues.Take(30).Reverse().Select(i => i.IssueNumber[^3..]), trend.TrendXAxes[0].Labels);
+        }
+        finally { await ModuleManager.Instance.DeactivateModulesAsync(); }
+        server.AssertOnlyLoopback();
+    }
+
+    [Fact]
+    public async Task History_lookup_finds_an_issue_and_says_when_one_is_not_there()
+    {
+        _ = TestApp.Services;
+        var module = Module<HistoryBackModule>();
+        var type = GlobalDataManager.CurrentLotteryType;
+        var issue = (await LotterySyncManager.Instance.GetRecentIssuesAsync(type, 200))[7];
+        var draw = StandInDraws.Of(type, new[] { issue })[0];
+
+        module.SearchIssue = issue.IssueNumber;
+        await module.SearchCommand.ExecuteAsync(null);
+        Assert.Equal($"第 {issue.IssueNumber} 期 · {draw.DrawTime:yyyy-MM-dd HH:mm}", module.ResultHeader);
+        var shown = draw.Balls.Select((b, i) => $"{b:D2}{draw.Zodiacs[i]}").ToList();
+        Assert.Equal($"{string.Join(" ", shown.Take(6))} + {shown[6]}", module.ResultBalls);
+
+        module.SearchIssue = "CBMO5HK-20000101-001";
+        await module.SearchCommand.ExecuteAsync(null);
+        Assert.Equal("未找到第 CBMO5HK-20000101-001 期（近 200 期内）", module.ResultHeader);
+        Assert.Empty(module.ResultBalls);
+        server.AssertOnlyLoopback();
+    }
+
+    [Fact]
+    public async Task Shake_gives_the_hottest_and_coldest_specials_of_the_last_50_draws_and_one_more()
+    {
+        var loaded = await TestApp.LoadDrawsAsync(100);
+        XyCalculator.Instance.InvalidateLoadCache(); // read the table just loaded, not one from another test's last 30 s
+        var module = Module<ShakeModule>();
+        await TestApp.OnMain(() => module.GenerateNumbersCommand.ExecuteAsync(null));
+
+        var specials = StandInDraws.Of(GlobalDataManager.CurrentLotteryType, loaded.Take(50)).Select(d => d.Balls[6]).ToList();
+        var ranked = Enumerable.Range(1, 49).OrderByDescending(n => specials.Count(s => s == n)).ToList();
+        var expected = ranked.Take(3).Concat(ranked.OrderBy(n => specials.Count(s => s == n)).Take(2)).Select(n => n.ToString("D2"));
+        Assert.Equal(expected, module.LuckyNumbers.Take(5));
+        Assert.Contains(int.Parse(module.LuckyNumbers[5]), ranked.Skip(20).Take(10));
+        Assert.False(module.IsShaking);
+        server.AssertOnlyLoopback();
+    }
+
+    [Fact]
+    public async Task Shakes_hot_count_reads_the_last_50_drawn_issues_not_the_two_undrawn_ones()
+    {
+        // 50 draws: the special 01 in the two oldest, then 02..49 once each
+        await Draws.SyncAsync(Enumerable.Range(0, 50).Select(t =>
+        {
+            int special = Math.Max(1, t);
+            return Draws.Issue("20261130", t, Enumerable.Range(1, 49).Where(n => n != special).Take(6).Append(special).ToArray());
+        }));
+        XyCalculator.Instance.InvalidateLoadCache();
+        await XyCalculator.Instance.InitDataAsync();
+
+        var report = XyCalculator.Instance.MakeXy1XinyunQy(default, new CP_ChartAnalysis.GarravanDialog.Models.StepOfFangan(), 0);
+
+        Assert.Contains("近50期热码(前5): 01(2次) 02(1次) 03(1次)", report);
+    }
+}
