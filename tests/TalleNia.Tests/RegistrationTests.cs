@@ -19,36 +19,31 @@ public class RegistrationTests(StandInServerFixture server)
     [Fact]
     public async Task Activation_and_trial_are_refused_with_the_reason_shown_and_nothing_stored()
     {
-        // Headless, an alert on a window's page waits for the platform's alert view forever: without a
-        // current application UiHost shows none (as before the window exists).
-        var app = Application.Current;
-        Application.Current = null;
-        try
-        {
-            var page = TestApp.Get<RegistrationPage>();
-            var vm = (RegistrationViewModel)page.BindingContext;
-            await vm.InitializeAsync();
-            var views = await TestApp.OnMain(() => page.GetVisualTreeDescendants());
-            var codeEntry = views.OfType<Entry>().Single(e => e.Placeholder == "请输入注册码");
-            var buttons = views.OfType<Button>().ToDictionary(b => b.Text);
-            Task Press(string button) => TestApp.OnMain(() => ((IAsyncRelayCommand)buttons[button].Command).ExecuteAsync(null));
+        var page = await HeadlessDialogs.PageFromContainer<RegistrationPage>();
+        var vm = (RegistrationViewModel)page.BindingContext;
+        await vm.InitializeAsync();
+        using var dialogs = await HeadlessDialogs.ShowAsync(page);
+        var views = await TestApp.OnMain(() => page.GetVisualTreeDescendants());
+        var codeEntry = views.OfType<Entry>().Single(e => e.Placeholder == "请输入注册码");
+        var buttons = views.OfType<Button>().ToDictionary(b => b.Text);
+        Task Press(string button) => TestApp.OnMain(() => ((IAsyncRelayCommand)buttons[button].Command).ExecuteAsync(null));
 
-            int mark = server.Received.Count;
-            await TestApp.OnMain(() => codeEntry.Text = "   ");
-            await Press("激活");
-            Assert.Empty(server.ReceivedSince(mark));
+        int mark = server.Received.Count;
+        await TestApp.OnMain(() => codeEntry.Text = "   ");
+        await Press("激活");
+        Assert.Empty(server.ReceivedSince(mark));
 
-            await TestApp.OnMain(() => codeEntry.Text = "TN-2026-ABCD-EFGH");
-            await Press("激活");
-            Assert.Contains("激活失败: 注册码无效或已失效，授权服务器不接受此激活。", await TestApp.OnMain(() => views.OfType<Label>().Select(l => l.Text).ToList()));
-            await Press("开始试用");
+        await TestApp.OnMain(() => codeEntry.Text = "TN-2026-ABCD-EFGH");
+        await Press("激活");
+        const string refused = "激活失败: 注册码无效或已失效，授权服务器不接受此激活。";
+        Assert.Contains(refused, await TestApp.OnMain(() => views.OfType<Label>().Select(l => l.Text).ToList()));
+        await Press("开始试用");
 
-            Assert.Equal(new[] { "/api/license/activate", "/api/license/trial/start" }, server.ReceivedSince(mark));
-            Assert.False(vm.IsRegistered);
-            foreach (var key in Stored)
-                Assert.Null(await SecureStorage.GetAsync(key));
-        }
-        finally { Application.Current = app; }
+        Assert.Equal(new[] { "提示|请输入注册码", "失败|" + refused, "提示|该设备已使用过试用期。" }, dialogs.Shown);
+        Assert.Equal(new[] { "/api/license/activate", "/api/license/trial/start" }, server.ReceivedSince(mark));
+        Assert.False(vm.IsRegistered);
+        foreach (var key in Stored)
+            Assert.Null(await SecureStorage.GetAsync(key));
         server.AssertOnlyLoopback();
     }
 
