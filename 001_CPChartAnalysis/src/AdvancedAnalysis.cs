@@ -35,12 +35,10 @@ namespace CP_ChartAnalysis
                 {
                     // 加载最近 DEFAULT_WINDOW 期（或全部）
                     int count = Math.Min(dataTable.Rows.Count, DEFAULT_WINDOW);
-                    int startIndex = dataTable.Rows.Count - count;
                     
-                    // Rows are copied newest first, so analyzedData[0] is the latest draw. Every
-                    // analysis below depends on this, which assumes the table itself is ordered
-                    // from oldest to newest.
-                    for (int i = dataTable.Rows.Count - 1; i >= startIndex; i--)
+                    // The table is newest first (row 0 is the latest draw) and is copied in that
+                    // order, so analyzedData[0] is the latest draw, as every analysis below needs.
+                    for (int i = 0; i < count; i++)
                     {
                         DataRow row = dataTable.Rows[i];
                         string[] rowData = new string[row.ItemArray.Length];

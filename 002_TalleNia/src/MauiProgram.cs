@@ -163,6 +163,10 @@ public static class MauiProgram
             // A. 基础备选与配置
             builder.Services.AddSingleton<DataContainerZodiacProvider>();
             builder.Services.AddSingleton<IZodiacDataProvider>(sp => sp.GetRequiredService<DataContainerZodiacProvider>());
+            // 生肖.ini 随应用打包，启动时放到 ZodiacConfigService 查找的 LocalAppData 下
+            using (var ini = FileSystem.OpenAppPackageFileAsync("生肖.ini").GetAwaiter().GetResult())
+            using (var copy = File.Create(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "生肖.ini")))
+                ini.CopyTo(copy);
             builder.Services.AddSingleton<IZodiacConfigService>(sp => new ZodiacConfigService("生肖.ini"));
 
             // B. 独立算法

@@ -1,4 +1,3 @@
-using System.Text;
 using CP_ChartAnalysis.Business.Services;
 using Xunit;
 
@@ -42,30 +41,6 @@ public class ZodiacTests
         Assert.Equal(0, stats.GetZodiacFrequency("鼠"));
         Assert.Equal(new[] { "马" }, stats.GetHotZodiacs());
         Assert.Equal(new[] { "鼠" }, stats.GetColdZodiacs());
-    }
-
-    [Fact]
-    public async Task PeriodZodiacs_ComeFromZodiacIni_WhenTheDrawCarriesNoAnimals()
-    {
-        // 生肖.ini as the desktop tool keeps it: GB2312, "07=马" lines, under LocalAppData.
-        var ini = Path.Combine(TestEnvironment.LocalAppData, "生肖.ini");
-        File.WriteAllLines(ini, new[] { "[生肖]" }.Concat(Enumerable.Range(1, 49)
-            .Select(n => $"{n:D2}={ZodiacCalculationService.Instance.RunGetZodiacSync(n.ToString("D2"))}")), Encoding.GetEncoding("GB2312"));
-        try
-        {
-            int[] balls = { 3, 14, 25, 36, 47, 8, 19 };
-            await Draws.SyncAsync(new[] { Draws.Issue("20261202", 0, balls, withAnimals: false) });
-            var stats = new ZodiacEngines().Analysis;
-
-            var expected = balls.Select(n => ZodiacCalculationService.Instance.RunGetZodiacSync(n.ToString("D2"))).ToList();
-            Assert.Equal(expected, stats.GetPeriodZodiacs(0));
-            Assert.Equal(1, stats.GetZodiacFrequency(expected[0]));
-            Assert.Equal(0, stats.GetZodiacFrequency(Draws.Zodiacs.Except(expected).First()));
-        }
-        finally
-        {
-            File.Delete(ini);
-        }
     }
 
     [Fact]

@@ -214,10 +214,10 @@ namespace CP_ChartAnalysis.Business.Managers
         /// </summary>
         private string FormatIssueLine(LotteryIssue issue)
         {
-            // 格式: 日期,期号,号码1,号码2,号码3,号码4,号码5,号码6,特码
+            // 格式: 开奖时间,期号,号码1,号码2,号码3,号码4,号码5,号码6,特码
             string numbers = string.Join(",", issue.Numbers);
-            // 使用 DrawTime 作为日期字段
-            return $"{issue.DrawTime:yyyy-MM-dd},{issue.IssueNumber},{numbers}";
+            // 使用 DrawTime（含时分秒）作为第一列
+            return $"{issue.DrawTime:yyyy-MM-dd HH:mm:ss},{issue.IssueNumber},{numbers}";
         }
 
         /// <summary>

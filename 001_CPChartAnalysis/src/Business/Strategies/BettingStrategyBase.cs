@@ -149,8 +149,8 @@ namespace CP_ChartAnalysis.Business.Strategies
         /// <summary>根据预测置信度调整投注金额</summary>
         protected decimal AdjustAmountByConfidence(decimal baseAmount, double confidence)
         {
-            // 预测置信度越高,投注金额越高(倍数限制在0.5到1.5之间)
-            var multiplier = Math.Max(0.5, Math.Min(1.5, confidence / 100.0 * 1.5));
+            // 预测置信度越高,投注金额越高(倍数限制在0.5到1之间: 基础金额已按预算均分,放大会超出预算)
+            var multiplier = Math.Max(0.5, Math.Min(1.0, confidence / 100.0 * 1.5));
             return Math.Floor(baseAmount * (decimal)multiplier);
         }
     }

@@ -16,7 +16,7 @@ namespace CP_ChartAnalysis.Business.Strategies
             _count = count;
         }
 
-        public string Name => $"Miss-{(_findMaxOmission ? "Max" : "Return")}";
+        public string Name => $"Miss-{(_findMaxOmission ? "Max" : "Return")}-{_count}";
         public string Description => $"遗漏分析 - {(_findMaxOmission ? "长遗漏" : "遗漏回补")} (Top{_count})";
 
         public List<int> Analyze(List<LotteryIssue> history)

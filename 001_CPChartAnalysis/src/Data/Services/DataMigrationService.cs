@@ -105,7 +105,7 @@ using Newtonsoft.Json;
                             Ball4 = parts[5].Trim().PadLeft(2, '0'),
                             Ball5 = parts[6].Trim().PadLeft(2, '0'),
                             Ball6 = parts[7].Trim().PadLeft(2, '0'),
-                            Ball7 = parts[8].Trim().Replace("T", "").PadLeft(2, '0'),
+                            Ball7 = parts[8].Replace("T", "").Trim().PadLeft(2, '0'),
                             LotteryType = lotteryType,
                             CreatedAt = DateTime.Now
                         };

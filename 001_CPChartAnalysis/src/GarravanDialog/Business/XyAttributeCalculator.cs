@@ -24,7 +24,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
 
         private static readonly int[] ColorMap = new int[] {
             1,1,2,2,3,3,1,1,2,2,3,1,1,2,2,3,3,1,1,2,3,3,1,1,2,
-            2,3,3,1,1,2,3,3,1,1,2,2,3,3,1,2,1,3,3,1,1,2,2,3
+            2,3,3,1,1,2,3,3,1,1,2,2,3,3,1,2,2,3,3,1,1,2,2,3
         };
 
         // --- 生肖核心逻辑 ---

@@ -382,9 +382,10 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
             if (listGongshi.Count == 0) return "没有找到有效的公式";
 
             // 3. 确定扫描范围
+            // Default: up to the newest drawn issue (the undrawn ones follow it), as the verification counts.
             int posScroll = (customPosScroll > 0 && customPosScroll <= m_Tx50DataDA1.Count) 
                             ? customPosScroll 
-                            : m_Tx50DataDA1.Count;
+                            : m_Tx50DataDA1.Count(d => d.m_nValid == 1);
                             
             // When periodCount is 0 or negative, 18 periods are used. The window is then clamped
             // to posScroll, and GetXy2GongshiZuheData returns no stats when the two are equal.
@@ -569,7 +570,6 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                 
                 // Group by Count
                 Dictionary<int, List<string>> dictCountToNames = new Dictionary<int, List<string>>();
-                string[] names = { "", "鼠", "牛", "虎", "兔", "龙", "蛇", "马", "羊", "猴", "鸡", "狗", "猪" };
                 
                 // [VERIFY] Check Opening Zodiacs for Highlight
                 var prevPeriod = prev;
@@ -588,7 +588,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                     int cnt = countMap[z];
                     if (!dictCountToNames.ContainsKey(cnt)) dictCountToNames[cnt] = new List<string>();
                     
-                    string displayName = names[z];
+                    string displayName = XyAttributeCalculator.GetZodiacName(z);   // ids follow 01's zodiac, not 鼠=1
                     
                     // [User Request] Highlight Opening Zodiac (Mark previous opening zodiacs)
                     if (openingZodiacs.Contains(z))
@@ -751,7 +751,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
              data.m_sXuhao = 1;
              
              // 遍历历史窗口
-             // From (nPosScroll - nTotalTerm) up to (nPosScroll - 1)
+             // Target rows (nPosScroll - nTotalTerm) up to (nPosScroll - 1), each foretold by the row before it
              for (int uiRowidTarget = nPosScroll - nTotalTerm; uiRowidTarget <= nPosScroll - 1; uiRowidTarget++)
              {
                  // 1. Calculate Formula Value (Predicted)
@@ -767,11 +767,11 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
 
                      if (m_AttributeCalculator != null)
                      {
-                         stat = m_AttributeCalculator.GetAttributeValue(uiRowidTarget, gongshit.m_nSort, itemVal);
+                         stat = m_AttributeCalculator.GetAttributeValue(uiRowidTarget - 1, gongshit.m_nSort, itemVal);
                      }
                      else
                      {
-                         stat = allItems[uiRowidTarget].m_nS1;
+                         stat = allItems[uiRowidTarget - 1].m_nS1;
                      }
 
                      xy += stat;
@@ -781,8 +781,8 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                  int value = xy + canshu;
                  int t = 0;
 
-                 // 2. Compare with next period (Target)
-                 int targetIdx = uiRowidTarget + 1;
+                 // 2. Compare with the target period
+                 int targetIdx = uiRowidTarget;
                  if (targetIdx < allItems.Count)
                  {
                      var target = allItems[targetIdx];
@@ -869,11 +869,11 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                      lianCount = 1;
                  }
 
-                 // Last row of the window: update Cur stats
+                 // Last row of the window: update Cur stats; the running streak counts towards the maxima too
                  if (uiRowidTarget + 1 >= nPosScroll)
                  {
-                     if (lastRight > 0) data.m_sCurLianRight = (short)lianCount;
-                     else data.m_sCurLianError = (short)lianCount;
+                     if (lastRight > 0) data.m_sMaxLianRight = Math.Max(data.m_sMaxLianRight, data.m_sCurLianRight = (short)lianCount);
+                     else data.m_sMaxLianError = Math.Max(data.m_sMaxLianError, data.m_sCurLianError = (short)lianCount);
                      
                      data.m_sPercentRight = (short)(data.m_sTotalRight * 100 / nTotalTerm);
                  }
