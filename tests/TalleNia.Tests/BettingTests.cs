@@ -31,13 +31,16 @@ public class BettingTests
     }
 
     [Fact]
-    public void Strategies_PushEachSourceIntoTheAggregator_UnderItsOwnName()
+    public async Task Strategies_PushEachSourceIntoTheAggregator_UnderItsOwnName()
     {
         // 60 draws, oldest first, specials 1..48 then 1..12 again: 49 never drawn, 13 the longest
         // absent of the rest (47 draws), then 14; 4, 3, 2, 1, 48 last seen 8..12 draws ago.
         var history = Enumerable.Range(0, 60).Select(t => Draws.Issue("20261230", t,
             new[] { 10, 20, 30, 40, 41, 42 }.Select(b => (b + t) % 49 + 1).Append(t % 48 + 1).ToArray())).ToList();
 
+        // A refresh an earlier push scheduled (380 ms debounce) swaps in the list it read before
+        // this batch, so it is let through first.
+        await Task.Delay(1000);
         StrategyFactory.Instance.ExecuteAndPush(history);
         var sources = RecommendationAggregator.Instance.GetCurrentStatistics().Recommendations.ToDictionary(r => r.SourceModule, r => r.RecommendedNumbers);
         RecommendationAggregator.Instance.ClearRecommendations();
