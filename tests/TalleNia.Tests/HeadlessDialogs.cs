@@ -48,11 +48,14 @@ internal sealed class HeadlessDialogs : IDisposable
     });
 
     /// <summary>A page from the app's container, built while the app (with its resources) is the current application.</summary>
-    public static Task<T> PageFromContainer<T>() where T : Page => TestApp.OnMain(() =>
+    public static Task<T> PageFromContainer<T>() where T : Page => WithAppResources(TestApp.Get<T>);
+
+    /// <summary>Builds pages on the UI thread while the app (with its resources) is the current application.</summary>
+    public static Task<T> WithAppResources<T>(Func<T> build) => TestApp.OnMain(() =>
     {
         var saved = Application.Current;
         Application.Current = (Application)TestApp.Get<IApplication>();
-        try { return TestApp.Get<T>(); }
+        try { return build(); }
         finally { Application.Current = saved; }
     });
 
