@@ -30,13 +30,15 @@ namespace TalleNia.Services
 
         /// <summary>
         /// 精英公式：切换到该彩种的公式目录后，按板块（0=特肖 1=平肖 2=平尾）扫描公式库，返回得分最高的 topResults 条。
-        /// 数据取自 GlobalDataManager 当前数据表。
+        /// 数据取自 GlobalDataManager 当前数据表；门槛与 AI 研判（AIJudgmentService）同板块的扫描相同：
+        /// 特肖得分 8 以上并以 100 期历史验证，平肖/平尾得分 50 以上。
         /// </summary>
         public async Task<List<FormulaAnalysisResult>> GetEliteRecommendationsAsync(string lotteryType, int sectionType, int topResults)
         {
             await XyCalculator.Instance.SetCodeAsync(MobileLotteryApiClient.GetCbid(lotteryType));
             return await XySmartAnalyzer.Instance.AnalyzeBestSchemesAsync(
-                string.Empty, topResults: topResults, sectionType: sectionType, minScore: 0, codeCount: sectionType);
+                string.Empty, topResults: topResults, sectionType: sectionType, minScore: sectionType == 0 ? 8.0 : 50.0,
+                codeCount: sectionType, useHistoricalValidation: sectionType == 0);
         }
 
         /// <summary>

@@ -128,9 +128,6 @@ namespace TalleNia.ViewModels
                 // Falls back to the raw type code when no display name exists or it is null.
                 LotteryTypeName = MobileLotteryApiClient.DisplayNames.TryGetValue(type, out var name) ? name ?? type : type;
 
-                CurrentPeriod = GlobalDataManager.LatestKnownIssueNumber; // 已经是聚合一致的最新期
-                NextPeriod = GlobalDataManager.CalculateNextIssue(CurrentPeriod, type, true);
-
                 // 在后台为 RecommendationAggregator 准备数据
                 await Task.Run(async () =>
                 {
@@ -165,8 +162,10 @@ namespace TalleNia.ViewModels
                 return;
             }
 
-            // 同步到全局管理器
+            // 同步到全局管理器；期号取自最新一期开奖（最新在前），推荐按其下一期标注
             await GlobalDataManager.SyncDataFromIssuesAsync(recentIssues);
+            CurrentPeriod = recentIssues[0].IssueNumber;
+            NextPeriod = GlobalDataManager.CalculateNextIssue(CurrentPeriod, type, true);
 
             // --- 推荐逻辑 1: 冷门遗漏防线 (冷号) ---
             var drawnNums = recentIssues.Select(i => int.Parse(i.Ball7)).ToList();
@@ -234,6 +233,8 @@ namespace TalleNia.ViewModels
             // seconds ago. An empty issue never counts as unchanged, so it always reruns.
             if (issueUnchanged && withinDebounceWindow)
             {
+                // The list already holds this issue's analysis, so the status says so again.
+                StatusText = $"分析完成 - 已聚合 {Recommendations.Count} 个特码核心来源数据";
                 return;
             }
 
@@ -285,10 +286,12 @@ namespace TalleNia.ViewModels
                         foreach (var elite in topElites)
                         {
                             // A formula without a ranked list falls back to its single
-                            // NextPrediction.
-                            var preds = elite.TopPredictions != null && elite.TopPredictions.Count > 0
+                            // NextPrediction. Predictions of one zodiac (the statistical
+                            // fallback lists that zodiac's numbers) make one entry, not one per rank.
+                            var preds = (elite.TopPredictions != null && elite.TopPredictions.Count > 0
                                 ? elite.TopPredictions
-                                : new List<int> { elite.NextPrediction };
+                                : new List<int> { elite.NextPrediction })
+                                .DistinctBy(p => ZodiacMappingHelper.GetZodiac(p.ToString())).ToList();
 
                             // 为每个精英公式源推荐多个排名的号码 (最多展示前 4 个排名)
                             for (int i = 0; i < Math.Min(preds.Count, 4); i++)

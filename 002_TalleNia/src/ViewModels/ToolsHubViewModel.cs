@@ -25,7 +25,16 @@ public partial class ToolsHubViewModel : ObservableObject
         new ToolEntry("🧬", "AI 进化与同步", "进化训练、评分权重与云端同步", "EvolutionPage"),
         new ToolEntry("🧪", "进化实验室", "沙盒演化探索仲裁权重", "EvolutionLabPage"),
         new ToolEntry("🔬", "高级分析", "高级统计分析", "AdvancedPage"),
-        new ToolEntry("🤖", "智能托管", "AI 托管与模块设置", "IntelligencePage")
+        new ToolEntry("🤖", "智能托管", "AI 托管与模块设置", "IntelligencePage"),
+        new ToolEntry("🔥", "特码研判", "多源推荐碰撞、热门特码与 AI 深度研判", "TemaPage"),
+        new ToolEntry("🐾", "平肖研判", "生肖智囊评分、双推荐位回测与三连挑战", "PingxiaoPage"),
+        new ToolEntry("📉", "统计", "近 200 期热门号码与生肖频次", "StatsPage"),
+        new ToolEntry("🧩", "形态统计", "相似历史走势与同尾号的下一期特码", "PatternStatisticsPage"),
+        new ToolEntry("📡", "核心数据监控", "开奖数据监控报告", "MonitorPage"),
+        new ToolEntry("🏡", "家益", "生肖异常监控与大模型深度研判", "MivaVikPage"),
+        new ToolEntry("📜", "开奖历史", "开奖展示台：波色、五行与家野", "HistoryPage"),
+        new ToolEntry("🗺️", "互动路图", "量子路径追踪与传统路图", "InteractiveRoadmapPage"),
+        new ToolEntry("ℹ️", "关于我们", "版本、官网与联系方式", "AboutPage")
     };
 
     public ToolsHubViewModel(IServiceProvider services)

@@ -13,7 +13,7 @@ namespace TalleNia.Views
         /// </summary>
         private View BuildAnalysisContent()
         {
-            var clearAiButton = new Button();
+            var clearAiButton = new Button { Text = "清除" };
             clearAiButton.SetBinding(Button.CommandProperty, nameof(PingxiaoViewModel.ClearAICommand));
 
             // IsRunning and IsVisible both follow IsBusy, so the indicator takes no space when
@@ -35,9 +35,9 @@ namespace TalleNia.Views
             aiLoadingIndicator.SetBinding(VisualElement.IsVisibleProperty, nameof(PingxiaoViewModel.IsLoadingAI));
 
             var nextPeriodLabel = new Label();
-            nextPeriodLabel.SetBinding(Label.TextProperty, nameof(PingxiaoViewModel.NextPeriod));
+            nextPeriodLabel.SetBinding(Label.TextProperty, nameof(PingxiaoViewModel.NextPeriod), stringFormat: "下一期: {0}");
 
-            var deepAnalyzeButton = new Button();
+            var deepAnalyzeButton = new Button { Text = "AI 深度研判" };
             deepAnalyzeButton.SetBinding(Button.CommandProperty, nameof(PingxiaoViewModel.DeepAnalyzeCommand));
 
             var aiResultLabel = new Label();
@@ -53,7 +53,7 @@ namespace TalleNia.Views
             tripleAdviceLabel.SetBinding(Label.TextProperty, nameof(PingxiaoViewModel.TripleChallengeAdviceText));
 
             var weightProfileLabel = new Label();
-            weightProfileLabel.SetBinding(Label.TextProperty, nameof(PingxiaoViewModel.WeightProfileName));
+            weightProfileLabel.SetBinding(Label.TextProperty, nameof(PingxiaoViewModel.WeightProfileName), stringFormat: "权重配置: {0}");
 
             var layout = new VerticalStackLayout
             {
@@ -89,15 +89,15 @@ namespace TalleNia.Views
         {
             var content = new VerticalStackLayout
             {
-                BoundLabel(nameof(PingxiaoDualSlot.SourceModule)),
-                BoundLabel(nameof(PingxiaoDualSlot.Confidence)),
+                BoundLabel(nameof(PingxiaoDualSlot.SourceModule), "来源: {0}"),
+                BoundLabel(nameof(PingxiaoDualSlot.Confidence), "置信度: {0:P0}"),
                 BoundLabel(nameof(PingxiaoDualSlot.PeriodTag)),
-                BoundLabel(nameof(PingxiaoDualSlot.RecommendedZodiac)),
+                BoundLabel(nameof(PingxiaoDualSlot.RecommendedZodiac), "推荐生肖: {0}"),
                 BoundLabel(nameof(PingxiaoDualSlot.Description)),
-                BoundLabel(nameof(PingxiaoDualSlot.HitRate10)),
-                BoundLabel(nameof(PingxiaoDualSlot.HitCount10)),
-                BoundLabel(nameof(PingxiaoDualSlot.MaxStreak10)),
-                BoundLabel(nameof(PingxiaoDualSlot.SupportCount))
+                BoundLabel(nameof(PingxiaoDualSlot.HitRate10), "近10期命中率: {0:P0}"),
+                BoundLabel(nameof(PingxiaoDualSlot.HitCount10), "近10期命中: {0} 期"),
+                BoundLabel(nameof(PingxiaoDualSlot.MaxStreak10), "近10期最大连中: {0} 期"),
+                BoundLabel(nameof(PingxiaoDualSlot.SupportCount), "近50期出现: {0} 期")
             };
 
             var hitHistory = new HorizontalStackLayout();
@@ -106,9 +106,14 @@ namespace TalleNia.Views
             hitHistory.SetBinding(BindableLayout.ItemsSourceProperty, nameof(PingxiaoDualSlot.HitHistory));
             BindableLayout.SetItemTemplate(hitHistory, new DataTemplate(() =>
             {
-                var hitLabel = new Label();
-                // Binding to "." shows each history item itself as text, using its ToString form.
-                hitLabel.SetBinding(Label.TextProperty, ".");
+                // Each history item is a bool: a miss shows "挂", and the trigger shows "中" for a hit.
+                var hitLabel = new Label { Text = "挂" };
+                hitLabel.Triggers.Add(new DataTrigger(typeof(Label))
+                {
+                    Binding = new Binding("."),
+                    Value = true,
+                    Setters = { new Setter { Property = Label.TextProperty, Value = "中" } }
+                });
                 return hitLabel;
             }));
             content.Add(hitHistory);
@@ -121,10 +126,10 @@ namespace TalleNia.Views
             return card;
         }
 
-        private static Label BoundLabel(string path)
+        private static Label BoundLabel(string path, string? format = null)
         {
             var label = new Label();
-            label.SetBinding(Label.TextProperty, path);
+            label.SetBinding(Label.TextProperty, path, stringFormat: format);
             return label;
         }
     }
