@@ -13,7 +13,7 @@ namespace TalleNia.ViewModels;
 /// <summary>
 /// 回测：按所选规则（分析库的回测配置模板）回放最近若干期——
 /// 平肖看 BacktestEngine（预测生肖是否出现在七个开奖生肖中），
-/// 九肖 / 九肖截取（前七肖）/ 九肖自动截取（前五肖）看 AIJudgmentService.RunBacktestAsync，
+/// 九肖、九肖截取（九肖号码池截取的 20 码）与九肖自动截取（10/15/20 码任一）看 AIJudgmentService.RunBacktestAsync，
 /// 特码尾看 BacktestService 的聚合推荐号码尾数是否含特码尾数
 /// </summary>
 public partial class BacktestViewModel : BaseViewModel
@@ -141,8 +141,8 @@ public partial class BacktestViewModel : BaseViewModel
             await XyCalculator.Instance.InitDataAsync();
             var aiResults = await AIJudgmentService.Instance.RunBacktestAsync(type, periods, _cts.Token);
             SetHit(aiResults.Count, aiResults.Count(r => r.Hit9), v => JiuXiaoHitText = v, v => JiuXiaoHitRateDisplay = v);
-            SetHit(aiResults.Count, aiResults.Count(r => r.Hit7), v => JiuXiaoCutHitText = v, v => JiuXiaoCutHitRateDisplay = v);
-            SetHit(aiResults.Count, aiResults.Count(r => r.Hit5), v => JiuXiaoAutoCutHitText = v, v => JiuXiaoAutoCutHitRateDisplay = v);
+            SetHit(aiResults.Count, aiResults.Count(r => r.HitCodes20), v => JiuXiaoCutHitText = v, v => JiuXiaoCutHitRateDisplay = v);
+            SetHit(aiResults.Count, aiResults.Count(r => r.IsAnyCodeHit), v => JiuXiaoAutoCutHitText = v, v => JiuXiaoAutoCutHitRateDisplay = v);
             summary.AppendLine(aiResults.Count == 0
                 ? "AI 研判回测：数据不足"
                 : $"AI 研判回测 {aiResults.Count} 期，九肖命中 {aiResults.Count(r => r.Hit9)} 期");

@@ -1,7 +1,9 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
 using CP_ChartAnalysis;
+using CP_ChartAnalysis.Business.AppMessages;
 using CP_ChartAnalysis.Business.Models;
 using CP_ChartAnalysis.Business.Services;
 using CP_ChartAnalysis.Business.Services.AI;
@@ -11,8 +13,8 @@ using TalleNia.Helpers;
 namespace TalleNia.ViewModels;
 
 /// <summary>
-/// 专家智库：生肖智囊评分（ZodiacThinkTankScorer）与 AI 研判报告（AIJudgmentService），
-/// 以及 AI 研判的历史回测
+/// 专家智库：生肖智囊评分（ZodiacThinkTankScorer）与一键推演（DeductionService）的 AI 研判报告，
+/// 以及 AI 研判的历史回测；推演的开始、结束与进度跟随库的推演消息
 /// </summary>
 public partial class ExpertAnalysisViewModel : BaseViewModel
 {
@@ -39,6 +41,18 @@ public partial class ExpertAnalysisViewModel : BaseViewModel
     private string excludedZodiacs = string.Empty;
 
     [ObservableProperty]
+    private string pingxiao = string.Empty;
+
+    [ObservableProperty]
+    private string pingwei = string.Empty;
+
+    [ObservableProperty]
+    private bool isDeducing;
+
+    [ObservableProperty]
+    private double deductionProgress;
+
+    [ObservableProperty]
     private string opinion = string.Empty;
 
     [ObservableProperty]
@@ -50,7 +64,21 @@ public partial class ExpertAnalysisViewModel : BaseViewModel
     public ExpertAnalysisViewModel()
     {
         Title = "专家智库";
+        WeakReferenceMessenger.Default.Register<DeductionStartedMessage>(this, (r, m) =>
+            MainThread.BeginInvokeOnMainThread(() => IsDeducing = m.Value == "Start"));
+        WeakReferenceMessenger.Default.Register<DeductionProgressMessage>(this, (r, m) =>
+            MainThread.BeginInvokeOnMainThread(() =>
+            {
+                DeductionProgress = m.Progress;
+                StatusMessage = m.Text;
+            }));
         RefreshDataCommand.Execute(null);
+    }
+
+    public override void Dispose()
+    {
+        WeakReferenceMessenger.Default.UnregisterAll(this);
+        base.Dispose();
     }
 
     [RelayCommand]
@@ -75,10 +103,16 @@ public partial class ExpertAnalysisViewModel : BaseViewModel
                 ThinkTankResults.Add(result);
             }
 
-            StatusMessage = "智囊评分完成，正在进行 AI 研判...";
+            StatusMessage = "智囊评分完成，正在进行一键推演...";
             var report = AIJudgmentService.Instance.GetCachedReport(type)
-                         ?? await AIJudgmentService.Instance.PerformAdvancedJudgmentAsync(type, 20, 20, 0, _cts.Token);
+                         ?? (await DeductionService.Instance.PerformOneKeyDeductionAsync(type, _cts.Token)).Report;
             ApplyReport(report);
+            if (report != null)
+            {
+                // 本期报告交给砍肖显示（GetCachedReport）与首页（Top 码、机器人提示）
+                AIJudgmentService.Instance.AdoptReport(report, type);
+                WeakReferenceMessenger.Default.Send(new TalleNia.AppMessages.AdvancedReportChangedMessage(report));
+            }
             StatusMessage = report == null
                 ? "智囊评分完成；AI 研判暂无结果"
                 : string.IsNullOrEmpty(report.Status) ? "研判完成" : $"研判完成（{report.Status}）";
@@ -143,6 +177,8 @@ public partial class ExpertAnalysisViewModel : BaseViewModel
         PredictedZodiacs = report?.PredictedZodiacs ?? string.Empty;
         RecommendedNumbers = report?.RecommendedNumbers ?? string.Empty;
         ExcludedZodiacs = report?.TeXiaoExcluded is { Count: > 0 } cut ? string.Join(",", cut) : "无";
+        Pingxiao = string.Join(",", report?.Pingxiao ?? new List<string>());
+        Pingwei = string.Join(",", report?.Pingwei ?? new List<string>());
         Opinion = string.IsNullOrWhiteSpace(report?.LLMOpinion) ? report?.Recommendation ?? string.Empty : report.LLMOpinion;
     }
 }

@@ -10,7 +10,11 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
+using CP_ChartAnalysis;
+using CP_ChartAnalysis.Business.Services.AI;
 using CP_ChartAnalysis.Core;
+using CP_ChartAnalysis.Data;
+using CP_ChartAnalysis.Data.Models;
 using CP_ChartAnalysis.Models;
 #if ANDROID
 using Android.Content;
@@ -20,6 +24,7 @@ using LiveChartsCore.Painting;
 using LiveChartsCore.SkiaSharpView;
 using LiveChartsCore.SkiaSharpView.Painting;
 using TalleNia.AppMessages;
+using TalleNia.Helpers;
 using TalleNia.Modules.Core;
 using TalleNia.Services;
 using TalleNia.Views;
@@ -31,12 +36,215 @@ using SkiaSharp;
 
 namespace TalleNia.ViewModels
 {
+    /// <summary>
+    /// 首页全景：彩种选择（设定当前彩种）、当前/下一期、一键推演与往期推演（开奖后标出命中）、
+    /// 高频生肖与尾数、走势图、AI 研判摘要与核心推荐，以及送进 AI 助手的机器人提示词
+    /// </summary>
     public partial class PanoramaViewModel : ObservableObject, IDisposable
     {
+        private const int DrawCount = 50;
+        private const string AddPromptEntry = "➕ 添加词条";
+
         public PanoramaViewModel()
         {
             // 一键推演完成后的 AI 研判报告（Top 码等）
             WeakReferenceMessenger.Default.Register<AdvancedReportChangedMessage>(this, (r, m) => AdvancedReport = m.Value);
+            // 一键推演的开始/结束与进度（库的推演消息）
+            WeakReferenceMessenger.Default.Register<CP_ChartAnalysis.Business.AppMessages.DeductionStartedMessage>(this, (r, m) =>
+                MainThread.BeginInvokeOnMainThread(() => IsDeducing = ShowDeductionProgress = m.Value == "Start"));
+            WeakReferenceMessenger.Default.Register<CP_ChartAnalysis.Business.AppMessages.DeductionProgressMessage>(this, (r, m) =>
+                MainThread.BeginInvokeOnMainThread(() =>
+                {
+                    DeductionProgress = m.Progress;
+                    DeductionStatus = m.Text;
+                }));
+
+            foreach (var name in LotteryTypeRegistry.GetAllNames())
+            {
+                AvailableLotteryTypes.Add(name);
+            }
+            SelectedLotteryType = LotteryTypeRegistry.GetCurrentDisplayName();
+            LoadCommand.Execute(null);
+        }
+
+        /// <summary>
+        /// 选择彩种即设定当前彩种并重新载入
+        /// </summary>
+        partial void OnSelectedLotteryTypeChanged(string value)
+        {
+            var typeId = LotteryTypeRegistry.GetIdByName(value);
+            if (typeId == GlobalDataManager.CurrentLotteryType)
+            {
+                return;
+            }
+
+            GlobalDataManager.CurrentLotteryType = typeId;
+            LoadCommand.Execute(null);
+        }
+
+        partial void OnAdvancedReportChanged(CP_ChartAnalysis.Business.Services.AI.AIJudgmentReport? value)
+        {
+            CoreRecommendations = new ObservableCollection<string>((value?.Codes5 ?? new List<int>()).Select(c => c.ToString("D2")));
+            AiAnalysisSummary = string.IsNullOrWhiteSpace(value?.LLMOpinion) ? value?.Recommendation ?? string.Empty : value.LLMOpinion;
+            RefreshRobotPrompts();
+        }
+
+        /// <summary>
+        /// 同步当前彩种最近开奖，刷新期号、高频生肖/尾数与走势，结清已开奖的推演；下一期还没有推演时执行一键推演
+        /// </summary>
+        [RelayCommand]
+        private async Task LoadAsync()
+        {
+            if (IsLoading)
+            {
+                return;
+            }
+
+            IsLoading = true;
+            try
+            {
+                CurrentUser = GlobalDataManager.CurrentUser;
+                var type = DrawDataHelper.CurrentLotteryType;
+                var issues = await DrawDataHelper.LoadRecentAsync(DrawCount);
+                if (issues.Count == 0)
+                {
+                    DeductionStatus = "暂无开奖数据，请检查网络后重试";
+                    return;
+                }
+
+                CurrentPeriod = GlobalDataManager.LatestKnownIssueNumber;
+                NextPeriod = GlobalDataManager.CalculateNextIssue(CurrentPeriod, type, true);
+                ShowDraws(issues);
+                SettleDeductions(type, issues);
+                RefreshRobotPrompts();
+
+                if (!DeductionHistory.Any(d => d.LotteryType == type && AIJudgmentHandoffBuilder.IssuesLikelyMatch(d.IssueNumber, NextPeriod)))
+                {
+                    await DeduceAsync(type);
+                }
+            }
+            catch (Exception ex)
+            {
+                LogHelper.LogError("[Panorama] 加载失败: " + ex.Message);
+                DeductionStatus = "加载失败: " + ex.Message;
+            }
+            finally
+            {
+                IsLoading = false;
+            }
+        }
+
+        /// <summary>
+        /// 一键推演下一期；报告交给砍肖显示（AdoptReport）与订阅者（AdvancedReportChangedMessage）
+        /// </summary>
+        private async Task DeduceAsync(string type)
+        {
+            var (result, report) = await CP_ChartAnalysis.Business.Services.DeductionService.Instance.PerformOneKeyDeductionAsync(type);
+            if (report == null || string.IsNullOrEmpty(result.IssueNumber))
+            {
+                DeductionStatus = "一键推演暂无结果";
+                return;
+            }
+
+            result.Status = "Completed";
+            result.SyncDetailedItems();
+            DeductionHistory.Insert(0, result);
+            AIJudgmentService.Instance.AdoptReport(report, type);
+            WeakReferenceMessenger.Default.Send(new AdvancedReportChangedMessage(report));
+        }
+
+        /// <summary>
+        /// 推演的期号已开奖时写入开奖结果（平码… + 特码，带生肖），SyncDetailedItems 随之标出命中，并移入往期推演
+        /// </summary>
+        private void SettleDeductions(string type, List<LotteryIssue> issues)
+        {
+            foreach (var deduction in DeductionHistory.Where(d => d.LotteryType == type).ToList())
+            {
+                var drawn = issues.FirstOrDefault(i => AIJudgmentHandoffBuilder.IssuesLikelyMatch(deduction.IssueNumber, i.IssueNumber));
+                if (drawn == null)
+                {
+                    continue;
+                }
+
+                var animals = new[] { drawn.Animal1, drawn.Animal2, drawn.Animal3, drawn.Animal4, drawn.Animal5, drawn.Animal6, drawn.Animal7 };
+                deduction.ActualResult = string.Join(" ", Enumerable.Range(0, 6).Select(k => drawn.Numbers[k] + animals[k])) + "+" + drawn.Numbers[6] + animals[6];
+                DeductionHistory.Remove(deduction);
+                PreviousDeductions.Insert(0, deduction);
+            }
+        }
+
+        /// <summary>
+        /// 近期开奖（最新在前）：七个号码的生肖与尾数出现次数前五，特码走势与生肖出现次数图
+        /// </summary>
+        private void ShowDraws(List<LotteryIssue> issues)
+        {
+            var zodiacs = issues
+                .SelectMany(i => new[] { i.Animal1, i.Animal2, i.Animal3, i.Animal4, i.Animal5, i.Animal6, i.Animal7 })
+                .Where(z => !string.IsNullOrEmpty(z))
+                .GroupBy(z => z)
+                .OrderByDescending(g => g.Count())
+                .ToList();
+            var tails = issues
+                .SelectMany(i => i.Numbers)
+                .Where(n => int.TryParse(n, out _))
+                .GroupBy(n => int.Parse(n) % 10)
+                .OrderByDescending(g => g.Count());
+            HighFreqZodiacs = new ObservableCollection<string>(zodiacs.Take(5).Select(g => $"{g.Key} {g.Count()}次"));
+            HighFreqTails = new ObservableCollection<string>(tails.Take(5).Select(g => $"{g.Key}尾 {g.Count()}次"));
+
+            var oldestFirst = issues.AsEnumerable().Reverse().Where(i => int.TryParse(i.Ball7, out _)).ToList();
+            TrendSeries = new LiveChartsCore.ISeries[]
+            {
+                new LineSeries<int> { Name = "特码", Values = oldestFirst.Select(i => int.Parse(i.Ball7)).ToArray(), GeometrySize = 6 }
+            };
+            TrendXAxes = ChartHelper.LabelAxes(oldestFirst.Select(i => i.IssueNumber), "期号");
+            TrendYAxes = ChartHelper.ValueAxes(0, 50, "号码");
+
+            Series = new LiveChartsCore.ISeries[]
+            {
+                new ColumnSeries<int> { Name = "生肖出现次数", Values = zodiacs.Select(g => g.Count()).ToArray() }
+            };
+            XAxes = ChartHelper.LabelAxes(zodiacs.Select(g => g.Key), "生肖");
+            YAxes = ChartHelper.ValueAxes(0, null, "次数");
+        }
+
+        private void RefreshRobotPrompts()
+        {
+            RobotPrompts = new ObservableCollection<string>(LoadRecentRobotPrompts()
+                .Concat(BuildSmartRobotPrompts())
+                .Distinct(StringComparer.Ordinal)
+                .Append(AddPromptEntry));
+        }
+
+        /// <summary>
+        /// 机器人提示词：记入使用次数与最近使用，作为待发提问交给 AI 助手（已打开时直接收到消息，未打开时构造时取走），
+        /// 然后切到 AI 助手；「添加词条」则请 AI 助手展开提示词面板
+        /// </summary>
+        [RelayCommand]
+        private async Task SelectRobotPromptAsync(string? prompt)
+        {
+            if (string.IsNullOrWhiteSpace(prompt))
+            {
+                return;
+            }
+
+            if (prompt == AddPromptEntry)
+            {
+                WeakReferenceMessenger.Default.Send(new OpenChatPromptsMessage());
+            }
+            else
+            {
+                RecordRobotPromptUsage(prompt);
+                RecordRecentRobotPrompt(prompt);
+                Preferences.Set("PendingRobotPrompt", prompt);
+                WeakReferenceMessenger.Default.Send(new RobotPromptSelectedMessage(prompt));
+                RefreshRobotPrompts();
+            }
+
+            if (Shell.Current != null)
+            {
+                await Shell.Current.GoToAsync("//ChatPage");
+            }
         }
 
         public void Dispose()
@@ -200,6 +408,7 @@ namespace TalleNia.ViewModels
             ModuleManager.Instance.RebuildActiveModules(true);
         }
 
+        [RelayCommand]
         private async Task ShowOnboardingPopupAsync()
         {
             var steps = new[]
@@ -300,6 +509,9 @@ namespace TalleNia.ViewModels
 
         [ObservableProperty]
         private ObservableCollection<string> coreRecommendations = new();
+
+        [ObservableProperty]
+        private ObservableCollection<string> robotPrompts = new();
 
         [ObservableProperty]
         private CP_ChartAnalysis.Business.Services.AI.AIJudgmentReport? advancedReport;

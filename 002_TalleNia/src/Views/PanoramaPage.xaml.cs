@@ -13,4 +13,13 @@ public partial class PanoramaPage : ContentPage
         BindingContext = viewModel;
         ThinkTankCard.BindingContext = thinkTankViewModel;
     }
+
+    /// <summary>
+    /// 回到首页时重新同步：结清已开奖的推演，新一期还没有推演时推演
+    /// </summary>
+    protected override void OnAppearing()
+    {
+        base.OnAppearing();
+        ((PanoramaViewModel)BindingContext).LoadCommand.Execute(null);
+    }
 }

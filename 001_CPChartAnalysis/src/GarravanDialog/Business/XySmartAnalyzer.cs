@@ -116,7 +116,8 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
         public async Task<List<FormulaAnalysisResult>> AnalyzeBestSchemesAsync(string folderPath, int topResults, int sectionType, double minScore, int codeCount, int endIndex = -1, CancellationToken ct = default, bool useHistoricalValidation = false)
         {
             int periodCount = useHistoricalValidation ? 100 : 50;
-            var results = await AnalyzeBestSchemesAsync(folderPath, periodCount, 0, 0, sectionType, null, endIndex, endIndex <= 0, ct);
+            // 0 is the AI judgment's live run: like -1 it cuts nothing (the inner scan cuts at any index from 0).
+            var results = await AnalyzeBestSchemesAsync(folderPath, periodCount, 0, 0, sectionType, null, endIndex > 0 ? endIndex : -1, endIndex <= 0, ct);
             return results.Where(r => r.Score >= minScore).OrderByDescending(r => r.Score).Take(topResults).ToList();
         }
 

@@ -115,8 +115,9 @@ namespace CP_ChartAnalysis.Business.Services.AI
             string targetIssue = GlobalDataManager.CalculateNextIssue(latestKnown, lotteryType, true);
             string currentKey = $"{lotteryType}_{latestKnown}_{targetIssue}";
             // Returns null as soon as a newer issue is known, so a report is never reused for the
-            // wrong draw.
-            if (_lastCacheKey != currentKey) return null;
+            // wrong draw. A live judgment caches under this key followed by its code count and
+            // endIndex; an adopted report under this key alone.
+            if (_lastCacheKey != currentKey && !_lastCacheKey.StartsWith(currentKey + "_", StringComparison.Ordinal)) return null;
             return LastReport;
         }
 

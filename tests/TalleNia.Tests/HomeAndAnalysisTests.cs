@@ -1,0 +1,216 @@
+using CP_ChartAnalysis.Business.Services.AI;
+using CP_ChartAnalysis.Data;
+using CP_ChartAnalysis.Data.Services;
+using CP_ChartAnalysis.GarravanDialog.Business;
+using CP_ChartAnalysis.Models;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Storage;
+using TalleNia.ViewModels;
+using TalleNia.Views;
+using Xunit;
+
+namespace TalleNia.Tests;
+
+/// <summary>
+/// The home (panorama), its robot prompts into the chat, and the tema, pingxiao, expert and backtest
+/// screens, taken from the app's container behind the licence gate, on the stand-in server's draws.
+/// </summary>
+[Collection(StandInCollection.Name)]
+public class HomeAndAnalysisTests(StandInServerFixture server)
+{
+    static async Task Until(Func<bool> done, int seconds = 90)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(seconds); !await TestApp.OnMain(done); await Task.Delay(200))
+        {
+            Assert.True(DateTime.UtcNow < end, "timed out");
+        }
+    }
+
+    static string Type => GlobalDataManager.CurrentLotteryType;
+
+    static async Task<PanoramaViewModel> LoadedHome()
+    {
+        _ = TestApp.Services;
+        var vm = await TestApp.OnMain(() => TestApp.Get<PanoramaViewModel>());
+        await Until(() => !vm.IsLoading && vm.DeductionHistory.Any(d => d.IssueNumber == vm.NextPeriod));
+        return vm;
+    }
+
+    [Fact]
+    public async Task Home_FillsLotteriesPeriodsAndADeductionFromTheSyncedDraws_AndThePickerSetsTheCurrentLottery()
+    {
+        var vm = await LoadedHome();
+        var draws = await MobileLotteryApiClient.Instance.FetchRecentAsync(Type, 50);
+
+        Assert.Equal(LotteryTypeRegistry.GetAllNames(), vm.AvailableLotteryTypes);
+        Assert.Equal(LotteryTypeRegistry.GetNameById(Type), vm.SelectedLotteryType);
+        Assert.Equal(draws[0].IssueNumber, vm.CurrentPeriod);
+        Assert.Equal(GlobalDataManager.CalculateNextIssue(draws[0].IssueNumber, Type, true), vm.NextPeriod);
+        var deduction = vm.DeductionHistory.First(d => d.IssueNumber == vm.NextPeriod);
+        Assert.Equal(string.Join(",", vm.AdvancedReport!.Zodiac9), deduction.TeXiao);
+        Assert.Equal(9, deduction.TeXiaoItems.Count);
+        Assert.Equal(vm.AdvancedReport.Codes5.Select(c => c.ToString("D2")), vm.CoreRecommendations);
+        var topZodiac = draws.SelectMany(d => new[] { d.Animal1, d.Animal2, d.Animal3, d.Animal4, d.Animal5, d.Animal6, d.Animal7 })
+            .GroupBy(z => z).Max(g => g.Count());
+        Assert.EndsWith($" {topZodiac}次", vm.HighFreqZodiacs[0]);
+
+        // A deduction made before the newest draw is settled: its special zodiac hit, moved to the past ones.
+        var settled = new DeductionResult
+        {
+            LotteryType = Type,
+            IssueNumber = GlobalDataManager.CalculateNextIssue(draws[1].IssueNumber, Type, true),
+            TeXiao = draws[0].Animal7,
+            Pingwei = (int.Parse(draws[0].Ball7) % 10 + 1) % 10 + "尾",
+        };
+        await TestApp.OnMain(() => vm.DeductionHistory.Add(settled));
+        await TestApp.OnMain(() => vm.LoadCommand.ExecuteAsync(null));
+        Assert.Same(settled, vm.PreviousDeductions[0]);
+        Assert.DoesNotContain(settled, vm.DeductionHistory);
+        Assert.True(settled.TeXiaoHit);
+        Assert.Equal("√ 命中", settled.HitStatusText);
+        var flatTails = draws[0].Numbers.Take(6).Select(n => (int.Parse(n) % 10).ToString());
+        Assert.Equal(flatTails.Contains(settled.Pingwei.TrimEnd('尾')), settled.PingweiHit);
+
+        var original = vm.SelectedLotteryType;
+        try
+        {
+            await TestApp.OnMain(() => vm.SelectedLotteryType = "港彩");
+            Assert.Equal("HK", GlobalDataManager.CurrentLotteryType);
+            var hk = await MobileLotteryApiClient.Instance.FetchRecentAsync("HK", 1);
+            await Until(() => !vm.IsLoading && vm.CurrentPeriod == hk[0].IssueNumber);
+        }
+        finally
+        {
+            await TestApp.OnMain(() => vm.SelectedLotteryType = original);
+            await Until(() => !vm.IsLoading);
+        }
+        Assert.Equal(LotteryTypeRegistry.GetIdByName(original), GlobalDataManager.CurrentLotteryType);
+        server.AssertOnlyLoopback();
+    }
+
+    [Fact]
+    public async Task RobotPrompt_ReachesTheChat_AndIsRecordedAsRecent()
+    {
+        var home = await LoadedHome();
+        var chat = await TestApp.OnMain(() => TestApp.Get<ChatViewModel>());
+        var saved = (Preferences.Get("RobotPromptUsageMap", ""), Preferences.Get("RobotPromptRecentList", ""));
+        try
+        {
+            var prompt = home.RobotPrompts.First(p => p.Contains(home.NextPeriod));
+            var before = chat.Messages.Count;
+            var mark = server.Received.Count;
+
+            await TestApp.OnMain(() => home.SelectRobotPromptCommand.ExecuteAsync(prompt));
+            await Until(() => chat.Messages.Count >= before + 2 && !chat.IsBusy);
+
+            Assert.Equal(prompt, chat.Messages[before].Text);
+            Assert.True(chat.Messages[before].IsUser);
+            Assert.False(chat.Messages[before + 1].IsUser);
+            Assert.DoesNotContain("异常", chat.Messages[before + 1].Text);
+            Assert.Contains(server.ReceivedSince(mark), r => r.Contains("/chat/"));
+            Assert.Equal("", Preferences.Get("PendingRobotPrompt", ""));
+            Assert.Equal(prompt, home.RobotPrompts[0]);
+        }
+        finally
+        {
+            Preferences.Set("RobotPromptUsageMap", saved.Item1);
+            Preferences.Set("RobotPromptRecentList", saved.Item2);
+        }
+        server.AssertOnlyLoopback();
+    }
+
+    [Fact]
+    public async Task Tema_FirstLoad_CarriesTheNewestPeriodAndItsRecommendations()
+    {
+        _ = TestApp.Services;
+        var vm = await TestApp.OnMain(() => TestApp.Get<TemaViewModel>());
+        await Until(() => vm.StatusText.StartsWith("分析完成"));
+        var newest = (await MobileLotteryApiClient.Instance.FetchRecentAsync(Type, 1))[0].IssueNumber;
+
+        Assert.Equal(newest, vm.CurrentPeriod);
+        Assert.Equal(GlobalDataManager.CalculateNextIssue(newest, Type, true), vm.NextPeriod);
+        Assert.Contains(vm.Recommendations, r => r.SourceModule == "❄️ 冷门遗漏防线");
+        Assert.All(vm.Recommendations, r => Assert.Equal(vm.NextPeriod, r.Issue));
+        Assert.NotEmpty(vm.TopNumbers);
+        // Ranks of one zodiac make one entry.
+        Assert.Equal(vm.Recommendations.Count, vm.Recommendations.Select(r => r.SourceModule + string.Join(",", r.RecommendedNumbers)).Distinct().Count());
+
+        // A reload within the debounce window reports done instead of staying at the collision step.
+        await TestApp.OnMain(() => vm.LoadDataCommand.ExecuteAsync(null));
+        Assert.StartsWith("分析完成", vm.StatusText);
+        await TestApp.OnMain(vm.Dispose);
+    }
+
+    [Fact]
+    public async Task Pingxiao_ButtonsAndCaptionsHaveText_AndHitHistoryShowsHitOrMiss()
+    {
+        _ = TestApp.Services;
+        var page = await TestApp.OnMain(() => TestApp.Get<PingxiaoPage>());
+        var vm = (PingxiaoViewModel)page.BindingContext;
+        await Until(() => !vm.IsBusy && vm.Recommendation1 != null);
+
+        var (buttons, labels) = await TestApp.OnMain(() =>
+        {
+            var all = page.GetVisualTreeDescendants();
+            return (all.OfType<Button>().Select(b => b.Text).ToList(), all.OfType<Label>().Select(l => l.Text).ToList());
+        });
+        Assert.Equal(new[] { "AI 深度研判", "清除" }, buttons);
+        Assert.Contains("推荐生肖: " + vm.Recommendation1!.RecommendedZodiac, labels);
+        Assert.Contains("下一期: " + vm.NextPeriod, labels);
+        var shown = string.Concat(labels.Where(t => t is "中" or "挂"));
+        var expected = string.Concat(vm.Recommendation1.HitHistory.Concat(vm.Recommendation2!.HitHistory).Select(h => h ? "中" : "挂"));
+        Assert.Equal(expected, shown);
+        await TestApp.OnMain(vm.Dispose);
+    }
+
+    [Fact]
+    public async Task Expert_RunsTheOneKeyDeduction_ShowsItsReportWithProgress_AndHandsItOn()
+    {
+        _ = TestApp.Services;
+        await TestApp.LoadDrawsAsync(100);
+        AIJudgmentService.Instance.InvalidateJudgmentCache();
+        var page = await TestApp.OnMain(() => TestApp.Get<ExpertAnalysisPage>());
+        var vm = (ExpertAnalysisViewModel)page.BindingContext;
+        var seen = new List<string>();
+        vm.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(vm.IsDeducing)) seen.Add(vm.IsDeducing ? "start" : "stop");
+            if (e.PropertyName == nameof(vm.DeductionProgress) && vm.DeductionProgress >= 1) seen.Add("100%");
+        };
+        await Until(() => !vm.IsBusy && vm.TargetIssue != "---");
+
+        var report = AIJudgmentService.Instance.GetCachedReport(Type);
+        Assert.NotNull(report);
+        Assert.Equal(report.TargetIssue, vm.TargetIssue);
+        Assert.Equal(report.PredictedZodiacs, vm.PredictedZodiacs);
+        Assert.Equal(string.Join(",", report.Pingxiao), vm.Pingxiao);
+        Assert.Equal(string.Join(",", report.Pingwei), vm.Pingwei);
+        Assert.NotEmpty(vm.Pingxiao);
+        Assert.NotEmpty(vm.Pingwei);
+        Assert.Equal(new[] { "start", "100%", "stop" }, seen);
+        var labels = await TestApp.OnMain(() => page.GetVisualTreeDescendants().OfType<Label>().Select(l => l.Text).ToList());
+        Assert.Contains("平肖：" + vm.Pingxiao, labels);
+        Assert.Contains("平尾：" + vm.Pingwei, labels);
+        await TestApp.OnMain(vm.Dispose);
+    }
+
+    [Fact]
+    public async Task Backtest_KanxiaoLinesShowTheJudgmentJustMade_AndEachRowIsTheLibrarysBacktest()
+    {
+        _ = TestApp.Services;
+        await TestApp.LoadDrawsAsync(100);
+        var report = await AIJudgmentService.Instance.PerformAdvancedJudgmentAsync(Type, 20, 20, 0);
+        var vm = await TestApp.OnMain(() => TestApp.Get<BacktestViewModel>());
+
+        Assert.Equal($"第 {report.TargetIssue} 期九肖：{report.PredictedZodiacs}", vm.KanxiaoHintLine);
+        Assert.Equal(report.TeXiaoExcluded.Count == 0 ? "砍肖：本期未砍" : "砍肖：" + string.Join(",", report.TeXiaoExcluded), vm.KanxiaoStatusLine);
+
+        await TestApp.OnMain(() => vm.StartTestCommand.ExecuteAsync(null));
+        await XyCalculator.Instance.InitDataAsync();
+        var library = await AIJudgmentService.Instance.RunBacktestAsync(Type, vm.TestPeriod);
+        Assert.NotEmpty(library);
+        Assert.Equal($"{library.Count(r => r.Hit9)}/{library.Count}", vm.JiuXiaoHitText);
+        Assert.Equal($"{library.Count(r => r.HitCodes20)}/{library.Count}", vm.JiuXiaoCutHitText);
+        Assert.Equal($"{library.Count(r => r.IsAnyCodeHit)}/{library.Count}", vm.JiuXiaoAutoCutHitText);
+    }
+}
