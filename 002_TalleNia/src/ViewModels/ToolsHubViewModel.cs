@@ -34,7 +34,8 @@ public partial class ToolsHubViewModel : ObservableObject
         new ToolEntry("🏡", "家益", "生肖异常监控与大模型深度研判", "MivaVikPage"),
         new ToolEntry("📜", "开奖历史", "开奖展示台：波色、五行与家野", "HistoryPage"),
         new ToolEntry("🗺️", "互动路图", "量子路径追踪与传统路图", "InteractiveRoadmapPage"),
-        new ToolEntry("ℹ️", "关于我们", "版本、官网与联系方式", "AboutPage")
+        new ToolEntry("ℹ️", "关于我们", "版本、官网与联系方式", "AboutPage"),
+        new ToolEntry("🛡️", "客户管理", "客户授权列表、吊销与公告管理（管理员）", "AdminDashboardPage")
     };
 
     public ToolsHubViewModel(IServiceProvider services)
