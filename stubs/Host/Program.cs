@@ -12,7 +12,7 @@ PlatformStubs.Install();
 
 var server = Environment.GetEnvironmentVariable("TALLENIA_SERVER") ?? "http://127.0.0.1:5041";
 var config = ConfigService.Instance;
-config.ApiBaseUrl = config.DrawHistoryBaseUrl = config.LatestDrawBaseUrl = config.DataSyncServerUrl = server;
+config.ApiBaseUrl = config.DrawHistoryBaseUrl = config.LatestDrawBaseUrl = config.DataSyncServerUrl = config.TrendServiceBaseUrl = server;
 config.LLMBaseUrl = server + "/v1";
 await config.SaveConfigAsync();
 

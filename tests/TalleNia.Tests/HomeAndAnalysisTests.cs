@@ -169,7 +169,7 @@ public class HomeAndAnalysisTests(StandInServerFixture server)
         _ = TestApp.Services;
         await TestApp.LoadDrawsAsync(100);
         AIJudgmentService.Instance.InvalidateJudgmentCache();
-        var page = await TestApp.OnMain(() => TestApp.Get<ExpertAnalysisPage>());
+        var page = await HeadlessDialogs.PageFromContainer<ExpertAnalysisPage>();
         var vm = (ExpertAnalysisViewModel)page.BindingContext;
         var seen = new List<string>();
         vm.PropertyChanged += (_, e) =>

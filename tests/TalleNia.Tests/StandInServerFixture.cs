@@ -27,7 +27,7 @@ public sealed class StandInServerFixture : IAsyncLifetime
     public ConcurrentQueue<string> Hosts { get; } = new();
 
     readonly ActivityListener _listener;
-    (string, string, string, string, string, string, string, bool) _saved;
+    (string, string, string, string, string, string, string, bool, string) _saved;
 
     public StandInServerFixture()
     {
@@ -48,8 +48,8 @@ public sealed class StandInServerFixture : IAsyncLifetime
         BaseUrl = Server.Urls.Single();
 
         var c = ConfigService.Instance;
-        _saved = (c.ApiBaseUrl, c.DrawHistoryBaseUrl, c.LatestDrawBaseUrl, c.DataSyncServerUrl, c.LLMProvider, c.LLMBaseUrl, c.LLMApiKey, c.EnableLLM);
-        c.ApiBaseUrl = c.DrawHistoryBaseUrl = c.LatestDrawBaseUrl = c.DataSyncServerUrl = BaseUrl;
+        _saved = (c.ApiBaseUrl, c.DrawHistoryBaseUrl, c.LatestDrawBaseUrl, c.DataSyncServerUrl, c.LLMProvider, c.LLMBaseUrl, c.LLMApiKey, c.EnableLLM, c.TrendServiceBaseUrl);
+        c.ApiBaseUrl = c.DrawHistoryBaseUrl = c.LatestDrawBaseUrl = c.DataSyncServerUrl = c.TrendServiceBaseUrl = BaseUrl;
         c.LLMProvider = "DeepSeek";
         c.LLMBaseUrl = BaseUrl + "/v1";
         c.LLMApiKey = ApiKey;
@@ -67,7 +67,7 @@ public sealed class StandInServerFixture : IAsyncLifetime
     {
         // Later tests get the settings they had before this collection.
         var c = ConfigService.Instance;
-        (c.ApiBaseUrl, c.DrawHistoryBaseUrl, c.LatestDrawBaseUrl, c.DataSyncServerUrl, c.LLMProvider, c.LLMBaseUrl, c.LLMApiKey, c.EnableLLM) = _saved;
+        (c.ApiBaseUrl, c.DrawHistoryBaseUrl, c.LatestDrawBaseUrl, c.DataSyncServerUrl, c.LLMProvider, c.LLMBaseUrl, c.LLMApiKey, c.EnableLLM, c.TrendServiceBaseUrl) = _saved;
         await c.SaveConfigAsync();
         await Server.StopAsync();
         await Server.DisposeAsync();

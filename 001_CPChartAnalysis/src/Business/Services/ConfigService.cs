@@ -430,6 +430,16 @@ namespace CP_ChartAnalysis.Business.Services
             set => _settings.LatestDrawBaseUrl = value?.Trim() ?? "";
         }
 
+        /// <summary>趋势分析微服务基址（XySmartAnalyzer 拼 /api/financialanalysis/indicators）；空则回到默认地址。</summary>
+        public string TrendServiceBaseUrl
+        {
+            get {
+                var u = _settings.TrendServiceBaseUrl;
+                return (string.IsNullOrWhiteSpace(u) ? "http://localhost:5000" : u).Trim().TrimEnd('/');
+            }
+            set => _settings.TrendServiceBaseUrl = value?.Trim() ?? "";
+        }
+
         /// <summary>空则与 <see cref="ApiBaseUrl"/> 共用；否则 Hub 模式拉取 api/v1/version/*。</summary>
         public string VersionManifestBaseUrl
         {
@@ -664,6 +674,7 @@ namespace CP_ChartAnalysis.Business.Services
             _settings.ApiBaseUrl = _settings.ApiBaseUrl?.Trim() ?? "";
             _settings.DrawHistoryBaseUrl = _settings.DrawHistoryBaseUrl?.Trim() ?? "";
             _settings.LatestDrawBaseUrl = _settings.LatestDrawBaseUrl?.Trim() ?? "";
+            _settings.TrendServiceBaseUrl = _settings.TrendServiceBaseUrl?.Trim() ?? "";
             _settings.VersionManifestBaseUrl = _settings.VersionManifestBaseUrl?.Trim() ?? "";
             _settings.DataSyncServerUrl = _settings.DataSyncServerUrl?.Trim() ?? "";
             _settings.RobotScalePercent = Math.Clamp(_settings.RobotScalePercent, 50, 100);

@@ -87,6 +87,9 @@ namespace CP_ChartAnalysis.Business.Services
         /// <summary>最新一期接口基址（/USR/API/Result/getNewResultNumber.jsp）；空则用默认地址。</summary>
         public string LatestDrawBaseUrl { get; set; } = "https://n9g7.ccgoin.com";
 
+        /// <summary>趋势分析微服务基址（XySmartAnalyzer 预调用 /api/financialanalysis/indicators）；空则用默认地址。</summary>
+        public string TrendServiceBaseUrl { get; set; } = "http://localhost:5000";
+
         /// <summary>appsettings.Hub 里 Version.PublicBaseUrl；留空则清单请求与 <see cref="ApiBaseUrl"/> 同一基址。</summary>
         public string VersionManifestBaseUrl { get; set; } = "";
 

@@ -580,7 +580,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                     var testContent = new StringContent("{}", System.Text.Encoding.UTF8, "application/json");
                     // The shared client's 2 s timeout bounds how long this holds the gate. Any
                     // exception, including a timeout, is swallowed.
-                    var indicatorsResponse = await _trendHttpClient.PostAsync("http://localhost:5000/api/financialanalysis/indicators", testContent);
+                    var indicatorsResponse = await _trendHttpClient.PostAsync(CP_ChartAnalysis.Business.Services.ConfigService.Instance.TrendServiceBaseUrl + "/api/financialanalysis/indicators", testContent);
                     if (indicatorsResponse.IsSuccessStatusCode)
                     {
                         LogHelper.LogInfo("[SystemMatch] 微服务连接成功：高性能计算节点在线");
