@@ -15,6 +15,7 @@ public partial class PredictionView : ContentView
     private readonly NumberTranslationService _numberTranslationService;
     private IReadOnlyList<string> _cachedAnomalyZodiacEnglish = Array.Empty<string>();
     private IReadOnlyList<AnomalyResult> _cachedAnomalyResults = Array.Empty<AnomalyResult>();
+    private Label? _metaLabel;
 
     public PredictionView()
     {
@@ -167,18 +168,18 @@ public partial class PredictionView : ContentView
 
         // The AnalysisComplete text is always assigned just above, so this check only fails if
         // that localized string comes back empty.
+        // The previous run's metadata label is removed, so only this play's summary shows.
+        ResultsContainer.Children.Remove(_metaLabel);
         if (analysisMetadata != string.Empty)
         {
-            var metaLabel = new Label
+            _metaLabel = new Label
             {
                 Text = analysisMetadata,
                 TextColor = (Color)Application.Current!.Resources["Secondary"],
                 FontSize = 12,
                 Margin = new Thickness(0, 12, 0, 0)
             };
-            // The label is appended, not replaced, so every RenderAnalysis call adds one more
-            // metadata label to ResultsContainer.
-            ResultsContainer.Children.Add(metaLabel);
+            ResultsContainer.Children.Add(_metaLabel);
         }
 
         // Unlike anomalyZodiacs, this list keeps invalid anomalies and drops only nulls. The
