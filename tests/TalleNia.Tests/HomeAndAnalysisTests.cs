@@ -50,6 +50,11 @@ public class HomeAndAnalysisTests(StandInServerFixture server)
         Assert.Equal(string.Join(",", vm.AdvancedReport!.Zodiac9), deduction.TeXiao);
         Assert.Equal(9, deduction.TeXiaoItems.Count);
         Assert.Equal(vm.AdvancedReport.Codes5.Select(c => c.ToString("D2")), vm.CoreRecommendations);
+        var page = await HeadlessDialogs.PageFromContainer<PanoramaPage>();
+        var labels = await TestApp.OnMain(() => page.GetVisualTreeDescendants().OfType<Label>().Select(l => l.Text).ToList());
+        Assert.Contains("当前期: " + vm.CurrentPeriod, labels);
+        Assert.Contains("特肖: " + deduction.TeXiao, labels);
+        Assert.Contains(vm.RobotPrompts[0], labels);
         var topZodiac = draws.SelectMany(d => new[] { d.Animal1, d.Animal2, d.Animal3, d.Animal4, d.Animal5, d.Animal6, d.Animal7 })
             .GroupBy(z => z).Max(g => g.Count());
         Assert.EndsWith($" {topZodiac}次", vm.HighFreqZodiacs[0]);
@@ -117,6 +122,22 @@ public class HomeAndAnalysisTests(StandInServerFixture server)
             Preferences.Set("RobotPromptRecentList", saved.Item2);
         }
         server.AssertOnlyLoopback();
+    }
+
+    [Fact]
+    public async Task ToolsHub_ListsThePagesNoOneCouldReach_AndTheirRoutesOpenThem()
+    {
+        _ = TestApp.Services;
+        var tools = TestApp.Get<ToolsHubViewModel>().Tools;
+        System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(AppShell).TypeHandle);
+        foreach (var route in new[] { "TemaPage", "PingxiaoPage", "StatsPage", "PatternStatisticsPage", "MonitorPage", "MivaVikPage", "HistoryPage", "InteractiveRoadmapPage", "AboutPage" })
+        {
+            Assert.Single(tools, t => t.Route == route);
+            var page = await HeadlessDialogs.WithAppResources(() => Routing.GetOrCreateContent(route, TestApp.Services));
+            Assert.Equal(route, page.GetType().Name);
+            // The page's own load ends before the next test.
+            if (page.BindingContext is BaseViewModel vm) await Until(() => !vm.IsBusy);
+        }
     }
 
     [Fact]
