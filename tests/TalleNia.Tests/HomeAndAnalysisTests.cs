@@ -1,3 +1,4 @@
+using CP_ChartAnalysis.Business.Services;
 using CP_ChartAnalysis.Business.Services.AI;
 using CP_ChartAnalysis.Data;
 using CP_ChartAnalysis.Data.Services;
@@ -138,6 +139,7 @@ public class HomeAndAnalysisTests(StandInServerFixture server)
             // The page's own load ends before the next test.
             if (page.BindingContext is BaseViewModel vm) await Until(() => !vm.IsBusy);
         }
+        RecommendationAggregator.Instance.ClearRecommendations(); // what the tema page pushed
     }
 
     [Fact]
@@ -160,6 +162,7 @@ public class HomeAndAnalysisTests(StandInServerFixture server)
         await TestApp.OnMain(() => vm.LoadDataCommand.ExecuteAsync(null));
         Assert.StartsWith("分析完成", vm.StatusText);
         await TestApp.OnMain(vm.Dispose);
+        RecommendationAggregator.Instance.ClearRecommendations();
     }
 
     [Fact]
