@@ -1033,7 +1033,7 @@ namespace CP_ChartAnalysis.Business.Services
             int[] colors = {
                 1, 1, 2, 2, 3, 3, 1, 1, 2, 2, 3, 1, 1, 2, 2, 3, 3, 1, 1, 2,
                 3, 3, 1, 1, 2, 2, 3, 3, 1, 1, 2, 3, 3, 1, 1, 2, 2, 3, 3, 1,
-                2, 1, 3, 3, 1, 1, 2, 2, 3
+                2, 2, 3, 3, 1, 1, 2, 2, 3
             };
             return colors[ball - 1];
         }
