@@ -22,4 +22,18 @@ public class AnalysisEngineTests
         Assert.Equal(Enumerable.Range(1, 7).ToDictionary(n => n, _ => 30), results["号码频率统计"]);
         Assert.Equal(30, analysis.AnalyzeConsecutiveNumbers(30)["连号出现次数"]);
     }
+
+    [Fact]
+    public void AnalyticsReport_FindsTwoBallsThatKeepTheirDifference_AndNeedsTwentyDraws()
+    {
+        // 40 draws, oldest first: B1 is always B2 + 7 (B2 runs 1..40); the others and the special stay put.
+        var history = Enumerable.Range(0, 40).Select(t => Draws.Issue("20261251", t, new[] { t + 8, t + 1, 49, 48, 46, 45, 44 })).ToList();
+
+        Assert.Null(AdvancedAnalyticsService.Instance.PerformFullAnalysis(history.Take(19).ToList()));
+        var report = AdvancedAnalyticsService.Instance.PerformFullAnalysis(history);
+
+        var twin = Assert.Single(report.AxialPatterns, p => p.Name == "🧬 算术孪生 (B1-B2)");
+        Assert.Equal((47, history[0].IssueNumber, "Diff:7"), (twin.NextPredictedValue, twin.SourceIssueNumber, twin.AnchorDescription));
+        Assert.Equal((history[^1].IssueNumber, 0f), (report.IssueNumber, report.JingWu7Value));
+    }
 }
