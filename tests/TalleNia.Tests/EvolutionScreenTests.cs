@@ -7,6 +7,7 @@ using CP_ChartAnalysis.Business.Services.AI.SmartLearningSystem;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using TalleNia.StubServers;
+using Draws = TalleNia.Tests.Draws;
 using TalleNia.ViewModels;
 using TalleNia.ViewModels.AI;
 using Xunit;
@@ -59,6 +60,22 @@ public class EvolutionScreenTests(StandInServerFixture server)
             vm.Dispose();
         });
         server.AssertOnlyLoopback();
+    }
+
+    [Fact]
+    public async Task Training_scores_each_draw_against_the_draws_before_it()
+    {
+        // Specials cycle through 15 numbers (10 the one multiple of 5), so each of the newest 30 draws'
+        // special was drawn 3 times in the 50 draws before it, and never in the 14 after it: hot numbers,
+        // which the steady profile (hot-number frequency, more arithmetic weight for 10) fits best.
+        int[] cycle = { 1, 2, 3, 4, 6, 7, 8, 9, 10, 12, 13, 14, 16, 17, 18 };
+        var issues = Enumerable.Range(0, 80).Select(t => Draws.Issue("20991210", t, new[] { 21, 23, 24, 26, 27, 28, cycle[t % 15] }))
+            .Reverse().ToList();
+        await FromMixedWeightsAsync(async _ =>
+        {
+            await EvolutionaryLearningService.Instance.TrainAsync(issues);
+            Assert.Equal("稳健 (Steady)", EvolutionaryLearningService.Instance.CurrentFocus);
+        });
     }
 
     [Fact]

@@ -55,6 +55,8 @@ namespace CP_ChartAnalysis.Business.Services
                 EvolutionStatus = "Insufficient Data";
                 return;
             }
+            // 回测只看每期之前的开奖：上下文按开奖时间从旧到新排列（调用方传入的是最新在前）
+            historyData = historyData.OrderBy(i => i.DrawTime).ToList();
 
             EvolutionStatus = "🧬 正在执行 KCG 基因合成 (AI 10.0)...";
             LogHelper.LogInfo("[AI 10.0] 开始 KCG 进化训练循环...");
@@ -147,8 +149,8 @@ namespace CP_ChartAnalysis.Business.Services
             
             // 1. 冷热偏好 (Frequency Blur)
             int recentHits = 0;
-            // The 50 entries before currentIssue are taken in context's own list order. If the
-            // issue is not found, no entries are scanned.
+            // The 50 draws before currentIssue (the context is oldest first). If the issue is not
+            // found, no entries are scanned.
             int currentIndex = context.IndexOf(currentIssue);
             int examined;
             int lookback = 50;
