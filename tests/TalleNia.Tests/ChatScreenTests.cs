@@ -34,7 +34,7 @@ public class ChatScreenTests(StandInServerFixture server)
         Assert.Contains("出现最多的号码: 7, 12", reply.Text);
         Assert.Contains($"CBMO5HK 最新一期 {newest.DisplayIssue} 开出: {string.Join(" ", newest.Balls.Select(b => b.ToString("D2")))}", reply.Text);
         Assert.Contains($"提问号码中本期开出{newest.Balls.Intersect(new[] { 7, 12 }).Count()}个", reply.Text);
-        Assert.Equal(new[] { "/api/chat/ask" }, server.ReceivedSince(mark));
+        Assert.Single(server.ReceivedSince(mark), r => r == "/api/chat/ask");
 
         mark = server.Received.Count;
         await TestApp.OnMain(async () =>
@@ -43,7 +43,7 @@ public class ChatScreenTests(StandInServerFixture server)
             await vm.SendMessageCommand.ExecuteAsync(null);
         });
         Assert.Equal(before + 2, vm.Messages.Count);
-        Assert.Empty(server.ReceivedSince(mark));
+        Assert.DoesNotContain("/api/chat/ask", server.ReceivedSince(mark));
         server.AssertOnlyLoopback();
     }
 

@@ -99,6 +99,14 @@ public class StatisticsScreenTests(StandInServerFixture server)
         var top = pattern.MatchResults.GroupBy(r => r.NextDrawNumbers).Max(g => g.Count());
         Assert.Contains($"×{top}", pattern.NextCodeSummary);
         Assert.StartsWith($"统计完成：200 期历史，找到 {pattern.MatchResults.Count} 条匹配", pattern.StatusText);
+
+        // The most frequent next codes go to the aggregator as one source; taken out again once its
+        // debounced refresh (380 ms) has run, so the refresh does not put it back.
+        await Task.Delay(1000);
+        var handedOn = RecommendationAggregator.Instance.GetCurrentStatistics().Recommendations.Single(r => r.SourceModule == "历史匹配");
+        Assert.Equal(pattern.NextCodeSummary, "匹配后下一期特码：" + string.Join("  ", handedOn.RecommendedNumbers.Select(n =>
+            $"{n:D2}×{pattern.MatchResults.Count(r => r.NextDrawNumbers == n.ToString("D2"))}")));
+        RecommendationAggregator.Instance.RemoveBySource("历史匹配");
         server.AssertOnlyLoopback();
     }
 }
