@@ -1,13 +1,27 @@
+using TalleNia.ViewModels;
+using TalleNia.Views.Tools;
+
 namespace TalleNia.Views
 {
     /// <summary>
-    /// 高级分析页。只有 MauiProgram 的 DI 注册用到它，应用里没有描述其内容，故只是一个带标题的空页面。
+    /// 高级分析页：整页显示 AdvancedView（绑定 AdvancedViewModel），尚无报告时出现即按当前设置分析一次。
     /// </summary>
     public class AdvancedPage : ContentPage
     {
-        public AdvancedPage()
+        private readonly AdvancedViewModel _viewModel;
+
+        public AdvancedPage(AdvancedViewModel viewModel, AdvancedView view)
         {
             Title = "高级分析";
+            _viewModel = viewModel;
+            BindingContext = viewModel;
+            Content = view;
+        }
+
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            if (_viewModel.Report == null) _viewModel.ApplySettingsCommand.Execute(null);
         }
     }
 }
