@@ -126,6 +126,8 @@ public static class MauiProgram
             // Module Management
             builder.Services.AddTransient<TalleNia.Modules.Core.ModuleManagementViewModel>();
             builder.Services.AddTransient<TalleNia.Modules.Core.ModuleManagementPage>();
+            builder.Services.AddTransient<OnboardingViewModel>();
+            builder.Services.AddTransient<OnboardingPage>();
             builder.Services.AddTransient<StatsViewModel>();
             builder.Services.AddTransient<StatsPage>();
             builder.Services.AddTransient<PatternStatisticsViewModel>();

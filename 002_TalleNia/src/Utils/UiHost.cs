@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using CP_ChartAnalysis;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
+using TalleNia.Modules.Core;
 using TalleNia.Views;
 
 namespace TalleNia.Utils
@@ -63,15 +64,35 @@ namespace TalleNia.Utils
         {
             if (!await SetRootPageWithExtendedRetryAsync(new ShellBootstrapPage(message))) return false;
             await Task.Yield();
+            AppShell shell;
             try
             {
-                var shell = await MainThread.InvokeOnMainThreadAsync(() => new AppShell());
-                return await SetRootPageWithExtendedRetryAsync(shell);
+                shell = await MainThread.InvokeOnMainThreadAsync(() => new AppShell());
+                if (!await SetRootPageWithExtendedRetryAsync(shell)) return false;
             }
             catch (Exception ex)
             {
                 LogHelper.LogException(ex, "UiHost PresentAppShellWithBootstrapAsync");
                 return false;
+            }
+            await ShowOnboardingIfFirstRunAsync(shell);
+            return true;
+        }
+
+        /// <summary>
+        /// 首次进入主界面（开屏模块选择尚未完成）时，在主界面上以模态弹出模块选择页
+        /// </summary>
+        public static async Task ShowOnboardingIfFirstRunAsync(Page shell)
+        {
+            try
+            {
+                await ModuleManager.Instance.EnsureLoadedAsync();
+                if (!ModuleManager.Instance.IsFirstRun) return;
+                await MainThread.InvokeOnMainThreadAsync(() => shell.Navigation.PushModalAsync(ServiceHelper.GetService<OnboardingPage>()!));
+            }
+            catch (Exception ex)
+            {
+                LogHelper.LogException(ex, "UiHost ShowOnboardingIfFirstRunAsync");
             }
         }
     }

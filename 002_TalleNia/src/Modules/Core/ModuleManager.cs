@@ -10,6 +10,7 @@ using CP_ChartAnalysis.Data.Models;
 using CP_ChartAnalysis.Data.Services;
 using Microsoft.Maui.ApplicationModel;
 using TalleNia.AppMessages;
+using TalleNia.Modules.Implements.AIAnalysis;
 using TalleNia.Modules.Implements.Gameplays;
 using TalleNia.Modules.Implements.History;
 using TalleNia.Modules.Implements.Monitoring;
@@ -65,6 +66,11 @@ public partial class ModuleManager : ObservableObject
             new ZhengTeLianMaModule(),
             new HistoryBackModule(),
             new ShakeModule(),
+            new MivaVikModule(),
+            new TemaModule(),
+            new StrategicRadarModule(),
+            new BacktestModule(),
+            new AggregationHistoryModule(),
         };
 
         for (int i = 0; i < modules.Length; i++)
@@ -231,6 +237,8 @@ public partial class ModuleManager : ObservableObject
         List<LotteryIssue> issues;
         try
         {
+            // 先同步当前彩种最新一期，缓存已够深时也能带上新开出的一期
+            await LotterySyncManager.Instance.SyncLatestAsync(GlobalDataManager.CurrentLotteryType);
             issues = await LotterySyncManager.Instance.GetRecentIssuesAsync(GlobalDataManager.CurrentLotteryType, ModuleDataDepth);
         }
         catch (Exception ex)

@@ -11,5 +11,7 @@ public partial class AggregationHistoryModuleView : ContentView
     {
         // Must run first so named XAML elements exist before use.
         InitializeComponent();
+        BindableLayout.SetItemTemplate(HistoryItemsLayout, CreateDeductionItemTemplate());
+        BindableLayout.SetItemsSource(HistoryItemsLayout, _cachedHistoryItems);
     }
 }

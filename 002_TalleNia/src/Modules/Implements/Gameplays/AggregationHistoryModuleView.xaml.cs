@@ -40,4 +40,20 @@ public partial class AggregationHistoryModuleView : ContentView
     /// Not assigned here, so it stays null until a value is set elsewhere.
     /// </summary>
     private CP_ChartAnalysis.Core.Services.FeatureGateService _gateService;
+
+    /// <summary>
+    /// 列出各次推演的特肖、平肖、平尾、特码各项；先按开奖结果重新标记命中（SyncDetailedItems）。
+    /// </summary>
+    public void ShowDeductions(IEnumerable<DeductionResult> deductions)
+    {
+        _cachedHistoryItems.Clear();
+        foreach (var deduction in deductions)
+        {
+            deduction.SyncDetailedItems();
+            foreach (var item in deduction.TeXiaoItems.Concat(deduction.PingxiaoItems).Concat(deduction.PingweiItems).Concat(deduction.TemaItems))
+            {
+                _cachedHistoryItems.Add(item);
+            }
+        }
+    }
 }

@@ -1,0 +1,168 @@
+using System.Collections.Concurrent;
+using System.Reflection;
+using CommunityToolkit.Mvvm.Messaging;
+using CP_ChartAnalysis.Data;
+using CP_ChartAnalysis.Data.Models;
+using CP_ChartAnalysis.Models;
+using Microsoft.Maui.Controls;
+using TalleNia.Modules.Core;
+using TalleNia.Modules.Implements.AIAnalysis;
+using TalleNia.Modules.Implements.Gameplays;
+using TalleNia.Modules.Implements.Trend;
+using TalleNia.Services;
+using TalleNia.StubServers;
+using TalleNia.Utils;
+using TalleNia.ViewModels;
+using TalleNia.Views;
+using Xunit;
+
+namespace TalleNia.Tests;
+
+/// <summary>
+/// The 模块 tab: ModuleHostPage shows the active modules' views, the modules get each new draw of the
+/// current lottery, the management cards, the first-run picker and the modules hosted for the
+/// views that had none. Module states are put back after each test.
+/// </summary>
+[Collection(StandInCollection.Name)]
+public class ModuleHostTests(StandInServerFixture server) : IAsyncLifetime
+{
+    static ModuleManager Manager => ModuleManager.Instance;
+    (ModuleBase Module, bool Enabled, int Order, bool Pinned)[] _saved = [];
+    bool _firstRun;
+
+    public async Task InitializeAsync()
+    {
+        _ = TestApp.Services;
+        await Manager.EnsureLoadedAsync();
+        _firstRun = Manager.IsFirstRun;
+        _saved = Manager.AllModules.Select(m => (m, m.IsEnabled, m.Order, m.Metadata.IsPinned)).ToArray();
+    }
+
+    public async Task DisposeAsync()
+    {
+        foreach (var (m, enabled, order, pinned) in _saved)
+        {
+            m.IsEnabled = enabled;
+            m.Order = order;
+            m.Metadata.IsPinned = pinned;
+        }
+        typeof(ModuleManager).GetProperty(nameof(ModuleManager.IsFirstRun))!.SetValue(Manager, _firstRun);
+        var any = Manager.AllModules.FirstOrDefault(m => !m.IsEnabled);
+        // Disabling an already disabled module waits for the save of the restored states.
+        if (any != null) await Manager.DisableModuleAsync(any);
+        await TestApp.OnMain(() => Manager.RebuildActiveModules(false));
+    }
+
+    static T Module<T>() where T : ModuleBase => Manager.AllModules.OfType<T>().Single();
+
+    static Draw NewestServed() => TalleNia.StubServers.Draws.Newest("CBMO5HK", 0, 1)[0];
+
+    [Fact]
+    public async Task Host_ShowsEachActiveModulesOwnView()
+    {
+        var page = await TestApp.OnMain(() => new ModuleHostPage());
+        await Manager.ActivateModulesAsync();
+
+        var shown = await TestApp.OnMain(() =>
+        {
+            var list = page.GetVisualTreeDescendants().OfType<CollectionView>().Single();
+            Assert.Same(Manager.ActiveModules, list.ItemsSource);
+            return Manager.ActiveModules.Select(m =>
+            {
+                var row = (View)list.ItemTemplate.CreateContent();
+                row.BindingContext = m;
+                return (m, row.GetVisualTreeDescendants().OfType<IView>().Skip(1).FirstOrDefault());
+            }).ToList();
+        });
+
+        Assert.Equal(ModuleManager.OrderModules(Manager.AllModules.Where(m => m.IsEnabled)), shown.Select(s => s.m));
+        Assert.All(shown, s =>
+        {
+            Assert.Same(s.m.View, s.Item2);
+            // A view that failed to build is a plain ContentView with a warning label.
+            Assert.NotEqual(typeof(ContentView), s.Item2!.GetType());
+        });
+        server.AssertOnlyLoopback();
+    }
+
+    [Fact]
+    public async Task NewDraw_AfterTheFirstSync_ReachesAnActiveModule()
+    {
+        var trend = Module<TrendModule>();
+        trend.IsEnabled = true;
+        // The first sync, as deep as any part of the app reads, so no later read fetches again.
+        await LotterySyncManager.Instance.GetRecentIssuesAsync(GlobalDataManager.CurrentLotteryType, 200);
+        await Manager.ActivateModulesAsync();
+
+        // That sync was before the newest draw came out: the sync cache lacks it.
+        var history = (ConcurrentDictionary<string, List<LotteryIssue>>)typeof(LotterySyncManager)
+            .GetField("_history", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(LotterySyncManager.Instance)!;
+        var cached = history["CBMO5HK"];
+        lock (cached) cached.RemoveAt(0);
+
+        // The tab is left and shown again.
+        await Manager.DeactivateModulesAsync();
+        await Manager.ActivateModulesAsync();
+
+        var newest = NewestServed();
+        var (labels, values) = await TestApp.OnMain(() => (trend.TrendXAxes[0].Labels!, ((LiveChartsCore.SkiaSharpView.LineSeries<int>)trend.TrendSeries[0]).Values!));
+        Assert.Equal(newest.SubIssue.ToString("D3"), labels.Last());
+        Assert.Equal(newest.Balls[6], values.Last());
+    }
+
+    [Fact]
+    public async Task Cards_ShowPinningAndEnabling()
+    {
+        var page = TestApp.Get<ModuleManagementPage>();
+        var vm = (ModuleManagementViewModel)page.BindingContext;
+        var shake = Module<ShakeModule>();
+        shake.IsEnabled = true;
+        shake.Metadata.IsPinned = false;
+        await TestApp.OnMain(() => vm.RefreshListCommand.ExecuteAsync(null));
+
+        // (star glyph, enable glyph) of the card the page shows for the module now
+        async Task<(string, string)> CardAsync() => await TestApp.OnMain(() =>
+        {
+            var card = (View)((DataTemplate)page.Resources["ModuleItemTemplate"]).CreateContent();
+            card.BindingContext = vm.EnabledModules.Concat(vm.DisabledModules).Single(i => i.Module == shake);
+            var buttons = card.GetVisualTreeDescendants().OfType<ImageButton>().ToList();
+            return (((FontImageSource)buttons[0].Source).Glyph, ((FontImageSource)buttons[1].Source).Glyph);
+        });
+
+        Assert.Equal((ModuleCardIconCodes.Star, ModuleCardIconCodes.ExposurePlus2), await CardAsync());
+        await TestApp.OnMain(() => vm.TogglePinCommand.Execute(shake));
+        Assert.Equal((ModuleCardIconCodes.StarFilled, ModuleCardIconCodes.ExposurePlus2), await CardAsync());
+        await TestApp.OnMain(() => vm.ToggleModuleCommand.Execute(shake));
+        Assert.Equal((ModuleCardIconCodes.StarFilled, ModuleCardIconCodes.ExposureZero), await CardAsync());
+    }
+
+    [Fact]
+    public async Task FirstRun_ShowsThePickerOnTheShell_AndCompleteKeepsMivaVikPinned_AcrossANewManager()
+    {
+        typeof(ModuleManager).GetProperty(nameof(ModuleManager.IsFirstRun))!.SetValue(Manager, true);
+        var shell = await TestApp.OnMain(() => new AppShell());
+        await UiHost.ShowOnboardingIfFirstRunAsync(shell);
+        var picker = await TestApp.OnMain(() => Assert.IsType<OnboardingPage>(shell.Navigation.ModalStack.Last()));
+        var vm = Assert.IsType<OnboardingViewModel>(picker.BindingContext);
+        Assert.Equal(Manager.AllModules.Where(m => !m.Metadata.IsStickyTop).Select(m => m.Id), vm.Modules.Select(i => i.Id));
+        Assert.Equal(["MivaVikModule"], vm.Modules.Where(i => i.IsSelected).Select(i => i.Id));
+
+        // The user picks the colour wave and leaves MivaVik out.
+        foreach (var item in vm.Modules) item.IsSelected = item.Id == "color_wave";
+        await TestApp.OnMain(() => vm.CompleteCommand.ExecuteAsync(null));
+
+        var mivaVik = Module<MivaVikModule>();
+        Assert.False(Manager.IsFirstRun);
+        Assert.True(mivaVik.IsEnabled && mivaVik.Metadata.IsPinned);
+        Assert.Equal(["MivaVikModule", "color_wave"], Manager.ActiveModules.Select(m => m.Id));
+        // Saves run in sequence, so this one returns after Complete's.
+        await Manager.DisableModuleAsync(Module<ShakeModule>());
+
+        var next = (ModuleManager)Activator.CreateInstance(typeof(ModuleManager), nonPublic: true)!;
+        WeakReferenceMessenger.Default.UnregisterAll(next);
+        await next.EnsureLoadedAsync();
+        Assert.False(next.IsFirstRun);
+        Assert.Equal(["MivaVikModule", "color_wave"], ModuleManager.OrderModules(next.AllModules.Where(m => m.IsEnabled)).Select(m => m.Id));
+        Assert.True(next.AllModules.Single(m => m.Id == "MivaVikModule").Metadata.IsPinned);
+    }
+}
