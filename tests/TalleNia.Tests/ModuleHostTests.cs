@@ -165,4 +165,107 @@ public class ModuleHostTests(StandInServerFixture server) : IAsyncLifetime
         Assert.Equal(["MivaVikModule", "color_wave"], ModuleManager.OrderModules(next.AllModules.Where(m => m.IsEnabled)).Select(m => m.Id));
         Assert.True(next.AllModules.Single(m => m.Id == "MivaVikModule").Metadata.IsPinned);
     }
+
+    static async Task Until(Func<bool> done)
+    {
+        for (var t = DateTime.UtcNow; !await TestApp.OnMain(done); await Task.Delay(50))
+            Assert.True(DateTime.UtcNow - t < TimeSpan.FromSeconds(60), "timed out");
+    }
+
+    /// <summary>The module's view, built as the host builds it, after the module got the synced draws.</summary>
+    static async Task<(View View, List<LotteryIssue> Synced)> ShownAfterSyncAsync(ModuleBase module)
+    {
+        module.IsEnabled = true;
+        var view = await TestApp.OnMain(() => (View)module.View);
+        await Manager.ActivateModulesAsync();
+        var synced = await LotterySyncManager.Instance.GetRecentIssuesAsync(GlobalDataManager.CurrentLotteryType, 50);
+        return (view, synced);
+    }
+
+    [Fact]
+    public async Task MivaVikModule_ShowsTheNewestSyncedPeriod()
+    {
+        var (view, synced) = await ShownAfterSyncAsync(Module<MivaVikModule>());
+        var vm = Assert.IsType<MivaVikViewModel>(view.BindingContext);
+        await Until(() => !vm.IsBusy && vm.CurrentPeriod != "---");
+
+        Assert.Equal(synced[0].IssueNumber, vm.CurrentPeriod);
+        Assert.Equal(GlobalDataManager.CalculateNextIssue(synced[0].IssueNumber, GlobalDataManager.CurrentLotteryType, true), vm.NextPeriod);
+        Assert.StartsWith("已载入 50 期", vm.StatusText);
+    }
+
+    [Fact]
+    public async Task TemaModule_RecommendsTheColdSpecialsOfTheSyncedDraws()
+    {
+        var (view, synced) = await ShownAfterSyncAsync(Module<TemaModule>());
+        var vm = Assert.IsType<TemaViewModel>(view.BindingContext);
+        AggregatedRecommendation Cold() => vm.Recommendations.FirstOrDefault(r => r.SourceModule == "❄️ 冷门遗漏防线");
+        await Until(() => Cold() != null);
+
+        var cold = Enumerable.Range(1, 49).OrderBy(n => synced.Count(i => int.Parse(i.Ball7) == n)).Take(5);
+        Assert.Equal(cold, await TestApp.OnMain(() => Cold().RecommendedNumbers));
+    }
+
+    [Fact]
+    public async Task StrategicRadarModule_DrawsTheThinkTankScoresOfTheSyncedDraws()
+    {
+        var (view, _) = await ShownAfterSyncAsync(Module<StrategicRadarModule>());
+        var vm = Assert.IsType<StrategicRadarViewModel>(view.BindingContext);
+        await Until(() => !vm.IsBusy && vm.Series.Length > 0);
+
+        var scores = CP_ChartAnalysis.Business.Services.ZodiacThinkTankScorer.ComputeFromMainData(10, 50).ToDictionary(r => r.Zodiac, r => r.TotalScore);
+        var values = ((LiveChartsCore.SkiaSharpView.PolarLineSeries<double>)vm.Series[0]).Values!;
+        Assert.Equal(CP_ChartAnalysis.Business.Helpers.ZodiacMappingHelper.GetAllZodiacs().Select(z => scores[z]), values);
+        Assert.Contains(values, v => v > 0);
+    }
+
+    [Fact]
+    public async Task BacktestModule_RunsTheSelectedRuleOverTheSyncedDraws()
+    {
+        var (view, _) = await ShownAfterSyncAsync(Module<BacktestModule>());
+        var vm = Assert.IsType<BacktestViewModel>(view.BindingContext);
+        vm.TestPeriod = 10;
+        await TestApp.OnMain(() => vm.StartTestCommand.ExecuteAsync(null));
+
+        Assert.True(vm.HasResults, vm.TestResults);
+        Assert.Contains("回测 10 期", vm.TestResults);
+    }
+
+    [Fact]
+    public async Task AggregationHistoryModule_ListsTheDeductionsItemsWithTheirHits()
+    {
+        var module = Module<AggregationHistoryModule>();
+        var (view, synced) = await ShownAfterSyncAsync(module);
+        var drawn = synced[0];
+        var zodiacs = new[] { drawn.Animal1, drawn.Animal2, drawn.Animal3, drawn.Animal4, drawn.Animal5, drawn.Animal6, drawn.Animal7 };
+        var absent = CP_ChartAnalysis.Business.Helpers.ZodiacMappingHelper.GetAllZodiacs().First(z => !zodiacs.Contains(z));
+        var deduction = new DeductionResult
+        {
+            IssueNumber = drawn.IssueNumber,
+            TeXiao = $"{drawn.Animal7},{absent}",
+            Pingxiao = absent,
+            Pingwei = (int.Parse(drawn.Ball1) % 10).ToString(),
+            Tema = drawn.Ball7,
+            ActualResult = string.Join(" ", drawn.Numbers.Select((b, i) => int.Parse(b).ToString("D2") + zodiacs[i])),
+        };
+        var home = TestApp.Get<PanoramaViewModel>();
+        await TestApp.OnMain(() => home.DeductionHistory.Insert(0, deduction));
+        try
+        {
+            await Manager.ActivateModulesAsync();
+            var shown = await TestApp.OnMain(() => view.GetVisualTreeDescendants().OfType<Label>()
+                .Select(l => (l.Text, l.FontAttributes == FontAttributes.Bold)).ToList());
+
+            (string, bool)[] expected =
+            [
+                (drawn.Animal7, true), (absent, false), (absent, false),
+                ((int.Parse(drawn.Ball1) % 10) + "尾", true), (int.Parse(drawn.Ball7).ToString("D2"), true),
+            ];
+            Assert.Equal(expected, shown.Take(5));
+        }
+        finally
+        {
+            await TestApp.OnMain(() => home.DeductionHistory.Remove(deduction));
+        }
+    }
 }
