@@ -40,6 +40,7 @@ public class ModuleHostTests(StandInServerFixture server) : IAsyncLifetime
 
     public async Task DisposeAsync()
     {
+        await Manager.DeactivateModulesAsync();
         foreach (var (m, enabled, order, pinned) in _saved)
         {
             m.IsEnabled = enabled;
@@ -48,9 +49,9 @@ public class ModuleHostTests(StandInServerFixture server) : IAsyncLifetime
         }
         typeof(ModuleManager).GetProperty(nameof(ModuleManager.IsFirstRun))!.SetValue(Manager, _firstRun);
         var any = Manager.AllModules.FirstOrDefault(m => !m.IsEnabled);
-        // Disabling an already disabled module waits for the save of the restored states.
-        if (any != null) await Manager.DisableModuleAsync(any);
-        await TestApp.OnMain(() => Manager.RebuildActiveModules(false));
+        // Disabling an already disabled module saves the restored states and rebuilds the list.
+        if (any != null) await TestApp.OnMain(() => Manager.DisableModuleAsync(any));
+        else await TestApp.OnMain(() => Manager.RebuildActiveModules(false));
     }
 
     static T Module<T>() where T : ModuleBase => Manager.AllModules.OfType<T>().Single();
