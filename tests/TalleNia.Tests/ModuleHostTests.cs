@@ -52,6 +52,8 @@ public class ModuleHostTests(StandInServerFixture server) : IAsyncLifetime
         // Disabling an already disabled module saves the restored states and rebuilds the list.
         if (any != null) await TestApp.OnMain(() => Manager.DisableModuleAsync(any));
         else await TestApp.OnMain(() => Manager.RebuildActiveModules(false));
+        // The modules' own sources (tema's cold and odd/even picks) leave the shared aggregator.
+        CP_ChartAnalysis.Business.Services.RecommendationAggregator.Instance.ClearRecommendations();
     }
 
     static T Module<T>() where T : ModuleBase => Manager.AllModules.OfType<T>().Single();
