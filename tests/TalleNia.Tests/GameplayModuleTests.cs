@@ -95,7 +95,8 @@ public class GameplayModuleTests(StandInServerFixture server)
         var ranked = Enumerable.Range(1, 49).OrderByDescending(n => specials.Count(s => s == n)).ToList();
         var expected = ranked.Take(3).Concat(ranked.OrderBy(n => specials.Count(s => s == n)).Take(2)).Select(n => n.ToString("D2"));
         Assert.Equal(expected, module.LuckyNumbers.Take(5));
-        Assert.Contains(int.Parse(module.LuckyNumbers[5]), ranked.Skip(20).Take(10));
+        // the surprise pick (ranks 21–30) is dropped when it repeats a cold number
+        Assert.All(module.LuckyNumbers.Skip(5), n => Assert.Contains(int.Parse(n), ranked.Skip(20).Take(10)));
         Assert.False(module.IsShaking);
         server.AssertOnlyLoopback();
     }
