@@ -18,7 +18,7 @@ public partial class App : Application
     {
         _services = services;
         InitializeComponent();
-        IThemeService.ApplyFromPreferences();
+        try { IThemeService.ApplyFromPreferences(); } catch { }
     }
 
     /// <summary>

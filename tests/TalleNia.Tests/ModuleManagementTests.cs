@@ -1,3 +1,4 @@
+using CommunityToolkit.Mvvm.Messaging;
 using TalleNia.Modules.Core;
 using TalleNia.Modules.Implements.Gameplays;
 using TalleNia.Modules.Implements.Monitoring;
@@ -32,6 +33,7 @@ public class ModuleManagementTests
 
             var next = (ModuleManager)Activator.CreateInstance(typeof(ModuleManager), nonPublic: true);
             await next.EnsureLoadedAsync();
+            WeakReferenceMessenger.Default.UnregisterAll(next);
 
             Assert.Equal(manager.AllModules.Select(m => (m.Id, m.IsEnabled, m.Order, m.Metadata.IsPinned)),
                          next.AllModules.Select(m => (m.Id, m.IsEnabled, m.Order, m.Metadata.IsPinned)));
