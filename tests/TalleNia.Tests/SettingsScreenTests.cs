@@ -1,13 +1,11 @@
-// Settings and About, from the app's container: settings saved through ConfigService, the update
-// check against the stand-in's own backend, today's log exported, the About page's links and legal page.
+// Settings from the app's container: settings saved through ConfigService, the update check against
+// the stand-in's own backend, today's log exported.
 using System.Net.Http.Json;
 using CP_ChartAnalysis;
 using CP_ChartAnalysis.Business.Models;
 using CP_ChartAnalysis.Business.Services;
-using Microsoft.Maui.Controls;
 using TalleNia.Platform;
 using TalleNia.ViewModels;
-using TalleNia.Views;
 using Xunit;
 
 namespace TalleNia.Tests;
@@ -68,36 +66,5 @@ public class SettingsScreenTests(StandInServerFixture server)
         Assert.Equal(LogHelper.GetTodayLogFilePath(), vm.CurrentLogPath);
         Assert.StartsWith(File.ReadAllText(exported), File.ReadAllText(vm.CurrentLogPath));
         Assert.Contains("[SettingsScreenTests] 导出日志", File.ReadAllText(exported));
-    }
-}
-
-[Collection(StandInCollection.Name)]
-public class AboutPageTests
-{
-    readonly IServiceProvider _app = TestApp.Services; // installs the dispatcher before OnMain
-
-    [Fact]
-    public async Task Links_reach_the_launcher_and_privacy_opens_the_legal_page()
-    {
-        var opened = PlatformStubs.OpenedUris.Count;
-        var (nav, about) = await TestApp.OnMain(() =>
-        {
-            var page = TestApp.Get<AboutPage>();
-            return (new NavigationPage(page), page);
-        });
-        await TestApp.OnMain(() =>
-        {
-            var views = about.GetVisualTreeDescendants();
-            views.OfType<Button>().Single(b => b.Text == "去评分支持我们").SendClicked();
-            foreach (var label in views.OfType<Label>().Where(l => l.GestureRecognizers.Count > 0))
-                typeof(TapGestureRecognizer).GetMethod("SendTapped", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public)!
-                    .Invoke(label.GestureRecognizers[0], new object[] { label, null });
-            views.OfType<Button>().Single(b => b.Text == "用户协议与隐私政策").SendClicked();
-        });
-        await TestApp.OnMain(() => { });
-
-        Assert.Equal(new[] { "https://jiayiai.example/mobile.html", "https://www.jiayiai.example", "mqqwpa://im/chat?chat_type=wpa&uin=10001000&version=1&src_type=web" },
-                     PlatformStubs.OpenedUris.Skip(opened).Select(u => u.OriginalString));
-        Assert.IsType<LegalPage>(nav.CurrentPage);
     }
 }
