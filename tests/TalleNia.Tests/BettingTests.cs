@@ -48,6 +48,8 @@ public class BettingTests
         Assert.Equal(new[] { 49 }, sources["Miss-Max-1"]);
         Assert.Equal(new[] { 49, 13, 14 }, sources["Miss-Max-3"]);
         Assert.Equal(new[] { 4, 3, 2, 1, 48 }, sources["Miss-Return-5"]);
-        Assert.Equal(12, sources.Count);
+        // every strategy under its own name (other screens may have pushed sources of their own)
+        Assert.All(StrategyFactory.Instance.GenerateAllStrategies(), st => Assert.Contains(st.Name, sources.Keys));
+        Assert.Equal(12, StrategyFactory.Instance.GenerateAllStrategies().Select(st => st.Name).Distinct().Count());
     }
 }
