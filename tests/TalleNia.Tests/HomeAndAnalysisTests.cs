@@ -19,21 +19,13 @@ namespace TalleNia.Tests;
 [Collection(StandInCollection.Name)]
 public class HomeAndAnalysisTests(StandInServerFixture server)
 {
-    static async Task Until(Func<bool> done, int seconds = 90)
-    {
-        for (var end = DateTime.UtcNow.AddSeconds(seconds); !await TestApp.OnMain(done); await Task.Delay(200))
-        {
-            Assert.True(DateTime.UtcNow < end, "timed out");
-        }
-    }
-
     static string Type => GlobalDataManager.CurrentLotteryType;
 
     static async Task<PanoramaViewModel> LoadedHome()
     {
         _ = TestApp.Services;
         var vm = await TestApp.OnMain(() => TestApp.Get<PanoramaViewModel>());
-        await Until(() => !vm.IsLoading && vm.DeductionHistory.Any(d => d.IssueNumber == vm.NextPeriod));
+        await Wait.Until(() => !vm.IsLoading && vm.DeductionHistory.Any(d => d.IssueNumber == vm.NextPeriod), 90);
         return vm;
     }
 
@@ -83,12 +75,12 @@ public class HomeAndAnalysisTests(StandInServerFixture server)
             await TestApp.OnMain(() => vm.SelectedLotteryType = "港彩");
             Assert.Equal("HK", GlobalDataManager.CurrentLotteryType);
             var hk = await MobileLotteryApiClient.Instance.FetchRecentAsync("HK", 1);
-            await Until(() => !vm.IsLoading && vm.CurrentPeriod == hk[0].IssueNumber);
+            await Wait.Until(() => !vm.IsLoading && vm.CurrentPeriod == hk[0].IssueNumber, 90);
         }
         finally
         {
             await TestApp.OnMain(() => vm.SelectedLotteryType = original);
-            await Until(() => !vm.IsLoading);
+            await Wait.Until(() => !vm.IsLoading, 90);
         }
         Assert.Equal(LotteryTypeRegistry.GetIdByName(original), GlobalDataManager.CurrentLotteryType);
         server.AssertOnlyLoopback();
@@ -107,7 +99,7 @@ public class HomeAndAnalysisTests(StandInServerFixture server)
             var mark = server.Received.Count;
 
             await TestApp.OnMain(() => home.SelectRobotPromptCommand.ExecuteAsync(prompt));
-            await Until(() => chat.Messages.Count >= before + 2 && !chat.IsBusy);
+            await Wait.Until(() => chat.Messages.Count >= before + 2 && !chat.IsBusy, 90);
 
             Assert.Equal(prompt, chat.Messages[before].Text);
             Assert.True(chat.Messages[before].IsUser);
@@ -137,7 +129,7 @@ public class HomeAndAnalysisTests(StandInServerFixture server)
             var page = await HeadlessDialogs.WithAppResources(() => Routing.GetOrCreateContent(route, TestApp.Services));
             Assert.Equal(route, page.GetType().Name);
             // The page's own load ends before the next test.
-            if (page.BindingContext is BaseViewModel vm) await Until(() => !vm.IsBusy);
+            if (page.BindingContext is BaseViewModel vm) await Wait.Until(() => !vm.IsBusy, 90);
         }
         RecommendationAggregator.Instance.ClearRecommendations(); // what the tema page pushed
     }
@@ -147,7 +139,7 @@ public class HomeAndAnalysisTests(StandInServerFixture server)
     {
         _ = TestApp.Services;
         var vm = await TestApp.OnMain(() => TestApp.Get<TemaViewModel>());
-        await Until(() => vm.StatusText.StartsWith("分析完成"));
+        await Wait.Until(() => vm.StatusText.StartsWith("分析完成"), 90);
         var newest = (await MobileLotteryApiClient.Instance.FetchRecentAsync(Type, 1))[0].IssueNumber;
 
         Assert.Equal(newest, vm.CurrentPeriod);
@@ -171,7 +163,7 @@ public class HomeAndAnalysisTests(StandInServerFixture server)
         _ = TestApp.Services;
         var page = await TestApp.OnMain(() => TestApp.Get<PingxiaoPage>());
         var vm = (PingxiaoViewModel)page.BindingContext;
-        await Until(() => !vm.IsBusy && vm.Recommendation1 != null);
+        await Wait.Until(() => !vm.IsBusy && vm.Recommendation1 != null, 90);
 
         var (buttons, labels) = await TestApp.OnMain(() =>
         {
@@ -201,7 +193,7 @@ public class HomeAndAnalysisTests(StandInServerFixture server)
             if (e.PropertyName == nameof(vm.IsDeducing)) seen.Add(vm.IsDeducing ? "start" : "stop");
             if (e.PropertyName == nameof(vm.DeductionProgress) && vm.DeductionProgress >= 1) seen.Add("100%");
         };
-        await Until(() => !vm.IsBusy && vm.TargetIssue != "---");
+        await Wait.Until(() => !vm.IsBusy && vm.TargetIssue != "---", 90);
 
         var report = AIJudgmentService.Instance.GetCachedReport(Type);
         Assert.NotNull(report);

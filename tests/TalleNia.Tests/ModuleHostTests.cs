@@ -169,12 +169,6 @@ public class ModuleHostTests(StandInServerFixture server) : IAsyncLifetime
         Assert.True(next.AllModules.Single(m => m.Id == "MivaVikModule").Metadata.IsPinned);
     }
 
-    static async Task Until(Func<bool> done)
-    {
-        for (var t = DateTime.UtcNow; !await TestApp.OnMain(done); await Task.Delay(50))
-            Assert.True(DateTime.UtcNow - t < TimeSpan.FromSeconds(60), "timed out");
-    }
-
     /// <summary>The module's view, built as the host builds it, after the module got the synced draws.</summary>
     static async Task<(View View, List<LotteryIssue> Synced)> ShownAfterSyncAsync(ModuleBase module)
     {
@@ -190,7 +184,7 @@ public class ModuleHostTests(StandInServerFixture server) : IAsyncLifetime
     {
         var (view, synced) = await ShownAfterSyncAsync(Module<MivaVikModule>());
         var vm = Assert.IsType<MivaVikViewModel>(view.BindingContext);
-        await Until(() => !vm.IsBusy && vm.CurrentPeriod != "---");
+        await Wait.Until(() => !vm.IsBusy && vm.CurrentPeriod != "---", 60);
 
         Assert.Equal(synced[0].IssueNumber, vm.CurrentPeriod);
         Assert.Equal(GlobalDataManager.CalculateNextIssue(synced[0].IssueNumber, GlobalDataManager.CurrentLotteryType, true), vm.NextPeriod);
@@ -203,7 +197,7 @@ public class ModuleHostTests(StandInServerFixture server) : IAsyncLifetime
         var (view, synced) = await ShownAfterSyncAsync(Module<TemaModule>());
         var vm = Assert.IsType<TemaViewModel>(view.BindingContext);
         AggregatedRecommendation Cold() => vm.Recommendations.FirstOrDefault(r => r.SourceModule == "❄️ 冷门遗漏防线");
-        await Until(() => Cold() != null);
+        await Wait.Until(() => Cold() != null, 60);
 
         var cold = Enumerable.Range(1, 49).OrderBy(n => synced.Count(i => int.Parse(i.Ball7) == n)).Take(5);
         Assert.Equal(cold, await TestApp.OnMain(() => Cold().RecommendedNumbers));
@@ -214,7 +208,7 @@ public class ModuleHostTests(StandInServerFixture server) : IAsyncLifetime
     {
         var (view, _) = await ShownAfterSyncAsync(Module<StrategicRadarModule>());
         var vm = Assert.IsType<StrategicRadarViewModel>(view.BindingContext);
-        await Until(() => !vm.IsBusy && vm.Series.Length > 0);
+        await Wait.Until(() => !vm.IsBusy && vm.Series.Length > 0, 60);
 
         var scores = CP_ChartAnalysis.Business.Services.ZodiacThinkTankScorer.ComputeFromMainData(10, 50).ToDictionary(r => r.Zodiac, r => r.TotalScore);
         var values = ((LiveChartsCore.SkiaSharpView.PolarLineSeries<double>)vm.Series[0]).Values!;
