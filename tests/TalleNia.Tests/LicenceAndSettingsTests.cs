@@ -27,7 +27,7 @@ public class LicenceAndSettingsTests(StandInServerFixture server)
     static ConfigService LoadConfigAgain() => (ConfigService)Activator.CreateInstance(typeof(ConfigService), nonPublic: true)!;
 
     [Fact]
-    public async Task A_stored_token_refused_on_recheck_leaves_the_user_not_VIP()
+    public async Task A_stored_token_refused_on_recheck_leaves_the_user_not_VIP_and_unverified()
     {
         var vm = TestApp.Get<RegistrationViewModel>();
         var savedUser = GlobalDataManager.CurrentUser;
@@ -41,10 +41,13 @@ public class LicenceAndSettingsTests(StandInServerFixture server)
             int mark = server.Received.Count;
             Assert.False(await vm.VerifyLicenseAsync());
 
-            Assert.Equal(new[] { "/api/license/activate" }, server.ReceivedSince(mark));
+            // other screens may still be loading draws in the background
+            Assert.Equal(new[] { "/api/license/activate" }, server.ReceivedSince(mark).Where(p => p.StartsWith("/api/license")));
             Assert.False(GlobalDataManager.CurrentUser.IsVip);
             Assert.True(refreshed >= 2); // once when the cached expiry made the user VIP, once when the server refused
             Assert.False(vm.IsRegistered);
+            Assert.StartsWith("未验证", vm.MachineCodeStatus);
+            Assert.Equal(Microsoft.Maui.Graphics.Color.FromArgb("#F87171"), vm.MachineCodeStatusColor);
             Assert.Equal("注册码无效或已失效，授权服务器不接受此激活。", vm.StatusMessage);
             Assert.Null(await SecureStorage.GetAsync("LicenseToken"));
             Assert.Null(await SecureStorage.GetAsync("LicenseExpiry"));

@@ -367,8 +367,12 @@ namespace TalleNia.ViewModels
                         SecureStorage.Remove("LicenseExpiry");
                         SecureStorage.Remove("IsPermanent");
                         IsRegistered = false;
-                        GlobalDataManager.CurrentUser?.IsVip = false;
+                        if (GlobalDataManager.CurrentUser != null)
+                            GlobalDataManager.CurrentUser.IsVip = false;
                         GlobalDataManager.NotifyDataRefreshed();
+                        var suffix = MachineCode?.Length >= 4 ? " (" + MachineCode.Substring(MachineCode.Length - 4).ToUpper() + ")" : "";
+                        MachineCodeStatus = "未验证" + suffix;
+                        MachineCodeStatusColor = Color.FromArgb("#F87171");
                         StatusMessage = result?.Message ?? "授权已失效";
                         return false;
                     }
@@ -399,7 +403,8 @@ namespace TalleNia.ViewModels
                     SecureStorage.Remove("LicenseExpiry");
                     SecureStorage.Remove("IsPermanent");
                     IsRegistered = false;
-                    GlobalDataManager.CurrentUser?.IsVip = false;
+                    if (GlobalDataManager.CurrentUser != null)
+                        GlobalDataManager.CurrentUser.IsVip = false;
                     GlobalDataManager.NotifyDataRefreshed();
                     var suffix2 = MachineCode?.Length >= 4 ? " (" + MachineCode.Substring(MachineCode.Length - 4).ToUpper() + ")" : "";
                     MachineCodeStatus = "未验证" + suffix2;
