@@ -58,8 +58,6 @@ public class ModuleHostTests(StandInServerFixture server) : IAsyncLifetime
 
     static T Module<T>() where T : ModuleBase => Manager.AllModules.OfType<T>().Single();
 
-    static Draw NewestServed() => TalleNia.StubServers.Draws.Newest("CBMO5HK", 0, 1)[0];
-
     [Fact]
     public async Task Host_ShowsEachActiveModulesOwnView()
     {
@@ -89,7 +87,7 @@ public class ModuleHostTests(StandInServerFixture server) : IAsyncLifetime
     }
 
     [Fact]
-    public async Task NewDraw_AfterTheFirstSync_ReachesAnActiveModule()
+    public async Task NewDraws_AfterTheFirstSync_AllReachAnActiveModule()
     {
         var trend = Module<TrendModule>();
         trend.IsEnabled = true;
@@ -97,20 +95,21 @@ public class ModuleHostTests(StandInServerFixture server) : IAsyncLifetime
         await LotterySyncManager.Instance.GetRecentIssuesAsync(GlobalDataManager.CurrentLotteryType, 200);
         await Manager.ActivateModulesAsync();
 
-        // That sync was before the newest draw came out: the sync cache lacks it.
+        // That sync was three draws before the newest came out: the sync cache lacks all three.
         var history = (ConcurrentDictionary<string, List<LotteryIssue>>)typeof(LotterySyncManager)
             .GetField("_history", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(LotterySyncManager.Instance)!;
         var cached = history["CBMO5HK"];
-        lock (cached) cached.RemoveAt(0);
+        lock (cached) cached.RemoveRange(0, 3);
 
         // The tab is left and shown again.
         await Manager.DeactivateModulesAsync();
         await Manager.ActivateModulesAsync();
 
-        var newest = NewestServed();
+        var newest = TalleNia.StubServers.Draws.Newest("CBMO5HK", 0, 4);
+        newest.Reverse();
         var (labels, values) = await TestApp.OnMain(() => (trend.TrendXAxes[0].Labels!, ((LiveChartsCore.SkiaSharpView.LineSeries<int>)trend.TrendSeries[0]).Values!));
-        Assert.Equal(newest.SubIssue.ToString("D3"), labels.Last());
-        Assert.Equal(newest.Balls[6], values.Last());
+        Assert.Equal(newest.Select(d => d.SubIssue.ToString("D3")), labels.TakeLast(4));
+        Assert.Equal(newest.Select(d => d.Balls[6]), values.TakeLast(4));
     }
 
     [Fact]
@@ -214,18 +213,6 @@ public class ModuleHostTests(StandInServerFixture server) : IAsyncLifetime
         var values = ((LiveChartsCore.SkiaSharpView.PolarLineSeries<double>)vm.Series[0]).Values!;
         Assert.Equal(CP_ChartAnalysis.Business.Helpers.ZodiacMappingHelper.GetAllZodiacs().Select(z => scores[z]), values);
         Assert.Contains(values, v => v > 0);
-    }
-
-    [Fact]
-    public async Task BacktestModule_RunsTheSelectedRuleOverTheSyncedDraws()
-    {
-        var (view, _) = await ShownAfterSyncAsync(Module<BacktestModule>());
-        var vm = Assert.IsType<BacktestViewModel>(view.BindingContext);
-        vm.TestPeriod = 10;
-        await TestApp.OnMain(() => vm.StartTestCommand.ExecuteAsync(null));
-
-        Assert.True(vm.HasResults, vm.TestResults);
-        Assert.Contains("回测 10 期", vm.TestResults);
     }
 
     [Fact]

@@ -42,13 +42,22 @@ namespace TalleNia.Services
 
         /// <summary>
         /// 拉取该彩种最新一期；是新期号时并入缓存、写入全局数据（当前彩种）并广播。
+        /// 与缓存最新一期不相接（其间错过了几期）时并入近期开奖，而不只一期。
         /// </summary>
         public async Task<LotteryIssue?> SyncLatestAsync(string typeId)
         {
             var latest = await MobileLotteryApiClient.Instance.FetchLatestAsync(typeId).ConfigureAwait(false);
             if (latest == null) return null;
 
-            await MergeAndPublishAsync(typeId, new List<LotteryIssue> { latest }).ConfigureAwait(false);
+            var incoming = new List<LotteryIssue> { latest };
+            var cached = Snapshot(MobileLotteryApiClient.GetCbid(typeId));
+            if (cached.Count > 0 && latest.IssueNumber != cached[0].IssueNumber
+                && latest.IssueNumber != GlobalDataManager.CalculateNextIssue(cached[0].IssueNumber, typeId, true))
+            {
+                incoming.AddRange(await MobileLotteryApiClient.Instance.FetchRecentAsync(typeId, GlobalFeedDepth).ConfigureAwait(false));
+            }
+
+            await MergeAndPublishAsync(typeId, incoming).ConfigureAwait(false);
             return latest;
         }
 
