@@ -2,6 +2,7 @@ using CP_ChartAnalysis.Data;
 using CP_ChartAnalysis.Data.Services;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 using Microsoft.Maui.Graphics;
+using TalleNia.Modules.Core;
 using TalleNia.Modules.Implements.History;
 using TalleNia.ViewModels;
 using Served = TalleNia.StubServers.Draws;
@@ -9,21 +10,27 @@ using Xunit;
 
 namespace TalleNia.Tests;
 
-/// <summary>The history board module: the current lottery's draws as rows with wave colour and 家/野; highlight and copy.</summary>
+/// <summary>
+/// The history board module: the current lottery's draws as rows with wave colour and 家/野; highlight and copy;
+/// its own draws again when the 模块 tab is shown after another lottery was chosen and this one again.
+/// </summary>
 [Collection(StandInCollection.Name)]
 public class HistoryBoardTests(StandInServerFixture server)
 {
     static readonly string[] Domestic = { "牛", "马", "羊", "鸡", "狗", "猪" };
 
     [Fact]
-    public async Task Rows_show_the_draws_colours_and_jiaye_and_a_ball_can_be_highlighted_and_a_row_copied()
+    public async Task Rows_show_the_draws_colours_and_jiaye_a_ball_can_be_highlighted_a_row_copied_and_switching_back_shows_them_again()
     {
         _ = TestApp.Services;
-        var vm = await TestApp.OnMain(() => (HistoryStandViewModel)((Microsoft.Maui.Controls.View)new HistoryStandModule().GetView()).BindingContext);
+        var module = ModuleManager.Instance.AllModules.OfType<HistoryStandModule>().Single();
+        var (enabled, type) = (module.IsEnabled, GlobalDataManager.CurrentLotteryType);
+        module.IsEnabled = true;
+        var vm = await TestApp.OnMain(() => (HistoryStandViewModel)((Microsoft.Maui.Controls.View)module.GetView()).BindingContext);
         try
         {
-            await Wait.Until(() => vm.FullHistoryRows.Count == 100 && vm.HistoryRows.Count == 10);
-            var cbid = MobileLotteryApiClient.GetCbid(GlobalDataManager.CurrentLotteryType);
+            await Wait.Until(() => !vm.IsBusy && vm.FullHistoryRows.Count == 100 && vm.HistoryRows.Count == 10);
+            var cbid = MobileLotteryApiClient.GetCbid(type);
             var served = Served.Newest(cbid, 0, 1000).ToDictionary(d => $"{cbid}-{d.DisplayIssue[..^3]}-{d.DisplayIssue[^3..]}");
             var rows = vm.FullHistoryRows.ToList();
             Assert.Equal(rows.Take(10), vm.HistoryRows);
@@ -52,8 +59,27 @@ public class HistoryBoardTests(StandInServerFixture server)
             await vm.CopyRowCommand.ExecuteAsync(rows[0]);
             var d0 = served[rows[0].IssueNumber].Balls.Select(b => b.ToString("D2")).ToList();
             Assert.Equal($"{rows[0].IssueNumber}: {string.Join(" ", d0.Take(6))} + {d0[6]}", await Clipboard.Default.GetTextAsync());
+
+            // The board shows 港彩 while it is chosen on the home; this lottery is chosen again and the 模块 tab shown.
+            var home = await TestApp.OnMain(() => TestApp.Get<PanoramaViewModel>());
+            await Wait.Until(() => !home.IsLoading, 90);
+            await TestApp.OnMain(() => home.SelectedLotteryType = "港彩");
+            var hk = (await MobileLotteryApiClient.Instance.FetchRecentAsync("HK", 1))[0].IssueNumber;
+            await Wait.Until(() => !home.IsLoading && home.CurrentPeriod == hk, 90);
+            await vm.LoadAsync();
+            Assert.DoesNotContain(vm.FullHistoryRows, r => r.IssueNumber.StartsWith(cbid));
+            await TestApp.OnMain(() => home.SelectedLotteryType = LotteryTypeRegistry.GetNameById(type));
+            await Wait.Until(() => !home.IsLoading, 90);
+            await ModuleManager.Instance.DeactivateModulesAsync();
+            await TestApp.OnMain(() => ModuleManager.Instance.ActivateModulesAsync()); // as ModuleHostPage.OnAppearing
+            await Wait.Until(() => vm.FullHistoryRows.Count == 100 && vm.FullHistoryRows.All(r => r.IssueNumber.StartsWith(cbid + "-")));
         }
-        finally { vm.Dispose(); }
+        finally
+        {
+            await ModuleManager.Instance.DeactivateModulesAsync();
+            GlobalDataManager.SetLotteryTypeQuiet(type);
+            module.IsEnabled = enabled;
+        }
         server.AssertOnlyLoopback();
     }
 

@@ -140,13 +140,17 @@ public class HomeAndAnalysisTests(StandInServerFixture server)
         _ = TestApp.Services;
         var vm = await TestApp.OnMain(() => TestApp.Get<TemaViewModel>());
         await Wait.Until(() => vm.StatusText.StartsWith("分析完成"), 90);
-        var newest = (await MobileLotteryApiClient.Instance.FetchRecentAsync(Type, 1))[0].IssueNumber;
+        var drawn = await MobileLotteryApiClient.Instance.FetchRecentAsync(Type, 50);
+        var newest = drawn[0].IssueNumber;
 
         Assert.Equal(newest, vm.CurrentPeriod);
         Assert.Equal(GlobalDataManager.CalculateNextIssue(newest, Type, true), vm.NextPeriod);
         Assert.Contains(vm.Recommendations, r => r.SourceModule == "❄️ 冷门遗漏防线");
         Assert.All(vm.Recommendations, r => Assert.Equal(vm.NextPeriod, r.Issue));
-        Assert.NotEmpty(vm.TopNumbers);
+        // 热门特码: the most drawn specials of the 50 draws, with their counts
+        var specials = drawn.Select(i => int.Parse(i.Ball7)).ToList();
+        Assert.Equal(specials.GroupBy(n => n).Select(g => g.Count()).OrderByDescending(c => c).Take(12), vm.TopNumbers.Select(n => n.Count));
+        Assert.All(vm.TopNumbers, n => Assert.Equal(specials.Count(s => s == n.Number), n.Count));
         // Ranks of one zodiac make one entry.
         Assert.Equal(vm.Recommendations.Count, vm.Recommendations.Select(r => r.SourceModule + string.Join(",", r.RecommendedNumbers)).Distinct().Count());
 

@@ -50,6 +50,8 @@ namespace TalleNia.ViewModels
         private CancellationTokenSource _analysisCts = new CancellationTokenSource();
         private string _lastAnalyzedIssue = string.Empty;
         private DateTime _lastAnalysisAttemptUtc = DateTime.MinValue;
+        /// <summary>热门特码：近期开出次数最多的特码，分析完成时显示</summary>
+        private List<NumberStatistics> _hotNumbers = new();
 
         public TemaViewModel()
         {
@@ -80,6 +82,7 @@ namespace TalleNia.ViewModels
             {
                 StatusText = "正在同步特码脉冲数据...";
                 var type = GlobalDataManager.CurrentLotteryType ?? "Valrelia5Min";
+                LotteryTypeName = MobileLotteryApiClient.DisplayNames.TryGetValue(type, out var name) ? name ?? type : type;
 
                 await ProcessIssuesInternalAsync(issues, type);
                 // Not awaited; the page refresh does not wait for the elite analysis.
@@ -208,10 +211,7 @@ namespace TalleNia.ViewModels
                 .Select(g => new NumberStatistics { Number = int.Parse(g.Key), Count = g.Count() })
                 .Take(12).ToList();
 
-            var stats = RecommendationAggregator.Instance.GetCurrentStatistics();
-            // The top list is written into the aggregator's statistics before UpdateStatistics is
-            // called.
-            stats.TopRecommendations = topNums;
+            _hotNumbers = topNums;
             RecommendationAggregator.Instance.UpdateStatistics();
         }
 
@@ -352,9 +352,9 @@ namespace TalleNia.ViewModels
                     }
 
                     TopNumbers.Clear();
-                    if (stats.TopRecommendations != null)
+                    if (_hotNumbers != null)
                     {
-                        foreach (var n in stats.TopRecommendations.Take(12))
+                        foreach (var n in _hotNumbers.Take(12))
                         {
                             TopNumbers.Add(n);
                         }

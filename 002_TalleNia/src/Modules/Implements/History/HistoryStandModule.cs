@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using CP_ChartAnalysis.Data.Models;
 using TalleNia.Modules.Core;
 using TalleNia.ViewModels;
 using Microsoft.Maui.Controls;
@@ -42,4 +45,7 @@ public class HistoryStandModule : ModuleBase
         
         return _view;
     }
+
+    public override Task OnDataUpdatedAsync(List<LotteryIssue> issues)
+        => _viewModel?.LoadAsync() ?? Task.CompletedTask;
 }

@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
+using CP_ChartAnalysis.Data.Models;
 using CP_ChartAnalysis.Models;
 using TalleNia.AppMessages;
 using TalleNia.Modules.Core;
@@ -8,6 +9,7 @@ using TalleNia.Modules.Implements.Monitoring.Views;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Layouts;
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 
 namespace TalleNia.Modules.Implements.Monitoring;
@@ -46,6 +48,12 @@ public partial class MonitorModule : ModuleBase
         // generated setter notifies the bound view.
         WeakReferenceMessenger.Default.Register<MonitorReportChangedMessage>(this, (r, m) => MonitorReport = m.Value);
         return base.InitializeAsync();
+    }
+
+    public override Task OnDataUpdatedAsync(List<LotteryIssue> issues)
+    {
+        RefreshData();
+        return Task.CompletedTask;
     }
 
     /// <summary>
