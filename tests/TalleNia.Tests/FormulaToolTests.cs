@@ -21,23 +21,24 @@ public class FormulaToolTests
             Draws.Issue(series, t, regular.Append(t % 2 == 0 ? horse[t / 2 % horse.Count] : rat[t / 2 % rat.Count]).ToArray())));
         await XyCalculator.Instance.InitDataAsync();
         var path = Path.Combine(TestEnvironment.Root, $"公式{series}.txt");
-        File.WriteAllLines(path, new[] { "[L生肖类]特肖+06", "[L生肖类]特肖+03" }, Encoding.GetEncoding("GB2312"));
+        // 特码+30 foretells them too, though its sum passes 49 for the newest special (43).
+        File.WriteAllLines(path, new[] { "[L生肖类]特肖+06", "[L生肖类]特肖+03", "[L肖位类]特码+30" }, Encoding.GetEncoding("GB2312"));
         return path;
     }
 
     [Theory]
-    [InlineData("", 1)]
-    [InlineData("历史连对=20 且 准确率=100", 1)]
+    [InlineData("", 2)]
+    [InlineData("历史连对=20 且 准确率=100", 2)]
     [InlineData("总错>0", 0)]
     public async Task Selection_ChoosesTheFormulaThatHitsEveryDrawnIssue_AndAppliesTheFilters(string filter, int chosen)
     {
         var path = await LoadAndWriteFormulasAsync("2026122" + chosen + filter.Length);
 
-        var report = XyCalculator.Instance.MakeXy2GongshiZuheTiaoxuan(new StepOfFangan(), new XiaZhu(), path, mode: 2, targetType: 6, customFilterA: filter);
+        var report = XyCalculator.Instance.MakeXy2GongshiZuheTiaoxuan(new StepOfFangan(), new XiaZhu(), path, mode: 2, targetType: 6, leftMax: 30, customFilterA: filter);
 
-        Assert.Contains($"(公式2条,挑选了{chosen}条)", report);
-        if (chosen == 1)
-            Assert.Contains("〖1次〗:马,(1码)", report);   // from the newest drawn issue (鼠), six on
+        Assert.Contains($"(公式3条,挑选了{chosen}条)", report);
+        if (chosen == 2)
+            Assert.Contains("〖2次〗:马,(1码)", report);   // from the newest drawn issue (鼠), six on
     }
 
     [Fact]

@@ -508,7 +508,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                     listCandidate.Add(gongshit);
                     // The zodiac is taken from the last row in range (posScroll - 1), as a
                     // prediction for the issue after it.
-                    int nZodiac = XyAttributeCalculator.GetZodiacOfNumber(CalculateFormulaValue(posScroll - 1, gongshit, targetType));
+                    int nZodiac = XyAttributeCalculator.GetSmartZodiacId(CalculateFormulaValue(gongshit, posScroll - 1, targetType));
                     listTakeZodiac.Add(nZodiac);
                 }
                 else
@@ -872,8 +872,10 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                  // Last row of the window: update Cur stats; the running streak counts towards the maxima too
                  if (uiRowidTarget + 1 >= nPosScroll)
                  {
-                     if (lastRight > 0) data.m_sMaxLianRight = Math.Max(data.m_sMaxLianRight, data.m_sCurLianRight = (short)lianCount);
-                     else data.m_sMaxLianError = Math.Max(data.m_sMaxLianError, data.m_sCurLianError = (short)lianCount);
+                     if (lastRight > 0) data.m_sCurLianRight = (short)lianCount;
+                     else data.m_sCurLianError = (short)lianCount;
+                     if (data.m_sCurLianRight > data.m_sMaxLianRight) data.m_sMaxLianRight = data.m_sCurLianRight;
+                     if (data.m_sCurLianError > data.m_sMaxLianError) data.m_sMaxLianError = data.m_sCurLianError;
                      
                      data.m_sPercentRight = (short)(data.m_sTotalRight * 100 / nTotalTerm);
                  }
