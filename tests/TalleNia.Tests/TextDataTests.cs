@@ -34,8 +34,11 @@ public class TextDataTests
     }
 
     [Fact]
-    public async Task Migration_ReadsItsDocumentedLines_OncePerIssue()
+    public async Task DocumentedLines_AreRead_AndMigratedOncePerIssue()
     {
+        var parsed = DataFormattingService.Instance.ParseLineToIssue("2025-11-27,25036,01,02,03,04,05,47,T12", "A");
+        Assert.Equal(("47", "12", "12"), (parsed.Ball6, parsed.Ball7, parsed.SpecialCode));
+
         var path = Path.Combine(TestEnvironment.Root, "kaijiang.txt");
         File.WriteAllLines(path, new[]
         {

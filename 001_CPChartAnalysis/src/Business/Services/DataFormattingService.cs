@@ -198,9 +198,9 @@ namespace CP_ChartAnalysis.Business.Services
                     issue.Ball4 = numberParts[3].Trim();
                     issue.Ball5 = numberParts[4].Trim();
                     issue.Ball6 = numberParts[5].Trim();
-                    issue.Ball7 = numberParts[6].Trim();
-                    // The special code is the same token as Ball7, including any T prefix.
-                    issue.SpecialCode = numberParts[6].Trim();
+                    issue.Ball7 = numberParts[6].Replace("T", "").Trim();
+                    // The special code is the same token as Ball7, without its T prefix.
+                    issue.SpecialCode = numberParts[6].Replace("T", "").Trim();
                 }
 
                 // 解析日期时间
