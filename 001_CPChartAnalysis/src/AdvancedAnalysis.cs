@@ -14,8 +14,7 @@ namespace CP_ChartAnalysis
         // 分析常量
         private const int DEFAULT_WINDOW = 500; // 更加深入的统计基准（观察周期）
         /// <summary>
-        /// This value also acts as the number of zodiac signs in GetNumberToZodiacMapping and as
-        /// the default average gap, so changing it changes those as well.
+        /// This value also acts as the default average gap, so changing it changes that as well.
         /// </summary>
         private const int SHORT_WINDOW = 12;    // 回归检测窗口
         /// <summary>
@@ -606,13 +605,12 @@ namespace CP_ChartAnalysis
         private Dictionary<int, string> GetNumberToZodiacMapping()
         {
             Dictionary<int, string> mapping = new Dictionary<int, string>();
-            string[] zodiacs = { "鼠", "牛", "虎", "兔", "龙", "蛇", "马", "羊", "猴", "鸡", "狗", "猪" };
+            // The year's table: 01 takes the year's zodiac, as the rest of the library maps numbers.
+            var zodiacs = CP_ChartAnalysis.Business.Helpers.ZodiacMappingHelper.GetNumberToZodiacMapping();
 
             for (int i = 1; i <= 49; i++)
             {
-                // Numbers cycle through the 12 signs starting from 鼠: 1, 13, 25, 37 and 49 all map
-                // to 鼠, so 鼠 covers five numbers and every other sign covers four.
-                mapping[i] = zodiacs[(i - 1) % SHORT_WINDOW];
+                mapping[i] = zodiacs[i.ToString("D2")];
             }
             return mapping;
         }

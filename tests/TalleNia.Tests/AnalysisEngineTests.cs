@@ -8,7 +8,7 @@ namespace TalleNia.Tests;
 public class AnalysisEngineTests
 {
     [Fact]
-    public async Task AdvancedAnalysis_CountsTheNewestDrawsOfTheTable()
+    public async Task AdvancedAnalysis_CountsTheNewestDrawsOfTheTable_WithThisYearsZodiacs()
     {
         // 50 draws: the older 20 hold 41..47, the newest 30 hold 1..7.
         await Draws.SyncAsync(Enumerable.Range(0, 50).Select(t => Draws.Issue("20261250", t,
@@ -20,6 +20,8 @@ public class AnalysisEngineTests
         RecommendationAggregator.Instance.ClearRecommendations();
 
         Assert.Equal(Enumerable.Range(1, 7).ToDictionary(n => n, _ => 30), results["号码频率统计"]);
+        // the newest 30 specials are 07: this year's zodiac of 07 counts them
+        Assert.Equal(30, ((Dictionary<string, int>)results["生肖频率统计"])[Draws.Zodiacs.Single(z => Draws.NumbersOf(z).Contains(7))]);
         Assert.Equal(30, analysis.AnalyzeConsecutiveNumbers(30)["连号出现次数"]);
     }
 
