@@ -43,7 +43,6 @@ namespace TalleNia.ViewModels
     public partial class PanoramaViewModel : ObservableObject, IDisposable
     {
         private const int DrawCount = 50;
-        private const string AddPromptEntry = "➕ 添加词条";
 
         public PanoramaViewModel()
         {
@@ -213,7 +212,7 @@ namespace TalleNia.ViewModels
             RobotPrompts = new ObservableCollection<string>(LoadRecentRobotPrompts()
                 .Concat(BuildSmartRobotPrompts())
                 .Distinct(StringComparer.Ordinal)
-                .Append(AddPromptEntry));
+                .Append("➕ 添加词条"));
         }
 
         /// <summary>
@@ -228,7 +227,7 @@ namespace TalleNia.ViewModels
                 return;
             }
 
-            if (prompt == AddPromptEntry)
+            if (prompt == "➕ 添加词条")
             {
                 WeakReferenceMessenger.Default.Send(new OpenChatPromptsMessage());
             }

@@ -142,7 +142,8 @@ namespace TalleNia.ViewModels
             cfg.AutoDrawMagnifierScalePercent = AutoDrawMagnifierScalePercent;
             cfg.AutoDrawMagnifierDurationSeconds = AutoDrawMagnifierDurationSeconds;
             cfg.IsAiHostingEnabled = EnableAiHosting;
-            ServiceHelper.GetService<MonitorService>()?.HostingConfig.IsAi托管Enabled = EnableAiHosting;
+            var monitor = ServiceHelper.GetService<MonitorService>();
+            if (monitor != null) monitor.HostingConfig.IsAi托管Enabled = EnableAiHosting;
             cfg.ZodiacThreshold = CustomZodiacThreshold;
             cfg.NumberThreshold = CustomNumberThreshold;
             cfg.AiSensitivity = (float)AiSensitivity;

@@ -146,7 +146,6 @@ namespace TalleNia.Views
             fireworksOptions.Children.Add(fireworksLaunchCountSlider);
             fireworksOptions.Children.Add(fireworksLaunchCountLabel);
 
-
             // Controls are stacked top to bottom in the order they are added, so each slider sits
             // directly above the label that echoes its value.
             var layout = new VerticalStackLayout();

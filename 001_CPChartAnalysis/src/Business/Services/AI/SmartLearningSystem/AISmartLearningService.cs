@@ -235,10 +235,12 @@ namespace CP_ChartAnalysis.Business.Services.AI.SmartLearningSystem
                     _learningData.CurrentSession = CreateNewSession();
                 }
 
-                // 评估每个预测的命中情况；尚未开奖的预测留给 EvaluatePendingAsync 评估，此处不计为未命中
-                bool pending = actualSpecialCode == null && string.IsNullOrEmpty(actualZodiac);
-                foreach (var pred in pending ? new List<SourcePrediction>() : predictions)
+                // 评估每个预测的命中情况
+                foreach (var pred in predictions)
                 {
+                    // 尚未开奖的预测留给 EvaluatePendingAsync 评估，此处不计为未命中
+                    if (actualSpecialCode == null && string.IsNullOrEmpty(actualZodiac)) break;
+
                     bool isHit = false;
                     string hitTypeStr = "未命中";
 
