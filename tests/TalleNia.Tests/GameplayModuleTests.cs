@@ -84,37 +84,23 @@ public class GameplayModuleTests(StandInServerFixture server)
     }
 
     [Fact]
-    public async Task Shake_gives_the_hottest_and_coldest_specials_of_the_last_50_draws_and_one_more()
+    public async Task Shake_gives_the_three_hottest_and_two_coldest_specials_of_the_last_50_drawn_issues_and_one_more()
     {
-        var loaded = await TestApp.LoadDrawsAsync(100);
-        XyCalculator.Instance.InvalidateLoadCache(); // read the table just loaded, not one from another test's last 30 s
+        _ = TestApp.Services;
+        // The sync cache holds 50 draws already, so the shake reads the table made below.
+        await LotterySyncManager.Instance.GetRecentIssuesAsync(GlobalDataManager.CurrentLotteryType, 50);
+        // 50 draws, oldest first: the special 01 four times (in the two oldest), 02 and 03 three times, 04..43 once
+        int[] specials = [1, 1, 1, 1, 2, 2, 2, 3, 3, 3, .. Enumerable.Range(4, 40)];
+        await Draws.SyncAsync(specials.Select((special, t) =>
+            Draws.Issue("20261130", t, Enumerable.Range(1, 49).Where(n => n != special).Take(6).Append(special).ToArray())));
+        XyCalculator.Instance.InvalidateLoadCache();
         var module = Module<ShakeModule>();
         await TestApp.OnMain(() => module.GenerateNumbersCommand.ExecuteAsync(null));
 
-        var specials = StandInDraws.Of(GlobalDataManager.CurrentLotteryType, loaded.Take(50)).Select(d => d.Balls[6]).ToList();
-        var ranked = Enumerable.Range(1, 49).OrderByDescending(n => specials.Count(s => s == n)).ToList();
-        var expected = ranked.Take(3).Concat(ranked.OrderBy(n => specials.Count(s => s == n)).Take(2)).Select(n => n.ToString("D2"));
-        Assert.Equal(expected, module.LuckyNumbers.Take(5));
-        // the surprise pick (ranks 21–30) is dropped when it repeats a cold number
-        Assert.All(module.LuckyNumbers.Skip(5), n => Assert.Contains(int.Parse(n), ranked.Skip(20).Take(10)));
+        // 44 and 45 are the lowest of the never drawn; the surprise pick is one of ranks 21–30 (21..30)
+        Assert.Equal(["01", "02", "03", "44", "45"], module.LuckyNumbers.Take(5));
+        Assert.All(module.LuckyNumbers.Skip(5), n => Assert.InRange(int.Parse(n), 21, 30));
         Assert.False(module.IsShaking);
         server.AssertOnlyLoopback();
-    }
-
-    [Fact]
-    public async Task Shakes_hot_count_reads_the_last_50_drawn_issues_not_the_two_undrawn_ones()
-    {
-        // 50 draws: the special 01 in the two oldest, then 02..49 once each
-        await Draws.SyncAsync(Enumerable.Range(0, 50).Select(t =>
-        {
-            int special = Math.Max(1, t);
-            return Draws.Issue("20261130", t, Enumerable.Range(1, 49).Where(n => n != special).Take(6).Append(special).ToArray());
-        }));
-        XyCalculator.Instance.InvalidateLoadCache();
-        await XyCalculator.Instance.InitDataAsync();
-
-        var report = XyCalculator.Instance.MakeXy1XinyunQy(default, new CP_ChartAnalysis.GarravanDialog.Models.StepOfFangan(), 0);
-
-        Assert.Contains("近50期热码(前5): 01(2次) 02(1次) 03(1次)", report);
     }
 }

@@ -96,20 +96,6 @@ public class LearningTests(StandInServerFixture server)
         server.AssertOnlyLoopback();
     }
 
-    [Fact]
-    public void The_accuracy_tracker_scores_a_prediction_when_its_draw_is_verified()
-    {
-        var tracker = AccuracyTracker.Instance;
-        tracker.RecordPrediction("准确率测试", "CBMO5HK-20991203-001", new List<int> { 3, 9, 17, 30 });
-        int pending = tracker.GetGlobalStats().PendingRecords;
-
-        tracker.VerifyPrediction("CBMO5HK-20991203-001", new List<int> { 1, 3, 5, 9, 11, 13, 15 });
-
-        Assert.Equal(0.5, tracker.GetModelAccuracy("准确率测试"));
-        Assert.Equal(new List<double> { 0.5 }, tracker.GetAccuracyTrend("准确率测试"));
-        Assert.Equal(pending - 1, tracker.GetGlobalStats().PendingRecords);
-    }
-
     /// <summary>
     /// Runs <paramref name="body"/> on LLMSelfLearningService's store of a lottery type of its own,
     /// then switches back; each switch (and the first use) reloads the store in the background.
@@ -132,23 +118,7 @@ public class LearningTests(StandInServerFixture server)
     }
 
     [Fact]
-    public Task LLM_self_learning_counts_the_sources_whose_numbers_hold_the_special_number() =>
-        InOwnStoreAsync("学习测试彩种", async svc =>
-        {
-            await svc.RecordSourcePredictionAsync("2099120401", "s1", "甲", new List<int> { 7, 12, 30 }, 0.8);
-            await svc.RecordSourcePredictionAsync("2099120401", "s2", "乙", new List<int> { 1, 2 }, 0.6);
-            await svc.EvaluateAndUpdateAsync("2099120401", new List<int> { 5, 8, 19, 23, 33, 41, 12 }, 12, "马");
-
-            var it = Assert.Single(Assert.Single(svc.GetRecentLearningSessions()).Iterations);
-            Assert.Equal(1, it.HitCount);
-            var p = it.Predictions.ToDictionary(x => x.SourceName);
-            Assert.Equal(("7,12,30", true, 0.8), (string.Join(",", p["甲"].RecommendedNumbers), p["甲"].IsHit, p["甲"].Confidence));
-            Assert.Equal(("1,2", false), (string.Join(",", p["乙"].RecommendedNumbers), p["乙"].IsHit));
-            Assert.Equal((2, 1), (svc.GetStatistics().TotalPredictions, svc.GetStatistics().TotalHits));
-        });
-
-    [Fact]
-    public Task The_optimizer_rates_the_sources_by_the_hits_self_learning_counted() =>
+    public Task LLM_self_learning_counts_the_sources_whose_numbers_hold_the_special_number_and_the_optimizer_rates_them_by_it() =>
         InOwnStoreAsync("优化测试彩种", async svc =>
         {
             // Ten draws: special 12 in the first eight (甲 hits), 40 in the ninth, 1 in the tenth (乙 hits).
@@ -160,6 +130,12 @@ public class LearningTests(StandInServerFixture server)
                 int special = i < 8 ? 12 : i == 8 ? 40 : 1;
                 await svc.EvaluateAndUpdateAsync(issue, new List<int> { 3, 5, 7, 9, 11, 13, special }, special);
             }
+            var first = svc.GetRecentLearningSessions().SelectMany(x => x.Iterations).Single(it => it.IssueNumber == "2099120600");
+            Assert.Equal(1, first.HitCount);
+            var p = first.Predictions.ToDictionary(x => x.SourceName);
+            Assert.Equal(("12,30", true, 0.8), (string.Join(",", p["甲"].RecommendedNumbers), p["甲"].IsHit, p["甲"].Confidence));
+            Assert.Equal(("1,2", false), (string.Join(",", p["乙"].RecommendedNumbers), p["乙"].IsHit));
+            Assert.Equal((20, 9), (svc.GetStatistics().TotalPredictions, svc.GetStatistics().TotalHits));
             var optimizer = LLMModelOptimizerService.Instance;
 
             var recs = optimizer.GetSourceRecommendations().ToDictionary(r => r.SourceName);
@@ -175,14 +151,18 @@ public class LearningTests(StandInServerFixture server)
         });
 
     [Fact]
-    public void Tracked_accuracies_reweight_the_prediction_sources()
+    public void The_accuracy_tracker_scores_predictions_when_their_draw_is_verified_and_the_accuracies_reweight_the_sources()
     {
         // After the draw 12 30 3 4 5 6 19: 序列 [7,12] hit 1 of 2, 频率 [12,30] 2 of 2, 时间序列 [40] none.
         var tracker = AccuracyTracker.Instance;
         var predicted = new Dictionary<string, List<int>> { ["序列模式预测"] = new() { 7, 12 }, ["频率模式预测"] = new() { 12, 30 }, ["时间序列预测"] = new() { 40 } };
         foreach (var (name, codes) in predicted) tracker.RecordPrediction(name, "CBMO5HK-20991205-001", codes);
+        int pending = tracker.GetGlobalStats().PendingRecords;
         tracker.VerifyPrediction("CBMO5HK-20991205-001", new List<int> { 12, 30, 3, 4, 5, 6, 19 });
         var accuracies = predicted.Keys.ToDictionary(n => n, n => tracker.GetModelAccuracy(n));
+        Assert.Equal(new[] { 0.5, 1, 0 }, accuracies.Values);
+        Assert.Equal(new List<double> { 0.5 }, tracker.GetAccuracyTrend("序列模式预测"));
+        Assert.Equal(pending - 3, tracker.GetGlobalStats().PendingRecords);
         var model = new WeightedPredictionModel();
         foreach (var (name, codes) in predicted) model.GetSource(name).Predictions = codes;
 
@@ -203,13 +183,22 @@ public class LearningTests(StandInServerFixture server)
     public void Learning_history_gives_the_accuracy_trend_and_the_best_weights()
     {
         var history = LearningHistoryService.Instance;
-        bool wasEmpty = history.LoadHistory().Count == 0;
-        history.SaveHistory(new LearningHistory { Timestamp = new DateTime(2099, 1, 1), OverallAccuracy = 0.98, ModelWeights = new() { ["甲"] = 0.7, ["乙"] = 0.3 } });
-        history.SaveHistory(new LearningHistory { Timestamp = new DateTime(2099, 1, 2), OverallAccuracy = 0.97, ModelWeights = new() { ["甲"] = 0.4, ["乙"] = 0.6 } });
+        var before = Path.Combine(TestEnvironment.Root, "LearningHistory-before.json");
+        history.ExportToJson(before);
+        history.ClearHistory();
+        try
+        {
+            history.SaveHistory(new LearningHistory { Timestamp = new DateTime(2099, 1, 1), OverallAccuracy = 0.98, ModelWeights = new() { ["甲"] = 0.7, ["乙"] = 0.3 } });
+            history.SaveHistory(new LearningHistory { Timestamp = new DateTime(2099, 1, 2), OverallAccuracy = 0.97, ModelWeights = new() { ["甲"] = 0.4, ["乙"] = 0.6 } });
 
-        Assert.Equal(new List<double> { 0.98, 0.97 }, history.GetAccuracyTrend(2));
-        Assert.Equal(new Dictionary<string, double> { ["甲"] = 0.7, ["乙"] = 0.3 }, history.GetBestWeights());
-        if (wasEmpty) history.ClearHistory();
+            Assert.Equal(new List<double> { 0.98, 0.97 }, history.GetAccuracyTrend(2));
+            Assert.Equal(new Dictionary<string, double> { ["甲"] = 0.7, ["乙"] = 0.3 }, history.GetBestWeights());
+        }
+        finally
+        {
+            history.ClearHistory();
+            history.ImportFromJson(before);
+        }
     }
 
     [Fact]

@@ -43,15 +43,18 @@ public class SettingsScreenTests(StandInServerFixture server)
     }
 
     [Fact]
-    public async Task Update_check_reports_what_the_own_backend_offers()
+    public async Task Update_check_shows_the_newer_version_the_own_backend_offers()
     {
         var vm = await TestApp.OnMain(() => TestApp.Get<SettingsViewModel>());
-        await TestApp.OnMain(() => vm.ManualCheckUpdateCommand.ExecuteAsync(null));
+        server.Server.Configuration["LatestVersion"] = "9.9.9";
+        try
+        {
+            await TestApp.OnMain(() => vm.ManualCheckUpdateCommand.ExecuteAsync(null));
+        }
+        finally { server.Server.Configuration["LatestVersion"] = null; }
 
-        var offer = await new HttpClient().GetFromJsonAsync<VersionInfo>(server.BaseUrl + "/api/version/check?currentVersion=" + vm.CurrentVersion);
-        var newer = Version.Parse(offer.LatestVersion) > Version.Parse(vm.CurrentVersion);
-        Assert.Equal(newer, vm.IsUpdateAvailable);
-        Assert.StartsWith(newer ? $"发现新版本 v{offer.LatestVersion}（{offer.ReleaseDate}）" : $"已是最新版本 v{vm.CurrentVersion}", vm.LatestVersionInfo);
+        Assert.True(vm.IsUpdateAvailable);
+        Assert.StartsWith("发现新版本 v9.9.9（", vm.LatestVersionInfo);
         server.AssertOnlyLoopback();
     }
 
