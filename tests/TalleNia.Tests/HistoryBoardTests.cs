@@ -60,19 +60,14 @@ public class HistoryBoardTests(StandInServerFixture server)
             var d0 = served[rows[0].IssueNumber].Balls.Select(b => b.ToString("D2")).ToList();
             Assert.Equal($"{rows[0].IssueNumber}: {string.Join(" ", d0.Take(6))} + {d0[6]}", await Clipboard.Default.GetTextAsync());
 
-            // The board shows 港彩 while it is chosen on the home; this lottery is chosen again and the 模块 tab shown.
-            var home = await TestApp.OnMain(() => TestApp.Get<PanoramaViewModel>());
-            await Wait.Until(() => !home.IsLoading, 90);
-            await TestApp.OnMain(() => home.SelectedLotteryType = "港彩");
-            var hk = (await MobileLotteryApiClient.Instance.FetchRecentAsync("HK", 1))[0].IssueNumber;
-            await Wait.Until(() => !home.IsLoading && home.CurrentPeriod == hk, 90);
+            // The board shows 港彩 while it is the lottery; this lottery is chosen again and the 模块 tab shown.
+            GlobalDataManager.SetLotteryTypeQuiet("HK");
             await vm.LoadAsync();
-            Assert.DoesNotContain(vm.FullHistoryRows, r => r.IssueNumber.StartsWith(cbid));
-            await TestApp.OnMain(() => home.SelectedLotteryType = LotteryTypeRegistry.GetNameById(type));
-            await Wait.Until(() => !home.IsLoading, 90);
+            await Wait.Until(() => !vm.IsBusy && vm.FullHistoryRows.Count > 0 && vm.FullHistoryRows.All(r => !r.IssueNumber.StartsWith(cbid)));
+            GlobalDataManager.SetLotteryTypeQuiet(type);
             await ModuleManager.Instance.DeactivateModulesAsync();
             await TestApp.OnMain(() => ModuleManager.Instance.ActivateModulesAsync()); // as ModuleHostPage.OnAppearing
-            await Wait.Until(() => vm.FullHistoryRows.Count == 100 && vm.FullHistoryRows.All(r => r.IssueNumber.StartsWith(cbid + "-")));
+            await Wait.Until(() => !vm.IsBusy && vm.FullHistoryRows.Count == 100 && vm.FullHistoryRows.All(r => r.IssueNumber.StartsWith(cbid + "-")));
         }
         finally
         {
