@@ -91,11 +91,17 @@ public class GameplayModuleTests(StandInServerFixture server)
         await LotterySyncManager.Instance.GetRecentIssuesAsync(GlobalDataManager.CurrentLotteryType, 50);
         // 50 draws, oldest first: the special 01 four times (in the two oldest), 02 and 03 three times, 04..43 once
         int[] specials = [1, 1, 1, 1, 2, 2, 2, 3, 3, 3, .. Enumerable.Range(4, 40)];
-        await Draws.SyncAsync(specials.Select((special, t) =>
-            Draws.Issue("20261130", t, Enumerable.Range(1, 49).Where(n => n != special).Take(6).Append(special).ToArray())));
-        XyCalculator.Instance.InvalidateLoadCache();
+        var made = specials.Select((special, t) =>
+            Draws.Issue("20261130", t, Enumerable.Range(1, 49).Where(n => n != special).Take(6).Append(special).ToArray())).ToList();
         var module = Module<ShakeModule>();
-        await TestApp.OnMain(() => module.GenerateNumbersCommand.ExecuteAsync(null));
+        // Another screen's sync running on in the background may replace the table before the shake reads it; shake again then.
+        for (int i = 0; i < 5; i++)
+        {
+            await Draws.SyncAsync(made);
+            XyCalculator.Instance.InvalidateLoadCache();
+            await TestApp.OnMain(() => module.GenerateNumbersCommand.ExecuteAsync(null));
+            if (XyCalculator.Instance.GetInternalData().Any(d => d.m_nQihao.Contains("20261130"))) break;
+        }
 
         // 44 and 45 are the lowest of the never drawn; the surprise pick is one of ranks 21–30 (21..30)
         Assert.Equal(["01", "02", "03", "44", "45"], module.LuckyNumbers.Take(5));
