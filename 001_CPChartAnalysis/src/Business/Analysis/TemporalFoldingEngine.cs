@@ -24,7 +24,7 @@ public class TemporalFoldingEngine
         // 只在路径起点之前的历史中搜索，避免与路径自身重叠
         for (int start = 0; start + span < first; start++)
         {
-            var values = nodes.Select((n, i) => BallAt(allIssues[start + offsets[i]], n.BallIndex)).ToList();
+            var values = nodes.Select((n, i) => BallValueHelper.GetBallValue(allIssues[start + offsets[i]], n.BallIndex)).ToList();
             if (values.Any(v => v <= 0)) continue;
             var score = pathDiffs.Select((d, i) => 1.0 - Math.Min(1.0, Math.Abs((values[i + 1] - values[i]) - d) / 10.0)).Average();
             if (score <= best.Score) continue;
@@ -34,17 +34,9 @@ public class TemporalFoldingEngine
             {
                 IssueNumber = allIssues[end].IssueNumber,
                 Score = score,
-                NextValue = end + 1 < allIssues.Count ? BallAt(allIssues[end + 1], nodes[^1].BallIndex) : 0
+                NextValue = end + 1 < allIssues.Count ? BallValueHelper.GetBallValue(allIssues[end + 1], nodes[^1].BallIndex) : 0
             };
         }
         return best;
-    }
-
-    private static int BallAt(RoadmapIssue issue, int ballIndex)
-    {
-        if (issue == null) return -1;
-        if (ballIndex >= 0 && ballIndex < 6 && issue.RegularBalls != null && ballIndex < issue.RegularBalls.Length)
-            return issue.RegularBalls[ballIndex];
-        return issue.SpecialCode;
     }
 }
