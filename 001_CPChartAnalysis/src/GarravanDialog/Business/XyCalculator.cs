@@ -1035,14 +1035,15 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                 
                 // 默认验证标准: 平特 (0)
                 
+                // Only drawn issues are verified (the undrawn ones follow them)
+                int drawn = m_Tx50DataDA1.Count(d => d.m_nValid == 1);
                 int index = 1;
                 foreach (var gt in listGongshi)
                 {
                     // 简易验证逻辑
                     // Use provided periodCount or default to 50
                     int per = periodCount > 0 ? periodCount : 50; 
-                    // Clamp to available data: only drawn issues (the undrawn ones follow them)
-                    int drawn = m_Tx50DataDA1.Count(d => d.m_nValid == 1);
+                    // Clamp to available data
                     per = Math.Min(drawn - 1, per);
 
                     int verifyStart = drawn - 1 - per;
