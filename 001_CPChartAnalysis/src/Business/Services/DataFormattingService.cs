@@ -199,8 +199,8 @@ namespace CP_ChartAnalysis.Business.Services
                     issue.Ball5 = numberParts[4].Trim();
                     issue.Ball6 = numberParts[5].Trim();
                     issue.Ball7 = numberParts[6].Replace("T", "").Trim();
-                    // The special code is the same token as Ball7, without its T prefix.
-                    issue.SpecialCode = numberParts[6].Replace("T", "").Trim();
+                    // The special code is Ball7: the same token, without its T prefix.
+                    issue.SpecialCode = issue.Ball7;
                 }
 
                 // 解析日期时间
