@@ -48,7 +48,7 @@ namespace TalleNia.Services
         {
             var row = new HistoryStandRow { IssueNumber = issue.IssueNumber };
             var balls = issue.Numbers;
-            var animals = new[] { issue.Animal1, issue.Animal2, issue.Animal3, issue.Animal4, issue.Animal5, issue.Animal6, issue.Animal7 };
+            var animals = issue.Animals;
 
             for (int i = 0; i < 7; i++)
             {

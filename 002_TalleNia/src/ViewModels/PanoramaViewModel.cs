@@ -165,7 +165,7 @@ namespace TalleNia.ViewModels
                     continue;
                 }
 
-                var animals = new[] { drawn.Animal1, drawn.Animal2, drawn.Animal3, drawn.Animal4, drawn.Animal5, drawn.Animal6, drawn.Animal7 };
+                var animals = drawn.Animals;
                 deduction.ActualResult = string.Join(" ", Enumerable.Range(0, 6).Select(k => drawn.Numbers[k] + animals[k])) + "+" + drawn.Numbers[6] + animals[6];
                 DeductionHistory.Remove(deduction);
                 PreviousDeductions.Insert(0, deduction);
@@ -178,7 +178,7 @@ namespace TalleNia.ViewModels
         private void ShowDraws(List<LotteryIssue> issues)
         {
             var zodiacs = issues
-                .SelectMany(i => new[] { i.Animal1, i.Animal2, i.Animal3, i.Animal4, i.Animal5, i.Animal6, i.Animal7 })
+                .SelectMany(i => i.Animals)
                 .Where(z => !string.IsNullOrEmpty(z))
                 .GroupBy(z => z)
                 .OrderByDescending(g => g.Count())

@@ -69,7 +69,7 @@ namespace TalleNia.ViewModels
                 await GlobalDataManager.SyncDataFromIssuesAsync(issues);
                 var current = issues[0].IssueNumber;
                 var next = GlobalDataManager.CalculateNextIssue(current, type, true);
-                var rows = issues.Select(ZodiacsOf).ToList();
+                var rows = issues.Select(i => i.Animals).ToList<IReadOnlyList<string>>();
 
                 var (ranked, slot1, slot2, reflection) = await Task.Run(() =>
                 {
@@ -107,9 +107,6 @@ namespace TalleNia.ViewModels
                 IsRefreshing = false;
             }
         }
-
-        private static IReadOnlyList<string> ZodiacsOf(LotteryIssue i) =>
-            new[] { i.Animal1, i.Animal2, i.Animal3, i.Animal4, i.Animal5, i.Animal6, i.Animal7 };
 
         /// <summary>
         /// 第 rank 名的生肖作为推荐位；HitHistory 为同一方法在最近 10 期的回测：

@@ -212,6 +212,14 @@ namespace CP_ChartAnalysis.Data.Models
         public string[] Numbers => new[] { Ball1, Ball2, Ball3, Ball4, Ball5, Ball6, Ball7 };
 
         /// <summary>
+        /// 获取所有7个号码的生肖（不写入 JSON）
+        /// </summary>
+        /// <returns>生肖数组</returns>
+        [NotMapped]
+        [Newtonsoft.Json.JsonIgnore]
+        public string[] Animals => new[] { Animal1, Animal2, Animal3, Animal4, Animal5, Animal6, Animal7 };
+
+        /// <summary>
         /// 处理状态
         /// </summary>
         [NotMapped]

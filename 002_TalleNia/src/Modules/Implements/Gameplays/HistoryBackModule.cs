@@ -72,7 +72,8 @@ public partial class HistoryBackModule : ModuleBase
                 return;
             }
 
-            var balls = issue.Numbers.Select((b, i) => $"{b}{new[] { issue.Animal1, issue.Animal2, issue.Animal3, issue.Animal4, issue.Animal5, issue.Animal6, issue.Animal7 }[i]}").ToList();
+            var animals = issue.Animals;
+            var balls = issue.Numbers.Select((b, i) => $"{b}{animals[i]}").ToList();
             ResultHeader = $"第 {issue.IssueNumber} 期 · {issue.DrawTime:yyyy-MM-dd HH:mm}";
             ResultBalls = $"{string.Join(" ", balls.Take(6))} + {balls[6]}";
         }
