@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CP_ChartAnalysis;
+using CP_ChartAnalysis.Business.Helpers;
 using CP_ChartAnalysis.Business.Models;
 using CP_ChartAnalysis.Business.Services;
 using CP_ChartAnalysis.Business.Services.AI;
@@ -11,6 +12,7 @@ using CP_ChartAnalysis.Data.Models;
 using CP_ChartAnalysis.Data.Services;
 using CP_ChartAnalysis.Models;
 using Microsoft.Maui.ApplicationModel;
+using TalleNia.Helpers;
 
 namespace TalleNia.ViewModels
 {
@@ -22,7 +24,6 @@ namespace TalleNia.ViewModels
     {
         private const int Window = 50;
         private const int BacktestDepth = 10;
-        private static readonly string[] AllZodiacs = { "鼠", "牛", "虎", "兔", "龙", "蛇", "马", "羊", "猴", "鸡", "狗", "猪" };
 
         public override string ModuleId => "PingxiaoModule";
 
@@ -58,7 +59,7 @@ namespace TalleNia.ViewModels
             try
             {
                 StatusText = "正在获取开奖历史...";
-                var type = GlobalDataManager.CurrentLotteryType ?? "Valrelia5Min";
+                var type = DrawDataHelper.CurrentLotteryType;
                 var issues = await MobileLotteryApiClient.Instance.FetchRecentAsync(type, Window + BacktestDepth, _cts.Token);
                 if (issues == null || issues.Count <= BacktestDepth)
                 {
@@ -74,9 +75,10 @@ namespace TalleNia.ViewModels
                 var (ranked, slot1, slot2, reflection) = await Task.Run(() =>
                 {
                     var r = ZodiacThinkTankScorer.Compute(rows.Take(Window).ToList(), 1);
+                    var past = BacktestRankings(rows);
                     return (r,
-                            BuildSlot("System1", "BlackHorse_System1", 0, r, rows, next),
-                            BuildSlot("System2", "BlackHorse_System2", 1, r, rows, next),
+                            BuildSlot("System1", "BlackHorse_System1", 0, r, past, rows, next),
+                            BuildSlot("System2", "BlackHorse_System2", 1, r, past, rows, next),
                             ZodiacReflectionService.Instance.PerformReflection(type));
                 });
 
@@ -109,19 +111,28 @@ namespace TalleNia.ViewModels
         }
 
         /// <summary>
+        /// 最近 10 期的回测评分：[k] 为用第 k 期之前的 50 期算出的排行（[0] 为最新一期），两个推荐位共用。
+        /// </summary>
+        private static List<List<ZodiacThinkTankResult>> BacktestRankings(List<IReadOnlyList<string>> rows)
+        {
+            var rankings = new List<List<ZodiacThinkTankResult>>();
+            for (int k = 0; k < BacktestDepth && k + 1 < rows.Count; k++)
+                rankings.Add(ZodiacThinkTankScorer.Compute(rows.Skip(k + 1).Take(Window).ToList(), 1));
+            return rankings;
+        }
+
+        /// <summary>
         /// 第 rank 名的生肖作为推荐位；HitHistory 为同一方法在最近 10 期的回测：
-        /// 用第 k 期之前的 50 期评分，看其第 rank 名是否出现在第 k 期的 7 个生肖中（[0] 为最新一期）。
+        /// 看第 k 期之前 50 期评分（past[k]）的第 rank 名是否出现在第 k 期的 7 个生肖中（[0] 为最新一期）。
         /// </summary>
         private static PingxiaoDualSlot BuildSlot(string slotName, string sourceModule, int rank,
-            List<ZodiacThinkTankResult> ranked, List<IReadOnlyList<string>> rows, string nextIssue)
+            List<ZodiacThinkTankResult> ranked, List<List<ZodiacThinkTankResult>> past,
+            List<IReadOnlyList<string>> rows, string nextIssue)
         {
             var pick = ranked[rank];
             var history = new List<bool>();
-            for (int k = 0; k < BacktestDepth && k + 1 < rows.Count; k++)
-            {
-                var past = ZodiacThinkTankScorer.Compute(rows.Skip(k + 1).Take(Window).ToList(), 1);
-                history.Add(rows[k].Contains(past[rank].Zodiac));
-            }
+            for (int k = 0; k < past.Count; k++)
+                history.Add(rows[k].Contains(past[k][rank].Zodiac));
 
             var window = rows.Take(Window).ToList();
             return new PingxiaoDualSlot
@@ -196,7 +207,7 @@ namespace TalleNia.ViewModels
                         AiAnalysisResult = response.Text;
                         try
                         {
-                            var zodiacs = AllZodiacs.Where(z => response.Text.Contains(z)).ToList();
+                            var zodiacs = ZodiacMappingHelper.GetAllZodiacs().Where(z => response.Text.Contains(z)).ToList();
                             if (zodiacs.Any())
                             {
                                 AISmartLearningService.Instance.RecordPrediction(NextPeriod, new List<SourcePrediction>
