@@ -84,7 +84,8 @@ public partial class ModuleManager : ObservableObject
         WeakReferenceMessenger.Default.Register<DataHydratedMessage>(this, (r, m) =>
         {
             if (m.NewCount <= 0 || !LotterySyncManager.IsSameLottery(m.LotteryType, GlobalDataManager.CurrentLotteryType)) return;
-            _ = PushDataToActiveModulesAsync();
+            // 新数据刚同步完成，无需再拉取最新一期
+            _ = PushDataToActiveModulesAsync(syncLatest: false);
         });
 
         _loadTask = LoadSettingsAsync();
@@ -119,7 +120,7 @@ public partial class ModuleManager : ObservableObject
             }
         }
 
-        await PushDataToActiveModulesAsync();
+        await PushDataToActiveModulesAsync(syncLatest: true);
     }
 
     /// <summary>停用全部已激活模块（宿主页离开时）</summary>
@@ -232,13 +233,13 @@ public partial class ModuleManager : ObservableObject
 
     // ========== 数据分发 ==========
 
-    private async Task PushDataToActiveModulesAsync()
+    private async Task PushDataToActiveModulesAsync(bool syncLatest)
     {
         List<LotteryIssue> issues;
         try
         {
             // 先同步当前彩种最新一期，缓存已够深时也能带上新开出的一期
-            await LotterySyncManager.Instance.SyncLatestAsync(GlobalDataManager.CurrentLotteryType);
+            if (syncLatest) await LotterySyncManager.Instance.SyncLatestAsync(GlobalDataManager.CurrentLotteryType);
             issues = await LotterySyncManager.Instance.GetRecentIssuesAsync(GlobalDataManager.CurrentLotteryType, ModuleDataDepth);
         }
         catch (Exception ex)
