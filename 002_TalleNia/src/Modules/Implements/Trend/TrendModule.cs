@@ -6,6 +6,7 @@ using CP_ChartAnalysis.Data.Models;
 using LiveChartsCore;
 using LiveChartsCore.SkiaSharpView;
 using Microsoft.Maui;
+using TalleNia.Helpers;
 using TalleNia.Modules.Core;
 
 namespace TalleNia.Modules.Implements.Trend;
@@ -60,14 +61,8 @@ public partial class TrendModule : ModuleBase
                 Values = window.Select(i => int.Parse(i.Ball7)).ToArray()
             }
         };
-        TrendXAxes = new[]
-        {
-            new Axis { Labels = window.Select(i => ShortIssue(i.IssueNumber)).ToArray() }
-        };
-        TrendYAxes = new[]
-        {
-            new Axis { MinLimit = 0, MaxLimit = 49 }
-        };
+        TrendXAxes = ChartHelper.LabelAxes(window.Select(i => ShortIssue(i.IssueNumber)));
+        TrendYAxes = ChartHelper.ValueAxes(0, 49);
 
         return Task.CompletedTask;
     }
