@@ -13,6 +13,7 @@ using CP_ChartAnalysis.Data.Services;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Storage;
 using Newtonsoft.Json;
+using TalleNia.Helpers;
 
 namespace TalleNia.ViewModels
 {
@@ -144,7 +145,7 @@ namespace TalleNia.ViewModels
             try
             {
                 StatusText = "正在载入开奖历史...";
-                var type = GlobalDataManager.CurrentLotteryType ?? "Valrelia5Min";
+                var type = DrawDataHelper.CurrentLotteryType;
                 int depth = Math.Clamp(SearchDepth, 20, 500);
                 // 区间杀号按“历史期数”取最近若干期，载入两者中较多的期数
                 int history = int.TryParse(HistoryValue, out int h) ? h : 0;

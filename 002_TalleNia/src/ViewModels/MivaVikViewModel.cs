@@ -111,7 +111,7 @@ namespace TalleNia.ViewModels
             try
             {
                 if (Anomalies.Count == 0) await LoadDataAsync();
-                var type = GlobalDataManager.CurrentLotteryType ?? "Valrelia5Min";
+                var type = DrawDataHelper.CurrentLotteryType;
                 var insight = await MivaVikIntelligenceEngine.Instance.GetDeepAnalysisAsync(type, Anomalies.ToList(), _cts.Token);
                 await MainThread.InvokeOnMainThreadAsync(() => ShowInsight(insight));
                 StatusText = insight.ConfidenceScore > 0 ? $"研判完成 · 置信度 {insight.ConfidenceScore:P0}" : "研判未完成";

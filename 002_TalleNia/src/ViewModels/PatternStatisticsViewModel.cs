@@ -8,6 +8,7 @@ using CP_ChartAnalysis.Data;
 using CP_ChartAnalysis.Data.Models;
 using CP_ChartAnalysis.Data.Services;
 using Microsoft.Maui.ApplicationModel;
+using TalleNia.Helpers;
 using TalleNia.Models;
 using TalleNia.Services.Core;
 
@@ -38,7 +39,7 @@ namespace TalleNia.ViewModels
         /// <summary>丢弃本彩种的缓存结果并重新统计。</summary>
         public Task ForceUpdateStatistics()
         {
-            PatternStatisticsCacheManager.Remove(GlobalDataManager.CurrentLotteryType ?? "Valrelia5Min");
+            PatternStatisticsCacheManager.Remove(DrawDataHelper.CurrentLotteryType);
             return UpdateStatisticsAsync();
         }
 
@@ -49,7 +50,7 @@ namespace TalleNia.ViewModels
             IsBusy = true;
             try
             {
-                var type = GlobalDataManager.CurrentLotteryType ?? "Valrelia5Min";
+                var type = DrawDataHelper.CurrentLotteryType;
                 StatusText = "正在获取开奖历史...";
                 var issues = await MobileLotteryApiClient.Instance.FetchRecentAsync(type, HistoryDepth, _cts.Token);
                 if (issues == null || issues.Count <= WindowSize)

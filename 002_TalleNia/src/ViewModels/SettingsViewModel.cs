@@ -172,7 +172,7 @@ namespace TalleNia.ViewModels
         [RelayCommand]
         private async Task GoToRegistrationAsync()
         {
-            var page = IPlatformApplication.Current?.Services.GetService<RegistrationPage>();
+            var page = ServiceHelper.GetService<RegistrationPage>();
             var navigation = UiHost.GetRootPage()?.Navigation;
             if (page == null || navigation == null) return;
             await navigation.PushAsync(page);
