@@ -1,6 +1,7 @@
 // Stand-in for the CommunityToolkit.Maui package, which no registry serves here: only the members TalleNia
 // calls (UseMauiCommunityToolkit, EventToCommandBehavior, Expander, Popup + ShowPopupAsync,
-// InvertedBoolConverter, Color.IsDark, BackgroundColorTo, FileSaver). XAML reaches it through the
+// InvertedBoolConverter, Color.IsDark, FileSaver), and BackgroundColorTo, which nothing calls but which
+// keeps CommunityToolkit.Maui.Extensions, a namespace two app files import. XAML reaches it through the
 // toolkit's xmlns, http://schemas.microsoft.com/dotnet/2022/maui/toolkit.
 using System.Globalization;
 using System.Reflection;
@@ -9,7 +10,6 @@ using System.Windows.Input;
 [assembly: XmlnsDefinition("http://schemas.microsoft.com/dotnet/2022/maui/toolkit", "CommunityToolkit.Maui.Behaviors")]
 [assembly: XmlnsDefinition("http://schemas.microsoft.com/dotnet/2022/maui/toolkit", "CommunityToolkit.Maui.Converters")]
 [assembly: XmlnsDefinition("http://schemas.microsoft.com/dotnet/2022/maui/toolkit", "CommunityToolkit.Maui.Views")]
-[assembly: XmlnsDefinition("http://schemas.microsoft.com/dotnet/2022/maui/toolkit", "CommunityToolkit.Maui.Extensions")]
 
 namespace CommunityToolkit.Maui
 {
@@ -31,12 +31,6 @@ namespace CommunityToolkit.Maui.Behaviors
         public static readonly BindableProperty CommandProperty =
             BindableProperty.Create(nameof(Command), typeof(ICommand), typeof(EventToCommandBehavior));
 
-        public static readonly BindableProperty CommandParameterProperty =
-            BindableProperty.Create(nameof(CommandParameter), typeof(object), typeof(EventToCommandBehavior));
-
-        public static readonly BindableProperty EventArgsConverterProperty =
-            BindableProperty.Create(nameof(EventArgsConverter), typeof(IValueConverter), typeof(EventToCommandBehavior));
-
         private static readonly MethodInfo HandlerMethod =
             typeof(EventToCommandBehavior).GetMethod(nameof(OnTriggerHandled), BindingFlags.Instance | BindingFlags.NonPublic)!;
 
@@ -54,18 +48,6 @@ namespace CommunityToolkit.Maui.Behaviors
         {
             get => (ICommand?)GetValue(CommandProperty);
             set => SetValue(CommandProperty, value);
-        }
-
-        public object? CommandParameter
-        {
-            get => GetValue(CommandParameterProperty);
-            set => SetValue(CommandParameterProperty, value);
-        }
-
-        public IValueConverter? EventArgsConverter
-        {
-            get => (IValueConverter?)GetValue(EventArgsConverterProperty);
-            set => SetValue(EventArgsConverterProperty, value);
         }
 
         protected override void OnAttachedTo(VisualElement bindable)
@@ -107,11 +89,9 @@ namespace CommunityToolkit.Maui.Behaviors
 
         private void OnTriggerHandled(object? sender, object? eventArgs)
         {
-            var parameter = CommandParameter
-                ?? EventArgsConverter?.Convert(eventArgs, typeof(object), null, CultureInfo.CurrentUICulture);
             var command = Command;
-            if (command?.CanExecute(parameter) == true)
-                command.Execute(parameter);
+            if (command?.CanExecute(null) == true)
+                command.Execute(null);
         }
     }
 }
@@ -156,17 +136,6 @@ namespace CommunityToolkit.Maui.Extensions
 
 namespace CommunityToolkit.Maui.Views
 {
-    public enum ExpandDirection
-    {
-        Down,
-        Up,
-    }
-
-    public class ExpandedChangedEventArgs(bool isExpanded) : EventArgs
-    {
-        public bool IsExpanded { get; } = isExpanded;
-    }
-
     /// <summary>A header that toggles its content: tapping the header flips IsExpanded; the content shows only while expanded.</summary>
     [ContentProperty(nameof(Content))]
     public class Expander : ContentView
@@ -182,16 +151,6 @@ namespace CommunityToolkit.Maui.Views
         public static readonly BindableProperty IsExpandedProperty =
             BindableProperty.Create(nameof(IsExpanded), typeof(bool), typeof(Expander), false, BindingMode.TwoWay,
                 propertyChanged: (b, _, n) => ((Expander)b).OnIsExpandedChanged((bool)n));
-
-        public static readonly BindableProperty DirectionProperty =
-            BindableProperty.Create(nameof(Direction), typeof(ExpandDirection), typeof(Expander), ExpandDirection.Down,
-                propertyChanged: (b, _, _) => ((Expander)b).Rebuild());
-
-        public static readonly BindableProperty CommandProperty =
-            BindableProperty.Create(nameof(Command), typeof(ICommand), typeof(Expander));
-
-        public static readonly BindableProperty CommandParameterProperty =
-            BindableProperty.Create(nameof(CommandParameter), typeof(object), typeof(Expander));
 
         private readonly ContentView _headerHost = new();
         private readonly ContentView _contentHost = new() { IsVisible = false };
@@ -224,50 +183,16 @@ namespace CommunityToolkit.Maui.Views
             set => SetValue(IsExpandedProperty, value);
         }
 
-        public ExpandDirection Direction
-        {
-            get => (ExpandDirection)GetValue(DirectionProperty);
-            set => SetValue(DirectionProperty, value);
-        }
-
-        public ICommand? Command
-        {
-            get => (ICommand?)GetValue(CommandProperty);
-            set => SetValue(CommandProperty, value);
-        }
-
-        public object? CommandParameter
-        {
-            get => GetValue(CommandParameterProperty);
-            set => SetValue(CommandParameterProperty, value);
-        }
-
-        public event EventHandler<ExpandedChangedEventArgs>? ExpandedChanged;
-
         private void Rebuild()
         {
             _headerHost.Content = Header as View;
             _contentHost.Content = Content as View;
             _layout.Children.Clear();
-            if (Direction == ExpandDirection.Up)
-            {
-                _layout.Children.Add(_contentHost);
-                _layout.Children.Add(_headerHost);
-            }
-            else
-            {
-                _layout.Children.Add(_headerHost);
-                _layout.Children.Add(_contentHost);
-            }
+            _layout.Children.Add(_headerHost);
+            _layout.Children.Add(_contentHost);
         }
 
-        private void OnIsExpandedChanged(bool isExpanded)
-        {
-            _contentHost.IsVisible = isExpanded;
-            ExpandedChanged?.Invoke(this, new ExpandedChangedEventArgs(isExpanded));
-            if (Command?.CanExecute(CommandParameter) == true)
-                Command.Execute(CommandParameter);
-        }
+        private void OnIsExpandedChanged(bool isExpanded) => _contentHost.IsVisible = isExpanded;
     }
 
     /// <summary>A popup's content and its result. Close/CloseAsync end the ShowPopupAsync that shows it.</summary>
@@ -277,28 +202,15 @@ namespace CommunityToolkit.Maui.Views
 
         public bool CanBeDismissedByTappingOutsideOfPopup { get; set; } = true;
 
-        public object? ResultWhenUserTapsOutsideOfPopup { get; set; }
-
         public bool IsOpen => _result is { Task.IsCompleted: false };
-
-        public event EventHandler? Opened;
-
-        public event EventHandler<PopupClosedEventArgs>? Closed;
 
         public void Close(object? result = null) => _ = CloseAsync(result);
 
         public Task CloseAsync(object? result = null, CancellationToken token = default)
         {
             token.ThrowIfCancellationRequested();
-            Finish(result, wasDismissedByTappingOutside: false);
+            Finish(result);
             return Task.CompletedTask;
-        }
-
-        /// <summary>What a tap outside the popup does (the headless host's way to dismiss it).</summary>
-        public void DismissByTappingOutside()
-        {
-            if (CanBeDismissedByTappingOutsideOfPopup)
-                Finish(ResultWhenUserTapsOutsideOfPopup, wasDismissedByTappingOutside: true);
         }
 
         internal Task<object?> Open(Page page)
@@ -308,11 +220,10 @@ namespace CommunityToolkit.Maui.Views
             _result = new TaskCompletionSource<object?>(TaskCreationOptions.RunContinuationsAsynchronously);
             Parent = page;
             PopupExtensions.Track(this, open: true);
-            Opened?.Invoke(this, EventArgs.Empty);
             return _result.Task;
         }
 
-        private void Finish(object? result, bool wasDismissedByTappingOutside)
+        private void Finish(object? result)
         {
             var pending = _result;
             if (pending is null || pending.Task.IsCompleted)
@@ -320,15 +231,7 @@ namespace CommunityToolkit.Maui.Views
             PopupExtensions.Track(this, open: false);
             Parent = null;
             pending.TrySetResult(result);
-            Closed?.Invoke(this, new PopupClosedEventArgs(result, wasDismissedByTappingOutside));
         }
-    }
-
-    public class PopupClosedEventArgs(object? result, bool wasDismissedByTappingOutsideOfPopup) : EventArgs
-    {
-        public object? Result { get; } = result;
-
-        public bool WasDismissedByTappingOutsideOfPopup { get; } = wasDismissedByTappingOutsideOfPopup;
     }
 
     public static class PopupExtensions
@@ -362,8 +265,6 @@ namespace CommunityToolkit.Maui.Views
                 throw;
             }
         }
-
-        public static void ShowPopup(this Page page, Popup popup) => _ = page.ShowPopupAsync(popup);
 
         internal static void Track(Popup popup, bool open)
         {
@@ -402,12 +303,6 @@ namespace CommunityToolkit.Maui.Storage
     public sealed class FileSaver : IFileSaver
     {
         public static IFileSaver Default { get; } = new FileSaver();
-
-        public static Task<FileSaverResult> SaveAsync(string fileName, Stream stream, CancellationToken cancellationToken = default) =>
-            Default.SaveAsync(fileName, stream, cancellationToken);
-
-        public static Task<FileSaverResult> SaveAsync(string initialPath, string fileName, Stream stream, CancellationToken cancellationToken = default) =>
-            Default.SaveAsync(initialPath, fileName, stream, cancellationToken);
 
         Task<FileSaverResult> IFileSaver.SaveAsync(string fileName, Stream stream, CancellationToken cancellationToken) =>
             Default.SaveAsync(Path.Combine(FileSystem.AppDataDirectory, "Exports"), fileName, stream, cancellationToken);

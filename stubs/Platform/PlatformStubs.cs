@@ -14,9 +14,6 @@ public static class PlatformStubs
     private static readonly ConcurrentQueue<Uri> Opened = new();
     private static UiDispatcher? _dispatcher;
 
-    /// <summary>The UI thread's dispatcher (null before Install).</summary>
-    public static UiDispatcher? Dispatcher => _dispatcher;
-
     /// <summary>Folder of the persisted values and FileSystem.AppDataDirectory: LocalApplicationData/TalleNia.</summary>
     public static string AppDataDirectory
     {
@@ -34,9 +31,6 @@ public static class PlatformStubs
 
     /// <summary>Every address handed to Launcher, Browser or AppInfo.ShowSettingsUI, in order.</summary>
     public static IReadOnlyList<Uri> OpenedUris => Opened.ToArray();
-
-    /// <summary>Raised when Launcher, Browser or AppInfo.ShowSettingsUI "opens" an address.</summary>
-    public static event EventHandler<Uri>? UriOpened;
 
     /// <summary>Installs the dispatcher and every Essentials stand-in; later calls do nothing.</summary>
     public static void Install()
@@ -71,7 +65,6 @@ public static class PlatformStubs
     {
         ArgumentNullException.ThrowIfNull(uri);
         Opened.Enqueue(uri);
-        UriOpened?.Invoke(null, uri);
     }
 
     private static void Hook(Type owner, string method, params object[] args)

@@ -27,9 +27,6 @@ public sealed class UiDispatcher : IDispatcher
 
     public bool IsDispatchRequired => !IsOnUiThread;
 
-    /// <summary>Raised (on the UI thread) when a dispatched action throws; the thread goes on.</summary>
-    public event EventHandler<Exception>? UnhandledException;
-
     public bool Dispatch(Action action)
     {
         ArgumentNullException.ThrowIfNull(action);
@@ -71,7 +68,6 @@ public sealed class UiDispatcher : IDispatcher
             catch (Exception ex)
             {
                 Console.Error.WriteLine($"[TalleNia UI thread] unhandled: {ex}");
-                try { UnhandledException?.Invoke(this, ex); } catch { /* a failing observer must not stop the thread */ }
             }
         }
     }

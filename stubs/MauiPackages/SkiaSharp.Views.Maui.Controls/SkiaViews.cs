@@ -38,27 +38,6 @@ namespace SkiaSharp.Views.Maui.Controls
         /// <summary>Size used when the view has neither been laid out nor given a WidthRequest/HeightRequest.</summary>
         public const int FallbackSize = 390;
 
-        public static readonly BindableProperty IgnorePixelScalingProperty =
-            BindableProperty.Create(nameof(IgnorePixelScaling), typeof(bool), typeof(SKCanvasView), false);
-
-        public static readonly BindableProperty EnableTouchEventsProperty =
-            BindableProperty.Create(nameof(EnableTouchEvents), typeof(bool), typeof(SKCanvasView), false);
-
-        public bool IgnorePixelScaling
-        {
-            get => (bool)GetValue(IgnorePixelScalingProperty);
-            set => SetValue(IgnorePixelScalingProperty, value);
-        }
-
-        public bool EnableTouchEvents
-        {
-            get => (bool)GetValue(EnableTouchEventsProperty);
-            set => SetValue(EnableTouchEventsProperty, value);
-        }
-
-        /// <summary>Pixel size of the last painted surface.</summary>
-        public SKSize CanvasSize { get; private set; }
-
         public event EventHandler<SKPaintSurfaceEventArgs>? PaintSurface;
 
         /// <summary>Renders now (on the UI thread) into a fresh surface of the view's size and raises PaintSurface.</summary>
@@ -79,7 +58,6 @@ namespace SkiaSharp.Views.Maui.Controls
             if (surface is null)
                 return;
             surface.Canvas.Clear(SKColors.Transparent);
-            CanvasSize = new SKSize(info.Width, info.Height);
             OnPaintSurface(new SKPaintSurfaceEventArgs(surface, info));
             surface.Canvas.Flush();
         }
