@@ -17,7 +17,7 @@ config.LLMBaseUrl = server + "/v1";
 await config.SaveConfigAsync();
 
 var mauiApp = MauiProgram.CreateMauiApp();
-IPlatformApplication.Current = new HostApplication(mauiApp.Services);
+IPlatformApplication.Current = new PlatformApplication(mauiApp.Services);
 var window = await MainThread.InvokeOnMainThreadAsync(() =>
 {
     var app = (IApplication)mauiApp.Services.GetRequiredService<IApplication>();
@@ -29,10 +29,3 @@ if (await Task.WhenAny(started, Task.Delay(TimeSpan.FromSeconds(90))) != started
     Console.Error.WriteLine("The start did not finish within 90 s; printing the page shown now.");
 
 Console.WriteLine(await MainThread.InvokeOnMainThreadAsync(() => PagePrinter.Describe(window.Page)));
-
-/// <summary>What iOS's MauiUIApplicationDelegate is to the app: the platform application holding its services.</summary>
-sealed class HostApplication(IServiceProvider services) : IPlatformApplication
-{
-    public IServiceProvider Services => services;
-    public IApplication Application => services.GetRequiredService<IApplication>();
-}

@@ -25,7 +25,7 @@ internal static class TestApp
             {
                 PlatformStubs.Install();
                 _app = MauiProgram.CreateMauiApp();
-                IPlatformApplication.Current = new TestPlatformApplication(_app.Services);
+                IPlatformApplication.Current = new PlatformApplication(_app.Services);
             }
             return _app.Services;
         }
@@ -42,10 +42,4 @@ internal static class TestApp
     /// <summary>The app's own load: the current lottery's newest draws from the stand-in, synced into the table.</summary>
     public static Task<List<CP_ChartAnalysis.Data.Models.LotteryIssue>> LoadDrawsAsync(int count = 100) =>
         DrawDataHelper.LoadRecentAsync(count);
-
-    sealed class TestPlatformApplication(IServiceProvider services) : IPlatformApplication
-    {
-        public IServiceProvider Services => services;
-        public IApplication Application => services.GetRequiredService<IApplication>();
-    }
 }
