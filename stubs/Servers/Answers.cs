@@ -7,6 +7,7 @@ using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using CP_ChartAnalysis.Business.Helpers;
 
 namespace TalleNia.StubServers;
 
@@ -21,7 +22,7 @@ public static class Json
 
 public sealed class PromptCount
 {
-    public const string ZodiacChars = "鼠牛虎兔龙蛇马羊猴鸡狗猪";
+    public static readonly string ZodiacChars = string.Concat(ZodiacMappingHelper.GetAllZodiacs());
 
     // A number 1-49 (one or two digits) standing alone: not part of a longer number, a decimal, a
     // word such as "CBMO5HK" or an issue id, and not a count or rank ("10期", "3次", "第2").

@@ -34,7 +34,7 @@ public static class Draws
     /// <summary>How far back the history goes; pages beyond it come back empty (the client stops paging there).</summary>
     public const int MaxHistory = 5000;
 
-    static readonly string[] ZodiacOrder = { "鼠", "牛", "虎", "兔", "龙", "蛇", "马", "羊", "猴", "鸡", "狗", "猪" };
+    static readonly string[] ZodiacOrder = ZodiacMappingHelper.GetAllZodiacs().ToArray();
 
     /// <summary>
     /// The draws of one lottery, newest first, skipping <paramref name="skip"/> and taking <paramref name="take"/>.
