@@ -19,13 +19,6 @@ public class AdminTests(StandInServerFixture server)
 {
     readonly IServiceProvider _app = TestApp.Services;
 
-    /// <summary>Waits for the load a page starts when it appears.</summary>
-    static async Task Idle(Func<bool> busy)
-    {
-        for (int i = 0; i < 200 && busy(); i++) await Task.Delay(25);
-        Assert.False(busy());
-    }
-
     [Fact]
     public async Task Customers_list_search_expiring_filter_and_revoke_round_trip_and_generating_a_licence_is_refused()
     {
@@ -38,7 +31,7 @@ public class AdminTests(StandInServerFixture server)
         Task Run(Func<Task> command) => TestApp.OnMain(command);
         List<string> Ids() => vm.Customers.Select(c => c.LicenseId).ToList();
 
-        await Idle(() => vm.IsBusy); // shown, the page loads the first page
+        await Wait.Until(() => !vm.IsBusy, 5); // shown, the page loads the first page
         Assert.Equal(all.Take(20).Select(c => c.LicenseId), Ids());
         for (int i = 0; i < 3; i++) await Run(() => vm.LoadMoreDataCommand.ExecuteAsync(null));
         Assert.Equal(all.Select(c => c.LicenseId), Ids()); // 60 customers in three pages; the fourth is empty
@@ -80,7 +73,7 @@ public class AdminTests(StandInServerFixture server)
         var shell = await TestApp.OnMain(() => new Shell { Items = { new ShellContent { Content = page } } });
         using var dialogs = await HeadlessDialogs.ShowAsync(shell);
         var content = "商务合作请联系 QQ 10086-" + Guid.NewGuid().ToString("N")[..6];
-        await Idle(() => vm.IsBusy); // shown, the page loads the list
+        await Wait.Until(() => !vm.IsBusy, 5); // shown, the page loads the list
 
         await TestApp.OnMain(async () =>
         {

@@ -30,7 +30,7 @@ public class AdvancedAnalyticsTests(StandInServerFixture server)
                 WeakReferenceMessenger.Default.Send(new AdvancedAnalyticsSettingsChangedMessage { AggressionLevel = 3f, HistoryPeriod = 120 });
                 WeakReferenceMessenger.Default.Send(new AdvancedAnalyticsSettingsChangedMessage { AggressionLevel = 8f, HistoryPeriod = 120 });
             });
-            for (int i = 0; i < 600 && await TestApp.OnMain(() => vm.Report?.AggressionLevel) != 8f; i++) await Task.Delay(100);
+            await Wait.Until(() => vm.Report?.AggressionLevel == 8f, 60);
             await Task.Delay(2000); // time for the cancelled run's analysis to end, had it gone on
 
             var report = Assert.Single(received);

@@ -117,7 +117,7 @@ public class LicenceAndSettingsTests(StandInServerFixture server)
             var page = await HeadlessDialogs.PageFromContainer<IntelligencePage>();
             using var dialogs = await HeadlessDialogs.ShowAsync(page);
             await TestApp.OnMain(() => page.GetVisualTreeDescendants().OfType<Button>().Single(b => b.Text == "立即开启智能托管").SendClicked());
-            for (int i = 0; i < 100 && dialogs.Shown.Count == 0; i++) await Task.Delay(50);
+            await Wait.Until(() => dialogs.Shown.Count > 0, 5);
 
             Assert.Equal(new[] { "智能托管已开启|AI 托管已启用，后台将按配置进行实时监控与预警。" }, dialogs.Shown);
             Assert.True(monitor.HostingConfig.IsAi托管Enabled);

@@ -30,7 +30,7 @@ public class PredictionToolTests(StandInServerFixture server)
         for (int run = 0; run < 2; run++)
         {
             await TestApp.OnMain(() => ((IButtonController)generate).SendClicked());
-            for (int i = 0; i < 300 && await TestApp.OnMain(() => view.PageVm.IsBusy); i++) await Task.Delay(100);
+            await Wait.Until(() => !view.PageVm.IsBusy);
         }
 
         var (summaries, ball) = await TestApp.OnMain(() => (
