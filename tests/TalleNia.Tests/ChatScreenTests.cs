@@ -16,7 +16,7 @@ public class ChatScreenTests(StandInServerFixture server)
     [Fact]
     public async Task A_question_is_answered_by_the_backend_and_an_empty_one_is_not_sent()
     {
-        var newest = (await StatisticsScreenTests.ServedAsync(1))[0];
+        var newest = (await StandInDraws.ServedAsync(1))[0];
         var vm = await TestApp.OnMain(() => TestApp.Get<ChatViewModel>());
         int mark = server.Received.Count, before = vm.Messages.Count;
 

@@ -23,7 +23,7 @@ public class DrawApiTests(StandInServerFixture server)
         for (int i = 0; i < served.Count; i++)
         {
             var d = served[i];
-            Assert.Equal($"CBHK-{d.DisplayIssue[..4]}-{d.DisplayIssue[4..]}", rows[i]["displayissue"]);
+            Assert.Equal(StandInDraws.IssueNumber("CBHK", d), rows[i]["displayissue"]);
             Assert.Equal(d.Balls, new[] { "一", "二", "三", "四", "五", "六", "特" }.Select(c => Convert.ToInt32(rows[i][c])));
             Assert.Equal(d.Zodiacs, Enumerable.Range(1, 7).Select(k => rows[i]["sx" + k].ToString()));
         }

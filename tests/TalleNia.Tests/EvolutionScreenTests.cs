@@ -116,8 +116,8 @@ public class EvolutionScreenTests(StandInServerFixture server)
     [Fact]
     public async Task Learning_centre_refresh_scores_a_pending_prediction_against_the_served_draw()
     {
-        var newest = (await StatisticsScreenTests.ServedAsync(1))[0];
-        var issue = StatisticsScreenTests.IssueNumber(newest);
+        var newest = (await StandInDraws.ServedAsync(1))[0];
+        var issue = StandInDraws.IssueNumber("CBMO5HK", newest);
         var learner = AISmartLearningService.Instance;
         var vm = await TestApp.OnMain(() => TestApp.Get<SmartLearningViewModel>());
         var hits = vm.TotalHits;

@@ -5,7 +5,6 @@ using Microsoft.Maui.Graphics;
 using TalleNia.Modules.Core;
 using TalleNia.Modules.Implements.History;
 using TalleNia.ViewModels;
-using Served = TalleNia.StubServers.Draws;
 using Xunit;
 
 namespace TalleNia.Tests;
@@ -31,7 +30,7 @@ public class HistoryBoardTests(StandInServerFixture server)
         {
             await Wait.Until(() => !vm.IsBusy && vm.FullHistoryRows.Count == 100 && vm.HistoryRows.Count == 10);
             var cbid = MobileLotteryApiClient.GetCbid(type);
-            var served = Served.Newest(cbid, 0, 1000).ToDictionary(d => $"{cbid}-{d.DisplayIssue[..^3]}-{d.DisplayIssue[^3..]}");
+            var served = StandInDraws.ByIssueNumber(type);
             var rows = vm.FullHistoryRows.ToList();
             Assert.Equal(rows.Take(10), vm.HistoryRows);
             foreach (var row in rows)

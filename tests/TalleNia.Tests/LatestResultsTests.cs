@@ -78,11 +78,35 @@ internal static class Wait
 
 internal static class StandInDraws
 {
+    /// <summary>The issue number the app gives a served draw (built-in lotteries' numbering): "CBHK-2026-347", "CBMO5HK-20261213-215".</summary>
+    public static string IssueNumber(string cbid, Served.Draw d) => $"{cbid}-{d.DisplayIssue[..^3]}-{d.DisplayIssue[^3..]}";
+
+    /// <summary>The stand-in's 1000 newest draws of a lottery, by the issue number the app gives them.</summary>
+    public static Dictionary<string, Served.Draw> ByIssueNumber(string lotteryType)
+    {
+        var cbid = MobileLotteryApiClient.GetCbid(lotteryType);
+        return Served.Draws.Newest(cbid, 0, 1000).ToDictionary(d => IssueNumber(cbid, d));
+    }
+
     /// <summary>The stand-in's draw behind each issue the app holds (built-in lotteries' numbering).</summary>
     public static List<Served.Draw> Of(string lotteryType, IEnumerable<CP_ChartAnalysis.Data.Models.LotteryIssue> issues)
     {
-        var cbid = MobileLotteryApiClient.GetCbid(lotteryType);
-        var served = Served.Draws.Newest(cbid, 0, 1000).ToDictionary(d => $"{cbid}-{d.DisplayIssue[..^3]}-{d.DisplayIssue[^3..]}");
+        var served = ByIssueNumber(lotteryType);
         return issues.Select(i => served[i.IssueNumber]).ToList();
+    }
+
+    /// <summary>The served CBMO5HK draws, newest first; waits out a new draw due within 30 s so the page and this list agree.</summary>
+    public static async Task<List<Served.Draw>> ServedAsync(int count)
+    {
+        await WaitOutDrawDueWithin(30);
+        return Served.Draws.Newest("CBMO5HK", 0, count);
+    }
+
+    /// <summary>The served CBMO5HK draws change every 5 minutes; a draw due within <paramref name="seconds"/> is waited out.</summary>
+    public static async Task WaitOutDrawDueWithin(int seconds)
+    {
+        var now = DateTime.Now;
+        var left = 300 - (now.Minute % 5 * 60 + now.Second);
+        if (left < seconds) await Task.Delay(TimeSpan.FromSeconds(left + 1));
     }
 }

@@ -20,7 +20,7 @@ public class PredictionHistoryTests(StandInServerFixture server)
         var saved = Preferences.Get("PredictionShareHistory", "");
         try
         {
-            var served = await StatisticsScreenTests.ServedAsync(50);
+            var served = await StandInDraws.ServedAsync(50);
             await TestApp.LoadDrawsAsync(50);
             var vm = await TestApp.OnMain(() => TestApp.Get<PredictionViewModel>());
             vm.SelectedPlay = vm.Plays.Single(p => p.Code == "TM");
@@ -36,7 +36,7 @@ public class PredictionHistoryTests(StandInServerFixture server)
 
             var next = Served.Newest("CBMO5HK", 0, 1, served[0].DrawTime.AddMinutes(5))[0];
             var item = vm.ShareHistory[0];
-            Assert.EndsWith("-" + item.Source.TargetIssue, StatisticsScreenTests.IssueNumber(next));
+            Assert.EndsWith("-" + item.Source.TargetIssue, StandInDraws.IssueNumber("CBMO5HK", next));
             Assert.Equal($"特码 · 12 个 · 目标 {item.Source.TargetIssue}", item.PresetAndParams);
             Assert.Equal(string.Join(" ", result.RecommendedNumbers), item.Preview);
 

@@ -44,9 +44,7 @@ public sealed class StandInServerFixture : IAsyncLifetime
     {
         // The served CBMO5HK draws change every 5 minutes; a run that starts shortly before a draw
         // waits it out, so the screen tests' loads and checks see the same newest draw.
-        var now = DateTime.Now;
-        var left = 300 - (now.Minute % 5 * 60 + now.Second);
-        if (left < 90) await Task.Delay(TimeSpan.FromSeconds(left + 1));
+        await StandInDraws.WaitOutDrawDueWithin(90);
 
         Server = StandInServer.Build(new[] { "--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning" });
         Server.Use((ctx, next) => { Received.Enqueue(ctx.Request.Path + ctx.Request.QueryString); return next(); });

@@ -4,7 +4,6 @@ using CP_ChartAnalysis.Business.Services;
 using CP_ChartAnalysis.Data;
 using LiveChartsCore.SkiaSharpView;
 using TalleNia.ViewModels;
-using Served = TalleNia.StubServers.Draws;
 using Xunit;
 
 namespace TalleNia.Tests;
@@ -14,21 +13,10 @@ public class StatisticsScreenTests(StandInServerFixture server)
 {
     readonly IServiceProvider _app = TestApp.Services; // installs the dispatcher before OnMain
 
-    /// <summary>The served CBMO5HK draws, newest first; waits out a new draw due within 30 s so the page and this list agree.</summary>
-    internal static async Task<List<TalleNia.StubServers.Draw>> ServedAsync(int count)
-    {
-        var now = DateTime.Now;
-        var left = 300 - (now.Minute % 5 * 60 + now.Second);
-        if (left < 30) await Task.Delay(TimeSpan.FromSeconds(left + 1));
-        return Served.Newest("CBMO5HK", 0, count);
-    }
-
-    internal static string IssueNumber(TalleNia.StubServers.Draw d) => $"CBMO5HK-{d.DisplayIssue[..8]}-{d.DisplayIssue[8..]}";
-
     [Fact]
     public async Task Stats_binds_the_hot_special_numbers_and_zodiac_counts_of_the_200_newest_draws()
     {
-        var served = await ServedAsync(200);
+        var served = await StandInDraws.ServedAsync(200);
         var vm = await TestApp.OnMain(() => TestApp.Get<StatsViewModel>());
         await vm.LoadDataCommand.ExecutionTask!;
         await TestApp.OnMain(() => { });
@@ -55,7 +43,7 @@ public class StatisticsScreenTests(StandInServerFixture server)
     [Fact]
     public async Task Trend_draws_the_special_number_and_the_ball_mean_of_the_50_newest_draws_oldest_first()
     {
-        var served = await ServedAsync(50);
+        var served = await StandInDraws.ServedAsync(50);
         await TestApp.LoadDrawsAsync(50);
 
         var trend = await TestApp.OnMain(() => TestApp.Get<TrendViewModel>());
@@ -63,7 +51,7 @@ public class StatisticsScreenTests(StandInServerFixture server)
         var last50 = served.AsEnumerable().Reverse().ToList();
         Assert.Equal(last50.Select(d => (double)d.Balls[6]), ((LineSeries<double>)trend.Series[0]).Values);
         Assert.Equal(last50.Select(d => d.Balls.Take(6).Average()), ((LineSeries<double>)trend.Series[1]).Values);
-        Assert.Equal(last50.Select(IssueNumber), trend.XAxes[0].Labels);
+        Assert.Equal(last50.Select(d => StandInDraws.IssueNumber("CBMO5HK", d)), trend.XAxes[0].Labels);
         Assert.Equal("最近 50 期走势", trend.StatusMessage);
         trend.Dispose();
         server.AssertOnlyLoopback();
@@ -72,7 +60,7 @@ public class StatisticsScreenTests(StandInServerFixture server)
     [Fact]
     public async Task Think_tank_card_shows_the_scorers_first_two_zodiacs_of_the_served_draws()
     {
-        var served = await ServedAsync(50);
+        var served = await StandInDraws.ServedAsync(50);
         await TestApp.LoadDrawsAsync(50);
 
         var card = await TestApp.OnMain(() => TestApp.Get<HomeThinkTankViewModel>());
@@ -89,12 +77,12 @@ public class StatisticsScreenTests(StandInServerFixture server)
     [Fact]
     public async Task Pattern_statistics_lists_matches_whose_next_special_number_is_the_served_draw_after_them()
     {
-        var served = await ServedAsync(200);
+        var served = await StandInDraws.ServedAsync(200);
         var pattern = await TestApp.OnMain(() => TestApp.Get<PatternStatisticsViewModel>());
         await pattern.ForceUpdateStatistics();
-        Assert.Equal(IssueNumber(served[0]), pattern.LatestIssue);
+        Assert.Equal(StandInDraws.IssueNumber("CBMO5HK", served[0]), pattern.LatestIssue);
         Assert.Equal(10, pattern.MatchResults.Count(r => r.MatchType == "相似走势"));
-        var index = served.Select((d, i) => (IssueNumber(d), i)).ToDictionary(p => p.Item1, p => p.i);
+        var index = served.Select((d, i) => (StandInDraws.IssueNumber("CBMO5HK", d), i)).ToDictionary(p => p.Item1, p => p.i);
         Assert.All(pattern.MatchResults, r => Assert.Equal(served[index[r.IssueNumber] - 1].Balls[6].ToString("D2"), r.NextDrawNumbers));
         var top = pattern.MatchResults.GroupBy(r => r.NextDrawNumbers).Max(g => g.Count());
         Assert.Contains($"×{top}", pattern.NextCodeSummary);
