@@ -14,11 +14,7 @@ public class FormulaToolTests
     /// </summary>
     private static async Task<string> LoadAndWriteFormulasAsync(string series)
     {
-        var horse = Draws.NumbersOf("马");
-        var rat = Draws.NumbersOf("鼠");
-        var regular = new[] { "牛", "虎", "兔", "龙", "蛇", "羊" }.Select(z => Draws.NumbersOf(z)[0]).ToArray();
-        await Draws.SyncAsync(Enumerable.Range(0, 24).Select(t =>
-            Draws.Issue(series, t, regular.Append(t % 2 == 0 ? horse[t / 2 % horse.Count] : rat[t / 2 % rat.Count]).ToArray())));
+        await Draws.SyncAsync(Draws.AlternatingHorseRat(series, 24));
         await XyCalculator.Instance.InitDataAsync();
         var path = Path.Combine(TestEnvironment.Root, $"公式{series}.txt");
         // 特码+30 foretells them too, though its sum passes 49 for the newest special (43).

@@ -99,6 +99,19 @@ internal static class Draws
     }
 
     /// <summary>
+    /// Draws whose specials alternate 马 / 鼠 (six zodiacs apart, whatever the year), 马 first, each
+    /// zodiac's numbers in turn; the six other balls are the first numbers of 牛 虎 兔 龙 蛇 羊.
+    /// </summary>
+    public static List<LotteryIssue> AlternatingHorseRat(string series, int count)
+    {
+        var horse = NumbersOf("马");
+        var rat = NumbersOf("鼠");
+        var regular = new[] { "牛", "虎", "兔", "龙", "蛇", "羊" }.Select(z => NumbersOf(z)[0]).ToArray();
+        return Enumerable.Range(0, count).Select(t =>
+            Issue(series, t, regular.Append(t % 2 == 0 ? horse[t / 2 % horse.Count] : rat[t / 2 % rat.Count]).ToArray())).ToList();
+    }
+
+    /// <summary>
     /// The app's path: MobileLotteryApiClient.FetchRecentAsync returns newest first and
     /// TemaViewModel hands that list to GlobalDataManager.SyncDataFromIssuesAsync.
     /// </summary>

@@ -12,11 +12,7 @@ public class XyFormulaTests
     /// </summary>
     private static async Task LoadAlternatingSpecialsAsync(string series)
     {
-        var horse = Draws.NumbersOf("马");
-        var rat = Draws.NumbersOf("鼠");
-        var regular = new[] { "牛", "虎", "兔", "龙", "蛇", "羊" }.Select(z => Draws.NumbersOf(z)[0]).ToArray();
-        await Draws.SyncAsync(Enumerable.Range(0, 12).Select(t =>
-            Draws.Issue(series, t, regular.Append(t % 2 == 0 ? horse[t / 2 % horse.Count] : rat[t / 2 % rat.Count]).ToArray())));
+        await Draws.SyncAsync(Draws.AlternatingHorseRat(series, 12));
         await XyCalculator.Instance.InitDataAsync();
     }
 
