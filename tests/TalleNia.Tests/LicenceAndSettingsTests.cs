@@ -24,7 +24,8 @@ public class LicenceAndSettingsTests(StandInServerFixture server)
 {
     readonly IServiceProvider _app = TestApp.Services; // installs the platform stand-ins before OnMain
 
-    static ConfigService LoadConfigAgain() => (ConfigService)Activator.CreateInstance(typeof(ConfigService), nonPublic: true)!;
+    /// <summary>The settings as a new start reads them from UserSettings.json (a fresh ConfigService).</summary>
+    internal static ConfigService LoadConfigAgain() => (ConfigService)Activator.CreateInstance(typeof(ConfigService), nonPublic: true)!;
 
     [Fact]
     public async Task A_stored_token_refused_on_recheck_leaves_the_user_not_VIP_and_unverified()

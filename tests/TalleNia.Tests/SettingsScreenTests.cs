@@ -32,7 +32,7 @@ public class SettingsScreenTests(StandInServerFixture server)
             });
 
             Assert.Equal(50, vm.RobotScalePercent);
-            var reloaded = (ConfigService)Activator.CreateInstance(typeof(ConfigService), nonPublic: true)!;
+            var reloaded = LicenceAndSettingsTests.LoadConfigAgain();
             Assert.Equal((saved.FireworksLaunchCount + 3, 2, 50), (reloaded.FireworksLaunchCount, reloaded.SchoolTheme, reloaded.RobotScalePercent));
         }
         finally
