@@ -10,8 +10,6 @@ namespace TalleNia.Tests;
 [Collection(StandInCollection.Name)]
 public class AboutPageTests
 {
-    readonly IServiceProvider _app = TestApp.Services; // installs the dispatcher before OnMain
-
     [Fact]
     public async Task Links_reach_the_launcher_and_privacy_opens_the_legal_page()
     {

@@ -17,8 +17,6 @@ namespace TalleNia.Tests;
 [Collection(StandInCollection.Name)]
 public class AdminTests(StandInServerFixture server)
 {
-    readonly IServiceProvider _app = TestApp.Services;
-
     [Fact]
     public async Task Customers_list_search_expiring_filter_and_revoke_round_trip_and_generating_a_licence_is_refused()
     {

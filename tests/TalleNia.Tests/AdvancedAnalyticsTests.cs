@@ -16,7 +16,6 @@ public class AdvancedAnalyticsTests(StandInServerFixture server)
     [Fact]
     public async Task SettingsMessage_BringsANewReportOnTheSyncedDrawsToThePage()
     {
-        _ = TestApp.Services; // installs the platform stand-ins (the dispatcher) first
         var page = await HeadlessDialogs.PageFromContainer<AdvancedPage>();
         var vm = (AdvancedViewModel)page.BindingContext;
         var received = new List<AdvancedAnalyticsReport>();

@@ -11,7 +11,7 @@ namespace TalleNia.Tests;
 [Collection(StandInCollection.Name)]
 public class ChatScreenTests(StandInServerFixture server)
 {
-    readonly IServiceProvider _app = TestApp.Services; // installs the dispatcher before OnMain
+    readonly IServiceProvider _app = TestApp.Services; // installs the platform stand-ins before Preferences is read
 
     [Fact]
     public async Task A_question_is_answered_by_the_backend_and_an_empty_one_is_not_sent()

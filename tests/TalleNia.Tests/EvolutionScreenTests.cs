@@ -17,8 +17,6 @@ namespace TalleNia.Tests;
 [Collection(StandInCollection.Name)]
 public class EvolutionScreenTests(StandInServerFixture server)
 {
-    readonly IServiceProvider _app = TestApp.Services; // installs the dispatcher before OnMain
-
     static double[] Values(ScoringWeights w) =>
         typeof(ScoringWeights).GetProperties().Where(p => p.PropertyType == typeof(double)).Select(p => (double)p.GetValue(w)!).ToArray();
 

@@ -21,7 +21,6 @@ public class GameplayModuleTests(StandInServerFixture server)
     [Fact]
     public async Task Colour_wave_dragon_tiger_zhengte_and_trend_show_what_the_last_draws_say()
     {
-        _ = TestApp.Services;
         await TestApp.OnMain(() => ModuleManager.Instance.ActivateModulesAsync()); // as ModuleHostPage.OnAppearing
         try
         {

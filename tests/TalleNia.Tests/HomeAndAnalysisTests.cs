@@ -23,7 +23,6 @@ public class HomeAndAnalysisTests(StandInServerFixture server)
 
     static async Task<PanoramaViewModel> LoadedHome()
     {
-        _ = TestApp.Services;
         var vm = await TestApp.OnMain(() => TestApp.Get<PanoramaViewModel>());
         await Wait.Until(() => !vm.IsLoading && vm.DeductionHistory.Any(d => d.IssueNumber == vm.NextPeriod), 90);
         return vm;
@@ -137,7 +136,6 @@ public class HomeAndAnalysisTests(StandInServerFixture server)
     [Fact]
     public async Task Tema_FirstLoad_CarriesTheNewestPeriodAndItsRecommendations()
     {
-        _ = TestApp.Services;
         var vm = await TestApp.OnMain(() => TestApp.Get<TemaViewModel>());
         await Wait.Until(() => vm.StatusText.StartsWith("分析完成"), 90);
         var drawn = await MobileLotteryApiClient.Instance.FetchRecentAsync(Type, 50);
@@ -164,7 +162,6 @@ public class HomeAndAnalysisTests(StandInServerFixture server)
     [Fact]
     public async Task Pingxiao_ButtonsAndCaptionsHaveText_AndHitHistoryShowsHitOrMiss()
     {
-        _ = TestApp.Services;
         var page = await TestApp.OnMain(() => TestApp.Get<PingxiaoPage>());
         var vm = (PingxiaoViewModel)page.BindingContext;
         await Wait.Until(() => !vm.IsBusy && vm.Recommendation1 != null, 90);

@@ -22,7 +22,7 @@ namespace TalleNia.Tests;
 [Collection(StandInCollection.Name)]
 public class LicenceAndSettingsTests(StandInServerFixture server)
 {
-    readonly IServiceProvider _app = TestApp.Services; // installs the platform stand-ins before OnMain
+    readonly IServiceProvider _app = TestApp.Services; // installs the platform stand-ins (Preferences) and the app's services before the first calls
 
     /// <summary>The settings as a new start reads them from UserSettings.json (a fresh ConfigService).</summary>
     internal static ConfigService LoadConfigAgain() => (ConfigService)Activator.CreateInstance(typeof(ConfigService), nonPublic: true)!;

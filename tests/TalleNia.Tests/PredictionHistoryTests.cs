@@ -12,7 +12,7 @@ namespace TalleNia.Tests;
 [Collection(StandInCollection.Name)]
 public class PredictionHistoryTests(StandInServerFixture server)
 {
-    readonly IServiceProvider _app = TestApp.Services; // installs the dispatcher before OnMain
+    readonly IServiceProvider _app = TestApp.Services; // installs the platform stand-ins before Preferences is read
 
     [Fact]
     public async Task A_special_number_prediction_covers_the_top_ranked_zodiacs_and_its_history_entry_is_pinned_copied_and_removed()

@@ -13,8 +13,6 @@ namespace TalleNia.Tests;
 [Collection(StandInCollection.Name)]
 public class SettingsScreenTests(StandInServerFixture server)
 {
-    readonly IServiceProvider _app = TestApp.Services; // installs the dispatcher before OnMain
-
     [Fact]
     public async Task Saved_settings_survive_a_new_ConfigService_load_and_out_of_range_values_come_back_clamped()
     {

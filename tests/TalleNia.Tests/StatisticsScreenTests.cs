@@ -11,8 +11,6 @@ namespace TalleNia.Tests;
 [Collection(StandInCollection.Name)]
 public class StatisticsScreenTests(StandInServerFixture server)
 {
-    readonly IServiceProvider _app = TestApp.Services; // installs the dispatcher before OnMain
-
     [Fact]
     public async Task Stats_binds_the_hot_special_numbers_and_zodiac_counts_of_the_200_newest_draws()
     {

@@ -33,11 +33,17 @@ internal static class TestApp
 
     public static T Get<T>() where T : notnull => Services.GetRequiredService<T>();
 
-    /// <summary>Runs on the UI thread of the dispatcher stand-in (pages and bound values live there).</summary>
-    public static Task<T> OnMain<T>(Func<T> f) => MainThread.InvokeOnMainThreadAsync(f);
-    public static Task OnMain(Action a) => MainThread.InvokeOnMainThreadAsync(a);
-    public static Task<T> OnMain<T>(Func<Task<T>> f) => MainThread.InvokeOnMainThreadAsync(f);
-    public static Task OnMain(Func<Task> f) => MainThread.InvokeOnMainThreadAsync(f);
+    /// <summary>Runs on the UI thread of the dispatcher stand-in (pages and bound values live there); the app is built first, which installs it.</summary>
+    public static Task<T> OnMain<T>(Func<T> f) => MainThread.InvokeOnMainThreadAsync(AppBuilt(f));
+    public static Task OnMain(Action a) => MainThread.InvokeOnMainThreadAsync(AppBuilt(a));
+    public static Task<T> OnMain<T>(Func<Task<T>> f) => MainThread.InvokeOnMainThreadAsync(AppBuilt(f));
+    public static Task OnMain(Func<Task> f) => MainThread.InvokeOnMainThreadAsync(AppBuilt(f));
+
+    static T AppBuilt<T>(T work)
+    {
+        _ = Services;
+        return work;
+    }
 
     /// <summary>The app's own load: the current lottery's newest draws from the stand-in, synced into the table.</summary>
     public static Task<List<CP_ChartAnalysis.Data.Models.LotteryIssue>> LoadDrawsAsync(int count = 100) =>
