@@ -22,9 +22,10 @@ namespace TalleNia.Tests;
 [Collection(StandInCollection.Name)]
 public class LicenceAndSettingsTests(StandInServerFixture server)
 {
-    readonly IServiceProvider _app = TestApp.Services; // installs the platform stand-ins before OnMain
+    readonly IServiceProvider _app = TestApp.Services; // installs the platform stand-ins (Preferences) and the app's services before the first calls
 
-    static ConfigService LoadConfigAgain() => (ConfigService)Activator.CreateInstance(typeof(ConfigService), nonPublic: true)!;
+    /// <summary>The settings as a new start reads them from UserSettings.json (a fresh ConfigService).</summary>
+    internal static ConfigService LoadConfigAgain() => (ConfigService)Activator.CreateInstance(typeof(ConfigService), nonPublic: true)!;
 
     [Fact]
     public async Task A_stored_token_refused_on_recheck_leaves_the_user_not_VIP_and_unverified()
@@ -117,7 +118,7 @@ public class LicenceAndSettingsTests(StandInServerFixture server)
             var page = await HeadlessDialogs.PageFromContainer<IntelligencePage>();
             using var dialogs = await HeadlessDialogs.ShowAsync(page);
             await TestApp.OnMain(() => page.GetVisualTreeDescendants().OfType<Button>().Single(b => b.Text == "立即开启智能托管").SendClicked());
-            for (int i = 0; i < 100 && dialogs.Shown.Count == 0; i++) await Task.Delay(50);
+            await Wait.Until(() => dialogs.Shown.Count > 0, 5);
 
             Assert.Equal(new[] { "智能托管已开启|AI 托管已启用，后台将按配置进行实时监控与预警。" }, dialogs.Shown);
             Assert.True(monitor.HostingConfig.IsAi托管Enabled);

@@ -13,8 +13,6 @@ namespace TalleNia.Tests;
 [Collection(StandInCollection.Name)]
 public class SettingsScreenTests(StandInServerFixture server)
 {
-    readonly IServiceProvider _app = TestApp.Services; // installs the dispatcher before OnMain
-
     [Fact]
     public async Task Saved_settings_survive_a_new_ConfigService_load_and_out_of_range_values_come_back_clamped()
     {
@@ -32,7 +30,7 @@ public class SettingsScreenTests(StandInServerFixture server)
             });
 
             Assert.Equal(50, vm.RobotScalePercent);
-            var reloaded = (ConfigService)Activator.CreateInstance(typeof(ConfigService), nonPublic: true)!;
+            var reloaded = LicenceAndSettingsTests.LoadConfigAgain();
             Assert.Equal((saved.FireworksLaunchCount + 3, 2, 50), (reloaded.FireworksLaunchCount, reloaded.SchoolTheme, reloaded.RobotScalePercent));
         }
         finally
