@@ -136,10 +136,29 @@ public class HomeAndAnalysisTests(StandInServerFixture server)
     [Fact]
     public async Task Tema_FirstLoad_CarriesTheNewestPeriodAndItsRecommendations()
     {
+        // A formula library of 特肖+01 … 特肖+12, a file each; the calculator holds the draws as
+        // they stood before the newest, as another screen may have left it.
+        var library = Path.Combine(TestEnvironment.LocalAppData, "Data", MobileLotteryApiClient.GetCbid(Type), "jy", "批量公式");
+        Directory.CreateDirectory(Path.Combine(library, "特肖"));
+        for (int k = 1; k <= 12; k++)
+            File.WriteAllText(Path.Combine(library, "特肖", $"特肖{k:D2}.txt"), $"[L生肖类]特肖+{k:D2}", System.Text.Encoding.GetEncoding("GB2312"));
+        await StandInDraws.WaitOutDrawDueWithin(30);
+        await GlobalDataManager.SyncDataFromIssuesAsync((await MobileLotteryApiClient.Instance.FetchRecentAsync(Type, 51)).Skip(1).ToList());
+        await XyCalculator.Instance.InitDataAsync();
+
         var vm = await TestApp.OnMain(() => TestApp.Get<TemaViewModel>());
         await Wait.Until(() => vm.StatusText.StartsWith("分析完成"), 90);
+        Directory.Delete(library, true);
         var drawn = await MobileLotteryApiClient.Instance.FetchRecentAsync(Type, 50);
         var newest = drawn[0].IssueNumber;
+
+        // The elite list follows these draws: of the twelve, the formula that turns each zodiac id
+        // (01's zodiac is 1) into the next's by this step has hit the newest draws in a row.
+        var ids = drawn.Select(i => (int.Parse(i.Ball7) - 1) % 12 + 1).ToList();
+        int step = (ids[0] - ids[1] + 12) % 12;
+        int streak = ids.Zip(ids.Skip(1), (a, b) => (a - b + 12) % 12).TakeWhile(d => d == step).Count();
+        var next = XyAttributeCalculator.GetZodiacName((ids[0] + step + 11) % 12 + 1);
+        Assert.Contains(vm.Recommendations, r => r.SourceModule == "🔥 1项组合 ★1" && r.RecommendedZodiacs.SequenceEqual(new[] { next }) && r.Description.Contains($"连准: {streak}期"));
 
         Assert.Equal(newest, vm.CurrentPeriod);
         Assert.Equal(GlobalDataManager.CalculateNextIssue(newest, Type, true), vm.NextPeriod);

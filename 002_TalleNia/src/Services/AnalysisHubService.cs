@@ -36,6 +36,7 @@ namespace TalleNia.Services
         public async Task<List<FormulaAnalysisResult>> GetEliteRecommendationsAsync(string lotteryType, int sectionType, int topResults)
         {
             await XyCalculator.Instance.SetCodeAsync(MobileLotteryApiClient.GetCbid(lotteryType));
+            await XyCalculator.Instance.InitDataAsync();
             return await XySmartAnalyzer.Instance.AnalyzeBestSchemesAsync(
                 string.Empty, topResults: topResults, sectionType: sectionType, minScore: sectionType == 0 ? 8.0 : 50.0,
                 codeCount: sectionType, useHistoricalValidation: sectionType == 0);

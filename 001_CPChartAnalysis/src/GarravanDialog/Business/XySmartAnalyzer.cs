@@ -931,16 +931,18 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
             var dataList = sharedDataList ?? XyCalculator.Instance.GetInternalData();
             if (dataList == null || dataList.Count == 0) return new FormulaAnalysisResult { Score = 0 };
 
+            // The window ends at the newest drawn row: the undrawn rows follow it, numbered in
+            // another format.
+            int dataCount = dataList.FindLastIndex(d => d.m_nValid == 1) + 1;
+
             // 检查是否需要反转处理 (脚本通常假设正序)
             bool isReversed = true;
-            if (dataList.Count > 1)
+            if (dataCount > 1)
             {
-                // Issue numbers are compared as strings: first below last means oldest-first. A
-                // single row counts as oldest-first.
-                isReversed = string.Compare(dataList[0].m_nQihao, dataList[dataList.Count - 1].m_nQihao) < 0;
+                // Issue numbers are compared as strings: first below the newest drawn means
+                // oldest-first. A single row counts as oldest-first.
+                isReversed = string.Compare(dataList[0].m_nQihao, dataList[dataCount - 1].m_nQihao) < 0;
             }
-
-            int dataCount = dataList.Count;
 
             // 🔥 安全截断边界：防止数组异常
             int safeEnd = (endIndex >= 0 && endIndex < dataCount) ? endIndex + 1 : dataCount;
@@ -954,7 +956,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                 FileName = Path.GetFileName(filePath),
                 FullFilePath = filePath,
                 InternalCriteria = criteria,
-                FormulaName = $"{criteria.m_nItem.Length}项组合",
+                FormulaName = $"{criteria.m_nCount}项组合",
                 TotalChecks = 0,
                 Hits = 0
             };
@@ -1061,6 +1063,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                     Period = nextData.m_nQihao,
                     ZodiacId = predZodiacId,
                     ZodiacName = XyAttributeCalculator.GetZodiacName(predZodiacId),
+                    ZodiacEmoji = XyAttributeCalculator.GetZodiacEmoji(predZodiacId),
                     ActualZodiacId = actualZodiacId,
                     HitType = isHit ? "special" : "miss",
                     IsHit = isHit,
@@ -1184,9 +1187,6 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                 result.ExclusionReason = $"连续{result.CurLianWrong}期未命中";
             }
 
-            // 计算排名分数 (RankScore) - 引入命中等级概念和卡片边际权重
-            result.RankScore = CardHitTracker.Instance.CalculateRankScore(result);
-
             // 引入稳定指数 (根据实战率波动程度衡量)
             if (recentHits.Count >= 5)
             {
@@ -1203,6 +1203,9 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                 else result.StabilityIndex = 30;
             }
             else result.StabilityIndex = 50;
+
+            // 计算排名分数 (RankScore) - 引入命中等级概念和卡片边际权重
+            result.RankScore = CardHitTracker.Instance.CalculateRankScore(result);
 
             // 引入人气指数 (最近5期出现频率)
             result.PopularityIndex = Math.Min(100, result.Recent5Hits * 10 + (result.CurLianRight > 0 ? Math.Pow(result.CurLianRight, 1.3) * 8 : 0) + result.HitRate * 0.3);
@@ -1257,11 +1260,13 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
             // Simple voting aggregation over the FormulaAnalysisResult input.
             var finalVotes = elites
                 .GroupBy(e => e.NextPrediction)
-                .Where(g => g.Key > 0)
+                // Zodiac ids start at 1; 平尾 tails, named "N尾" by the evaluation, at 0.
+                .Where(g => g.Key > 0 || g.First().NextPredictionStr == "0尾")
                 .Select(g => new AggregationResult
                 {
                     ZodiacId = g.Key,
-                    ZodiacName = XyAttributeCalculator.GetZodiacName(g.Key),
+                    ZodiacName = g.First().NextPredictionStr,
+                    ZodiacEmoji = g.First().NextPredictionStr.EndsWith("尾") ? string.Empty : XyAttributeCalculator.GetZodiacEmoji(g.Key),
                     SourceName = "智能核心分析",
                     // 🔥 取总和 (符合 "遍历所有公式，一种5个公式，共有两种三种，将这两种三种排列相加")
                     Score = g.Sum(e => e.Score),
@@ -1276,9 +1281,9 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
 
              // 计算置信度 (0-100): 根据得分占比计算相对权重
              // Reuse logic: (Score / TotalScore) * 100.
-             var totalScore = elites.Sum(e => e.Score);
-             // Confidence is each group's share of the total elite score, clamped to 0-100.
-             // Example: 400 out of 1000 gives 40. With a total of 0 or less, every confidence
+             var totalScore = elites.Where(e => e.Score > 0).Sum(e => e.Score);
+             // Confidence is each group's share of the positive elite scores, clamped to 0-100.
+             // Example: 400 out of 1000 gives 40. With no positive score, every confidence
              // stays 0.
              if (totalScore > 0)
              {
@@ -1645,7 +1650,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
             
             if (item.RecentHits != null)
             {
-                foreach (var hit in item.RecentHits.Take(count))
+                foreach (var hit in item.RecentHits.AsEnumerable().Reverse().Take(count))   // newest first
                 {
                     string mark = hit.IsHit ? "✅" : "❌";
                     sb.AppendLine($"{hit.Period}期: {hit.ZodiacName} [{hit.ZodiacEmoji}] {mark}");
