@@ -1,3 +1,6 @@
+using System.Text;
+using CP_ChartAnalysis.Business.Helpers;
+using CP_ChartAnalysis.Business.Services;
 using CP_ChartAnalysis.GarravanDialog.Business;
 using CP_ChartAnalysis.GarravanDialog.Models;
 using Xunit;
@@ -37,6 +40,49 @@ public class XyFormulaTests
 
         Assert.Contains("总计: 11 中, 0 错", report);
         Assert.Contains("准确率: 100.0%", report);
+    }
+
+    [Fact]
+    public async Task OtherVerifications_TestThePairsAmongTheDrawnIssues()
+    {
+        await LoadAlternatingSpecialsAsync("20261240");   // 12 drawn issues: 11 pairs
+        var calculator = XyCalculator.Instance;
+        const string formula = "[L生肖类]特肖+06";
+
+        Assert.Contains("总计命中: 11 / 11 期", calculator.MakeXy2BallYangzheng(formula, 50));
+        Assert.Contains("属性一致性准确率: 11/11 (100.0%)", calculator.MakeXy2RegionYangzheng(formula, 50));
+        Assert.Contains("外星人命中: 4 / 11", calculator.MakeXy2AlienYangzheng(formula, 50));   // the noise is 0 on every third row
+
+        // The batch folders, in GB2312 as the parser reads formula files.
+        var folders = new[] { Path.Combine(calculator.TxDir, "批量公式"), Path.Combine(calculator.TxDir, "Xy", "批量公式") };
+        foreach (var folder in folders)
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(folder).FullName, "特肖.txt"), formula, Encoding.GetEncoding("GB2312"));
+        try
+        {
+            Assert.Matches(@"特肖\.txt\s+\| 100\.0\s+% \| 11 ", calculator.MakeXy2PlYangzheng());
+            Assert.Contains("外星人命中: 4 / 11", calculator.MakeXy2PlYangzheng(17, 50));
+        }
+        finally
+        {
+            foreach (var folder in folders) Directory.Delete(folder, true);
+        }
+    }
+
+    [Fact]
+    public async Task ZodiacNamesOfIds_FollowThisYearsMapping()
+    {
+        await LoadAlternatingSpecialsAsync("20261241");   // the newest special is 鼠
+        var rat = XyAttributeCalculator.GetZodiacId("鼠");
+
+        var report = XyCalculator.Instance.MakeXy1ChaXunM49(new StepOfFangan { m_iWorkType = 36 }, new XiaZhu());   // 36: the special's zodiac
+
+        Assert.Contains("总期数: 12", report);
+        Assert.Contains($"期 : 特码肖={rat}(鼠)", report);
+
+        RecommendationAggregator.Instance.AddSystemTopRecommendation(new List<string> { "T02" }, "系统");
+        var system = RecommendationAggregator.Instance.GetCurrentStatistics().Recommendations.Single(r => r.SourceModule == "系统推荐");
+        Assert.Equal(new[] { ZodiacMappingHelper.GetZodiac("02") }, system.RecommendedZodiacs);
+        RecommendationAggregator.Instance.ClearRecommendations();
     }
 
     [Theory]

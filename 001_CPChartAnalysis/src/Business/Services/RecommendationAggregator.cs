@@ -700,8 +700,7 @@ namespace CP_ChartAnalysis.Business.Services
                 int zId = XyAttributeCalculator.GetZodiacOfNumber(num);
                 // A number without a zodiac in 1–12, or any exception, gives an empty name. That
                 // empty string is still added to the zodiac list.
-                Dictionary<int, string> map = new Dictionary<int, string> { {1,"鼠"}, {2,"牛"}, {3,"虎"}, {4,"兔"}, {5,"龙"}, {6,"蛇"}, {7,"马"}, {8,"羊"}, {9,"猴"}, {10,"鸡"}, {11,"狗"}, {12,"猪"} };
-                return map.ContainsKey(zId) ? map[zId] : "";
+                return zId >= 1 && zId <= 12 ? XyAttributeCalculator.GetZodiacName(zId) : "";
             }
             catch { return ""; }
         }

@@ -388,9 +388,9 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                             : m_Tx50DataDA1.Count(d => d.m_nValid == 1);
                             
             // When periodCount is 0 or negative, 18 periods are used. The window is then clamped
-            // to posScroll, and GetXy2GongshiZuheData returns no stats when the two are equal.
+            // to posScroll - 1, as each tested row is foretold by the row before it.
             int realPeriod = periodCount > 0 ? periodCount : 18; // Default 18
-            if (realPeriod > posScroll) realPeriod = posScroll;
+            if (realPeriod >= posScroll) realPeriod = posScroll - 1;
 
             // 4. 开始Loop
             List<ZuheGongshiTiaoxuan> listCandidate = new List<ZuheGongshiTiaoxuan>();
@@ -672,7 +672,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
 
             try
             {
-                var lines = File.ReadAllLines(filePath, Encoding.Default);
+                var lines = File.ReadAllLines(filePath, Encoding.GetEncoding("GB2312"));
                 var newLines = new List<string>();
                 var rnd = new Random();
                 var count = 0;
@@ -707,7 +707,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                     }
                 }
 
-                File.WriteAllLines(filePath, newLines, Encoding.Default);
+                File.WriteAllLines(filePath, newLines, Encoding.GetEncoding("GB2312"));
                 return $"公式变异完成。\n已变异: {count} 条公式";
             }
             catch (Exception ex)
@@ -966,7 +966,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                  
                  try 
                  {
-                     string content = File.ReadAllText(file, Encoding.Default);
+                     string content = File.ReadAllText(file, Encoding.GetEncoding("GB2312"));
                      string res = "";
                      switch (verifyMode)
                      {
@@ -988,7 +988,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                      
                      // 提取总结性信息 (如准确率等)
                      var summary = res.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
-                                     .Where(l => l.Contains("准确率") || l.Contains("总计命中") || l.Contains("属性一致性"))
+                                     .Where(l => l.Contains("准确率") || l.Contains("总计命中") || l.Contains("属性一致性") || l.Contains("外星人命中"))
                                      .LastOrDefault();
                      
                      sb.AppendLine(string.IsNullOrEmpty(summary) ? "验证完成 (详情略)" : summary);
@@ -1025,7 +1025,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
 
             try
             {
-                string content = File.ReadAllText(filePath, Encoding.Default);
+                string content = File.ReadAllText(filePath, Encoding.GetEncoding("GB2312"));
                 var listGongshi = new List<ZuheGongshiTiaoxuan>();
                 
                 if (!GetGongshiZuheTiaojian(content, listGongshi))
@@ -1120,14 +1120,16 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
              if (!GetGongshiZuheTiaojian(strIn, listGongshi) || listGongshi.Count == 0) return "公式解析失败";
              var gongshit = listGongshi[0];
 
+             // Only drawn issues are verified (the undrawn ones follow them): per pairs
+             int drawn = m_Tx50DataDA1.Count(d => d.m_nValid == 1);
              int per = periodCount > 0 ? periodCount : 50;
-             per = Math.Min(m_Tx50DataDA1.Count - 1, per);
-             int verifyStart = m_Tx50DataDA1.Count - per;
+             per = Math.Min(drawn - 1, per);
+             int verifyStart = drawn - 1 - per;
              if (verifyStart < 0) verifyStart = 0;
              
              int hit = 0;
              
-             for (int i = verifyStart; i < m_Tx50DataDA1.Count - 1; i++)
+             for (int i = verifyStart; i < drawn - 1; i++)
              {
                  // Base Calc (Standard)
                  int xy = 0;
@@ -1163,7 +1165,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
 
         public string MakeXy1ChaXunM49(StepOfFangan step, XiaZhu xiazhu)
         {
-            int cnt = m_Tx50DataDA1.Count;
+            int cnt = m_Tx50DataDA1.Count(d => d.m_nValid == 1);   // drawn issues; the undrawn ones follow them
             if (cnt == 0) return "没有数据可供查询。";
             
             int type = step.m_iWorkType;
@@ -1196,8 +1198,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                     string valStr = val.ToString();
                     if (info.m_sName.Contains("生肖") || info.m_sName.Contains("肖"))
                     {
-                        string[] zNames = {"?", "鼠","牛","虎","兔","龙","蛇","马","羊","猴","鸡","狗","猪"};
-                        if (val>=1 && val<=12) valStr = $"{val}({zNames[val]})";
+                        if (val>=1 && val<=12) valStr = $"{val}({XyAttributeCalculator.GetZodiacName(val)})";
                     }
                     else if (info.m_sName.Contains("波色"))
                     {
@@ -1360,10 +1361,10 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                  
                  var gs = list[0];
                  var data = new GongshiZuheData();
-                 int n = Math.Min(m_Tx50DataDA1.Count, 200); // 扫描最近200期
-                 // The window is the whole list, capped at 200. If the list has 200 rows or fewer,
-                 // n equals nPosScroll, the range guard returns, and every file scores 0.
-                 GetXy2GongshiZuheData(ref data, gs, m_Tx50DataDA1.Count, n, 0, 0);
+                 // Pairs among the drawn issues only (the undrawn ones follow them), at most 200
+                 int drawn = m_Tx50DataDA1.Count(d => d.m_nValid == 1);
+                 int n = Math.Min(drawn - 1, 200); // 扫描最近200期
+                 GetXy2GongshiZuheData(ref data, gs, drawn, n, 0, 0);
                  
                  // 评分: 连对*100 + 准确率
                  int score = data.m_sMaxLianRight * 100 + data.m_sPercentRight;
@@ -1402,12 +1403,12 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
             if (!File.Exists(filePath)) return "文件不存在: " + filePath;
             try
             {
-                string[] lines = File.ReadAllLines(filePath, Encoding.Default);
+                string[] lines = File.ReadAllLines(filePath, Encoding.GetEncoding("GB2312"));
                 // Distinct keeps the first occurrence in original order. Blank lines are removed
                 // as well and are counted in removedCount.
                 var uniqueLines = lines.Where(l => !string.IsNullOrWhiteSpace(l)).Distinct().ToList();
                 int removedCount = lines.Length - uniqueLines.Count;
-                File.WriteAllLines(filePath, uniqueLines, Encoding.Default);
+                File.WriteAllLines(filePath, uniqueLines, Encoding.GetEncoding("GB2312"));
                 return $"排除重复完成。\n原行数: {lines.Length}\n新行数: {uniqueLines.Count}\n已移除: {removedCount} 行";
             }
             catch (Exception ex)
@@ -1421,7 +1422,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
             if (!File.Exists(filePath)) return "文件不存在: " + filePath;
             try
             {
-                var lines = File.ReadAllLines(filePath, Encoding.Default).ToList();
+                var lines = File.ReadAllLines(filePath, Encoding.GetEncoding("GB2312")).ToList();
                 // With fewer than two lines there is nothing to reorder and the file is not
                 // rewritten.
                 if (lines.Count < 2) return "行数过少，无需随机化。";
@@ -1440,7 +1441,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                     lines[n] = value;
                 }
                 
-                File.WriteAllLines(filePath, lines, Encoding.Default);
+                File.WriteAllLines(filePath, lines, Encoding.GetEncoding("GB2312"));
                 return $"随机化完成。\n文件: {Path.GetFileName(filePath)}\n行数: {lines.Count}";
             }
             catch (Exception ex)
@@ -1528,14 +1529,16 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
              var gongshit = listGongshi[0];
 
              var allData = m_Tx50DataDA1;
+             // Only drawn issues are verified (the undrawn ones follow them): per pairs
+             int drawn = allData.Count(d => d.m_nValid == 1);
              int per = periodCount > 0 ? periodCount : 50;
-             per = Math.Min(allData.Count - 1, per);
-             int verifyStart = allData.Count - per;
+             per = Math.Min(drawn - 1, per);
+             int verifyStart = drawn - 1 - per;
              if (verifyStart < 0) verifyStart = 0;
 
              int hit = 0;
 
-             for (int i = verifyStart; i < allData.Count - 1; i++)
+             for (int i = verifyStart; i < drawn - 1; i++)
              {
                  int predicted = CalculateFormulaValue(i, gongshit, 0);
                  var target = allData[i + 1];
@@ -1594,14 +1597,16 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
              var gongshit = listGongshi[0];
 
              var allData = m_Tx50DataDA1;
+             // Only drawn issues are verified (the undrawn ones follow them): per pairs
+             int drawn = allData.Count(d => d.m_nValid == 1);
              int per = periodCount > 0 ? periodCount : 50;
-             per = Math.Min(allData.Count - 1, per);
-             int verifyStart = allData.Count - per;
+             per = Math.Min(drawn - 1, per);
+             int verifyStart = drawn - 1 - per;
              if (verifyStart < 0) verifyStart = 0;
              
              int hit = 0;
              
-             for (int i = verifyStart; i < allData.Count - 1; i++)
+             for (int i = verifyStart; i < drawn - 1; i++)
              {
                  // Formula Value (Region)
                  int xy = 0;
@@ -1679,20 +1684,21 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                  gs.m_nItem = new short[36];
                  for(int i=0; i<gs.m_nCount; i++) gs.m_nItem[i] = (short)rnd.Next(0, 100);
                  gs.m_nSort = (sbyte)rnd.Next(0, 2); // 0:平, 1:特
+                 gs.m_nType = 1; // 生肖类: the value folds into 1..12, as the targets below
                  
                  // 2. 快速评估 (Inline Logic for Speed)
                  var allData = m_Tx50DataDA1;
-                 // n stays 100 even with fewer rows, so the rate is computed over 100 and can
-                 // understate accuracy on short histories.
-                 int n = 100; // 扫描最近100期
-                 int start = allData.Count - n;
+                 // Only drawn issues are verified (the undrawn ones follow them): n pairs
+                 int drawn = allData.Count(d => d.m_nValid == 1);
+                 int n = Math.Min(drawn - 1, 100); // 扫描最近100期
+                 int start = drawn - 1 - n;
                  if (start < 0) start = 0;
                  
                  int rights = 0;
                  int maxLian = 0;
                  int curLian = 0;
                  
-                 for (int i = start; i < allData.Count - 1; i++)
+                 for (int i = start; i < drawn - 1; i++)
                  {
                      int xy = 0;
                      if (m_AttributeCalculator != null) {
@@ -1791,7 +1797,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
             foreach (var f in files)
             {
                 string content = "";
-                try { content = File.ReadAllText(f, Encoding.Default); } catch { continue; }
+                try { content = File.ReadAllText(f, Encoding.GetEncoding("GB2312")); } catch { continue; }
                 if (string.IsNullOrWhiteSpace(content)) continue;
 
                 var list = new List<ZuheGongshiTiaoxuan>();
@@ -1806,13 +1812,13 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                 int maxLian = 0;
                 int curLian = 0;
                 
-                // Here n is capped at the row count, but the loop still compares only n - 1 pairs.
-                // The best possible rate is therefore (n - 1) / n, for example 99% with 100 rows.
-                int n = Math.Min(allData.Count, 100);
-                int start = allData.Count - n;
+                // Only drawn issues are verified (the undrawn ones follow them): n pairs
+                int drawn = allData.Count(d => d.m_nValid == 1);
+                int n = Math.Min(drawn - 1, 100);
+                int start = drawn - 1 - n;
                 if (start < 0) start = 0;
 
-                for (int i = start; i < allData.Count - 1; i++)
+                for (int i = start; i < drawn - 1; i++)
                 {
                      int xy = 0;
                      if (m_AttributeCalculator != null) {
