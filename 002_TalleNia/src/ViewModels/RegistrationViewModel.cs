@@ -367,12 +367,7 @@ namespace TalleNia.ViewModels
                         SecureStorage.Remove("LicenseExpiry");
                         SecureStorage.Remove("IsPermanent");
                         IsRegistered = false;
-                        if (GlobalDataManager.CurrentUser != null)
-                            GlobalDataManager.CurrentUser.IsVip = false;
-                        GlobalDataManager.NotifyDataRefreshed();
-                        var suffix = MachineCode?.Length >= 4 ? " (" + MachineCode.Substring(MachineCode.Length - 4).ToUpper() + ")" : "";
-                        MachineCodeStatus = "未验证" + suffix;
-                        MachineCodeStatusColor = Color.FromArgb("#F87171");
+                        ShowUnverified();
                         StatusMessage = result?.Message ?? "授权已失效";
                         return false;
                     }
@@ -403,12 +398,7 @@ namespace TalleNia.ViewModels
                     SecureStorage.Remove("LicenseExpiry");
                     SecureStorage.Remove("IsPermanent");
                     IsRegistered = false;
-                    if (GlobalDataManager.CurrentUser != null)
-                        GlobalDataManager.CurrentUser.IsVip = false;
-                    GlobalDataManager.NotifyDataRefreshed();
-                    var suffix2 = MachineCode?.Length >= 4 ? " (" + MachineCode.Substring(MachineCode.Length - 4).ToUpper() + ")" : "";
-                    MachineCodeStatus = "未验证" + suffix2;
-                    MachineCodeStatusColor = Color.FromArgb("#F87171");
+                    ShowUnverified();
                     if (StatusMessage != "试用期已结束，请激活授权")
                         StatusMessage = "授权已失效或服务器不可用";
                     return false;
@@ -420,6 +410,20 @@ namespace TalleNia.ViewModels
                 // STATUS IS PRESERVED; IsRegistered is NOT changed to false.
                 return false;
             }
+        }
+
+        /// <summary>
+        /// The licence no longer holds: the user loses VIP, pages are told, and the machine code
+        /// shows 未验证 in red.
+        /// </summary>
+        private void ShowUnverified()
+        {
+            if (GlobalDataManager.CurrentUser != null)
+                GlobalDataManager.CurrentUser.IsVip = false;
+            GlobalDataManager.NotifyDataRefreshed();
+            var suffix2 = MachineCode?.Length >= 4 ? " (" + MachineCode.Substring(MachineCode.Length - 4).ToUpper() + ")" : "";
+            MachineCodeStatus = "未验证" + suffix2;
+            MachineCodeStatusColor = Color.FromArgb("#F87171");
         }
 
         private async Task<LicenseInfo?> VerifyAdminLicenseAsync()
