@@ -46,7 +46,8 @@ public class FormulaToolTests
         await XyCalculator.Instance.InitDataAsync();
     }
 
-    private static string WriteFormulas(string folder, string name, params string[] lines)
+    /// <summary>A formula file in GB2312, as XyFormulaParser reads them; the folder is made if missing.</summary>
+    internal static string WriteFormulas(string folder, string name, params string[] lines)
     {
         var path = Path.Combine(Directory.CreateDirectory(folder).FullName, name);
         File.WriteAllLines(path, lines, Encoding.GetEncoding("GB2312"));

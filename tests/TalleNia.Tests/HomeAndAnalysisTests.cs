@@ -139,9 +139,8 @@ public class HomeAndAnalysisTests(StandInServerFixture server)
         // A formula library of 特肖+01 … 特肖+12, a file each; the calculator holds the draws as
         // they stood before the newest, as another screen may have left it.
         var library = Path.Combine(TestEnvironment.LocalAppData, "Data", MobileLotteryApiClient.GetCbid(Type), "jy", "批量公式");
-        Directory.CreateDirectory(Path.Combine(library, "特肖"));
         for (int k = 1; k <= 12; k++)
-            File.WriteAllText(Path.Combine(library, "特肖", $"特肖{k:D2}.txt"), $"[L生肖类]特肖+{k:D2}", System.Text.Encoding.GetEncoding("GB2312"));
+            FormulaToolTests.WriteFormulas(Path.Combine(library, "特肖"), $"特肖{k:D2}.txt", $"[L生肖类]特肖+{k:D2}");
         await StandInDraws.WaitOutDrawDueWithin(30);
         await GlobalDataManager.SyncDataFromIssuesAsync((await MobileLotteryApiClient.Instance.FetchRecentAsync(Type, 51)).Skip(1).ToList());
         await XyCalculator.Instance.InitDataAsync();

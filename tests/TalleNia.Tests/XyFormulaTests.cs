@@ -1,4 +1,3 @@
-using System.Text;
 using CP_ChartAnalysis.Business.Helpers;
 using CP_ChartAnalysis.Business.Services;
 using CP_ChartAnalysis.GarravanDialog.Business;
@@ -53,10 +52,9 @@ public class XyFormulaTests
         Assert.Contains("属性一致性准确率: 11/11 (100.0%)", calculator.MakeXy2RegionYangzheng(formula, 50));
         Assert.Contains("外星人命中: 4 / 11", calculator.MakeXy2AlienYangzheng(formula, 50));   // the noise is 0 on every third row
 
-        // The batch folders, in GB2312 as the parser reads formula files.
+        // The batch folders.
         var folders = new[] { Path.Combine(calculator.TxDir, "批量公式"), Path.Combine(calculator.TxDir, "Xy", "批量公式") };
-        foreach (var folder in folders)
-            File.WriteAllText(Path.Combine(Directory.CreateDirectory(folder).FullName, "特肖.txt"), formula, Encoding.GetEncoding("GB2312"));
+        foreach (var folder in folders) FormulaToolTests.WriteFormulas(folder, "特肖.txt", formula);
         try
         {
             Assert.Matches(@"特肖\.txt\s+\| 100\.0\s+% \| 11 ", calculator.MakeXy2PlYangzheng());
