@@ -48,6 +48,7 @@ namespace CP_ChartAnalysis.Business.Analysis
         /// </summary>
         private Dictionary<string, CachedData> _cache = new Dictionary<string, CachedData>();
         private readonly object _cacheLock = new object();
+        private bool _lastLoadFailed;
 
         private AnalysisDataCache()
         {
@@ -80,6 +81,7 @@ namespace CP_ChartAnalysis.Business.Analysis
 
                 // A missing file hashes to empty and loads as an empty list, and that result is
                 // cached until the file's hash changes.
+                if (!_lastLoadFailed)
                 _cache[filePath] = new CachedData
                 {
                     Records = records,
@@ -128,6 +130,7 @@ namespace CP_ChartAnalysis.Business.Analysis
         private List<DrawRecord> LoadFromFile(string filePath)
         {
             var records = new List<DrawRecord>();
+            _lastLoadFailed = false;
 
             try
             {
@@ -157,8 +160,8 @@ namespace CP_ChartAnalysis.Business.Analysis
             }
             catch (Exception ex)
             {
-                // After a read failure the empty list is still returned and cached against the
-                // current hash.
+                // After a read failure the empty list is returned but not cached.
+                _lastLoadFailed = true;
                 LogHelper.LogError($"加载文件失败: {ex.Message}");
             }
 
