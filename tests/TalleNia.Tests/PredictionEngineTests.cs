@@ -1,3 +1,4 @@
+using CP_ChartAnalysis.Business.Analysis;
 using CP_ChartAnalysis.Business.Models;
 using Xunit;
 
@@ -46,5 +47,21 @@ public class PredictionEngineTests
 
         Assert.Equal(new HashSet<string> { "虎", "兔" }, next.Select(p => p.Zodiac).ToHashSet());
         Assert.All(next, p => Assert.Equal(0.5, p.Probability, 6));
+    }
+
+    [Fact]
+    public void NumberScores_RateANumberOfTheNewestDrawsRising_AndOneOfTheOlderDrawsFalling()
+    {
+        // 10 draws, newest first: 05 in the 3 newest, 06 in the 7 older ones; slope ±10.5 / 82.5.
+        var draws = Enumerable.Range(0, 10).Select(i => new[] { i < 3 ? 5 : 6, 11, 12, 13, 14, 15, 16 }).ToList();
+
+        var scores = new NumberScoreCalculator().CalculateScores(draws, 10);
+
+        var rising = scores.Single(s => s.Number == 5);
+        var falling = scores.Single(s => s.Number == 6);
+        Assert.Equal(80 + 100 * 10.5 / 82.5, rising.TrendScore, 6);
+        Assert.Equal(20 - 100 * 10.5 / 82.5, falling.TrendScore, 6);
+        Assert.Contains("上升趋势", rising.ScoreExplanation);
+        Assert.Contains("下降趋势", falling.ScoreExplanation);
     }
 }

@@ -67,11 +67,11 @@ namespace CP_ChartAnalysis.Business.Analysis
             var recentData = Math.Min(10, data.Count);
             var trend = new List<int>();
             
-            // Index 0 is the newest draw, so x grows into the past; a hit only in recent draws
-            // gives a negative slope.
+            // Index 0 is the newest draw, so the list is filled oldest first and x grows toward
+            // the present; a hit only in recent draws gives a positive slope.
             for (int i = 0; i < recentData; i++)
             {
-                trend.Add(data[i].Contains(number) ? 1 : 0);
+                trend.Add(data[recentData - 1 - i].Contains(number) ? 1 : 0);
             }
 
             // 计算趋势斜率
