@@ -36,7 +36,7 @@ public class QuantumPathTracer
         options ??= new QuantumSearchOptions();
 
         // [全息缓存优化]
-        var cacheKey = GeneratePathSignature(selectedNumbers, options);
+        var cacheKey = $"{GeneratePathSignature(selectedNumbers, options)}_{allIssues.Count}_{allIssues.FirstOrDefault()?.IssueNumber}_{allIssues.LastOrDefault()?.IssueNumber}";
         var cachedResult = _pathCache.Get(cacheKey);
         if (cachedResult != null)
         {
