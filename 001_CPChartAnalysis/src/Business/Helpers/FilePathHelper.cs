@@ -131,7 +131,7 @@ namespace CP_ChartAnalysis.Business.Helpers
         /// </summary>
         public static string GetTempFilePath(LotteryType lotteryType, string suffix = "")
         {
-            var tempDir = Path.Combine(BaseDirectory, "Temp");
+            var tempDir = Path.Combine(DataDirectory, "Temp");
             EnsureDirectoryExists(tempDir);
             var fileName = string.IsNullOrEmpty(suffix)
                 ? $"{lotteryType}_temp.txt"
@@ -144,7 +144,7 @@ namespace CP_ChartAnalysis.Business.Helpers
         /// </summary>
         public static void CleanupTempFiles(LotteryType? lotteryType = null)
         {
-            var tempDir = Path.Combine(BaseDirectory, "Temp");
+            var tempDir = Path.Combine(DataDirectory, "Temp");
             if (!Directory.Exists(tempDir)) return;
 
             // With a type, the pattern "{type}_*.txt" also matches that type's suffixed temp
