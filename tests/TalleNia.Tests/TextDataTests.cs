@@ -34,6 +34,28 @@ public class TextDataTests
     }
 
     [Fact]
+    public async Task Append_ToADataFileThatCannotBeRead_FailsAndKeepsTheFile()
+    {
+        var manager = new LotteryDataManager();
+        var path = FilePathHelper.GetLotteryDataFilePath(LotteryType.OldValrelia);
+        var first = Draws.Issue("20261242", 0, new[] { 1, 2, 3, 4, 5, 6, 7 });
+        var second = Draws.Issue("20261242", 1, new[] { 11, 12, 13, 14, 15, 16, 17 });
+        try
+        {
+            Assert.True(await manager.SaveLotteryDataAsync(LotteryType.OldValrelia, new List<LotteryIssue> { first }));
+            // Held open exclusively elsewhere, the file can be neither read nor written.
+            using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                Assert.False(await manager.AppendLotteryDataAsync(LotteryType.OldValrelia, new List<LotteryIssue> { second }));
+
+            Assert.Equal(new[] { first.IssueNumber }, (await manager.LoadLotteryDataAsync(LotteryType.OldValrelia)).Select(i => i.IssueNumber));
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
     public async Task DocumentedLines_AreRead_AndMigratedOncePerIssue()
     {
         var parsed = DataFormattingService.Instance.ParseLineToIssue("2025-11-27,25036,01,02,03,04,05,47,T12", "A");

@@ -85,10 +85,15 @@ namespace CP_ChartAnalysis.Business.Managers
         /// <returns>期号列表</returns>
         public async Task<List<LotteryIssue>> LoadLotteryDataAsync(LotteryType lotteryType)
         {
+            return await LoadLotteryDataAsync(lotteryType, false);
+        }
+
+        private async Task<List<LotteryIssue>> LoadLotteryDataAsync(LotteryType lotteryType, bool rethrowOnError)
+        {
             var issues = new List<LotteryIssue>();
 
-            // Any failure here is logged and returns whatever was parsed so far, so callers cannot
-            // tell an error from an empty file.
+            // Unless rethrowOnError is set, any failure here is logged and returns whatever was
+            // parsed so far, so callers cannot tell an error from an empty file.
             try
             {
                 string filePath = FilePathHelper.GetLotteryDataFilePath(lotteryType);
@@ -127,6 +132,10 @@ namespace CP_ChartAnalysis.Business.Managers
             catch (Exception ex)
             {
                 LogHelper.LogException(ex, $"[数据加载] 加载 {lotteryType} 数据失败");
+                if (rethrowOnError)
+                {
+                    throw;
+                }
             }
 
             return issues;
@@ -148,7 +157,7 @@ namespace CP_ChartAnalysis.Business.Managers
             try
             {
                 // 加载现有数据
-                var existingIssues = await LoadLotteryDataAsync(lotteryType);
+                var existingIssues = await LoadLotteryDataAsync(lotteryType, true);
 
                 // 过滤重复数据
                 var existingIssueNumbers = new HashSet<string>(existingIssues.Select(i => i.IssueNumber));
@@ -167,7 +176,10 @@ namespace CP_ChartAnalysis.Business.Managers
                 existingIssues.AddRange(uniqueNewIssues);
 
                 // 保存
-                await SaveLotteryDataAsync(lotteryType, existingIssues);
+                if (!await SaveLotteryDataAsync(lotteryType, existingIssues))
+                {
+                    return false;
+                }
 
                 LogHelper.LogInfo($"[数据追加] {lotteryType} 成功追加 {uniqueNewIssues.Count} 条新记录");
                 return true;
