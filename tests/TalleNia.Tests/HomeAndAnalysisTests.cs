@@ -248,4 +248,20 @@ public class HomeAndAnalysisTests(StandInServerFixture server)
         Assert.Equal($"{library.Count(r => r.HitCodes20)}/{library.Count}", vm.JiuXiaoCutHitText);
         Assert.Equal($"{library.Count(r => r.IsAnyCodeHit)}/{library.Count}", vm.JiuXiaoAutoCutHitText);
     }
+
+    [Fact]
+    public async Task Judgment_LiveRun_PenalisesTheNewestDrawsZodiac_NotTheOldests()
+    {
+        // 30 draws whose specials run 01..30, oldest first: 01's zodiac is not that of 29 or 30.
+        await Draws.SyncAsync(Enumerable.Range(0, 30).Select(t => Draws.Issue("20261255", t, new[] { 41, 42, 43, 44, 45, 46, t + 1 })));
+        await XyCalculator.Instance.InitDataAsync();
+        AIJudgmentService.Instance.InvalidateJudgmentCache();
+
+        var report = await AIJudgmentService.Instance.PerformAdvancedJudgmentAsync(Type, 20, 20, 0);
+
+        string Zodiac(int special) => XyAttributeCalculator.GetZodiacName(XyAttributeCalculator.GetZodiacOfNumber(special));
+        var breakdowns = report.Tuning.ZodiacBreakdowns.ToDictionary(b => b.Zodiac);
+        Assert.True(breakdowns[Zodiac(30)].RecentPenaltyFactor < 0.999);
+        Assert.Equal(1, breakdowns[Zodiac(1)].RecentPenaltyFactor, 6);
+    }
 }

@@ -311,11 +311,15 @@ namespace CP_ChartAnalysis.Business.Services.AI
             var accumulatedNumberVotes = AccumulateNumberVotesFromSpecialResults(specialResults);
 
             // V1.6.8 [MOD]: 用最终解析顺序（Top9）参与码源，保证“代码池来源”与特肖排序语义一致
-            _lastNumberVotes = new Dictionary<int, double>(accumulatedNumberVotes);
             // Rhythm weights come from the dampened full scores, so last draw's zodiac, if it
             // stays in the nine, also gets a lower number boost.
-            _lastZodiacRhythmWeights = BuildZodiacRhythmWeights(report.Zodiac9, fullZodiacScores);
-            report.MainRecommendedCodes = BuildDistinctCodesFromZodiacs(report.Zodiac9, accumulatedNumberVotes, _lastZodiacRhythmWeights, codeCount);
+            var rhythmWeights = BuildZodiacRhythmWeights(report.Zodiac9, fullZodiacScores);
+            if (endIndex == 0)
+            {
+                _lastNumberVotes = new Dictionary<int, double>(accumulatedNumberVotes);
+                _lastZodiacRhythmWeights = rhythmWeights;
+            }
+            report.MainRecommendedCodes = BuildDistinctCodesFromZodiacs(report.Zodiac9, accumulatedNumberVotes, rhythmWeights, codeCount);
             // The smaller code sets are prefixes of the main list, so their order comes from the
             // first-pass zodiac order and not from score.
             report.Codes5 = report.MainRecommendedCodes.Take(Math.Min(5, report.MainRecommendedCodes.Count)).ToList();
@@ -532,7 +536,7 @@ namespace CP_ChartAnalysis.Business.Services.AI
             // Order is judged by ordinal comparison of the first and last issue numbers, which
             // assumes issue strings of equal length; a single row counts as oldest first.
             bool isOldToNew = dataList.Count < 2 ||
-                               string.Compare(dataList[0].m_nQihao, dataList[^1].m_nQihao, StringComparison.Ordinal) < 0;
+                               string.Compare(dataList[0].m_nQihao, dataList[nTotal - 1].m_nQihao, StringComparison.Ordinal) < 0;
             // For newest-first data the latest row is always 0, whatever nTotal is, so endIndex
             // has no effect on the anchor in that layout.
             if (!isOldToNew)
@@ -549,10 +553,11 @@ namespace CP_ChartAnalysis.Business.Services.AI
             if (dataList == null || dataList.Count == 0)
                 return null;
 
-            int nTotal = dataList.Count;
-            // A live run (endIndex 0) anchors at index 1 in oldest-first data, not at the last
-            // row, so only replays with a real endIndex pick the matching row.
-            int targetIndex = (endIndex >= 0 && endIndex < nTotal)
+            // Undrawn rows, numbered in another format, follow the newest drawn row.
+            int nTotal = dataList.FindLastIndex(d => d.m_nValid == 1) + 1;
+            // A live run (endIndex 0) anchors at the last known row; a replay anchors at the row
+            // given by its endIndex.
+            int targetIndex = (endIndex > 0 && endIndex < nTotal)
                 ? endIndex + 1
                 : nTotal;
             if (targetIndex < 1)
@@ -724,8 +729,9 @@ namespace CP_ChartAnalysis.Business.Services.AI
             var dataList = XyCalculator.Instance.GetInternalData();
             if (dataList == null || dataList.Count == 0) return trajectory;
 
-            int nTotal = dataList.Count;
-            int targetIndex = (endIndex >= 0 && endIndex < nTotal)
+            // Undrawn rows, numbered in another format, follow the newest drawn row.
+            int nTotal = dataList.FindLastIndex(d => d.m_nValid == 1) + 1;
+            int targetIndex = (endIndex > 0 && endIndex < nTotal)
                 ? endIndex + 1
                 : nTotal;
             // V1.6.8 [FIX]：与 XySmartAnalyzer.PerformAnalysis 的 nTotal 语义对齐。
@@ -736,7 +742,7 @@ namespace CP_ChartAnalysis.Business.Services.AI
             if (nLastIndex < 0 || nLastIndex >= dataList.Count)
                 return trajectory;
             bool isOldToNew = dataList.Count < 2 ||
-                               string.Compare(dataList[0].m_nQihao, dataList[^1].m_nQihao, StringComparison.Ordinal) < 0;
+                               string.Compare(dataList[0].m_nQihao, dataList[nTotal - 1].m_nQihao, StringComparison.Ordinal) < 0;
             // The walk moves toward older draws: backward for oldest-first lists and forward for
             // newest-first.
             int Step(int idx) => isOldToNew ? -1 : 1;
@@ -1028,8 +1034,9 @@ namespace CP_ChartAnalysis.Business.Services.AI
             var dataList = XyCalculator.Instance.GetInternalData();
             if (dataList == null || dataList.Count == 0) return (raw, partsNeutral);
 
-            int nTotal = dataList.Count;
-            int targetIndex = (endIndex >= 0 && endIndex < nTotal)
+            // Undrawn rows, numbered in another format, follow the newest drawn row.
+            int nTotal = dataList.FindLastIndex(d => d.m_nValid == 1) + 1;
+            int targetIndex = (endIndex > 0 && endIndex < nTotal)
                 ? endIndex + 1
                 : nTotal;
             if (targetIndex < 1) return (raw, partsNeutral);
@@ -1038,7 +1045,7 @@ namespace CP_ChartAnalysis.Business.Services.AI
             if (nLastIndex < 0 || nLastIndex >= dataList.Count) return (raw, partsNeutral);
 
             bool isOldToNew = dataList.Count < 2 ||
-                               string.Compare(dataList[0].m_nQihao, dataList[^1].m_nQihao, StringComparison.Ordinal) < 0;
+                               string.Compare(dataList[0].m_nQihao, dataList[nTotal - 1].m_nQihao, StringComparison.Ordinal) < 0;
             int Step(int idx) => isOldToNew ? -1 : 1;
 
             int longW = Math.Max(20, tuning.LongWindow);
@@ -1404,7 +1411,8 @@ namespace CP_ChartAnalysis.Business.Services.AI
             var dataList = XyCalculator.Instance.GetInternalData();
             if (dataList == null || dataList.Count == 0) return 0.0;
 
-            int nTotal = dataList.Count;
+            // Undrawn rows, numbered in another format, follow the newest drawn row.
+            int nTotal = dataList.FindLastIndex(d => d.m_nValid == 1) + 1;
             // The anchor index is found as in the other walks; with oldest-first data, fewer than
             // two usable rows give an index of 0.
             int targetIndex = (endIndex >= 0 && endIndex < nTotal) ? endIndex + 1 : nTotal;
@@ -1414,7 +1422,7 @@ namespace CP_ChartAnalysis.Business.Services.AI
             if (nLastIndex < 0 || nLastIndex >= dataList.Count) return 0.0;
 
             bool isOldToNew = dataList.Count < 2 ||
-                               string.Compare(dataList[0].m_nQihao, dataList[^1].m_nQihao, StringComparison.Ordinal) < 0;
+                               string.Compare(dataList[0].m_nQihao, dataList[nTotal - 1].m_nQihao, StringComparison.Ordinal) < 0;
             int Step(int idx) => isOldToNew ? -1 : 1;
 
             var count = AllZodiacsOrdered.ToDictionary(z => z, _ => 0, StringComparer.Ordinal);
