@@ -260,8 +260,10 @@ public static class LLMSkillsManager
         for (int i = 0; i < merged.Count; i++)
             sb.AppendLine($"{i + 1}. {merged[i].Trim()}");
 
-        // Unlike saving, this writes without creating the directory or taking a backup, and any IO
+        // Unlike saving, this writes without taking a backup, and any IO
         // exception reaches the caller.
+        if (!Directory.Exists(ConfigDir))
+            Directory.CreateDirectory(ConfigDir);
         File.WriteAllText(SkillsFile, sb.ToString(), Encoding.UTF8);
         _cachedSkills = SanitizeSkills(sb.ToString());
         _cacheTime = DateTime.Now;
