@@ -51,13 +51,15 @@ namespace CP_ChartAnalysis.Business.Services.AI.SmartLearningSystem
                 if (report.IsAnomalyDetected)
                 {
                     LogHelper.LogWarning($"[SystemFlow] 🚨 触发异常防护: {report.AnomalyDescription}");
-                    // Only a successful rollback ends the run. If the rollback fails, evolution
-                    // and sync go ahead with the current data.
+                    // The run ends here whether or not the rollback succeeds; evolution
+                    // and sync are skipped while an anomaly is present.
                     if (await _learner.RollbackToLastStableAsync())
                     {
                         LogHelper.LogInfo("[SystemFlow] ✅ 成功恢复历史稳定权重，跳过本次进化以保安全。");
                         return; // 发现异常，直接跳出后续进化和同步流程
                     }
+                    LogHelper.LogWarning("[SystemFlow] ⚠️ 恢复历史稳定权重失败，跳过本次进化与同步。");
+                    return;
                 }
 
                 // 第二步：进化分析 (Weight & Strategy Generation)
