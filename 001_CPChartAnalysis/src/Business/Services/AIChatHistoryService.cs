@@ -496,7 +496,11 @@ namespace CP_ChartAnalysis.Business.Services
                 try
                 {
                     var archiveFiles = Directory.GetFiles(_historyArchiveDirectory, "Session_*.json");
-                    count += archiveFiles.Length;
+                    foreach (var file in archiveFiles)
+                    {
+                        var archived = JsonConvert.DeserializeObject<AIChatSession>(File.ReadAllText(file));
+                        count += archived?.MessageCount ?? 0;
+                    }
                 }
                 catch
                 {
