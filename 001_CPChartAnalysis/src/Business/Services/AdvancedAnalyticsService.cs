@@ -54,6 +54,9 @@ namespace CP_ChartAnalysis.Business.Services
                 }
             }
 
+            // 探测特码/特殊球态 (Ghost/Juvenile)
+            DetectSpecialBalls(history, report);
+
             // 重新执行一次获取最相似序列元数据给图表与周期分析
             FindMostSimilarHistoricalSequence(history, report, strongestBall, dryRun: false);
 
@@ -125,18 +128,6 @@ namespace CP_ChartAnalysis.Business.Services
             // 检测逻辑轴背离 (发现逻辑归并信号)
             DetectEvolutionDivergence(report, history);
 
-            // 计算轴心间的逻辑共鸣
-            CalculateAxialSynergy(report);
-
-            // 计算 G 武器速度与能量 (引入历史共鸣 Synergies 加权)
-            report.GWeaponSpeedValue = CalculateGWeaponSpeed(history, aggression, report.AxialSynergies);
-
-            // 执行 G 武器临界点检测
-            DetectTerminalBreakout(report);
-
-            // 探测特码/特殊球态 (Ghost/Juvenile)
-            DetectSpecialBalls(history, report);
-
             // 检测三角同步 (Triangulation) - 负责所有球态标记
             AnalyzeTriangleSynchronicity(history.TakeLast(20).ToList(), report);
 
@@ -145,6 +136,15 @@ namespace CP_ChartAnalysis.Business.Services
 
             // 检测周期循环 (Interval Recurrence)
             DetectIntervalPatterns(history, report);
+
+            // 计算轴心间的逻辑共鸣
+            CalculateAxialSynergy(report);
+
+            // 计算 G 武器速度与能量 (引入历史共鸣 Synergies 加权)
+            report.GWeaponSpeedValue = CalculateGWeaponSpeed(history, aggression, report.AxialSynergies);
+
+            // 执行 G 武器临界点检测
+            DetectTerminalBreakout(report);
 
             // 关键：如果存在多个共振，在日志顶部标注
             if (report.AxialSynergies.Any(s => s.StrengthLevel == "Critical" || s.StrengthLevel == "Extreme"))
@@ -646,7 +646,7 @@ namespace CP_ChartAnalysis.Business.Services
                             bool consistent = false;
                             for (int k = n - 1 - d - 1; k >= d; k--)
                             {
-                                if (GetBallValue(history[k], b1) == GetBallValue(history[k - d], b2))
+                                if (GetBallValue(recentIssues[k], b1) == GetBallValue(recentIssues[k - d], b2))
                                 {
                                     consistent = true;
                                     break;
