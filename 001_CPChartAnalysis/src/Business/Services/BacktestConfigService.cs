@@ -25,6 +25,7 @@ namespace CP_ChartAnalysis.Business.Services
         private readonly string _templatesFile;
         private List<ConfigTemplate> _templates = new List<ConfigTemplate>();
         private readonly object _lock = new object();
+        private bool _loadFailed;
 
         private BacktestConfigService()
         {
@@ -92,6 +93,7 @@ namespace CP_ChartAnalysis.Business.Services
                 // On any read or parse error the service starts from an empty list instead of
                 // throwing from the singleton constructor.
                 _templates = new List<ConfigTemplate>();
+                _loadFailed = true;
             }
         }
 
@@ -106,15 +108,19 @@ namespace CP_ChartAnalysis.Business.Services
                 // interleaving their output.
                 lock (_lock)
                 {
+                    // A templates file that could not be read is not overwritten until the
+                    // templates are reset.
+                    if (_loadFailed) throw new IOException($"模板文件未能加载，不覆盖: {_templatesFile}");
                     var json = JsonConvert.SerializeObject(_templates, Formatting.Indented);
-                    // The whole list is rewritten on each save. A failure is logged and swallowed,
-                    // so callers such as SaveTemplate still report success.
+                    // The whole list is rewritten on each save. A failure is logged and rethrown,
+                    // so callers such as SaveTemplate report it.
                     File.WriteAllText(_templatesFile, json);
                 }
             }
             catch (Exception ex)
             {
                 LogHelper.LogException(ex, "[回测配置] 保存模板失败");
+                throw;
             }
         }
 
@@ -206,8 +212,15 @@ namespace CP_ChartAnalysis.Business.Services
             }
             
             // This runs on every start when the marker template is missing. If loading failed, the
-            // defaults are written over the file that could not be read.
-            SaveTemplates();
+            // file that could not be read is left as it is and the defaults stay in memory.
+            try
+            {
+                SaveTemplates();
+            }
+            catch (Exception)
+            {
+                // SaveTemplates has already logged the failure.
+            }
             LogHelper.LogInfo("[回测配置] 已创建默认配置模板");
         }
 
@@ -432,6 +445,7 @@ namespace CP_ChartAnalysis.Business.Services
             // Clearing first makes the marker-name check in CreateDefaultTemplates pass, so all
             // four defaults are recreated and saved. User templates are discarded from the file.
             _templates.Clear();
+            _loadFailed = false;
             CreateDefaultTemplates();
             LogHelper.LogInfo("[回测配置] 已重置所有模板为默认");
         }
