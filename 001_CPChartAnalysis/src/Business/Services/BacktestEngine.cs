@@ -318,10 +318,9 @@ namespace CP_ChartAnalysis.Business.Services
             }
 
             // 趋势系数：后一半比前一半高则趋势向上
-            var trend = secondHalf > 0 ? (double)(secondHalf - firstHalf) / Math.Max(secondHalf, firstHalf) : 0;
-            // Maps the trend from -1..1 onto 0..1. Example: firstHalf 2 and secondHalf 6 give (6 -
-            // 2) / 6 = 0.67, which becomes 0.83. When secondHalf is 0 the result is 0.5, whatever
-            // firstHalf is.
+            var trend = Math.Max(secondHalf, firstHalf) > 0 ? (double)(firstHalf - secondHalf) / Math.Max(secondHalf, firstHalf) : 0;
+            // Maps the trend from -1..1 onto 0..1. Example: secondHalf 2 and firstHalf 6 give (6 -
+            // 2) / 6 = 0.67, which becomes 0.83. When neither half holds the sign the result is 0.5.
             return Math.Max(0, Math.Min(1, (trend + 1) / 2)); // 归一化到0-1
         }
 
@@ -367,6 +366,7 @@ namespace CP_ChartAnalysis.Business.Services
             foreach (DataRow row in data.Rows)
             {
                 var periodZodiacs = new List<string>();
+                bool hasZodiac = false;
                 for (int i = 1; i <= 7; i++)
                 {
                     var col = $"sx{i}";
@@ -377,8 +377,11 @@ namespace CP_ChartAnalysis.Business.Services
                         {
                             periodZodiacs.Add(val);
                         }
+                        if (val == zodiac) hasZodiac = true;
                     }
                 }
+
+                if (!hasZodiac) continue;
 
                 foreach (var other in periodZodiacs.Distinct())
                 {
@@ -388,10 +391,10 @@ namespace CP_ChartAnalysis.Business.Services
                 }
             }
 
-            // For each other value this counts the periods it appears in, whether or not this sign
-            // appears there. The result is the mean of those counts over the row count. An empty
-            // slice gives 0.5 without dividing by zero.
-            return cooccurrenceCount.Count > 0 ? cooccurrenceCount.Values.Average() / data.Rows.Count : 0.5;
+            // For each other value this counts the periods it appears in together with this sign.
+            // The result is the mean of those counts over the row count. An empty slice gives 0.5
+            // without dividing by zero, and a slice without this sign gives 0.
+            return cooccurrenceCount.Count > 0 ? cooccurrenceCount.Values.Average() / data.Rows.Count : (data.Rows.Count > 0 ? 0 : 0.5);
         }
 
         /// <summary>
