@@ -76,9 +76,9 @@ namespace CP_ChartAnalysis.Business.Services
         /// <returns>回溯结果</returns>
         public BacktestResult RunBacktest(string lotteryType, int count = 50)
         {
-            // HitRate divides by this requested count, not by Details.Count. Issues skipped below,
-            // or missing from history, still count toward the total.
-            var result = new BacktestResult { TotalIssues = count };
+            // HitRate divides by Details.Count, set after the loop. Issues skipped below, or
+            // missing from history, do not count toward the total.
+            var result = new BacktestResult();
             // Keys are compared as strings, so newest-first holds only while issue keys share one
             // length and format. Skip(1) drops the newest issue before Take counts the rest.
             try
@@ -151,6 +151,7 @@ namespace CP_ChartAnalysis.Business.Services
             }
             // If an exception is thrown inside the loop, the counts gathered up to that issue are
             // returned.
+            result.TotalIssues = result.Details.Count;
             return result;
         }
     }
