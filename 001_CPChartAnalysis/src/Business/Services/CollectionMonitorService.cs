@@ -199,9 +199,10 @@ namespace CP_ChartAnalysis.Business.Services
             // 如果上次成功时间早于当前应对应的槽，说明错过了当前槽的采集
             if (stats.LastSuccessTime < currentSlot)
             {
-                // This check runs before the back-off, so every call returns true while the
-                // current slot has no success. The back-off below only applies after a failure
-                // that follows a success in the same slot.
+                // While failures are pending, the failure back-off decides; otherwise a slot
+                // without a success is collected at once.
+                if (stats.ConsecutiveFailures > 0)
+                    return now >= stats.LastFailureTime.AddSeconds(stats.CurrentIntervalSeconds);
                 return true;
             }
 
