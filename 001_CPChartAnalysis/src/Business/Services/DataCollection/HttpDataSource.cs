@@ -119,18 +119,25 @@ namespace CP_ChartAnalysis.Business.Services.DataCollection
             {
                 IssueNumber = data["issueNumber"]?.ToString() ?? "",
                 DrawTime = DateTime.TryParse(data["drawTime"]?.ToString(), out var dt) ? dt : DateTime.Now,
-                Ball1 = data["numbers"]?[0]?.ToObject<int?>()?.ToString("D2") ?? "00",
-                Ball2 = data["numbers"]?[1]?.ToObject<int?>()?.ToString("D2") ?? "00",
-                Ball3 = data["numbers"]?[2]?.ToObject<int?>()?.ToString("D2") ?? "00",
-                Ball4 = data["numbers"]?[3]?.ToObject<int?>()?.ToString("D2") ?? "00",
-                Ball5 = data["numbers"]?[4]?.ToObject<int?>()?.ToString("D2") ?? "00",
-                Ball6 = data["numbers"]?[5]?.ToObject<int?>()?.ToString("D2") ?? "00",
-                Ball7 = data["numbers"]?[6]?.ToObject<int?>()?.ToString("D2") ?? "00",
-                SpecialCode = data["numbers"]?[6]?.ToObject<int?>()?.ToString("D2") ?? "00",
+                Ball1 = GetBall(data, 0),
+                Ball2 = GetBall(data, 1),
+                Ball3 = GetBall(data, 2),
+                Ball4 = GetBall(data, 3),
+                Ball5 = GetBall(data, 4),
+                Ball6 = GetBall(data, 5),
+                Ball7 = GetBall(data, 6),
+                SpecialCode = GetBall(data, 6),
                 LotteryType = lotteryType,
                 CreatedAt = DateTime.Now
             };
             return issue;
+        }
+
+        private static string GetBall(JObject data, int index)
+        {
+            var numbers = data["numbers"] as JArray;
+            if (numbers == null || index >= numbers.Count) return "00";
+            return numbers[index]?.ToObject<int?>()?.ToString("D2") ?? "00";
         }
 
         private LotteryIssue ParseIssueFromJson(string json, string lotteryType)
