@@ -296,13 +296,13 @@ namespace CP_ChartAnalysis.Business.Services
             }
             else
             {
-                // Any input of 7 or more characters is caught here, so the 12-character branch
-                // below is never reached.
-                if (oldIssueNumber.Length >= 7 && oldIssueNumber.StartsWith("2025"))
-                    return oldIssueNumber.Substring(4);
-                
-                if (oldIssueNumber.Length >= 12 && oldIssueNumber.StartsWith("2025"))
+                // Inputs of 12 or more characters drop the full date; shorter ones of 7 or more
+                // drop only the year.
+                if (oldIssueNumber.Length >= 12 && oldIssueNumber.StartsWith("20"))
                     return oldIssueNumber.Substring(8);
+                
+                if (oldIssueNumber.Length >= 7 && oldIssueNumber.StartsWith("20"))
+                    return oldIssueNumber.Substring(4);
             }
 
             return null;
