@@ -98,7 +98,7 @@ public class LearningTests(StandInServerFixture server)
 
     /// <summary>
     /// Runs <paramref name="body"/> on LLMSelfLearningService's store of a lottery type of its own,
-    /// then switches back; each switch (and the first use) reloads the store in the background.
+    /// then switches back; each switch (and the first use) reloads the store.
     /// </summary>
     static async Task InOwnStoreAsync(string lotteryType, Func<LLMSelfLearningService, Task> body)
     {

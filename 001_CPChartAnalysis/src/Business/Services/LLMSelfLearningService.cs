@@ -30,6 +30,7 @@ namespace CP_ChartAnalysis.Business.Services
         private LLMSelfLearningData _learningData = null!;
         private string _lotteryType = "Valrelia";  // 🔥 彩种标识
         private readonly object _lockObject = new object();
+        private bool _loadFailed;
 
         #endregion
 
@@ -37,8 +38,8 @@ namespace CP_ChartAnalysis.Business.Services
 
         private LLMSelfLearningService()
         {
-            // The lists are set up before the background load so that calls made before
-            // LoadLearningData finishes see empty collections instead of null.
+            // The lists are set up before the load so that, if LoadLearningData fails, calls
+            // see empty collections instead of null.
             _learningData = new LLMSelfLearningData
             {
                 HistoricalSessions = new List<LLMLearningSession>(),
@@ -53,9 +54,9 @@ namespace CP_ChartAnalysis.Business.Services
             // The lottery type is part of the file name, so each lottery keeps its own JSON file;
             // the first one comes from the "Valrelia" default.
             _learningDataFilePath = Path.Combine(dataDirectory, $"LLMSelfLearning_{_lotteryType}.json");
-            // Loading runs on a thread-pool task and the constructor returns at once; until the
-            // task finishes, the empty data above stays in place.
-            Task.Run(() => LoadLearningData());
+            // Loading finishes before the constructor returns, so the first caller already sees
+            // the stored data.
+            LoadLearningData();
         }
 
         #endregion
@@ -87,9 +88,9 @@ namespace CP_ChartAnalysis.Business.Services
                 // The folder isn't created here; SaveLearningData creates it before its first
                 // write.
                 _learningDataFilePath = Path.Combine(dataDirectory, $"LLMSelfLearning_{_lotteryType}.json");
-                // The reload is not awaited, so the previous lottery's data stays in memory until
-                // the load task replaces it.
-                Task.Run(() => LoadLearningData());
+                // The reload finishes before this method returns, so the previous lottery's data
+                // is replaced before any later save.
+                LoadLearningData();
                 LogHelper.LogInfo($"[LLM自我学习] 切换到彩种: {lotteryType}");
             }
         }
@@ -136,14 +137,16 @@ namespace CP_ChartAnalysis.Business.Services
                 // Swapped in with one assignment after all members are filled, so readers never
                 // see a partly built object.
                 _learningData = loadedData;
+                _loadFailed = false;
                 
                 LogHelper.LogInfo($"[LLM自我学习] 数据加载完成，当前有 {_learningData.HistoricalSessions.Count} 个历史会话");
             }
             catch (Exception ex)
             {
-                // On a read or parse error the in-memory data is kept as it was, the file is left
-                // untouched and nothing is rethrown.
+                // On a read or parse error the in-memory data is kept as it was, nothing is
+                // rethrown, and saves are held back so the file is not overwritten.
                 LogHelper.LogError($"[LLM自我学习] 数据加载失败: {ex.Message}");
+                _loadFailed = true;
             }
         }
 
@@ -156,6 +159,11 @@ namespace CP_ChartAnalysis.Business.Services
             {
                 try
                 {
+                    if (_loadFailed)
+                    {
+                        LogHelper.LogWarning($"[LLM自我学习] 数据文件未能加载，跳过保存: {_learningDataFilePath}");
+                        return;
+                    }
                     // Cleanup runs before the statistics update so totals and the best session
                     // count only sessions that survive retention.
                     _learningData.LastUpdated = DateTime.Now;
@@ -580,6 +588,8 @@ namespace CP_ChartAnalysis.Business.Services
                 _learningData.DiscoveredPatterns.Clear();
                 _learningData.Statistics = new LearningStatistics();
                 _learningData.CurrentSession = null;
+                // Clearing everything replaces even a data file that could not be loaded.
+                _loadFailed = false;
 
                 SaveLearningData();
                 LogHelper.LogInfo($"[LLM自我学习] 已清除所有学习数据: {sessionCount}个会话, {patternCount}个模式");
