@@ -52,4 +52,19 @@ public class MonitorTests(StandInServerFixture server)
         }
         server.AssertOnlyLoopback();
     }
+
+    [Fact]
+    public void Summary_CallsANumberDueWithinItsAverageGapAnImmediateReturn()
+    {
+        // 60 draws of seven consecutive numbers, wrapping round 49: every number comes every 7 draws.
+        // The newest specials are 28, 21, 14, 07, 49, 42, 35: only 35 (6 draws ago) has a gap score.
+        var history = Enumerable.Range(0, 60).Select(t => Draws.Issue("20991210", t,
+            Enumerable.Range(0, 7).Select(k => (7 * t + k) % 49 + 1).ToArray())).ToList();
+
+        var report = LotteryMonitorService.Instance.GenerateReport("CBMO5HK", history);
+
+        Assert.Equal(("35", 6), (report.TopScorers[0].Key, report.TopScorers[0].SpecialOmission));
+        // 6 draws is within 35's average gap of 7
+        Assert.Contains("累积遗漏 6 期 (即时回归)", report.Summary);
+    }
 }

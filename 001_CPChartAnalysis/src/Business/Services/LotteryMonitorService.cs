@@ -135,7 +135,7 @@ namespace CP_ChartAnalysis.Business.Services
                     Key = numStr, Label = numStr, NormalOmission = normalMiss, SpecialOmission = specialMiss,
                     OmissionDisplay = specialMiss >= window.Count ? $">{specialMiss}" : specialMiss.ToString(),
                     NormalOmissionDisplay = normalMiss >= window.Count ? $">{normalMiss}" : normalMiss.ToString(),
-                    Frequency = hits, Score = Math.Round(totalScore, 1),
+                    Frequency = hits, Score = Math.Round(totalScore, 1), AverageOmission = avgGap,
                     Type = "Number",
                     Severity = specialMiss > 50 ? "Critical" : (specialMiss > 30 ? "Warning" : "Normal")
                 });
