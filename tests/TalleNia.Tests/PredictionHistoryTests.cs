@@ -61,4 +61,26 @@ public class PredictionHistoryTests(StandInServerFixture server)
         }
         server.AssertOnlyLoopback();
     }
+
+    [Fact]
+    public void A_special_hit_only_one_source_recommended_is_stored_and_counted_as_a_miss()
+    {
+        var history = PredictionHistoryService.Instance;
+        history.SetLotteryType("PredictionHistoryTests");
+        try
+        {
+            string card = "特码卡 " + Guid.NewGuid().ToString("N")[..6];
+            // A special-number hit with recommendation frequency 1 is filtered to a miss.
+            history.RecordPrediction("CBMO5HK-20261201-001", "CBMO5HK",
+                new() { (card, "formula", card, "马", "🐴", true, "特码", (0.8, 1, 90.0, 1, 1, 1, 1)) });
+
+            Assert.False(Assert.Single(history.GetIssuePredictions(PredictionHistoryService.NormalizeIssue("CBMO5HK-20261201-001"))).IsHit);
+            var stats = history.GetRegisteredCards().Single(c => c.CardName == card);
+            Assert.Equal((1, 0), (stats.TotalPredictions, stats.TotalHits));
+        }
+        finally
+        {
+            history.SetLotteryType("Valrelia");
+        }
+    }
 }

@@ -18,6 +18,8 @@ namespace CP_ChartAnalysis.Business.Services
         private string _historyFilePath;
         private PredictionHistoryData _historyData;
         private string _lotteryType = "Valrelia";
+        private Task _loadTask = Task.CompletedTask;
+        private volatile bool _loadFailed;
 
         // 历史记录保留期限（天）- 180天 (6个月) 以提供足够的历史参考数据
         public int RetentionDays { get; set; } = 180; 
@@ -44,7 +46,7 @@ namespace CP_ChartAnalysis.Business.Services
             _historyFilePath = Path.Combine(dataDir, $"PredictionHistory_{_lotteryType}.json");
             
             // 后台异步加载数据，避免在 UI 线程进行同步文件 I/O
-            Task.Run(() => LoadHistory());
+            _loadTask = Task.Run(() => LoadHistory());
         }
 
         /// <summary>
@@ -59,7 +61,7 @@ namespace CP_ChartAnalysis.Business.Services
                 _historyFilePath = Path.Combine(dataDir, $"PredictionHistory_{_lotteryType}.json");
                 // The reload also runs in the background. The old type's data stays in place until
                 // the new file has been read and swapped in.
-                Task.Run(() => LoadHistory());
+                _loadTask = Task.Run(() => LoadHistory());
                 LogHelper.LogInfo($"[预测历史] 切换到彩种: {lotteryType}");
             }
         }
@@ -121,14 +123,16 @@ namespace CP_ChartAnalysis.Business.Services
                 }
                 
                 // The loaded data replaces the current data in one assignment, after all repairs.
-                // If reading or parsing throws, the catch only logs and the previous data stays in
-                // use.
+                // If reading or parsing throws, the catch logs, the previous data stays in use,
+                // and saves are held back so the file is not overwritten.
                 _historyData = loadedData;
+                _loadFailed = false;
 
             }
             catch (Exception ex)
             {
                 LogHelper.LogError($"[预测历史] 加载失败(重置数据): {ex.Message}");
+                _loadFailed = true;
             }
         }
         
@@ -139,6 +143,12 @@ namespace CP_ChartAnalysis.Business.Services
         {
             try
             {
+                _loadTask.Wait();
+                if (_loadFailed)
+                {
+                    LogHelper.LogWarning($"[预测历史] 历史文件未能加载，跳过保存: {_historyFilePath}");
+                    return;
+                }
                 // Old records are pruned before statistics are recomputed, so the totals match the
                 // records that get written.
                 _historyData.LastUpdated = DateTime.Now;
@@ -209,6 +219,7 @@ namespace CP_ChartAnalysis.Business.Services
         /// </summary>
         public string RegisterCard(string cardName, string source, string? customName = null)
         {
+            _loadTask.Wait();
             // 按名称查找卡片，而不是按来源（因为所有卡片来源都是 "formula"）
             var existingCard = _historyData.Cards.FirstOrDefault(c => c.CardName == cardName);
             // Cards are matched by CardName only. Changes to an existing card (custom name, active
@@ -251,6 +262,7 @@ namespace CP_ChartAnalysis.Business.Services
         /// </summary>
         public bool RenameCard(string cardId, string newName)
         {
+            _loadTask.Wait();
             var card = _historyData.Cards.FirstOrDefault(c => c.CardId == cardId);
             if (card != null)
             {
@@ -289,6 +301,7 @@ namespace CP_ChartAnalysis.Business.Services
         {
             try
             {
+                _loadTask.Wait();
                 string normalizedIssue = NormalizeIssue(issueNumber);
                 PredictionHistoryRecord record;
                 bool isNewRecord = false;
@@ -386,7 +399,7 @@ namespace CP_ChartAnalysis.Business.Services
                     if (card != null)
                     {
                         card.TotalPredictions++;
-                        if (p.isHit) card.TotalHits++;
+                        if (finalIsHit) card.TotalHits++;
                         card.LastActiveTime = DateTime.Now;
                     }
 
@@ -435,6 +448,7 @@ namespace CP_ChartAnalysis.Business.Services
             bool hasUpdates = false;
             try
             {
+                _loadTask.Wait();
                 // 预计算 batchData 的归一化键，用于快速匹配
                 var normalizedBatch = batchData.ToDictionary(kv => NormalizeIssue(kv.Key), kv => kv.Value);
 
@@ -549,6 +563,7 @@ namespace CP_ChartAnalysis.Business.Services
         {
             try
             {
+                _loadTask.Wait();
                 // 🔥 [逻辑拦截] 绝对禁止更新超出数据源最新期数的记录
                 var latestKnown = GlobalDataManager.LatestKnownIssueNumber;
                 // Issues that sort after the latest known issue are refused, so results are never
@@ -716,6 +731,7 @@ namespace CP_ChartAnalysis.Business.Services
         {
             try
             {
+                _loadTask.Wait();
                 // 优先使用唯一ID查找，兼容名称匹配（向后兼容）
                 var card = _historyData.Cards.FirstOrDefault(c => 
                     c.CardId == uniqueIdOrName || 
@@ -867,6 +883,7 @@ namespace CP_ChartAnalysis.Business.Services
         {
             try
             {
+                _loadTask.Wait();
                 // 按名称或自定义名称查找卡片
                 var card = _historyData.Cards.FirstOrDefault(c => c.CardName == uniqueId || c.CustomName == uniqueId);
                 if (card == null)
@@ -911,6 +928,7 @@ namespace CP_ChartAnalysis.Business.Services
         {
             try
             {
+                _loadTask.Wait();
                 int totalRecords = _historyData.History.Count;
                 int totalCards = _historyData.Cards.Count;
                 
@@ -919,6 +937,8 @@ namespace CP_ChartAnalysis.Business.Services
                 // callers held no longer resolves.
                 _historyData.Cards.Clear();
                 _historyData.Statistics = new HistoryStatistics();
+                // Clearing everything replaces even a history file that could not be loaded.
+                _loadFailed = false;
                 
                 SaveHistory();
                 LogHelper.LogInfo($"[清除历史] 已清除所有历史: {totalRecords}期记录, {totalCards}张卡片");
