@@ -106,7 +106,7 @@ namespace CP_ChartAnalysis.Business.Services
                 }
 
                 // 移除同模块旧数据
-                var existingSameModule = _currentStatistics.Recommendations.FirstOrDefault(r => r.SourceModule == recommendation.SourceModule);
+                var existingSameModule = _currentStatistics.Recommendations.FirstOrDefault(r => r.SourceModule == recommendation.SourceModule && (string.IsNullOrEmpty(r.SourceId) ? r.SourceModule : r.SourceId) == recommendation.SourceId);
                 if (existingSameModule != null)
                 {
                     _currentStatistics.Recommendations.Remove(existingSameModule);
@@ -309,6 +309,10 @@ namespace CP_ChartAnalysis.Business.Services
             // 2. 处理逻辑谐振 (Strong / DualRule)
             if (report.AxialSynergies != null && report.AxialSynergies.Any())
             {
+                lock (_lock)
+                {
+                    _currentStatistics.Recommendations.RemoveAll(r => r.SourceModule == "高级分析-逻辑谐振");
+                }
                 foreach (var synergy in report.AxialSynergies.OrderByDescending(s => s.CombinedConfidence))
                 {
                     AddOrUpdateRecommendation(new AggregatedRecommendation
@@ -332,6 +336,10 @@ namespace CP_ChartAnalysis.Business.Services
 
                 if (highConfidencePatterns.Any())
                 {
+                    lock (_lock)
+                    {
+                        _currentStatistics.Recommendations.RemoveAll(r => highConfidencePatterns.Any(p => r.SourceModule == $"分析-{p.MetricName}"));
+                    }
                     foreach (var pattern in highConfidencePatterns)
                     {
                         AddOrUpdateRecommendation(new AggregatedRecommendation
@@ -725,13 +733,25 @@ namespace CP_ChartAnalysis.Business.Services
             var stats = CalculateStatisticsInternal(currentRecs, sourcePerformance);
 
             // 4. 更新引用 (使用锁保证原子替换)
+            bool changedSinceSnapshot = false;
             lock (_lock)
             {
                 // The whole statistics object is replaced rather than changed in place, so readers
-                // that took the old reference keep a consistent set. Any recommendation added
-                // between the snapshot and this swap is not in the new list; it needs its own
-                // scheduled refresh to appear.
+                // that took the old reference keep a consistent set. If the live list changed
+                // between the snapshot and this swap, its current contents are carried over and
+                // another refresh is scheduled.
+                stats.AdvancedLogs = _currentStatistics.AdvancedLogs;
+                if (!_currentStatistics.Recommendations.SequenceEqual(currentRecs))
+                {
+                    stats.Recommendations = _currentStatistics.Recommendations.ToList();
+                    changedSinceSnapshot = true;
+                }
                 _currentStatistics = stats;
+            }
+
+            if (changedSinceSnapshot)
+            {
+                ScheduleStatisticsUpdate();
             }
 
             // The event is raised outside the lock when UpdateStatistics is called directly, but
