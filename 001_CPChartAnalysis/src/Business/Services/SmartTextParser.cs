@@ -82,6 +82,10 @@ namespace CP_ChartAnalysis.Business.Services
             // number.
             text = Regex.Replace(text, datePattern, " ");
 
+            // 清除带分隔符的日期（如 2024-05-12、2024/5/12、2024年5月12日）和时间（如 21:30、21:30:15）
+            text = Regex.Replace(text, @"\d{4}\s*[-/.年]\s*\d{1,2}\s*[-/.月]\s*\d{1,2}\s*[日号]?", " ");
+            text = Regex.Replace(text, @"\d{1,2}\s*[:：]\s*\d{2}(\s*[:：]\s*\d{2})?", " ");
+
             // 清除统计后缀模式（如 "5次", "前10期", "30%"）
             string statPattern = @"\d+(\s*)(次|个|%|期)";
             // The count is removed together with its unit, so "5次" or "30 %" never yields a
