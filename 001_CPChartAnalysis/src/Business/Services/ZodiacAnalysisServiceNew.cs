@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Threading;
 using CP_ChartAnalysis.Business.Interfaces;
 using CP_ChartAnalysis.Business.Enums;
 using CP_ChartAnalysis.Business.Helpers;
@@ -282,11 +283,12 @@ namespace CP_ChartAnalysis.Business.Services
                 var currentTable = _dataProvider.GetMainData();
                 if (currentCount == _cachedRowCount && currentTable == _cachedTable) return;
 
-                _rowMasks = new ZodiacBitmask[currentCount];
+                var masks = new ZodiacBitmask[currentCount];
                 for (int i = 0; i < currentCount; i++)
                 {
-                    _rowMasks[i] = CalculatePeriodZodiacMask(i);
+                    masks[i] = CalculatePeriodZodiacMask(i);
                 }
+                Volatile.Write(ref _rowMasks, masks);
                 // Set after the array is filled, so the unlocked count check cannot see a new
                 // count with an unfilled array.
                 _cachedRowCount = currentCount;
@@ -301,11 +303,12 @@ namespace CP_ChartAnalysis.Business.Services
             EnsureCache();
             // Out-of-range indices, including -1 from the backward loops, give None instead of
             // throwing.
-            if (dataSourceRowIndex < 0 || dataSourceRowIndex >= _cachedRowCount)
+            var masks = Volatile.Read(ref _rowMasks);
+            if (dataSourceRowIndex < 0 || dataSourceRowIndex >= masks.Length)
             {
                 return ZodiacBitmask.None;
             }
-            return _rowMasks[dataSourceRowIndex];
+            return masks[dataSourceRowIndex];
         }
 
         private ZodiacBitmask CalculatePeriodZodiacMask(int dataSourceRowIndex)
