@@ -228,6 +228,7 @@ namespace CP_ChartAnalysis.Data
                     }
                     // The swap happens on the background thread. The calculator cache is
                     // invalidated right after, so it follows the new table.
+                    table.EndLoadData();
                     concreteContainer.UpdateMainData(table);
                     XyCalculator.Instance.InvalidateLoadCache();
                     return table;
@@ -317,8 +318,8 @@ namespace CP_ChartAnalysis.Data
                     // 处理 20250130-123-001 格式
                     if (currentIssue.Contains("-"))
                     {
-                        // The last segment is the rank and the one before it must contain the
-                        // eight-digit date.
+                        // The last segment is the rank and the segments before it must contain
+                        // the eight-digit date.
                         string[] parts = currentIssue.Split('-');
                         if (parts.Length >= 2)
                         {
@@ -330,7 +331,7 @@ namespace CP_ChartAnalysis.Data
                             if (long.TryParse(rankPart, out long currentRank) && currentRank >= 288)
                             {
                                 // 检查是否需要跨天：找到日期部分
-                                string datePart = Regex.Match(issuePart, @"\d{8}").Value;
+                                string datePart = Regex.Match(string.Join("-", parts, 0, parts.Length - 1), @"\d{8}").Value;
                                 // A date segment followed by rank 288 becomes the next day's date
                                 // followed by "-001".
                                 if (!string.IsNullOrEmpty(datePart) && DateTime.TryParseExact(datePart, "yyyyMMdd", null, System.Globalization.DateTimeStyles.None, out DateTime dt))
