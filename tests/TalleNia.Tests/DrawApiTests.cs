@@ -33,6 +33,19 @@ public class DrawApiTests(StandInServerFixture server)
     }
 
     [Fact]
+    public async Task FetchRecent_after_a_call_cancelled_up_front_fetches_afresh()
+    {
+        // Cancelled before it starts, the first call ends at once; it must not stay the shared request.
+        var cancelled = MobileLotteryApiClient.Instance.FetchRecentAsync("HK", 30, new CancellationToken(true));
+        await cancelled;
+        var again = MobileLotteryApiClient.Instance.FetchRecentAsync("HK", 30);
+
+        Assert.NotSame(cancelled, again);
+        Assert.Equal(Served.Newest("CBHK", 0, 30).Select(d => StandInDraws.IssueNumber("CBHK", d)), (await again).Select(i => i.IssueNumber));
+        server.AssertOnlyLoopback();
+    }
+
+    [Fact]
     public async Task FetchLatest_falls_back_to_the_proxy_when_the_latest_draw_address_fails()
     {
         var config = ConfigService.Instance;

@@ -218,7 +218,10 @@ namespace CP_ChartAnalysis.Data.Services
             string requestKey = $"{lotteryType}_{count}";
             
             // GetOrAdd 原子操作，确保同一时间同一数据的请求只复用
-            return _pendingRequests.GetOrAdd(requestKey, _ => FetchRecentCoreAsync(lotteryType, count, ct));
+            var task = _pendingRequests.GetOrAdd(requestKey, _ => FetchRecentCoreAsync(lotteryType, count, ct));
+            if (task.IsCompleted)
+                _pendingRequests.TryRemove(KeyValuePair.Create(requestKey, task));
+            return task;
         }
         
         /// <summary>
