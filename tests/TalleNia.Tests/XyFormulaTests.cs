@@ -94,6 +94,15 @@ public class XyFormulaTests
         Assert.Equal("1|0|6|36", $"{f.m_nType}|{f.m_nSort}|{f.m_nCanshu}|{string.Join(",", f.m_nItem.Take(f.m_nCount))}");
     }
 
+    [Theory]
+    [InlineData("[L生肖类]平二段+00", 45)]
+    [InlineData("[L生肖类]特码段+00", 50)]
+    [InlineData("[L生肖类]合单双大小1+00", 470)]
+    public void AttributeNames_EachStandForOneAttribute(string line, int id)
+    {
+        Assert.Equal(id, XyFormulaParser.ParseFormulaLine(line).m_nItem[0]);
+    }
+
     [Fact]
     public void XykFile_IsReadRecordByRecord_DroppingDeletedAndTornRecords()
     {

@@ -99,7 +99,6 @@ public static class XyAttributeNameRegistry
         }
         Add("特码头", 57);
         Add("特头", 57);
-        Add("特半头", 57);
         for (int k = 0; k < 6; k++)
         {
             Add(pShortCn[k] + "五行", 58 + k);
@@ -195,14 +194,18 @@ public static class XyAttributeNameRegistry
             foreach (var item in new[] { "乾", "坤", "震", "巽", "坎", "离", "艮", "兑", "天卦", "地卦", "水卦", "火卦", "泽卦", "山卦", "风卦", "雷卦" })
                 AddP(item, 120 + j);
             foreach (var item in new[] { "A", "B", "C", "D", "E", "F", "G", "H", "方", "列", "数", "段" })
-                AddP(item, 470 + j);
+            {
+                if (item != "段")
+                    AddP(item, 470 + j);
+                else if (j < 6)
+                    Add(pName + item, 470 + j);
+            }
             AddP("平列", 21 + j);
             AddP("大小单双", 220 + j);
             AddP("四方", 230 + j);
 
             // 合单双大小{n} (n=1~7)
-            for (int n = 1; n <= 7; n++)
-                Add($"合单双大小{n}", 470 + j);
+            Add($"合单双大小{j + 1}", 470 + j);
 
             // 自由属性名
             foreach (var item in new[] { "九成码", "八段", "五段", "四段", "东", "右下", "左上", "小波", "大波", "半波", "猎位九肖", "地魔码", "qDD", "qTE", "qVN", "qUC", "qSR", "BPF", "BPE", "BPD", "BPA", "BPB", "BBX", "AQE", "ABV", "BLE", "BCL", "AAL", "BOZ", "APT", "^AH", "BOY", "AZT", "AZM", "BOX", "BOQ", "BDZ", "BOR", "BNL", "AKP", "BAU", "BOO", "AHD", "AAZ", "BNS", "BBA" })
