@@ -25,6 +25,7 @@ public class FormulaToolTests
     [InlineData("", 2)]
     [InlineData("历史连对=20 且 准确率=100", 2)]
     [InlineData("总错>0", 0)]
+    [InlineData("总错 > 0", 0)]
     public async Task Selection_ChoosesTheFormulaThatHitsEveryDrawnIssue_AndAppliesTheFilters(string filter, int chosen)
     {
         var path = await LoadAndWriteFormulasAsync("2026122" + chosen + filter.Length);

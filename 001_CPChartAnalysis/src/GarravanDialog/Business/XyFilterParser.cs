@@ -27,7 +27,8 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
             }
 
             // 使用支持的关键字或空格/分号/逗号分发进行词法切断
-            string[] parts = input.Replace("且", ";")
+            string[] parts = Regex.Replace(input, @"\s*(>=|<=|<>|=|>|<)\s*", "$1")
+                                  .Replace("且", ";")
                                   .Replace("AND", ";")
                                   .Replace("and", ";")
                                   .Replace(" ", ";")
