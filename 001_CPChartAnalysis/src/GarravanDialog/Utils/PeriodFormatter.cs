@@ -125,8 +125,10 @@ namespace CP_ChartAnalysis.GarravanDialog.Utils
             if (string.IsNullOrWhiteSpace(period))
                 return "";
 
-            // 匹配末尾的数字(至少3位)
-            var match = Regex.Match(period, @"(\d{3,})$");
+            // 匹配日期后的期号，否则匹配末尾的数字(至少3位)
+            var match = Regex.Match(period, @"(?:^\d{8}|-\d{8}-)(\d+)$");
+            if (!match.Success)
+                match = Regex.Match(period, @"(\d{3,})$");
             if (match.Success)
             {
                 return match.Groups[1].Value + "期";
