@@ -45,6 +45,11 @@ namespace TalleNia.ViewModels
         private readonly HashSet<string> _syncingTypes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
+        /// Guards the config cache, the schedule dictionaries and the syncing set across threads.
+        /// </summary>
+        private readonly object _stateLock = new object();
+
+        /// <summary>
         /// 彩种配置缓存。
         /// </summary>
         private readonly Dictionary<string, LotteryTypeConfig> _configs = new Dictionary<string, LotteryTypeConfig>(StringComparer.OrdinalIgnoreCase);
@@ -139,7 +144,8 @@ namespace TalleNia.ViewModels
                 }
 
                 var cbid = MobileLotteryApiClient.GetCbid(typeId);
-                _configs[typeId] = LotteryTypeConfig.Get(cbid);
+                var config = LotteryTypeConfig.Get(cbid);
+                lock (_stateLock) { _configs[typeId] = config; }
             }
         }
 
@@ -210,13 +216,16 @@ namespace TalleNia.ViewModels
 
                 // Every schedule is recomputed here, which overwrites any pending sync time.
                 var now = DateTime.Now;
-                foreach (var typeId in allTypeIds)
+                lock (_stateLock)
                 {
-                    var cfg = _configs.TryGetValue(typeId, out var c) ? c : null;
-                    var nextDrawTime = CalculateNextDrawTime(now, cfg);
-                    _nextDrawTimeByType[typeId] = nextDrawTime;
-                    // The automatic sync fires 2 s after the draw time.
-                    _nextSyncTimeByType[typeId] = nextDrawTime.AddSeconds(2);
+                    foreach (var typeId in allTypeIds)
+                    {
+                        var cfg = _configs.TryGetValue(typeId, out var c) ? c : null;
+                        var nextDrawTime = CalculateNextDrawTime(now, cfg);
+                        _nextDrawTimeByType[typeId] = nextDrawTime;
+                        // The automatic sync fires 2 s after the draw time.
+                        _nextSyncTimeByType[typeId] = nextDrawTime.AddSeconds(2);
+                    }
                 }
 
                 // Awaited, so IsBusy stays true until every initial sync has finished or failed.
@@ -332,9 +341,12 @@ namespace TalleNia.ViewModels
                 if (_disposed) return;
                 // This is checked after taking a slot. A type already syncing is skipped rather
                 // than queued behind the running sync.
-                if (_syncingTypes.Contains(lotteryType)) return;
+                lock (_stateLock)
+                {
+                    if (_syncingTypes.Contains(lotteryType)) return;
 
-                _syncingTypes.Add(lotteryType);
+                    _syncingTypes.Add(lotteryType);
+                }
                 try
                 {
                     var issue = await LotterySyncManager.Instance.SyncLatestAsync(lotteryType);
@@ -367,7 +379,7 @@ namespace TalleNia.ViewModels
                 finally
                 {
                     // The mark is removed before the slot is released.
-                    _syncingTypes.Remove(lotteryType);
+                    lock (_stateLock) { _syncingTypes.Remove(lotteryType); }
                 }
             }
             catch (Exception ex)
@@ -396,17 +408,22 @@ namespace TalleNia.ViewModels
                 foreach (var row in Rows.ToList())
                 {
                     var typeId = row.LotteryTypeId;
-                    var cfg = _configs.TryGetValue(typeId, out var c) ? c : null;
-
-                    // A missing entry is computed for display but not stored here.
-                    var nextDrawTime = _nextDrawTimeByType.TryGetValue(typeId, out var t) ? t : CalculateNextDrawTime(now, cfg);
-
-                    // The countdown rolls to the next slot once its draw time is reached. The sync
-                    // schedule is kept separately in _nextSyncTimeByType.
-                    if (now >= nextDrawTime)
+                    LotteryTypeConfig cfg;
+                    DateTime nextDrawTime;
+                    lock (_stateLock)
                     {
-                        nextDrawTime = CalculateNextDrawTime(now, cfg);
-                        _nextDrawTimeByType[typeId] = nextDrawTime;
+                        cfg = _configs.TryGetValue(typeId, out var c) ? c : null;
+
+                        // A missing entry is computed for display but not stored here.
+                        nextDrawTime = _nextDrawTimeByType.TryGetValue(typeId, out var t) ? t : CalculateNextDrawTime(now, cfg);
+
+                        // The countdown rolls to the next slot once its draw time is reached. The sync
+                        // schedule is kept separately in _nextSyncTimeByType.
+                        if (now >= nextDrawTime)
+                        {
+                            nextDrawTime = CalculateNextDrawTime(now, cfg);
+                            _nextDrawTimeByType[typeId] = nextDrawTime;
+                        }
                     }
 
                     var remaining = nextDrawTime - now;
@@ -418,12 +435,17 @@ namespace TalleNia.ViewModels
                     }
 
                     // 时间到了则只发起一次自动同步
-                    if (_nextSyncTimeByType.TryGetValue(typeId, out var nextSyncTime) && now >= nextSyncTime && !_syncingTypes.Contains(typeId))
+                    // The type is marked before the task starts, so later ticks don't launch a
+                    // second sync for it, and RefreshTypeIfRowExistsAsync skips it while the
+                    // mark is set.
+                    bool startSync;
+                    lock (_stateLock)
                     {
-                        // The type is marked before the task starts, so later ticks don't launch a
-                        // second sync for it, and RefreshTypeIfRowExistsAsync skips it while the
-                        // mark is set.
-                        _syncingTypes.Add(typeId);
+                        startSync = _nextSyncTimeByType.TryGetValue(typeId, out var nextSyncTime) && now >= nextSyncTime && !_syncingTypes.Contains(typeId);
+                        if (startSync) _syncingTypes.Add(typeId);
+                    }
+                    if (startSync)
+                    {
                         _ = Task.Run(async () =>
                         {
                             bool acquired = false;
@@ -467,17 +489,20 @@ namespace TalleNia.ViewModels
                             }
                             finally
                             {
-                                _syncingTypes.Remove(typeId);
+                                lock (_stateLock) { _syncingTypes.Remove(typeId); }
                                 if (acquired) _syncLimiter.Release();
                             }
 
                             // Reached only after the sync finished or threw. A null issue or
                             // disposal returns earlier and leaves the old sync time in place, so
                             // the next tick, about a second later, tries that type again.
-                            var cfg = _configs.TryGetValue(typeId, out var c) ? c : null;
-                            var nextTime = CalculateNextDrawTime(DateTime.Now, cfg);
-                            _nextDrawTimeByType[typeId] = nextTime;
-                            _nextSyncTimeByType[typeId] = nextTime.AddSeconds(2);
+                            lock (_stateLock)
+                            {
+                                var cfg = _configs.TryGetValue(typeId, out var c) ? c : null;
+                                var nextTime = CalculateNextDrawTime(DateTime.Now, cfg);
+                                _nextDrawTimeByType[typeId] = nextTime;
+                                _nextSyncTimeByType[typeId] = nextTime.AddSeconds(2);
+                            }
                         }, _cts.Token);
                     }
                 }
