@@ -274,8 +274,8 @@ public partial class InteractiveRoadmapPage : ContentPage
                 int c = node.Mode == CP_ChartAnalysis.Core.RoadType.Dragon ? node.StreakLength : node.Position;
                 int posInGroup = currentGroupCheck.IndexOf(c);
                 // Later members of a group shift half a column per index; the first member and
-                // values not found in the group keep the previous bridgeX.
-                if (posInGroup > 0) bridgeX = bridgeBaseX + posInGroup * 0.5f * adaptiveColWidth;
+                // values not found in the group sit at the bridge origin.
+                bridgeX = bridgeBaseX + Math.Max(0, posInGroup) * 0.5f * adaptiveColWidth;
             }
             else bridgeX = bridgeBaseX;
             int curS = stagger.TryGetValue(node.IssueIndex, out var val) ? val : 0;
@@ -319,8 +319,6 @@ public partial class InteractiveRoadmapPage : ContentPage
                         canvas.DrawPath(tail!, fillPaint);
                         strokePaint.Color = _redColor;
                         canvas.DrawText(node.StreakLength.ToString(), tailPos.X, tailPos.Y - 3f, digitTextPaint);
-                        fillPaint.Color = _blueColor;
-                        canvas.DrawPath(tail!, fillPaint);
                     }
                     else if (isTail)
                     {
@@ -330,8 +328,8 @@ public partial class InteractiveRoadmapPage : ContentPage
                     }
                     else
                     {
-                        level1RedPath.AddOval(tailBounds);
-                        strokePaint.Color = _redColor;
+                        level1BluePath.AddOval(tailBounds);
+                        strokePaint.Color = _blueColor;
                         canvas.DrawText(node.StreakLength.ToString(), tailPos.X, tailPos.Y - 3f, digitTextPaint);
                     }
                 }
@@ -437,7 +435,7 @@ public partial class InteractiveRoadmapPage : ContentPage
             }
 
             var rect = new SKRect(x - dotRadius, y - dotRadius, x + dotRadius, y + dotRadius);
-            if (isGeographicLine) { canvas.DrawRect(rect, paint); DrawGridLine(canvas, node.VisualColumn, node.VisualRow, 4, columnWidth, rowHeight, paint); }
+            if (isGeographicLine) { paint.IsStroke = false; canvas.DrawRect(rect, paint); DrawGridLine(canvas, node.VisualColumn, node.VisualRow, 4, columnWidth, rowHeight, paint); }
             else paint.IsStroke = true;
 
             // Outline circles are skipped on a boundary when the banker streak is 5 or more.
