@@ -1,6 +1,0 @@
-namespace TalleNia.Views
-{
-  public partial class SettingsPage : ContentPage
-  {
-  }
-}

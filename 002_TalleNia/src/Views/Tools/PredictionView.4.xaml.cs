@@ -1,7 +1,0 @@
-using TalleNia.ViewModels;
-
-namespace TalleNia.Views.Tools;
-
-public partial class PredictionView : ContentView
-{
-}
