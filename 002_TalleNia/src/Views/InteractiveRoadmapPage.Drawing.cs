@@ -106,7 +106,7 @@ public partial class InteractiveRoadmapPage : ContentPage
             finally { canvas.Restore(); }
         }
 
-        // Final Step: Draw Global Electronic Tracking Paths (Section: Request 2)
+        // Last, the global electronic tracking paths
         if (vm.IsElectronicTrackingMode)
         {
             DrawTrackingPaths(canvas);
@@ -123,7 +123,7 @@ public partial class InteractiveRoadmapPage : ContentPage
     {
         if ((BindingContext as InteractiveRoadmapViewModel)?.IsElectronicTrackingMode == true)
         {
-            DrawElectronicAxisSKAV(e);
+            DrawElectronicRoadmap(e);
         }
         else
         {
@@ -135,7 +135,7 @@ public partial class InteractiveRoadmapPage : ContentPage
     /// Re-reads size and theme colours on every paint because the other draw helpers read these
     /// fields rather than taking parameters.
     /// </summary>
-    private void DrawElectronicAxisSKAV(SKPaintSurfaceEventArgs e)
+    private void DrawElectronicRoadmap(SKPaintSurfaceEventArgs e)
     {
         var canvas = e.Surface.Canvas;
         var info = e.Info;
@@ -153,10 +153,10 @@ public partial class InteractiveRoadmapPage : ContentPage
         canvas.Clear(_bgColor);
         
         var vm = BindingContext as InteractiveRoadmapViewModel;
-        var node = vm?.Section6_Data?.Nodes;
+        var nodes = vm?.Section6_Data?.Nodes;
 
         // 1. Draw Mixed History
-        DrawElectronicStaggered(canvas, node);
+        DrawElectronicStaggered(canvas, nodes);
 
         // 2. Draw Orbital Tracking Paths
         DrawOrbitalTracking(canvas);
@@ -188,8 +188,8 @@ public partial class InteractiveRoadmapPage : ContentPage
         var sortedNodes = nodes.OrderByDescending(n => n.IssueIndex).ToList();
         var stagger = new Dictionary<int, int>(); 
         var lastByLane = new Dictionary<(int pos, int tier), int>();
-        var buildChains = new Dictionary<int, List<int>>();
-        int maxC = 0;
+        var columnsByGroup = new Dictionary<int, List<int>>();
+        int maxStagger = 0;
 
         // Groups the column values of all nodes sharing a StartIssueIndex; a value can appear more
         // than once in a group.
@@ -198,41 +198,41 @@ public partial class InteractiveRoadmapPage : ContentPage
             // Dragon nodes are placed by streak length, all others by position.
             int c = n.Mode == CP_ChartAnalysis.Core.RoadType.Dragon ? n.StreakLength : n.Position;
 
-            if (buildChains.TryGetValue(n.StartIssueIndex, out var group)) group.Add(c);
-            else buildChains[n.StartIssueIndex] = new List<int> { c };
+            if (columnsByGroup.TryGetValue(n.StartIssueIndex, out var group)) group.Add(c);
+            else columnsByGroup[n.StartIssueIndex] = new List<int> { c };
         }
 
         foreach (var n in sortedNodes)
         {
             int c = n.Mode == CP_ChartAnalysis.Core.RoadType.Dragon ? n.StreakLength : n.Position;
             int tier = n.ElectronicOverlapIndex;
-            int s = 0;
+            int step = 0;
             
             // Stagger starts at the value's index in its group, capped at 4; IndexOf returns the
             // first match, so duplicate values share a step.
-            if (buildChains.TryGetValue(n.StartIssueIndex, out var group) && group.Count > 0)
+            if (columnsByGroup.TryGetValue(n.StartIssueIndex, out var group) && group.Count > 0)
             {
-                if (group.Contains(c)) s = Math.Min(4, group.IndexOf(c));
-                else s = Math.Min(4, group.Count);
+                if (group.Contains(c)) step = Math.Min(4, group.IndexOf(c));
+                else step = Math.Min(4, group.Count);
             }
             
             // Nodes in the same lane (column value and tier) each move at least one step past the
             // previous one, still capped at 4.
-            if (lastByLane.TryGetValue((c, tier), out int lastS))
-                s = Math.Min(4, Math.Max(s, lastS + 1));
+            if (lastByLane.TryGetValue((c, tier), out int lastStep))
+                step = Math.Min(4, Math.Max(step, lastStep + 1));
 
-            lastByLane[(c, tier)] = s;
-            stagger[n.IssueIndex] = s;
-            if (s > maxC) maxC = s;
+            lastByLane[(c, tier)] = step;
+            stagger[n.IssueIndex] = step;
+            if (step > maxStagger) maxStagger = step;
         }
 
         // 2. COLLISION CHECK & GRID GUARD (Max 12 Columns, Staggered Y)
         float adaptiveColWidth = columnWidth;
         
         // If staggering exceeds 11 columns (0-indexed 11 = 12th column), compress globally
-        if (maxC > 11)
+        if (maxStagger > 11)
         {
-            adaptiveColWidth = (float)_viewWidth / (maxC + 2); // Adjust to fit
+            adaptiveColWidth = (float)_viewWidth / (maxStagger + 2); // Adjust to fit
             dotRadius = Math.Min(adaptiveColWidth, rowHeight) * 0.40f;
         }
 
@@ -269,28 +269,27 @@ public partial class InteractiveRoadmapPage : ContentPage
             seenNodes.Add(node.IssueIndex);
 
             // Step 1: Determine bridge screen-X from position in group (or advance by 0.5 if not first in group)
-            if (buildChains.TryGetValue(node.StartIssueIndex, out var currentGroupCheck))
+            if (columnsByGroup.TryGetValue(node.StartIssueIndex, out var groupColumns))
             {
                 int c = node.Mode == CP_ChartAnalysis.Core.RoadType.Dragon ? node.StreakLength : node.Position;
-                int posInGroup = currentGroupCheck.IndexOf(c);
+                int posInGroup = groupColumns.IndexOf(c);
                 // Later members of a group shift half a column per index; the first member and
                 // values not found in the group sit at the bridge origin.
                 bridgeX = bridgeBaseX + Math.Max(0, posInGroup) * 0.5f * adaptiveColWidth;
             }
             else bridgeX = bridgeBaseX;
-            int curS = stagger.TryGetValue(node.IssueIndex, out var val) ? val : 0;
+            int staggerStep = stagger.TryGetValue(node.IssueIndex, out var val) ? val : 0;
             // Row centre for tier t is (t + 0.5) × rowHeight, so tiers 0 to 5 fill the six rows.
             float y = rowHeight / 2 + (node.ElectronicOverlapIndex * rowHeight);
-            float x = bridgeX + (curS * adaptiveColWidth);
-            var pos = new SKPoint(x, y);
+            float x = bridgeX + (staggerStep * adaptiveColWidth);
             bool isBanker = node.TrackingStatus == TrackingStatus.BankerRoad;
             bool isTail = node.TrackingStatus == TrackingStatus.OutOfBounds;
 
             // Red/Blue Tails (Horizontal Connections)
-            // Draw tail from curS to curS + StreakLength - 1 (adjacent by 1 year)
+            // Draw tail from staggerStep to staggerStep + StreakLength - 1 (adjacent by 1 year)
             if (node.Mode == CP_ChartAnalysis.Core.RoadType.Dragon && node.StreakLength > 1)
             {
-                // Find which (issueIndex, curS) combos were already drawn in this session
+                // Find which (issueIndex, staggerStep) combos were already drawn in this session
                 seenNodes.Add(node.IssueIndex);
 
                 // A dragon of length n adds n - 1 tail cells to the right of the head, one column
@@ -372,7 +371,8 @@ public partial class InteractiveRoadmapPage : ContentPage
         using var levelPath2Dash = SKPathEffect.CreateDash(new float[] { 8, 6 }, 0);
         
         // Level 3: Global Dashed (White)
-        if (levelPath2Stroke != null) { levelPath2Stroke!.PathEffect = levelPath2Dash; canvas.DrawPath(level2Path, levelPath2Stroke); }
+        levelPath2Stroke.PathEffect = levelPath2Dash;
+        canvas.DrawPath(level2Path, levelPath2Stroke);
         // Level 2: Extreme Row Outer (Gray)
         canvas.DrawPath(level1Path, levelPath1Stroke);
     }
@@ -388,7 +388,7 @@ public partial class InteractiveRoadmapPage : ContentPage
 
         // High-Fidelity Dispatcher: Traditional vs Electronic
         bool isElectronic = (BindingContext as InteractiveRoadmapViewModel)?.IsElectronicTrackingMode == true;
-        if (isElectronic) DrawElectronicAxisSKAV(e);
+        if (isElectronic) DrawElectronicRoadmap(e);
         else OnRoadmapPaint_Legacy(sender, e);
     }
 
@@ -459,7 +459,7 @@ public partial class InteractiveRoadmapPage : ContentPage
         float dotRadius = Math.Min(columnWidth, rowHeight) * 0.45f;
         
         using var markerPaint = new SKPaint { Color = _textColor, StrokeWidth = 2.0f, IsAntialias = true, IsStroke = true };
-        using var markerFont = new SKPaint { Color = _textColor, TextSize = dotRadius * 1.8f, IsAntialias = true, TextAlign = SKTextAlign.Center };
+        using var totalTextPaint = new SKPaint { Color = _textColor, TextSize = dotRadius * 1.8f, IsAntialias = true, TextAlign = SKTextAlign.Center };
         using var markerTextPaint = new SKPaint { Color = _textColor, TextSize = Math.Min(14, dotRadius * 1.5f), IsAntialias = true, TextAlign = SKTextAlign.Center };
 
         // 1. START MARKER (Last Issue)
@@ -480,12 +480,12 @@ public partial class InteractiveRoadmapPage : ContentPage
         float centerX = _viewWidth / 2f;
         float topY = Math.Min(lastY, firstY) - rowHeight * 4;
         float botY = Math.Max(lastY, firstY) + rowHeight * 4;
-        using var wp = new SKPaint { Color = _textColor.WithAlpha(102), StrokeWidth = 1, IsStroke = true, IsAntialias = true }; // 40% alpha
-        canvas.DrawLine(centerX, topY, centerX, botY, wp);
+        using var rulerPaint = new SKPaint { Color = _textColor.WithAlpha(102), StrokeWidth = 1, IsStroke = true, IsAntialias = true }; // 40% alpha
+        canvas.DrawLine(centerX, topY, centerX, botY, rulerPaint);
 
         // A missing TotalSpan falls back to the node count.
         string total = firstNode.TotalSpan?.ToString() ?? nodes.Count.ToString();
-        canvas.DrawText(total, centerX, topY - 5, markerFont);
+        canvas.DrawText(total, centerX, topY - 5, totalTextPaint);
     }
 
     private void DrawProfessionalGrid(SKCanvas canvas, GridEngine grid)
@@ -627,7 +627,7 @@ public partial class InteractiveRoadmapPage : ContentPage
         if (hasL2) canvas.DrawPath(pathL2, pathPaintDash);
     }
 
-    // ── Section B: Predictive UI Logic (Fool-Proof Proposal) ──
+    // ── Prediction input handlers ──
 
     private void OnAlgoChanged(object? sender, TextChangedEventArgs e)
     {
