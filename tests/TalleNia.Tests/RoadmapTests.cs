@@ -13,7 +13,7 @@ public class RoadmapTests(StandInServerFixture server)
 
         await TestApp.OnMain(() => vm.ComputePatternsCommand.ExecuteAsync(null));
 
-        var path = vm.Section6_Data;
+        var path = vm.CurrentPath;
         Assert.NotNull(path);
         // QuantumPredictor's candidates: the last value plus the mean step (±1), plus the last step, and the last value.
         var values = path.Nodes.Where(n => n.MatchedNumbers.Count > 0)

@@ -19,7 +19,7 @@ namespace TalleNia.ViewModels
 {
     /// <summary>
     /// 互动路图：以最新一期的 7 个号码为种子，用库的 QuantumPathTracer 在最近 SearchDepth 期中追踪量子路径，
-    /// 自动对比“紧凑/宽松”两套间隔与容差取更优者；当前路径（Section6_Data）的节点按 12 列路图布局，
+    /// 自动对比“紧凑/宽松”两套间隔与容差取更优者；当前路径（CurrentPath）的节点按 12 列路图布局，
     /// 供页面画传统路图与电子追踪图。另含方案保存、区间杀号（ExecuteRangeExclude）。
     /// 页面用源生成的类型化绑定，看不到其它源生成器产生的成员，所以绑定到的属性与命令都在这里显式声明。
     /// </summary>
@@ -58,7 +58,7 @@ namespace TalleNia.ViewModels
         #region 绑定属性
 
         /// <summary>当前显示的路径（节点已按路图布局）。</summary>
-        [ObservableProperty] public partial QuantumPath? Section6_Data { get; set; }
+        [ObservableProperty] public partial QuantumPath? CurrentPath { get; set; }
         [ObservableProperty] public partial string CurrentRoadmapMode { get; set; } = "Sequential";
         [ObservableProperty] public partial bool IsElectronicTrackingMode { get; set; }
         [ObservableProperty] public partial bool IsQuantumTracing { get; set; }
@@ -228,7 +228,7 @@ namespace TalleNia.ViewModels
             if (_paths.Count == 0)
             {
                 CurrentPathIndex = -1;
-                Section6_Data = null;
+                CurrentPath = null;
                 PathNavigationDisplay = "0/0";
                 return;
             }
@@ -241,8 +241,8 @@ namespace TalleNia.ViewModels
             var name = string.IsNullOrEmpty(path.DisplayName) ? path.PrimaryDimension.ToString() : path.DisplayName;
             PathNavigationDisplay = $"{index + 1}/{_paths.Count} {name} · 得分 {path.QuantumScore:F2}";
             // Reassigned even when it is the same path, so the page repaints the new layout.
-            Section6_Data = null;
-            Section6_Data = path;
+            CurrentPath = null;
+            CurrentPath = path;
         }
 
         private void PerformElectronicTracking()

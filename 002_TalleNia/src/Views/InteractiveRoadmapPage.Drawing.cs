@@ -49,7 +49,7 @@ public partial class InteractiveRoadmapPage : ContentPage
     private void OnRoadmapPaint_Legacy(object? sender, SKPaintSurfaceEventArgs e)
     {
         var vm = BindingContext as InteractiveRoadmapViewModel;
-        if (vm?.Section6_Data == null || vm.Section6_Data.Nodes.Count == 0) return;
+        if (vm?.CurrentPath == null || vm.CurrentPath.Nodes.Count == 0) return;
 
         var canvas = e.Surface.Canvas;
         canvas.Clear(SKColors.Transparent);
@@ -76,12 +76,12 @@ public partial class InteractiveRoadmapPage : ContentPage
         DrawProfessionalGrid(canvas, gridEngine);
 
         // Draw primary path
-        DrawPathWithFixedRhythm(canvas, vm.Section6_Data.Nodes, vm.CurrentRoadmapMode, 14f);
+        DrawPathWithFixedRhythm(canvas, vm.CurrentPath.Nodes, vm.CurrentRoadmapMode, 14f);
 
         // Stealth Witness between START and END
-        if (vm.Section6_Data.Nodes.Count > 1)
+        if (vm.CurrentPath.Nodes.Count > 1)
         {
-            var nodes = vm.Section6_Data.Nodes;
+            var nodes = vm.CurrentPath.Nodes;
             float lastY = _viewHeight / 2f + 20;
             float witnessBlocks = lastY / 14f;
             // The clip band runs from lastY + lastY to _viewHeight/2 - 20, so its top is below its
@@ -153,7 +153,7 @@ public partial class InteractiveRoadmapPage : ContentPage
         canvas.Clear(_bgColor);
         
         var vm = BindingContext as InteractiveRoadmapViewModel;
-        var nodes = vm?.Section6_Data?.Nodes;
+        var nodes = vm?.CurrentPath?.Nodes;
 
         // 1. Draw Mixed History
         DrawElectronicStaggered(canvas, nodes);
@@ -450,8 +450,8 @@ public partial class InteractiveRoadmapPage : ContentPage
     /// </summary>
     private void DrawStaticMarkers(SKCanvas canvas, GridEngine gridEngine)
     {
-        if (!(BindingContext is InteractiveRoadmapViewModel vm) || vm.Section6_Data == null) return;
-        var nodes = vm.Section6_Data.Nodes;
+        if (!(BindingContext is InteractiveRoadmapViewModel vm) || vm.CurrentPath == null) return;
+        var nodes = vm.CurrentPath.Nodes;
         if (nodes.Count <= 0) return;
 
         float columnWidth = gridEngine.ColumnWidth;
@@ -554,7 +554,7 @@ public partial class InteractiveRoadmapPage : ContentPage
     {
         var vm = BindingContext as InteractiveRoadmapViewModel;
         // Banker-road nodes and nodes with no status are left out of the tracking paths.
-        if (vm?.IsElectronicTrackingMode != true || vm.Section6_Data == null || vm.Section6_Data.Nodes.Count == 0) return;
+        if (vm?.IsElectronicTrackingMode != true || vm.CurrentPath == null || vm.CurrentPath.Nodes.Count == 0) return;
 
         float columnWidth = _viewWidth / 12f;
         float rowHeight = _viewHeight / 6f;
@@ -574,7 +574,7 @@ public partial class InteractiveRoadmapPage : ContentPage
         float lastL1Y = -1;
         float lastL2Y = -1;
 
-        foreach (var node in vm.Section6_Data.Nodes)
+        foreach (var node in vm.CurrentPath.Nodes)
         {
             if (node.TrackingStatus == null || node.TrackingStatus == TrackingStatus.BankerRoad) continue;
 

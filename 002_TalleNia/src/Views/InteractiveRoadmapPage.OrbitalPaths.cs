@@ -39,7 +39,7 @@ public partial class InteractiveRoadmapPage : ContentPage
     {
         _level1Path.Reset();
         _level2Path.Reset();
-        var nodes = (BindingContext as InteractiveRoadmapViewModel)?.Section6_Data?.Nodes;
+        var nodes = (BindingContext as InteractiveRoadmapViewModel)?.CurrentPath?.Nodes;
         if (nodes == null || nodes.Count == 0 || _viewWidth <= 0 || _viewHeight <= 0) return;
 
         float columnWidth = _viewWidth / 12f;
@@ -91,7 +91,7 @@ public partial class InteractiveRoadmapPage : ContentPage
 
     private void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName is nameof(InteractiveRoadmapViewModel.Section6_Data)
+        if (e.PropertyName is nameof(InteractiveRoadmapViewModel.CurrentPath)
             or nameof(InteractiveRoadmapViewModel.IsElectronicTrackingMode)
             or nameof(InteractiveRoadmapViewModel.IntervalText))
         {
