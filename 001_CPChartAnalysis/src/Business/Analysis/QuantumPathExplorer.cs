@@ -929,7 +929,7 @@ namespace CP_ChartAnalysis.Business.Analysis
 
                 // The key is the issue-index sequence alone, so two paths through the same issues
                 // but different balls or values collapse into one.
-                var re_max = new HashSet<string>(); // 使用 HashSet 快速去重
+                var seenDna = new HashSet<string>(); // 使用 HashSet 快速去重
                 foreach (var p in sortedPaths)
                 {
                     // Groups are sorted by score descending, so the first path seen for each key
@@ -937,9 +937,9 @@ namespace CP_ChartAnalysis.Business.Analysis
                     var dna = string.Join("-", p.Nodes.Select(n => n.IssueIndex));
                     
                     // 期号序列完全相同的路径只保留得分最高的一条
-                    if (!re_max.Contains(dna)) 
+                    if (!seenDna.Contains(dna)) 
                     {
-                        re_max.Add(dna);
+                        seenDna.Add(dna);
                         result.Add(p);
                     }
                 }
