@@ -857,8 +857,8 @@ namespace CP_ChartAnalysis.Business.Analysis
                 if (Math.Abs(currentNum - sum) <= tolerance) return "合"; // 等和模
 
                 // |a-b| 差值模
-                int diffSum = Math.Abs(lastNum - prevNum);
-                if (Math.Abs(currentNum - diffSum) <= tolerance) return "差"; // 差值模
+                int absDiff = Math.Abs(lastNum - prevNum);
+                if (Math.Abs(currentNum - absDiff) <= tolerance) return "差"; // 差值模
 
                 // 拓扑模：沿用前两步的差值
                 if (prevNodes.Count >= 3)
