@@ -62,84 +62,84 @@ namespace CP_ChartAnalysis.Business.Models.GapDetection
         {
             // The report is built top-down: header, then failure or no-gaps early exits, then
             // per-category sections, then one suggestion line.
-            var pfx = new System.Text.StringBuilder();
-            pfx.AppendLine($"=== {LotteryTypeName} 数据完整性报告 ===");
-            pfx.AppendLine($"检测时间: {DetectedAt:yyyy-MM-dd HH:mm:ss}");
-            pfx.AppendLine();
+            var sb = new System.Text.StringBuilder();
+            sb.AppendLine($"=== {LotteryTypeName} 数据完整性报告 ===");
+            sb.AppendLine($"检测时间: {DetectedAt:yyyy-MM-dd HH:mm:ss}");
+            sb.AppendLine();
 
             // Any status other than Success stops after the header and error text. Gap lists are
             // not reported even when they are populated.
             if (Status != GapStatus.Success)
             {
-                pfx.AppendLine($"❌ 检测失败: {ErrorMessage}");
-                return pfx.ToString();
+                sb.AppendLine($"❌ 检测失败: {ErrorMessage}");
+                return sb.ToString();
             }
 
             // The "complete" message depends only on TotalMissing. If it is 0 while the lists are
             // non-empty, the lists are not shown, so TotalMissing must be kept in step with them.
             if (TotalMissing == 0)
             {
-                pfx.AppendLine($"✅ 数据完整，无缺失！");
-                return pfx.ToString();
+                sb.AppendLine($"✅ 数据完整，无缺失！");
+                return sb.ToString();
             }
 
-            pfx.AppendLine($"⚠️ 检测到 {TotalMissing} 个缺失");
-            pfx.AppendLine();
+            sb.AppendLine($"⚠️ 检测到 {TotalMissing} 个缺失");
+            sb.AppendLine();
 
             if (RealtimeGaps.Count > 0)
             {
-                pfx.AppendLine($"📍 今天缺失: {RealtimeGaps.Count} 期（可自动补全）");
+                sb.AppendLine($"📍 今天缺失: {RealtimeGaps.Count} 期（可自动补全）");
                 // Up to 5 realtime gaps are listed individually. Past that, only the first 3 are
                 // shown, then the total; for example, 8 gaps gives "a, b, c ... 等8期".
                 if (RealtimeGaps.Count <= 5)
                 {
                     foreach (var g in RealtimeGaps)
-                        pfx.AppendLine($"   - {g.IssueNumber}");
+                        sb.AppendLine($"   - {g.IssueNumber}");
                 }
                 else
                 {
-                    pfx.AppendLine($"   - {string.Join(", ", RealtimeGaps.Take(3).Select(g => g.IssueNumber))} ... 等{RealtimeGaps.Count}期");
+                    sb.AppendLine($"   - {string.Join(", ", RealtimeGaps.Take(3).Select(g => g.IssueNumber))} ... 等{RealtimeGaps.Count}期");
                 }
-                pfx.AppendLine();
+                sb.AppendLine();
             }
 
             if (RecentGaps.Count > 0)
             {
-                pfx.AppendLine($"📅 最近7天缺失: {RecentGaps.Count} 期（可自动补全）");
+                sb.AppendLine($"📅 最近7天缺失: {RecentGaps.Count} 期（可自动补全）");
                 // Recent gaps are grouped by calendar day and the 3 most recent days are shown.
                 // When more than 3 distinct days exist, the total day count is appended.
                 var by7Days = RecentGaps.GroupBy(g => g.Date.Date).OrderByDescending(g => g.Key).Take(3);
                 foreach (var day in by7Days)
                 {
-                    pfx.AppendLine($"   - {day.Key:yyyy-MM-dd}: {day.Count()}期");
+                    sb.AppendLine($"   - {day.Key:yyyy-MM-dd}: {day.Count()}期");
                 }
                 if (RecentGaps.GroupBy(g => g.Date.Date).Count() > 3)
                 {
-                    pfx.AppendLine($"   - ... 等{RecentGaps.GroupBy(g => g.Date.Date).Count()}天");
+                    sb.AppendLine($"   - ... 等{RecentGaps.GroupBy(g => g.Date.Date).Count()}天");
                 }
-                pfx.AppendLine();
+                sb.AppendLine();
             }
 
             if (HistoricalGaps.Count > 0)
             {
-                pfx.AppendLine($"📜 历史缺失: {HistoricalGaps.Count} 期（需要手动处理）");
-                pfx.AppendLine();
+                sb.AppendLine($"📜 历史缺失: {HistoricalGaps.Count} 期（需要手动处理）");
+                sb.AppendLine();
             }
 
             // Each date is printed with MissingDate's own ToString, so its format is decided by
             // that type.
             if (MissingDates.Count > 0)
             {
-                pfx.AppendLine($"📆 缺失整天: {MissingDates.Count} 天（需要手动处理）");
+                sb.AppendLine($"📆 缺失整天: {MissingDates.Count} 天（需要手动处理）");
                 foreach (var d in MissingDates.Take(5))
                 {
-                    pfx.AppendLine($"   - {d}");
+                    sb.AppendLine($"   - {d}");
                 }
                 if (MissingDates.Count > 5)
                 {
-                    pfx.AppendLine($"   - ... 等{MissingDates.Count}天");
+                    sb.AppendLine($"   - ... 等{MissingDates.Count}天");
                 }
-                pfx.AppendLine();
+                sb.AppendLine();
             }
 
             // The auto-fill suggestion wins whenever any realtime or recent gap exists. The
@@ -147,14 +147,14 @@ namespace CP_ChartAnalysis.Business.Models.GapDetection
             // day.
             if (RealtimeGaps.Count > 0 || RecentGaps.Count > 0)
             {
-                pfx.AppendLine($"💡 建议: 点击\"智能补全\"按钮自动补全缺失数据");
+                sb.AppendLine($"💡 建议: 点击\"智能补全\"按钮自动补全缺失数据");
             }
             else if (HistoricalGaps.Count > 0 || MissingDates.Count > 0)
             {
-                pfx.AppendLine($"💡 建议: 历史缺失需要手动导入数据或联系技术支持");
+                sb.AppendLine($"💡 建议: 历史缺失需要手动导入数据或联系技术支持");
             }
 
-            return pfx.ToString();
+            return sb.ToString();
         }
     }
 }
