@@ -444,11 +444,11 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                     res.m_XyCanshu[470 + i] = (short)((n - 1) % 7 + 1);
                     res.m_XyCanshu[510 + i] = (short)((n - 1) % 7);
 
-                    int tns = n % 10;
-                    int thd = n / 10;
-                    res.m_XyCanshu[520 + i] = (short)Math.Abs(tns - thd);
-                    res.m_XyCanshu[530 + i] = (short)((thd + tns) % 2);
-                    res.m_XyCanshu[540 + i] = (short)((thd == tns) ? 1 : 0);
+                    int onesDigit = n % 10;
+                    int tensDigit = n / 10;
+                    res.m_XyCanshu[520 + i] = (short)Math.Abs(onesDigit - tensDigit);
+                    res.m_XyCanshu[530 + i] = (short)((tensDigit + onesDigit) % 2);
+                    res.m_XyCanshu[540 + i] = (short)((tensDigit == onesDigit) ? 1 : 0);
                     res.m_XyCanshu[350 + i] = (short)((n + data.m_nDate % 31) % 10);
 
                     int cid2 = ColorMap[n - 1];
