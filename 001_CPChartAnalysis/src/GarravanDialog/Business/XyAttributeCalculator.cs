@@ -399,14 +399,14 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                     res.m_XyCanshu[130 + i] = (short)((fe + i) % 5 + 1);
 
                     // 色生肖 (使用号码+日期)
-                    int dhy = 1;
+                    int dayOfMonth = 1;
                     if (data.m_nDate > 0)
                     {
                         dt = DateTime.UnixEpoch.AddSeconds(data.m_nDate);
-                        dhy = dt.Day;
+                        dayOfMonth = dt.Day;
                     }
-                    // Without a valid date, dhy stays 1.
-                    res.m_XyCanshu[141 + i] = (short)((n + dhy) % 10);
+                    // Without a valid date, dayOfMonth stays 1.
+                    res.m_XyCanshu[141 + i] = (short)((n + dayOfMonth) % 10);
                 }
             }
             res.m_XyCanshu[150] = nums[6];
