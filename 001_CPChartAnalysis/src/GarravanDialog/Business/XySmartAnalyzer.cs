@@ -1474,12 +1474,12 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                 }
 
                 // 核心扫描：.xyk 优先
-                string[] xydFiles = Directory.GetFiles(folderPath, "*.xyk", searchOption);
+                string[] xykFiles = Directory.GetFiles(folderPath, "*.xyk", searchOption);
                 string[] txtFiles = Directory.GetFiles(folderPath, "*.txt", searchOption);
                 
                 if (targetType != -1)
                 {
-                    var combined = xydFiles.Concat(txtFiles).ToList();
+                    var combined = xykFiles.Concat(txtFiles).ToList();
                     
                     // 智能过滤逻辑
                     var filtered = new List<string>();
@@ -1514,7 +1514,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                 }
                 else
                 {
-                    allFiles.AddRange(xydFiles);
+                    allFiles.AddRange(xykFiles);
                     allFiles.AddRange(txtFiles);
                 }
             }
