@@ -1140,7 +1140,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                 scoreC1_C2 += result.Recent5Hits * (w.HitRateWeight * 1000);
 
                 // Score C3: 中期离散度惩罚 V6稳定式
-                double avgCycle = 0;
+                double scoreC3 = 0;
                 if (recentHits.Count >= 10)
                 {
                     var hitIndices = recentHits.Select((h, idx) => new { h.IsHit, idx }).Where(x => x.IsHit).Select(x => x.idx).ToList();
@@ -1151,7 +1151,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                         double avgGap = gaps.Average();
                         double variance = gaps.Select(v => Math.Pow(v - avgGap, 2)).Average();
                         // C3 = 200 / (1 + min(10, variance / 1.5))
-                        avgCycle = 200.0 / (1.0 + Math.Min(10, variance / 1.5));
+                        scoreC3 = 200.0 / (1.0 + Math.Min(10, variance / 1.5));
                     }
                 }
 
@@ -1162,8 +1162,8 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                 double currentScore = scoreC1_C2 - scoreC4;
                 
 
-                result.Score = currentScore + result.HitRate / 2.0 + avgCycle;
-                result.SupportDescription = $"V6稳:{avgCycle:F0} | 连:{result.CurLianRight} | 5中{result.Recent5Hits}";
+                result.Score = currentScore + result.HitRate / 2.0 + scoreC3;
+                result.SupportDescription = $"V6稳:{scoreC3:F0} | 连:{result.CurLianRight} | 5中{result.Recent5Hits}";
 
                 // This recomputes the audit state and overrides the flat-mode rule above for
                 // non-rejected results.
