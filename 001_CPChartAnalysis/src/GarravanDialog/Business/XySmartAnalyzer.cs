@@ -1576,9 +1576,9 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                     {
                         var criteria = new ZuheGongshiTiaoxuan
                         {
-                            m_nCount = (sbyte)raw.m_nCount,
+                            m_nCount = raw.m_nCount,
                             m_nCanshu = raw.m_nNumber,
-                            m_nSort = (sbyte)raw.m_nSort,
+                            m_nSort = raw.m_nSort,
                             m_nType = raw.m_nType,
                             m_nItem = (short[])raw.m_nItem.Clone()
                         };
