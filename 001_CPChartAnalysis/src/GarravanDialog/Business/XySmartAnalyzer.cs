@@ -59,16 +59,16 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
         private static readonly TimeSpan _statFallbackCacheWindow = TimeSpan.FromSeconds(30);
         private static readonly ConcurrentDictionary<string, DateTime> _noFormulaLogTimestamps = new ConcurrentDictionary<string, DateTime>();
 
-        // FIX-60: 微服务调用节流
+        // 微服务调用节流
         private static readonly SemaphoreSlim _microserviceGate = new SemaphoreSlim(1, 1);
         private static DateTime _lastMicroserviceAttemptUtc = DateTime.MinValue;
         private static readonly TimeSpan _microserviceCooldown = TimeSpan.FromSeconds(30);
 
-        // FIX-60: 数据环境签名去重
+        // 数据环境签名去重
         private static string _lastEnvironmentSignature = string.Empty;
         private static DateTime _lastEnvironmentCheckUtc = DateTime.MinValue;
 
-        // FIX-60: 复用静态HttpClient
+        // 复用静态HttpClient
         private static readonly HttpClient _trendHttpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(2) };
 
         private const int AnalysisCacheSoftCap = 512;
@@ -226,7 +226,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                             // other work during very large scans.
                             if (i % 500 == 0) Thread.Yield();
 
-                            // 🔥 [404 ERROR FIX #2] 使用局部变量避免闭包问题
+                            // 使用局部变量避免闭包问题
                             var currentFile = formulaFiles[i];
 
                             try
@@ -564,7 +564,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
         /// </summary>
         private async Task PerformTrendAnalysisViaMicroservice()
         {
-            // FIX-60: 仅允许单个微服务预调用
+            // 仅允许单个微服务预调用
             await _microserviceGate.WaitAsync();
             try
             {
@@ -613,7 +613,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                 string latestIssue = CP_ChartAnalysis.Data.GlobalDataManager.LatestKnownIssueNumber ?? string.Empty;
                 string environmentSignature = $"{latestIssue}|V{validDataCount}|G{mainRowCount}";
 
-                // FIX-60: 环境签名连续命中直接跳过重复准备
+                // 环境签名连续命中直接跳过重复准备
                 if (_lastEnvironmentSignature == environmentSignature &&
                     (DateTime.UtcNow - _lastEnvironmentCheckUtc) < TimeSpan.FromMilliseconds(2800))
                 {
