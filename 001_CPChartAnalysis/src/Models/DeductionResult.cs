@@ -408,12 +408,12 @@ namespace CP_ChartAnalysis.Models
                 bool isHit = hasResult && !string.IsNullOrEmpty(actualTeXiao) && raw == actualTeXiao;
                 // A non-hit item counts as missed only if it was not excluded. An excluded sign
                 // that did not come up is neither hit nor missed.
-                bool cutHit = hasResult && !isHit && !excludedSet.Contains(raw);
+                bool isMissed = hasResult && !isHit && !excludedSet.Contains(raw);
                 newTeXiaoItems.Add(new DeductionItem
                 {
                     Value = raw,
                     IsHit = isHit,
-                    IsMissed = cutHit,
+                    IsMissed = isMissed,
                     IsCutExcluded = excludedSet.Contains(raw)
                 });
             }
