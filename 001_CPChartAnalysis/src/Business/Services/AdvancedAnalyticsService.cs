@@ -224,10 +224,10 @@ namespace CP_ChartAnalysis.Business.Services
                 if (deltas.Count >= 4)
                 {
                     double avg = deltas.Average();
-                    double var = deltas.Select(d => Math.Pow(d - avg, 2)).Average();
+                    double variance = deltas.Select(d => Math.Pow(d - avg, 2)).Average();
                     // Low spread of the steps earns up to 20. Steps all 3 give variance 0 and +20;
                     // variance 1 gives +10.
-                    weight += 20.0 / (1.0 + var);
+                    weight += 20.0 / (1.0 + variance);
                 }
 
                 ballWeights[b] = weight;
