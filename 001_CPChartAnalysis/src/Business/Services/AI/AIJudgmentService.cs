@@ -810,10 +810,10 @@ namespace CP_ChartAnalysis.Business.Services.AI
 
             // Rates divide by the draws actually seen, capped at the window, and at least 1 so no
             // division by zero happens on empty history.
-            int lHits = Math.Max(1, Math.Min(longW, processed));
-            int sHits = Math.Max(1, Math.Min(shortW, processed));
-            int tHits = Math.Max(1, Math.Min(trendW, processed));
-            int mHits = Math.Max(1, Math.Min(midW, processed));
+            int longDenom = Math.Max(1, Math.Min(longW, processed));
+            int shortDenom = Math.Max(1, Math.Min(shortW, processed));
+            int trendDenom = Math.Max(1, Math.Min(trendW, processed));
+            int midDenom = Math.Max(1, Math.Min(midW, processed));
             double wSum = tuning.OmitWeight + tuning.MomentumWeight + tuning.TrendWeight + tuning.BalanceWeight;
             if (wSum <= 1e-9) wSum = 1;
 
@@ -825,13 +825,13 @@ namespace CP_ChartAnalysis.Business.Services.AI
                 double omitScore = (omit[z] == int.MaxValue ? maxOmit : omit[z]) / maxOmit;
 
                 // 2) 动量：短中期比长期高 -> 正动量
-                double longRate = (double)longCount[z] / lHits;
-                double shortRate = (double)shortCount[z] / sHits;
+                double longRate = (double)longCount[z] / longDenom;
+                double shortRate = (double)shortCount[z] / shortDenom;
                 double momentum = shortRate - longRate; // [-1,1] 理论区间较稳
 
                 // 3) 趋势偏置：近期趋势窗口出现率 - 中期窗口出现率
-                double trendRate = (double)trendCount[z] / tHits;
-                double midRate = (double)midCount[z] / mHits;
+                double trendRate = (double)trendCount[z] / trendDenom;
+                double midRate = (double)midCount[z] / midDenom;
                 double trend = trendRate - midRate; // [-1,1] 理论区间较稳
 
                 // 4) 冷热均衡：过热或极端冷都压低（1/12 基准）
@@ -1100,10 +1100,10 @@ namespace CP_ChartAnalysis.Business.Services.AI
             double maxOmit = omit.Values.Where(v => v != int.MaxValue).DefaultIfEmpty(0).Max();
             if (maxOmit <= 0) maxOmit = 1;
 
-            int lHits = Math.Max(1, Math.Min(longW, processed));
-            int sHits = Math.Max(1, Math.Min(shortW, processed));
-            int tHits = Math.Max(1, Math.Min(trendW, processed));
-            int mHits = Math.Max(1, Math.Min(midW, processed));
+            int longDenom = Math.Max(1, Math.Min(longW, processed));
+            int shortDenom = Math.Max(1, Math.Min(shortW, processed));
+            int trendDenom = Math.Max(1, Math.Min(trendW, processed));
+            int midDenom = Math.Max(1, Math.Min(midW, processed));
             double wSum = tuning.OmitWeight + tuning.MomentumWeight + tuning.TrendWeight + tuning.BalanceWeight;
             if (wSum <= 1e-9) wSum = 1;
 
@@ -1113,11 +1113,11 @@ namespace CP_ChartAnalysis.Business.Services.AI
             foreach (var z in AllZodiacsOrdered)
             {
                 double omitScore = (omit[z] == int.MaxValue ? maxOmit : omit[z]) / maxOmit;
-                double longRate = (double)longCount[z] / lHits;
-                double shortRate = (double)shortCount[z] / sHits;
+                double longRate = (double)longCount[z] / longDenom;
+                double shortRate = (double)shortCount[z] / shortDenom;
                 double momentum = shortRate - longRate;
-                double trendRate = (double)trendCount[z] / tHits;
-                double midRate = (double)midCount[z] / mHits;
+                double trendRate = (double)trendCount[z] / trendDenom;
+                double midRate = (double)midCount[z] / midDenom;
                 double trend = trendRate - midRate;
 
                 double baseline = 1.0 / 12.0;
