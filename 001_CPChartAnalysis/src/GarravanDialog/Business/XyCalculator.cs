@@ -1314,19 +1314,19 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
             sb.AppendLine();
             
             // 幸运点判断 (简易算法:取热码前3 + 冷码回补2 + 偶发惊喜)
-            List<int> luckyNus = new List<int>();
-            luckyNus.AddRange(sorted.Take(3).Select(x => x.Key));
-            luckyNus.AddRange(sorted.OrderBy(x => x.Value).Take(2).Select(x => x.Key));
+            List<int> luckyNums = new List<int>();
+            luckyNums.AddRange(sorted.Take(3).Select(x => x.Key));
+            luckyNums.AddRange(sorted.OrderBy(x => x.Value).Take(2).Select(x => x.Key));
             
             // 随机惊喜
             var rnd = new Random();
             // The random extra pick comes from ranks 21–30 of the hot list.
             var padding = sorted.Skip(20).Take(10).ToList();
-            if (padding.Count > 0) luckyNus.Add(padding[rnd.Next(padding.Count)].Key);
+            if (padding.Count > 0) luckyNums.Add(padding[rnd.Next(padding.Count)].Key);
             
             sb.AppendLine("=".PadRight(40, '='));
             sb.Append("🍀 本期幸运推荐: ");
-            foreach(var n in luckyNus) sb.Append($"{n:D2} ");
+            foreach(var n in luckyNums) sb.Append($"{n:D2} ");
             sb.AppendLine();
             
             sb.AppendLine("(注: 结合热码惯性与冷码回补原理)");
