@@ -1500,15 +1500,15 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
              {
                  // Types 0 and 36 use 49. Other types take their modulus from GetModuloByType, and
                  // unknown types also fall to 49.
-                 int _m = 49;
-                 finalVal = ((finalVal % _m) + _m) % _m;
-                 if (finalVal == 0) finalVal = _m;
+                 int modulus = 49;
+                 finalVal = ((finalVal % modulus) + modulus) % modulus;
+                 if (finalVal == 0) finalVal = modulus;
              }
              else
              {
-                 int _m = GetModuloByType(c.m_nType);
-                 finalVal = ((finalVal % _m) + _m) % _m;
-                 if (finalVal == 0) finalVal = _m;
+                 int modulus = GetModuloByType(c.m_nType);
+                 finalVal = ((finalVal % modulus) + modulus) % modulus;
+                 if (finalVal == 0) finalVal = modulus;
              }
              return finalVal;
         }
