@@ -1490,10 +1490,8 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                  }
              }
              
-             int cansoh = c.m_nCanshu;
-             
              // Recalculate final
-             int finalVal = xy + cansoh;
+             int finalVal = xy + c.m_nCanshu;
              
              // Normalization to 1..M
              if (c.m_nType == 0 || c.m_nType == 36) // Use 49
