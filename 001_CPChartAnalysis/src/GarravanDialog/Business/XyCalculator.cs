@@ -1287,7 +1287,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
             
             // 简易冷热统计
             Dictionary<int, int> counts = new Dictionary<int, int>();
-            for (int i = 1; i <= 49; i++) counts[i] = 0;
+            for (int i = 1; i <= g_nTotalQiushu; i++) counts[i] = 0;
             
             // Only drawn issues count (the two undrawn ones follow them)
             int drawn = m_Tx50DataDA1.Count(d => d.m_nValid == 1);
@@ -1295,7 +1295,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
             for (int i = drawn - scan; i < drawn; i++)
             {
                 var item = m_Tx50DataDA1[i];
-                if (item.m_nS1 >= 1 && item.m_nS1 <= 49) 
+                if (item.m_nS1 >= 1 && item.m_nS1 <= g_nTotalQiushu) 
                     counts[item.m_nS1]++;
             }
             
@@ -1498,7 +1498,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
              {
                  // Types 0 and 36 use 49. Other types take their modulus from GetModuloByType, and
                  // unknown types also fall to 49.
-                 int modulus = 49;
+                 int modulus = g_nTotalQiushu;
                  finalVal = ((finalVal % modulus) + modulus) % modulus;
                  if (finalVal == 0) finalVal = modulus;
              }
