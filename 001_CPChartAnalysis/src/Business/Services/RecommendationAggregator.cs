@@ -669,7 +669,7 @@ namespace CP_ChartAnalysis.Business.Services
                         // The colour ids 1, 2 and 3 here must match the values in
                         // GetColorOfNumber. Text naming no known colour adds nothing, and
                         // duplicates across waves are kept.
-                        if ((int)GetColorOfNumber(i) == colorId) nums.Add(i);
+                        if (GetColorOfNumber(i) == colorId) nums.Add(i);
                     }
                 }
             }
@@ -694,7 +694,7 @@ namespace CP_ChartAnalysis.Business.Services
                     {
                         // The ids 1 to 5 must match GetWuxingOfNumber and the order of the names
                         // in GetWuxingName.
-                        if ((int)GetWuxingOfNumber(i) == wuxingId) nums.Add(i);
+                        if (GetWuxingOfNumber(i) == wuxingId) nums.Add(i);
                     }
                 }
             }
