@@ -24,12 +24,10 @@ namespace CP_ChartAnalysis.Business.Services.AI.SmartLearningSystem
             // 完美匹配奖赏 vs 偏离惩罚
             double delta = isHit ? MOMENTUM_FACTOR : -0.18;
             
-            // The bounds below are literal values; DEVIATION_LIMIT is not read here, so changing
-            // it has no effect.
             double newW = oldW * (1.0 + delta);
             
             // 边界裁剪
-            newW = Math.Clamp(newW, 0.5, 1.5);
+            newW = Math.Clamp(newW, 1.0 - DEVIATION_LIMIT, 1.0 + DEVIATION_LIMIT);
             // Rounding to four places happens after clamping, e.g. 1.2 after a hit gives 1.38, and
             // 1.4 after a hit clamps to 1.5.
             currentWeights[sourceName] = Math.Round(newW, 4);
