@@ -348,7 +348,7 @@ namespace CP_ChartAnalysis.Data.Services
         {
              try
              {
-                  string endpoint = action == "latest" ? "/api/vote/proxy/latest" : "/api/vote/proxy/recent";
+                  string endpoint = action == "latest" ? ApiRegistry.Zodiac.ProxyLatest : ApiRegistry.Zodiac.ProxyRecent;
                   // The proxy lives on the own backend (setting ApiBaseUrl). "latest" takes only
                   // the cbid, while "recent" also passes page and pageSize.
                   string url = ApiRegistry.GetFullUrl(ConfigService.Instance.ApiBaseUrl, endpoint) + "?cbid=" + cbid;
