@@ -7,7 +7,7 @@ using CP_ChartAnalysis.Business.Services.AI.SmartLearningSystem;
 namespace CP_ChartAnalysis.Business.Services.AI
 {
     /// <summary>
-    /// [WP-26] AI Evolution Sandbox
+    /// AI Evolution Sandbox
     /// Explores multi-source arbitration weight variations (baseline plus one boosted and
     /// one punished variant per source) by simulation to find the best configuration.
     /// </summary>
