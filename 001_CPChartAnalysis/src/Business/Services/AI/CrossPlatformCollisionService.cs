@@ -24,7 +24,7 @@ namespace CP_ChartAnalysis.Business.Services.AI
         public Func<string, int, Task<List<LotteryResultModel>>> DataProvider { get; set; }
 
         /// <summary>
-        /// 执行碩撞分析 (Phase 2 升级版)
+        /// 执行碰撞分析
         /// </summary>
         public async Task<List<CollisionInsight>> PerformCollisionAnalysisAsync()
         {
