@@ -73,9 +73,9 @@ namespace CP_ChartAnalysis.Business.Services
                     var row = window[idx];
                     // Hits and gaps count all seven balls, special included.
                     var balls = new[] { row.Ball1, row.Ball2, row.Ball3, row.Ball4, row.Ball5, row.Ball6, row.Ball7 };
-                    bool isNormal = balls.Any(b => b == numStr || b == i.ToString());
+                    bool appearsInDraw = balls.Any(b => b == numStr || b == i.ToString());
                     
-                    if (isNormal)
+                    if (appearsInDraw)
                     {
                         hits++;
                         if (idx < 12) last12Hits++;
