@@ -202,13 +202,13 @@ public partial class PredictionView : ContentView
         // ItemsSource receives a lazy Select, so the row Borders are built when the view
         // enumerates it. The toggle is hidden for an empty matrix, but ItemsSource is still set to
         // the empty sequence.
-        ProbabilityMatrix.ItemsSource = chartData.Select(IMatrixRowView);
+        ProbabilityMatrix.ItemsSource = chartData.Select(CreateMatrixRow);
 
         ResultsContainer.IsVisible = true;
         PlaceholderContainer.IsVisible = false;
     }
 
-    private Border IMatrixRowView(ProbabilityMatrixItem item)
+    private Border CreateMatrixRow(ProbabilityMatrixItem item)
     {
         var baseColor = (Color)Application.Current!.Resources["Primary"];
         // A lift of 1.10 or more shows green and 0.90 or less shows red. Anything in between keeps
@@ -376,7 +376,7 @@ public partial class PredictionView : ContentView
         };
     }
 
-    private Border ICombinationChipView(string numberFound)
+    private Border CreateCombinationChip(string numberFound)
     {
         var colorAttachCode = LotteryHelper.GetColor(numberFound);
         var scheme = ColorScheme.GetColorScheme(colorAttachCode);
@@ -435,8 +435,8 @@ public partial class PredictionView : ContentView
                     RowSpacing = 0,
                     Children =
                     {
-                        IBallNumberView(numberFound, playCode, index, 0, 0),
-                        ICombinationChipView(numberFound)
+                        CreateNumberBall(numberFound, playCode, index, 0, 0),
+                        CreateCombinationChip(numberFound)
                     }
                 };
                 // The pair spans two columns starting at col, while balls are placed one per
@@ -447,7 +447,7 @@ public partial class PredictionView : ContentView
             }
             else
             {
-                element = IBallNumberView(numberFound, playCode, index, row, col);
+                element = CreateNumberBall(numberFound, playCode, index, row, col);
             }
 
             var tapGesture = new TapGestureRecognizer();
@@ -460,7 +460,7 @@ public partial class PredictionView : ContentView
         }
     }
 
-    private Border IBallNumberView(string numberFound, string playCode, int index, int row, int col)
+    private Border CreateNumberBall(string numberFound, string playCode, int index, int row, int col)
     {
         var displayName = _numberTranslationService.GetLocalized(numberFound);
         var colorAttachCode = LotteryHelper.GetColor(numberFound);
@@ -523,7 +523,7 @@ public partial class PredictionView : ContentView
 
             if (File.Exists(foundPath))
             {
-                await IShowActionSheet(
+                await ShowActionSheetAsync(
                     Lang.UI_DialogActionSheet_PageTitle(num),
                     [Lang.UI_DialogActionSheet_Option_View]);
             }
@@ -541,7 +541,7 @@ public partial class PredictionView : ContentView
         }
     }
 
-    private async Task IShowActionSheet(string numPageTitle, List<string> numActionView)
+    private async Task ShowActionSheetAsync(string numPageTitle, List<string> numActionView)
     {
         // The page is captured before the popup opens, so navigation starts from the page the user
         // tapped on and not from whatever page is current afterwards.
