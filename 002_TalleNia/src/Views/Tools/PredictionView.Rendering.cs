@@ -376,9 +376,9 @@ public partial class PredictionView : ContentView
         };
     }
 
-    private Border CreateCombinationChip(string numberFound)
+    private Border CreateCombinationChip(string number)
     {
-        var colorAttachCode = LotteryHelper.GetColor(numberFound);
+        var colorAttachCode = LotteryHelper.GetColor(number);
         var scheme = ColorScheme.GetColorScheme(colorAttachCode);
         var color = scheme.AccentColor;
         var textColor = scheme.ContrastTextColor;
@@ -393,7 +393,7 @@ public partial class PredictionView : ContentView
             StrokeShape = new Microsoft.Maui.Controls.Shapes.Ellipse(),
             Content = new Label
             {
-                Text = _numberTranslationService.GetLocalized(numberFound),
+                Text = _numberTranslationService.GetLocalized(number),
                 FontAttributes = FontAttributes.Bold,
                 TextColor = textColor,
                 FontSize = 12,
@@ -417,7 +417,7 @@ public partial class PredictionView : ContentView
 
         for (var index = 0; index < numbers.Count; index++)
         {
-            var numberFound = numbers[index];
+            var number = numbers[index];
             var row = index / numbersPerRow;
             var col = index % numbersPerRow;
 
@@ -435,8 +435,8 @@ public partial class PredictionView : ContentView
                     RowSpacing = 0,
                     Children =
                     {
-                        CreateNumberBall(numberFound, playCode, index, 0, 0),
-                        CreateCombinationChip(numberFound)
+                        CreateNumberBall(number, playCode, index, 0, 0),
+                        CreateCombinationChip(number)
                     }
                 };
                 // The pair spans two columns starting at col, while balls are placed one per
@@ -447,23 +447,23 @@ public partial class PredictionView : ContentView
             }
             else
             {
-                element = CreateNumberBall(numberFound, playCode, index, row, col);
+                element = CreateNumberBall(number, playCode, index, row, col);
             }
 
             var tapGesture = new TapGestureRecognizer();
-            // Each tap closure captures its own numberFound, because the variable is declared
+            // Each tap closure captures its own number, because the variable is declared
             // inside the loop body.
-            tapGesture.Command = new Command(async () => await ShowOnSingleTap(numberFound));
+            tapGesture.Command = new Command(async () => await ShowOnSingleTap(number));
             element.GestureRecognizers.Add(tapGesture);
 
             RecommendedNumbersGrid.Children.Add(element);
         }
     }
 
-    private Border CreateNumberBall(string numberFound, string playCode, int index, int row, int col)
+    private Border CreateNumberBall(string number, string playCode, int index, int row, int col)
     {
-        var displayName = _numberTranslationService.GetLocalized(numberFound);
-        var colorAttachCode = LotteryHelper.GetColor(numberFound);
+        var displayName = _numberTranslationService.GetLocalized(number);
+        var colorAttachCode = LotteryHelper.GetColor(number);
         var scheme = ColorScheme.GetColorScheme(colorAttachCode);
         var color = scheme.AccentColor;
         // Text is black or white depending on whether the scheme's contrast colour is dark,
@@ -495,7 +495,7 @@ public partial class PredictionView : ContentView
         };
         // The accessible name passes the play code through GetNumberForE, so property and animal
         // plays announce the mapped value.
-        AutomationProperties.SetName(ball, Lang.UI_A11y_BetSelectionToggle(index, GetNumberForE(playCode), numberFound));
+        AutomationProperties.SetName(ball, Lang.UI_A11y_BetSelectionToggle(index, GetNumberForE(playCode), number));
 
         return ball;
     }
@@ -570,21 +570,21 @@ public partial class PredictionView : ContentView
         }
     }
 
-    private static string GetNumberForE(string numberFound)
+    private static string GetNumberForE(string playCode)
     {
-        var data = LotteryHelper.GetLotteryByPlayCode(numberFound);
+        var data = LotteryHelper.GetLotteryByPlayCode(playCode);
         // The play type from lottery data wins, with upper-casing for the switch below.
         // PlayTypeMapper is used only when there is no data or no PlayType.
         var playType = data?.PlayType?.ToUpperInvariant()
-                        ?? CP_ChartAnalysis.Core.PlayTypeMapper.Parse(numberFound);
+                        ?? CP_ChartAnalysis.Core.PlayTypeMapper.Parse(playCode);
 
         // Property and animal plays map the code to their property or zodiac. Every other type
         // returns the input unchanged.
         return playType switch
         {
-            "PROPERTY" => LotteryHelper.GetPropertyFor(numberFound),
-            "ANIMAL" => LotteryHelper.GetZodiacFor(numberFound),
-            _ => numberFound
+            "PROPERTY" => LotteryHelper.GetPropertyFor(playCode),
+            "ANIMAL" => LotteryHelper.GetZodiacFor(playCode),
+            _ => playCode
         };
     }
 
