@@ -541,16 +541,16 @@ public partial class PredictionView : ContentView
         }
     }
 
-    private async Task ShowActionSheetAsync(string numPageTitle, List<string> numActionView)
+    private async Task ShowActionSheetAsync(string title, List<string> options)
     {
         // The page is captured before the popup opens, so navigation starts from the page the user
         // tapped on and not from whatever page is current afterwards.
         var active = Shell.Current.CurrentPage;
 
-        var sai = new ActionSheetInformation
+        var sheetInfo = new ActionSheetInformation
         {
-            Title = numPageTitle,
-            Buttons = numActionView.ToArray(),
+            Title = title,
+            Buttons = options.ToArray(),
             Cancel = null
         };
 
@@ -558,8 +558,7 @@ public partial class PredictionView : ContentView
         // The popup is cancelled after 10 seconds.
         cts.CancelAfter(TimeSpan.FromSeconds(10));
 
-        var task = Shell.Current.CurrentPage.ShowPopupAsync(new PopupActionSheet(sai), cancellationToken: cts.Token);
-        var result = await task;
+        var result = await Shell.Current.CurrentPage.ShowPopupAsync(new PopupActionSheet(sheetInfo), cancellationToken: cts.Token);
 
         // Navigation happens only when the popup returns a string command. A dismissal or a
         // non-string result does nothing.
