@@ -187,7 +187,7 @@ namespace TalleNia.ViewModels
                 var config = CP_ChartAnalysis.Business.Services.ConfigService.Instance;
                 
                 // 提取当前彩种上下文 (如 Valrelia5Min)
-                string currentLottery = CP_ChartAnalysis.Data.GlobalDataManager.CurrentLotteryType ?? "Valrelia5Min";
+                string currentLottery = CP_ChartAnalysis.Data.GlobalDataManager.CurrentLotteryType ?? LotteryTypeRegistry.Valrelia5Min;
 
                 var response = await _voteService.AskAdvisorAsync(
                     userMsg, 

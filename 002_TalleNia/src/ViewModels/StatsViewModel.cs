@@ -51,7 +51,7 @@ public partial class StatsViewModel : BaseViewModel
         IsRefreshing = true;
         try
         {
-            var lt = GlobalDataManager.CurrentLotteryType ?? "Valrelia5Min";
+            var lt = GlobalDataManager.CurrentLotteryType ?? LotteryTypeRegistry.Valrelia5Min;
             // Falls back to the raw type key when no display name exists.
             var typeName = MobileLotteryApiClient.DisplayNames.GetValueOrDefault(lt) ?? lt;
             SubHeaderText = $"正在获取 {typeName} 历史数据...";

@@ -81,7 +81,7 @@ namespace TalleNia.ViewModels
             try
             {
                 StatusText = "正在同步特码脉冲数据...";
-                var type = GlobalDataManager.CurrentLotteryType ?? "Valrelia5Min";
+                var type = GlobalDataManager.CurrentLotteryType ?? LotteryTypeRegistry.Valrelia5Min;
                 LotteryTypeName = MobileLotteryApiClient.DisplayNames.TryGetValue(type, out var name) ? name ?? type : type;
 
                 await ProcessIssuesInternalAsync(issues, type);
@@ -127,7 +127,7 @@ namespace TalleNia.ViewModels
             {
                 StatusText = "正在进行多源推荐碰撞统计...";
 
-                var type = GlobalDataManager.CurrentLotteryType ?? "Valrelia5Min";
+                var type = GlobalDataManager.CurrentLotteryType ?? LotteryTypeRegistry.Valrelia5Min;
                 // Falls back to the raw type code when no display name exists or it is null.
                 LotteryTypeName = MobileLotteryApiClient.DisplayNames.TryGetValue(type, out var name) ? name ?? type : type;
 
@@ -264,7 +264,7 @@ namespace TalleNia.ViewModels
 
                 // --- 引入 AnalysisHubService 进行精英公式分析 ---
                 StatusText = "正在通过 AI 中枢评估精英方案...";
-                var lotteryType = GlobalDataManager.CurrentLotteryType ?? "Valrelia5Min";
+                var lotteryType = GlobalDataManager.CurrentLotteryType ?? LotteryTypeRegistry.Valrelia5Min;
                 var eliteResults = await TalleNia.Services.AnalysisHubService.Instance.GetEliteRecommendationsAsync(lotteryType, 0, 50);
             
                 // Set only after the hub call returns, so a failed call leaves the issue eligible
