@@ -51,13 +51,13 @@ public partial class StatsViewModel : BaseViewModel
         IsRefreshing = true;
         try
         {
-            var lt = GlobalDataManager.CurrentLotteryType ?? LotteryTypeRegistry.Valrelia5Min;
+            var lotteryType = GlobalDataManager.CurrentLotteryType ?? LotteryTypeRegistry.Valrelia5Min;
             // Falls back to the raw type key when no display name exists.
-            var typeName = MobileLotteryApiClient.DisplayNames.GetValueOrDefault(lt) ?? lt;
+            var typeName = MobileLotteryApiClient.DisplayNames.GetValueOrDefault(lotteryType) ?? lotteryType;
             SubHeaderText = $"正在获取 {typeName} 历史数据...";
 
             // 真实数据：200 期
-            var issues = await MobileLotteryApiClient.Instance.FetchRecentAsync(lt, 200)
+            var issues = await MobileLotteryApiClient.Instance.FetchRecentAsync(lotteryType, 200)
                 .ConfigureAwait(false);
             // On empty or null data the previous lists are kept; finally still clears
             // IsRefreshing.
