@@ -296,8 +296,8 @@ namespace TalleNia.ViewModels
                             // 为每个精英公式源推荐多个排名的号码 (最多展示前 4 个排名)
                             for (int i = 0; i < Math.Min(preds.Count, 4); i++)
                             {
-                                int pval = preds[i];
-                                string zodiac = ZodiacMappingHelper.GetZodiac(pval.ToString());
+                                int predictedNumber = preds[i];
+                                string zodiac = ZodiacMappingHelper.GetZodiac(predictedNumber.ToString());
 
                                 var zodiacNums = ZodiacMappingHelper.GetNumbers(zodiac);
                                 var numbers = new List<int>();
@@ -309,7 +309,7 @@ namespace TalleNia.ViewModels
                                 if (numbers.Count == 0)
                                 {
                                     // 找不到对应生肖号码时，按间隔 12 推算号码
-                                    for (int v = pval; v <= 49; v += 12) numbers.Add(v);
+                                    for (int v = predictedNumber; v <= 49; v += 12) numbers.Add(v);
                                 }
 
                                 string sym = i switch { 0 => "★", 1 => "☆", 2 => "◆", _ => "◇" };
