@@ -115,8 +115,8 @@ namespace TalleNia.ViewModels
             {
                 for (int position = 1; position <= 7; position++)
                 {
-                    var on = HighlightedBall != null && string.Equals(row.GetBall(position), HighlightedBall, StringComparison.Ordinal);
-                    row.SetHighlight(position, on, HighlightColor);
+                    var isHighlighted = HighlightedBall != null && string.Equals(row.GetBall(position), HighlightedBall, StringComparison.Ordinal);
+                    row.SetHighlight(position, isHighlighted, HighlightColor);
                 }
             }
         }
