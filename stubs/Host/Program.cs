@@ -20,7 +20,7 @@ var mauiApp = MauiProgram.CreateMauiApp();
 IPlatformApplication.Current = new PlatformApplication(mauiApp.Services);
 var window = await MainThread.InvokeOnMainThreadAsync(() =>
 {
-    var app = (IApplication)mauiApp.Services.GetRequiredService<IApplication>();
+    var app = mauiApp.Services.GetRequiredService<IApplication>();
     return (Window)app.CreateWindow(new ActivationState(new MauiContext(mauiApp.Services)));
 });
 
