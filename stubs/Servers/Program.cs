@@ -51,8 +51,8 @@ namespace TalleNia.StubServers
             // "displayAnimals_native":[7 names]},"issue":{"issue":int,"subissue":int,"displayissue":"…","createtime":"yyyy-MM-dd HH:mm:ss"}}.
             static object Page(string? cbid, int? page, int? size)
             {
-                int p = Math.Max(1, page ?? 1), s = Math.Clamp(size ?? 20, 1, 100);
-                var draws = Draws.Newest(Code(cbid), (p - 1) * s, s);
+                int pageNumber = Math.Max(1, page ?? 1), pageSize = Math.Clamp(size ?? 20, 1, 100);
+                var draws = Draws.Newest(Code(cbid), (pageNumber - 1) * pageSize, pageSize);
                 return new { body = new { issuelist = draws.Select(d => d.ToJson()).ToList() } };
             }
             static object Latest(string? cbid) => Draws.Newest(Code(cbid), 0, 1)[0].ToJson();
