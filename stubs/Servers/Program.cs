@@ -90,9 +90,9 @@ namespace TalleNia.StubServers
             // Reply {text, severity: "Info" | "Warning" (nothing to read in the question), timestamp}.
             app.MapPost("/api/chat/ask", (AskRequest req) =>
             {
-                var q = req.Question ?? req.Message;
-                if (string.IsNullOrWhiteSpace(q)) return Results.BadRequest(new { message = "question is empty" });
-                var count = PromptCount.Of(q);
+                var question = req.Question ?? req.Message;
+                if (string.IsNullOrWhiteSpace(question)) return Results.BadRequest(new { message = "question is empty" });
+                var count = PromptCount.Of(question);
                 var book = new Draws.ZodiacBook();
                 var cbid = MobileLotteryApiClient.GetCbid(req.LotteryType ?? "");
                 var last = Draws.Newest(cbid, 0, 1)[0];
