@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
+using TalleNia.Helpers;
 using TalleNia.Models;
 using TalleNia.Services;
 using System.Collections.ObjectModel;
@@ -187,7 +188,7 @@ namespace TalleNia.ViewModels
                 var config = CP_ChartAnalysis.Business.Services.ConfigService.Instance;
                 
                 // 提取当前彩种上下文 (如 Valrelia5Min)
-                string currentLottery = CP_ChartAnalysis.Data.GlobalDataManager.CurrentLotteryType ?? LotteryTypeRegistry.Valrelia5Min;
+                string currentLottery = DrawDataHelper.CurrentLotteryType;
 
                 var response = await _voteService.AskAdvisorAsync(
                     userMsg, 

@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.Input;
 using CP_ChartAnalysis.Data;
 using CP_ChartAnalysis.Models;
 using CP_ChartAnalysis.Data.Services;
+using TalleNia.Helpers;
 using TalleNia.Models;
 using System.Collections.ObjectModel;
 
@@ -51,7 +52,7 @@ public partial class StatsViewModel : BaseViewModel
         IsRefreshing = true;
         try
         {
-            var lotteryType = GlobalDataManager.CurrentLotteryType ?? LotteryTypeRegistry.Valrelia5Min;
+            var lotteryType = DrawDataHelper.CurrentLotteryType;
             // Falls back to the raw type key when no display name exists.
             var typeName = MobileLotteryApiClient.DisplayNames.GetValueOrDefault(lotteryType) ?? lotteryType;
             SubHeaderText = $"正在获取 {typeName} 历史数据...";

@@ -10,6 +10,7 @@ using CP_ChartAnalysis.Data.Models;
 using CP_ChartAnalysis.Data.Services;
 using CP_ChartAnalysis.GarravanDialog.Models;
 using CP_ChartAnalysis.Models;
+using TalleNia.Helpers;
 using TalleNia.Views;
 
 using System.Text.RegularExpressions;
@@ -81,7 +82,7 @@ namespace TalleNia.ViewModels
             try
             {
                 StatusText = "正在同步特码脉冲数据...";
-                var type = GlobalDataManager.CurrentLotteryType ?? LotteryTypeRegistry.Valrelia5Min;
+                var type = DrawDataHelper.CurrentLotteryType;
                 LotteryTypeName = MobileLotteryApiClient.DisplayNames.TryGetValue(type, out var name) ? name ?? type : type;
 
                 await ProcessIssuesInternalAsync(issues, type);
@@ -127,7 +128,7 @@ namespace TalleNia.ViewModels
             {
                 StatusText = "正在进行多源推荐碰撞统计...";
 
-                var type = GlobalDataManager.CurrentLotteryType ?? LotteryTypeRegistry.Valrelia5Min;
+                var type = DrawDataHelper.CurrentLotteryType;
                 // Falls back to the raw type code when no display name exists or it is null.
                 LotteryTypeName = MobileLotteryApiClient.DisplayNames.TryGetValue(type, out var name) ? name ?? type : type;
 
@@ -264,7 +265,7 @@ namespace TalleNia.ViewModels
 
                 // --- 引入 AnalysisHubService 进行精英公式分析 ---
                 StatusText = "正在通过 AI 中枢评估精英方案...";
-                var lotteryType = GlobalDataManager.CurrentLotteryType ?? LotteryTypeRegistry.Valrelia5Min;
+                var lotteryType = DrawDataHelper.CurrentLotteryType;
                 var eliteResults = await TalleNia.Services.AnalysisHubService.Instance.GetEliteRecommendationsAsync(lotteryType, 0, 50);
             
                 // Set only after the hub call returns, so a failed call leaves the issue eligible
