@@ -52,7 +52,7 @@ namespace TalleNia.Services
             var incoming = new List<LotteryIssue> { latest };
             var cached = Snapshot(MobileLotteryApiClient.GetCbid(typeId));
             if (cached.Count > 0 && latest.IssueNumber != cached[0].IssueNumber
-                && latest.IssueNumber != GlobalDataManager.CalculateNextIssue(cached[0].IssueNumber, typeId, true))
+                && latest.IssueNumber != GlobalDataManager.CalculateNextIssue(cached[0].IssueNumber, typeId, false))
             {
                 incoming.AddRange(await MobileLotteryApiClient.Instance.FetchRecentAsync(typeId, GlobalFeedDepth).ConfigureAwait(false));
             }
