@@ -1450,6 +1450,12 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
             }
         }
         
+        /// <summary>
+        /// Rows up to the newest drawn issue; the undrawn rows appended after it are numbered in
+        /// another format.
+        /// </summary>
+        public static int DrawnRowCount(List<Tx50Data> dataList) => dataList.FindLastIndex(d => d.m_nValid == 1) + 1;
+
         // Helper to get data for other classes
         public List<Tx50Data> GetInternalData()
         {

@@ -931,9 +931,8 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
             var dataList = sharedDataList ?? XyCalculator.Instance.GetInternalData();
             if (dataList == null || dataList.Count == 0) return new FormulaAnalysisResult { Score = 0 };
 
-            // The window ends at the newest drawn row: the undrawn rows follow it, numbered in
-            // another format.
-            int dataCount = dataList.FindLastIndex(d => d.m_nValid == 1) + 1;
+            // The window ends at the newest drawn row.
+            int dataCount = XyCalculator.DrawnRowCount(dataList);
 
             // 检查是否需要反转处理 (脚本通常假设正序)
             bool isReversed = true;

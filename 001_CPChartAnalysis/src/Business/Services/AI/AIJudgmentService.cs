@@ -553,8 +553,7 @@ namespace CP_ChartAnalysis.Business.Services.AI
             if (dataList == null || dataList.Count == 0)
                 return null;
 
-            // Undrawn rows, numbered in another format, follow the newest drawn row.
-            int nTotal = dataList.FindLastIndex(d => d.m_nValid == 1) + 1;
+            int nTotal = XyCalculator.DrawnRowCount(dataList);
             // A live run (endIndex 0) anchors at the last known row; a replay anchors at the row
             // given by its endIndex.
             int targetIndex = (endIndex > 0 && endIndex < nTotal)
@@ -729,8 +728,7 @@ namespace CP_ChartAnalysis.Business.Services.AI
             var dataList = XyCalculator.Instance.GetInternalData();
             if (dataList == null || dataList.Count == 0) return trajectory;
 
-            // Undrawn rows, numbered in another format, follow the newest drawn row.
-            int nTotal = dataList.FindLastIndex(d => d.m_nValid == 1) + 1;
+            int nTotal = XyCalculator.DrawnRowCount(dataList);
             int targetIndex = (endIndex > 0 && endIndex < nTotal)
                 ? endIndex + 1
                 : nTotal;
@@ -1034,8 +1032,7 @@ namespace CP_ChartAnalysis.Business.Services.AI
             var dataList = XyCalculator.Instance.GetInternalData();
             if (dataList == null || dataList.Count == 0) return (raw, partsNeutral);
 
-            // Undrawn rows, numbered in another format, follow the newest drawn row.
-            int nTotal = dataList.FindLastIndex(d => d.m_nValid == 1) + 1;
+            int nTotal = XyCalculator.DrawnRowCount(dataList);
             int targetIndex = (endIndex > 0 && endIndex < nTotal)
                 ? endIndex + 1
                 : nTotal;
@@ -1411,8 +1408,7 @@ namespace CP_ChartAnalysis.Business.Services.AI
             var dataList = XyCalculator.Instance.GetInternalData();
             if (dataList == null || dataList.Count == 0) return 0.0;
 
-            // Undrawn rows, numbered in another format, follow the newest drawn row.
-            int nTotal = dataList.FindLastIndex(d => d.m_nValid == 1) + 1;
+            int nTotal = XyCalculator.DrawnRowCount(dataList);
             // The anchor index is found as in the other walks; with oldest-first data, fewer than
             // two usable rows give an index of 0.
             int targetIndex = (endIndex >= 0 && endIndex < nTotal) ? endIndex + 1 : nTotal;
