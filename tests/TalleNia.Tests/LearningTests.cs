@@ -80,6 +80,30 @@ public class LearningTests(StandInServerFixture server)
         server.AssertOnlyLoopback();
     }
 
+    static string SmartLearningFile => Path.Combine(TestEnvironment.LocalAppData, "AI_SmartLearning", "LLMSelfLearningData.json");
+
+    [Fact]
+    public async Task A_learning_store_that_fails_to_load_at_start_is_not_overwritten_by_the_next_save()
+    {
+        await AISmartLearningService.Instance.SaveLearningDataAsync(true);
+        var saved = File.ReadAllText(SmartLearningFile);
+        // Cut in half, as a write that was interrupted leaves it.
+        File.WriteAllText(SmartLearningFile, saved[..(saved.Length / 2)]);
+        try
+        {
+            // The learning store as the next start loads it (a fresh AISmartLearningService).
+            var next = (AISmartLearningService)Activator.CreateInstance(typeof(AISmartLearningService), nonPublic: true)!;
+            next.RecordAndLearn("2099120701", new List<SourcePrediction> { new() { SourceName = "加载测试", RecommendedNumbers = new() { 7 } } }, 7, null);
+            await next.SaveLearningDataAsync(true);
+
+            Assert.DoesNotContain("2099120701", File.ReadAllText(SmartLearningFile));
+        }
+        finally
+        {
+            File.WriteAllText(SmartLearningFile, saved);
+        }
+    }
+
     [Fact]
     public async Task The_loop_trains_the_neural_network_the_internal_engine_quotes()
     {

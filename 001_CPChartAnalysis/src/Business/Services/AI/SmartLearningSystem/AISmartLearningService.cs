@@ -38,6 +38,7 @@ namespace CP_ChartAnalysis.Business.Services.AI.SmartLearningSystem
         private LLMSelfLearningData _learningData = null!;
         private bool _isModified;
         private bool _saveTaskRunning;
+        private bool _loadFailed;
         public string EngineId => "CollectiveSmartLearning";
 
         private readonly SemaphoreSlim _syncLock = new(1, 1);
@@ -91,10 +92,11 @@ namespace CP_ChartAnalysis.Business.Services.AI.SmartLearningSystem
                 catch
                 {
                     // 静默失败 - 使用默认数据
+                    _loadFailed = true;
                 }
 
                 // If reading or parsing failed, the data is still null here and a new empty store
-                // is created. The unreadable file is replaced only when a save actually writes.
+                // is created. Saves are then held back, so the unreadable file is not replaced.
                 if (_learningData == null)
                 {
                     _learningData = new LLMSelfLearningData
@@ -137,7 +139,7 @@ namespace CP_ChartAnalysis.Business.Services.AI.SmartLearningSystem
                 LLMSelfLearningData dataSnapshot;
                 lock (_dataLock)
                 {
-                    if (_learningData == null) return;
+                    if (_learningData == null || _loadFailed) return;
                     _learningData.LastUpdated = System.DateTime.Now;
                     // This holds the live object, not a copy. Serialization below runs outside the
                     // lock, so it can see changes made while it runs.
@@ -682,9 +684,11 @@ namespace CP_ChartAnalysis.Business.Services.AI.SmartLearningSystem
                 lock (_dataLock)
                 {
                     // The restored object replaces the whole store, current session included, and
-                    // is then written to disk straight away.
+                    // is then written to disk straight away, even over a data file that could not
+                    // be loaded.
                     _learningData = restored;
                     _isModified = true;
+                    _loadFailed = false;
                 }
                 await SaveLearningDataAsync(true);
                 return true;
