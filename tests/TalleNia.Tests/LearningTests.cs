@@ -104,6 +104,35 @@ public class LearningTests(StandInServerFixture server)
         }
     }
 
+    /// <summary>Recommended numbers that run <see cref="WhileRead"/> once, the next time something reads them through IEnumerable (as the JSON writer does), before it goes on.</summary>
+    sealed class HeldNumbers : List<int>, System.Collections.IEnumerable
+    {
+        public Action? WhileRead;
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+        {
+            Interlocked.Exchange(ref WhileRead, null)?.Invoke();
+            return GetEnumerator();
+        }
+    }
+
+    [Fact]
+    public async Task A_prediction_recorded_while_the_store_is_written_does_not_stop_the_save()
+    {
+        var learner = AISmartLearningService.Instance;
+        var numbers = new HeldNumbers { 3, 4 };
+        learner.RecordPrediction("2099120801", new List<SourcePrediction> { new() { SourceName = "保存测试", RecommendedNumbers = numbers } });
+        await learner.SaveLearningDataAsync(true);
+        // The next save reaches these numbers while another prediction is recorded (given a second to finish).
+        numbers.WhileRead = () => Task.Run(() => learner.RecordPrediction("2099120802",
+            new List<SourcePrediction> { new() { SourceName = "保存测试", RecommendedNumbers = new() { 5 } } })).Wait(1000);
+
+        await learner.SaveLearningDataAsync(true);
+
+        var saved = JsonConvert.DeserializeObject<LLMSelfLearningData>(File.ReadAllText(SmartLearningFile))!;
+        Assert.Equal(learner.GetLearningData().LastUpdated, saved.LastUpdated);
+    }
+
     [Fact]
     public async Task The_loop_trains_the_neural_network_the_internal_engine_quotes()
     {

@@ -141,16 +141,23 @@ namespace CP_ChartAnalysis.Business.Services.AI.SmartLearningSystem
                 {
                     if (_learningData == null || _loadFailed) return;
                     _learningData.LastUpdated = System.DateTime.Now;
-                    // This holds the live object, not a copy. Serialization below runs outside the
-                    // lock, so it can see changes made while it runs.
+                    // This holds the live object, not a copy. It is serialized below under the same
+                    // lock that changes take, so a change waits for the serialization to finish and
+                    // then sets the modified flag again for the next save.
                     dataSnapshot = _learningData; 
                 }
 
                 // 1. 在线程池中进行序列化（CPU 密集型）
-                string json = await Task.Run(() => JsonConvert.SerializeObject(dataSnapshot, Formatting.None));
-
-                // 2. 重置修改标志
-                lock (_dataLock) { _isModified = false; }
+                string json = await Task.Run(() =>
+                {
+                    lock (_dataLock)
+                    {
+                        string serialized = JsonConvert.SerializeObject(dataSnapshot, Formatting.None);
+                        // 2. 重置修改标志
+                        _isModified = false;
+                        return serialized;
+                    }
+                });
 
                 // 3. 异步磁盘 I/O
                 await Task.Run(() => File.WriteAllText(_learningDataPath, json));
