@@ -134,6 +134,16 @@ public class LearningTests(StandInServerFixture server)
     }
 
     [Fact]
+    public void The_assessment_gives_the_accuracy_as_a_fraction_of_the_hit_rate()
+    {
+        var learner = AISmartLearningService.Instance;
+        learner.RecordAndLearn("2099120901", new List<SourcePrediction> { new() { SourceName = "评估测试", RecommendedNumbers = new() { 9 } } }, 9, null);
+
+        var stats = learner.GetCurrentStatistics();
+        Assert.Equal((double)stats.TotalHits / stats.TotalPredictions, learner.GetCurrentAssessment().Accuracy, 9);
+    }
+
+    [Fact]
     public async Task The_loop_trains_the_neural_network_the_internal_engine_quotes()
     {
         var issues = Arrived("20991202", 60);

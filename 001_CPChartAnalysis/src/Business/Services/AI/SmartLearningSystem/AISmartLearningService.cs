@@ -659,7 +659,7 @@ namespace CP_ChartAnalysis.Business.Services.AI.SmartLearningSystem
                 var stats = _learningData.Statistics;
                 return new CP_ChartAnalysis.Business.Models.AI.AssessmentMetrics
                 {
-                    Accuracy = stats.OverallHitRate,
+                    Accuracy = stats.OverallHitRate / 100.0,
                     F1Score = CalculateF1Score(),
                     SampleCount = stats.TotalPredictions,
                     IsAnomalyDetected = stats.IsAnomaly,
