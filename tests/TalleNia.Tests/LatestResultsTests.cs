@@ -36,6 +36,28 @@ public class LatestResultsTests(StandInServerFixture server)
         server.AssertOnlyLoopback();
     }
 
+    [Fact]
+    public void A_custom_lottery_file_that_cannot_be_read_is_not_overwritten_by_the_next_add()
+    {
+        _ = CustomLotteryService.Instance; // the app's own instance has read the file already
+        var path = Path.Combine(TestEnvironment.LocalAppData, "CustomLotteries.json");
+        var before = File.Exists(path) ? File.ReadAllText(path) : null;
+        const string cutOff = "[{\"Name\":\"私彩测试\",\"Cbid\":\"CBI";
+        try
+        {
+            File.WriteAllText(path, cutOff);
+            var next = (CustomLotteryService)Activator.CreateInstance(typeof(CustomLotteryService), nonPublic: true)!;
+
+            next.Add("新私彩", "CBI12B");
+
+            Assert.Equal(cutOff, File.ReadAllText(path));
+        }
+        finally
+        {
+            if (before == null) File.Delete(path); else File.WriteAllText(path, before);
+        }
+    }
+
     static async Task AssertRowsShowNewestDraws(MultiSeedLatestResultViewModel vm, string[] types)
     {
         await Wait.Until(() => vm.Rows.Select(r => r.LotteryTypeId).SequenceEqual(types) && vm.Rows.All(r => r.LatestResult.Ball7 != "--"));

@@ -32,6 +32,7 @@ namespace CP_ChartAnalysis.Business.Services
             "CustomLotteries.json");
 
         private List<CustomLotteryModel> _customLotteries = new List<CustomLotteryModel>();
+        private bool _loadFailed;
 
         private CustomLotteryService()
         {
@@ -84,14 +85,15 @@ namespace CP_ChartAnalysis.Business.Services
                 {
                     string json = File.ReadAllText(FilePath);
                     // A missing file leaves the list empty, and a JSON null gives an empty list.
-                    // Unreadable or malformed content also yields an empty list, and the next Save
-                    // overwrites the file with it.
+                    // Unreadable or malformed content also yields an empty list, and saves are
+                    // then held back so the file is not overwritten with it.
                     _customLotteries = System.Text.Json.JsonSerializer.Deserialize<List<CustomLotteryModel>>(json) ?? new List<CustomLotteryModel>();
                 }
             }
             catch (Exception)
             {
                 _customLotteries = new List<CustomLotteryModel>();
+                _loadFailed = true;
             }
         }
 
@@ -99,6 +101,7 @@ namespace CP_ChartAnalysis.Business.Services
         {
             try
             {
+                if (_loadFailed) return;
                 string dir = Path.GetDirectoryName(FilePath);
                 if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
                 {
