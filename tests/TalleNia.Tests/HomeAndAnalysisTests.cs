@@ -250,6 +250,19 @@ public class HomeAndAnalysisTests(StandInServerFixture server)
     }
 
     [Fact]
+    public async Task Backtest_PrecisionAndRecall_CountThePredictedAndTheDrawnZodiacs()
+    {
+        // 30 draws of seven zodiacs each; the backtest predicts three a period.
+        await Draws.SyncAsync(Draws.HotAndCold("20261256", "马", "鼠"));
+
+        var result = BacktestEngine.Instance.RunBacktest(BacktestConfigService.Instance.CreateConfiguration("精确率", 20));
+
+        var hits = result.PeriodResults.Sum(p => p.CorrectCount);
+        Assert.Equal(((double)hits / (3 * 20), (double)hits / (7 * 20)), (result.Precision, result.Recall));
+        Assert.True(result.Precision > 0);
+    }
+
+    [Fact]
     public async Task Judgment_LiveRun_PenalisesTheNewestDrawsZodiac_NotTheOldests()
     {
         // 30 draws whose specials run 01..30, oldest first: 01's zodiac is not that of 29 or 30.

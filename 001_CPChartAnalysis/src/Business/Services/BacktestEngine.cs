@@ -580,12 +580,13 @@ namespace CP_ChartAnalysis.Business.Services
             result.TotalPeriods = result.PeriodResults.Count;
 
             // 计算精确率、召回率、F1得分
-            int truePositives = result.PeriodResults.Count(r => r.IsPredictionCorrect && r.CorrectCount >= 2);
-            // truePositives are periods with two or more hits. falsePositives and falseNegatives
-            // both count misses, so Precision always equals Recall and F1 equals both. Example: 5
-            // such periods and 8 misses give 5 / 13, about 0.38.
-            int falsePositives = result.PeriodResults.Count(r => !r.IsPredictionCorrect);
-            int falseNegatives = result.PeriodResults.Count(r => !r.IsPredictionCorrect);
+            int truePositives = result.PeriodResults.Sum(r => r.CorrectCount);
+            // Counted per sign: truePositives are predicted signs that were drawn,
+            // falsePositives predicted signs that were not, and falseNegatives drawn signs that
+            // were not predicted. Example: 10 periods of 3 predicted and 7 drawn signs with 12
+            // hits give Precision 12 / 30 = 0.4 and Recall 12 / 70, about 0.17.
+            int falsePositives = result.PeriodResults.Sum(r => r.PredictedZodiacs.Count - r.CorrectCount);
+            int falseNegatives = result.PeriodResults.Sum(r => r.ActualZodiacs.Count - r.CorrectCount);
 
             result.Precision = (truePositives + falsePositives) > 0 ? (double)truePositives / (truePositives + falsePositives) : 0;
             result.Recall = (truePositives + falseNegatives) > 0 ? (double)truePositives / (truePositives + falseNegatives) : 0;
