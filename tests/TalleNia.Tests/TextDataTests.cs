@@ -80,6 +80,20 @@ public class TextDataTests
     }
 
     [Fact]
+    public async Task MigratedLines_CarryTheZodiacOfEachBall()
+    {
+        var path = Path.Combine(TestEnvironment.Root, "kaijiang-zodiacs.txt");
+        File.WriteAllLines(path, new[] { "2026/12/01 21:17, 26335, 08,09,12,28,29,47, T 1" });
+        var repository = new SavedIssues();
+
+        await new DataMigrationService(repository).MigrateFromTextFileAsync(path, "A");
+
+        var issue = Assert.Single(repository.Issues);
+        Assert.Equal(new[] { 8, 9, 12, 28, 29, 47, 1 }.Select(n => ZodiacCalculationService.Instance.RunGetZodiacSync(n.ToString("D2"))), issue.Animals);
+        Assert.Equal(issue.Animal7, issue.Zodiac);
+    }
+
+    [Fact]
     public void Validation_DropsLinesWithoutNumbers_AndReportsBadDrawsAndDuplicates()
     {
         var path = Path.Combine(TestEnvironment.Root, "validate.txt");

@@ -168,6 +168,15 @@ using Newtonsoft.Json;
         /// </summary>
         private void FillZodiacAndColor(Models.LotteryIssue issue)
         {
+            // Signs come from the library's number-to-zodiac mapping of the current lunar year.
+            issue.Animal1 = CP_ChartAnalysis.Business.Helpers.ZodiacMappingHelper.GetZodiac(issue.Ball1);
+            issue.Animal2 = CP_ChartAnalysis.Business.Helpers.ZodiacMappingHelper.GetZodiac(issue.Ball2);
+            issue.Animal3 = CP_ChartAnalysis.Business.Helpers.ZodiacMappingHelper.GetZodiac(issue.Ball3);
+            issue.Animal4 = CP_ChartAnalysis.Business.Helpers.ZodiacMappingHelper.GetZodiac(issue.Ball4);
+            issue.Animal5 = CP_ChartAnalysis.Business.Helpers.ZodiacMappingHelper.GetZodiac(issue.Ball5);
+            issue.Animal6 = CP_ChartAnalysis.Business.Helpers.ZodiacMappingHelper.GetZodiac(issue.Ball6);
+            issue.Animal7 = CP_ChartAnalysis.Business.Helpers.ZodiacMappingHelper.GetZodiac(issue.Ball7);
+
             // 兼容：Zodiac 实际上就是 Animal7
             issue.Zodiac = issue.Animal7;
 
