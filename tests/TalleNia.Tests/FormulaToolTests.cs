@@ -130,6 +130,24 @@ public class FormulaToolTests
     }
 
     [Fact]
+    public async Task Selection_OfTheDefaultTarget_CountsAHitOnAnyNormalBall()
+    {
+        // Specials alternate 马 / 鼠 and the second normal ball carries the same zodiac; the first is always 牛.
+        var horse = Draws.NumbersOf("马");
+        var rat = Draws.NumbersOf("鼠");
+        var regular = new[] { "牛", "虎", "兔", "龙", "蛇" }.Select(z => Draws.NumbersOf(z)[0]).ToArray();
+        await Draws.SyncAsync(Enumerable.Range(0, 12).Select(t =>
+        {
+            var z = t % 2 == 0 ? horse : rat;
+            return Draws.Issue("20261255", t, new[] { regular[0], z[0], regular[1], regular[2], regular[3], regular[4], z[1] });
+        }));
+        await XyCalculator.Instance.InitDataAsync();
+        var path = WriteFormulas(TestEnvironment.Root, "平特.txt", "[L生肖类]特肖+06");
+
+        Assert.Contains("(公式1条,挑选了1条)", XyCalculator.Instance.MakeXy2Yangzheng(path));   // target 0, 平特
+    }
+
+    [Fact]
     public async Task SteadiestFormula_IsCrownedOnTheDrawnPairs()
     {
         await LoadAllBallsAlternatingAsync("20261253", 24);   // 23 pairs

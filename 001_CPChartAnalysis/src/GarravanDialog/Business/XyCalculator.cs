@@ -788,7 +788,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                      var target = allItems[targetIdx];
                      int predictedZodiac = XyAttributeCalculator.GetSmartZodiacId(value);
 
-                     if (targetType >= 0 && targetType <= 5) // 平A-平F (LuoQiuData 0-5)
+                     if (targetType >= 1 && targetType <= 5) // 平B-平F (LuoQiuData 1-5)
                      {
                         int tTarget = XyAttributeCalculator.GetZodiacOfNumber(target.m_nLuoQiuData[targetType]);
                         if (predictedZodiac == tTarget) t = 1;
@@ -798,7 +798,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                         int tTarget = XyAttributeCalculator.GetZodiacOfNumber(target.m_nS1);
                         if (predictedZodiac == tTarget) t = 1;
                      }
-                     else if (targetType == 7) // 平码 (Any Pingma)
+                     else if (targetType == 0 || targetType == 7) // 平特 / 平码: any normal ball
                      {
                         t = 0;
                         foreach (var b in target.m_nLuoQiuData)
