@@ -67,6 +67,27 @@ public class XyFormulaTests
     }
 
     [Fact]
+    public async Task OtherVerifications_FoldAFormulaOf49NumbersByTwelve()
+    {
+        await LoadAlternatingSpecialsAsync("20261242");
+        var calculator = XyCalculator.Instance;
+        const string formula = "[L肖位类]特肖+06";   // type 0: its values 7..18 lie in 1..49
+
+        Assert.Contains("属性一致性准确率: 11/11 (100.0%)", calculator.MakeXy2RegionYangzheng(formula, 50));
+        Assert.Contains("总计命中: 11 / 11 期", calculator.MakeXy2BallYangzheng(formula, 50));
+        var folder = Path.Combine(calculator.TxDir, "批量公式");
+        FormulaToolTests.WriteFormulas(folder, "肖位.txt", formula);
+        try
+        {
+            Assert.Matches(@"肖位\.txt\s+\| 100\.0\s+% \| 11 ", calculator.MakeXy2PlYangzheng());
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
+
+    [Fact]
     public async Task ZodiacNamesOfIds_FollowThisYearsMapping()
     {
         await LoadAlternatingSpecialsAsync("20261241");   // the newest special is 鼠

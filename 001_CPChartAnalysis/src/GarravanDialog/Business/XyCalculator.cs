@@ -1544,7 +1544,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
 
              for (int i = verifyStart; i < drawn - 1; i++)
              {
-                 int predicted = CalculateFormulaValue(i, gongshit, 0);
+                 int predicted = XyAttributeCalculator.GetSmartZodiacId(CalculateFormulaValue(i, gongshit, 0));
                  var target = allData[i + 1];
 
                  // 平1-平6 + 特码 的命中标记
@@ -1552,8 +1552,8 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                  bool isHit = false;
                  for (int pos = 0; pos < 6; pos++)
                  {
-                     // Both sides must be in 1..12 to match, so a formula type whose modulus is
-                     // not 12 rarely lines up with these folded ball values.
+                     // Both sides are folded into 1..12, so a formula value of 1..49 is compared
+                     // as the ball values are.
                      if ((target.m_nLuoQiuData[pos] - 1) % 12 + 1 == predicted)
                      {
                          marks[pos] = "√";
@@ -1624,7 +1624,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                  
                  // The prediction comes from CalculateFormulaValue. The xy computed above does not
                  // feed into it.
-                 int predictedZodiac = CalculateFormulaValue(i, gongshit, 0); // 区域验证通常基于平特值
+                 int predictedZodiac = XyAttributeCalculator.GetSmartZodiacId(CalculateFormulaValue(i, gongshit, 0)); // 区域验证通常基于平特值
                  
                  // Actual
                  var actualRow = allData[i + 1];
@@ -1830,7 +1830,7 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                              xy += m_AttributeCalculator.GetAttributeValue(i, gs.m_nSort, gs.m_nItem[j]);
                      }
                      
-                     int pred = CalculateFormulaValue(i, gs, 0); // Default to Mode giving Pingte/Zodiac area
+                     int pred = XyAttributeCalculator.GetSmartZodiacId(CalculateFormulaValue(i, gs, 0)); // Default to Mode giving Pingte/Zodiac area
                      
                      var target = allData[i+1];
                      // Check Special & Any Ball (Pingma style)
