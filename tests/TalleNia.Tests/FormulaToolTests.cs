@@ -86,6 +86,20 @@ public class FormulaToolTests
     }
 
     [Fact]
+    public async Task TailScan_CountsTheVotesForTailZero()
+    {
+        // Normal balls end in 0..5 and each special is the zodiac after the last one (ids 1, 2, 3 …).
+        await Draws.SyncAsync(Enumerable.Range(0, 24).Select(t => Draws.Issue("20261256", t, new[] { 30, 41, 42, 43, 44, 45, t + 1 })));
+        await XyCalculator.Instance.InitDataAsync();
+        // After the newest special (id 12) 特肖+05 gives 5 (seven hits running) and 特肖+10 gives 10, tail 0.
+        var path = WriteFormulas(TestEnvironment.Root, "尾0.txt", "[L生肖类]特肖+05", "[L生肖类]特肖+10");
+
+        var best = Assert.Single(await XySmartAnalyzer.Instance.AnalyzeSchemesAsync(new List<string> { path }, 50, targetType: 2, enableSideEffects: false));
+
+        Assert.Equal(new[] { "5尾", "0尾" }, best.TopPredictionStrs);
+    }
+
+    [Fact]
     public void EliteAggregation_SharesConfidenceAmongPositiveScores_AndNamesTailsAsTheScanDoes()
     {
         static FormulaAnalysisResult Elite(int next, string name, double score) => new() { NextPrediction = next, NextPredictionStr = name, Score = score };

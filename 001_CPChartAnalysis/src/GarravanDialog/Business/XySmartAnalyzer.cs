@@ -866,8 +866,8 @@ namespace CP_ChartAnalysis.GarravanDialog.Business
                 int rankingRedemptionLimit = targetType == 0 ? 48 : 5; 
                 if (result.CurLianWrong >= rankingRedemptionLimit) continue;
 
-                // 1. 统计原始预测票
-                if (result.NextPrediction > 0)
+                // 1. 统计原始预测票 (zodiac ids start at 1; 平尾 tails, named "N尾", at 0)
+                if (result.NextPrediction > 0 || result.NextPredictionStr == "0尾")
                 {
                     // Votes are weighted by streak and hit rate. Example: a streak of 2 at 40%
                     // weighs 3 × 0.41 = 1.23. The 0.01 keeps a zero hit rate from giving zero
