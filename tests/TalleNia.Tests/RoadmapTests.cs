@@ -1,4 +1,7 @@
+using CP_ChartAnalysis.Business.Analysis;
+using Microsoft.Maui.Controls;
 using TalleNia.ViewModels;
+using TalleNia.Views;
 using Xunit;
 
 namespace TalleNia.Tests;
@@ -31,5 +34,21 @@ public class RoadmapTests(StandInServerFixture server)
         vm.ExecuteRangeExclude(int.Parse(vm.HistoryValue));
         Assert.StartsWith("近 300 期", vm.RangeExcludeResult);
         server.AssertOnlyLoopback();
+    }
+
+    [Fact]
+    public async Task SettingsPanel_MatchAndLogicPickers_SetTheModesTheTraceUses()
+    {
+        var (vm, shown) = await TestApp.OnMain(() =>
+        {
+            var page = TestApp.Get<InteractiveRoadmapPage>();
+            var pickers = page.GetVisualTreeDescendants().OfType<Picker>().ToList();
+            pickers[0].SelectedIndex = (int)MatchMode.Zodiac;
+            pickers[1].SelectedIndex = (int)ConnectionMode.Strict;
+            return ((InteractiveRoadmapViewModel)page.BindingContext, (pickers[0].SelectedItem, pickers[1].SelectedItem));
+        });
+
+        Assert.Equal(("生肖", "刚体链接"), shown);
+        Assert.Equal(((int)MatchMode.Zodiac, (int)ConnectionMode.Strict), (vm.MatchModeIndex, vm.LogicModeIndex));
     }
 }

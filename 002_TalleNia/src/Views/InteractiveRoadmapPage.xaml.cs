@@ -38,12 +38,12 @@ public partial class InteractiveRoadmapPage : ContentPage
         // updates SearchDepth through the binding without triggering a recompute.
         searchDepthEntry.SetBinding(Entry.ReturnCommandProperty, static (InteractiveRoadmapViewModel vm) => vm.ComputePatternsCommand);
 
-        var matchModePicker = new Picker();
-        // No ItemsSource is set on this picker or the logic-mode picker, so the bound index has no
-        // items to select from and the picker shows nothing to choose.
+        // The items follow the view model's order of MatchMode and ConnectionMode, so the selected
+        // index is the mode the view model takes.
+        var matchModePicker = new Picker { ItemsSource = new[] { "精确", "算术", "生肖", "波色", "尾数", "和值" } };
         matchModePicker.SetBinding(Picker.SelectedIndexProperty, static (InteractiveRoadmapViewModel vm) => vm.MatchModeIndex);
 
-        var logicModePicker = new Picker();
+        var logicModePicker = new Picker { ItemsSource = new[] { "刚体链接", "独立演化" } };
         logicModePicker.SetBinding(Picker.SelectedIndexProperty, static (InteractiveRoadmapViewModel vm) => vm.LogicModeIndex);
 
         var schemePicker = new Picker();
