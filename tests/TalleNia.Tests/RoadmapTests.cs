@@ -1,5 +1,7 @@
 using CP_ChartAnalysis.Business.Analysis;
 using Microsoft.Maui.Controls;
+using SkiaSharp;
+using SkiaSharp.Views.Maui.Controls;
 using TalleNia.ViewModels;
 using TalleNia.Views;
 using Xunit;
@@ -50,5 +52,34 @@ public class RoadmapTests(StandInServerFixture server)
 
         Assert.Equal(("生肖", "刚体链接"), shown);
         Assert.Equal(((int)MatchMode.Zodiac, (int)ConnectionMode.Strict), (vm.MatchModeIndex, vm.LogicModeIndex));
+    }
+
+    [Fact]
+    public async Task ElectronicRoadmap_PaintsThePositionNumberOverItsDot()
+    {
+        var dotColours = await TestApp.OnMain(() =>
+        {
+            var page = TestApp.Get<InteractiveRoadmapPage>();
+            var vm = (InteractiveRoadmapViewModel)page.BindingContext;
+            var canvas = page.GetVisualTreeDescendants().OfType<SKCanvasView>().Single();
+            (canvas.WidthRequest, canvas.HeightRequest) = (720, 360);
+            var colours = new HashSet<SKColor>();
+            canvas.PaintSurface += (_, e) =>
+            {
+                using var image = e.Surface.Snapshot();
+                using var bitmap = SKBitmap.FromImage(image);
+                colours.Clear();
+                // One node in the first group: its dot sits in the ninth column of the top row, centre (510, 30), radius 21.6.
+                for (int x = 498; x <= 522; x++)
+                    for (int y = 18; y <= 42; y++)
+                        colours.Add(bitmap.GetPixel(x, y));
+            };
+            vm.IsElectronicTrackingMode = true;
+            vm.CurrentPath = new QuantumPath { Nodes = { new PathNode { Position = 5 } } };
+            return colours;
+        });
+
+        Assert.Contains(SKColor.Parse("#3B82F6"), dotColours);
+        Assert.True(dotColours.Count > 1, "the label 5 is hidden under the dot");
     }
 }

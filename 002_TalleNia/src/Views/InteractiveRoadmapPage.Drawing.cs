@@ -252,6 +252,10 @@ public partial class InteractiveRoadmapPage : ContentPage
         using var tailPath = new SKPath { FillType = SKPathFillType.EvenOdd };
         float streakTextSize = Math.Min(12f, dotRadius * 0.7f); // Small enough for every cell
         using var digitTextPaint = new SKPaint { Color = SKColors.White, TextSize = streakTextSize, IsAntialias = true, TextAlign = SKTextAlign.Center };
+        // Labels are recorded during the loop and played back after the dots are filled, so they
+        // sit above the dots.
+        using var labelRecorder = new SKPictureRecorder();
+        var labels = labelRecorder.BeginRecording(new SKRect(0, 0, _viewWidth, _viewHeight));
 
         var seenNodes = new HashSet<int>();
         var vm = BindingContext as InteractiveRoadmapViewModel;
@@ -317,19 +321,19 @@ public partial class InteractiveRoadmapPage : ContentPage
                         fillPaint.Color = _redColor;
                         canvas.DrawPath(tail!, fillPaint);
                         strokePaint.Color = _redColor;
-                        canvas.DrawText(node.StreakLength.ToString(), tailPos.X, tailPos.Y - 3f, digitTextPaint);
+                        labels.DrawText(node.StreakLength.ToString(), tailPos.X, tailPos.Y - 3f, digitTextPaint);
                     }
                     else if (isTail)
                     {
                         level1BluePath.AddOval(tailBounds);
                         strokePaint.Color = _blueColor;
-                        canvas.DrawText(node.StreakLength.ToString(), tailPos.X, tailPos.Y - 3f, digitTextPaint);
+                        labels.DrawText(node.StreakLength.ToString(), tailPos.X, tailPos.Y - 3f, digitTextPaint);
                     }
                     else
                     {
                         level1BluePath.AddOval(tailBounds);
                         strokePaint.Color = _blueColor;
-                        canvas.DrawText(node.StreakLength.ToString(), tailPos.X, tailPos.Y - 3f, digitTextPaint);
+                        labels.DrawText(node.StreakLength.ToString(), tailPos.X, tailPos.Y - 3f, digitTextPaint);
                     }
                 }
             }
@@ -342,24 +346,26 @@ public partial class InteractiveRoadmapPage : ContentPage
             // stays visible.
             float r = dotRadius * 0.8f;
             var rect = new SKRect(x - r, y - r, x + r, y + r);
-            // Ovals are collected into the red and blue paths and filled once after the loop, so
-            // the filled dots sit above the labels drawn during the loop.
+            // Ovals are collected into the red and blue paths and filled once after the loop,
+            // before the recorded labels are drawn over them.
             var path = (isBanker && !isTail) ? level1RedPath : level1BluePath;
             // Out-of-bounds nodes get no head dot, only their label.
             if (!isTail) path.AddOval(rect);
 
-            canvas.DrawText(node.Position.ToString(), x, y + textPaint.TextSize / 3, textPaint);
+            labels.DrawText(node.Position.ToString(), x, y + textPaint.TextSize / 3, textPaint);
 
             if (node.Mode == CP_ChartAnalysis.Core.RoadType.Dragon && node.StreakLength > 1)
             {
                 path.AddOval(new SKRect(rect.Left - 1f, rect.Top - 1f, rect.Right + 1f, rect.Bottom + 1f));
-                canvas.DrawText(node.StreakLength.ToString(), x, y - r - 1f, digitTextPaint);
+                labels.DrawText(node.StreakLength.ToString(), x, y - r - 1f, digitTextPaint);
             }
         }
 
         // Red is filled before blue, so blue ovals cover red ones where they overlap.
         canvas.DrawPath(level1RedPath, redPaint);
         canvas.DrawPath(level1BluePath, bluePaint);
+        using var labelPicture = labelRecorder.EndRecording();
+        canvas.DrawPicture(labelPicture);
     }
 
     private void DrawOrbitalTracking(SKCanvas canvas)
