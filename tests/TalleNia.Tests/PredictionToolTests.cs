@@ -49,4 +49,28 @@ public class PredictionToolTests(StandInServerFixture server)
         await TestApp.OnMain(() => sheet.CloseAsync(null));
         server.AssertOnlyLoopback();
     }
+
+    [Fact]
+    public async Task SpecialNumberBalls_EachSitInTheirOwnCell()
+    {
+        var balls = await RecommendedFor("TM");
+
+        // 特码 recommends 12 numbers, six to a row.
+        Assert.Equal(12, balls.Select(b => (Grid.GetRow(b), Grid.GetColumn(b))).Distinct().Count());
+    }
+
+    /// <summary>The recommended numbers' views after one run of the given play.</summary>
+    static async Task<List<View>> RecommendedFor(string playCode)
+    {
+        var view = await HeadlessDialogs.WithAppResources(() => new PredictionView { BindingContext = TestApp.Get<PredictionViewModel>() });
+        var play = LotteryHelper.Plays.Single(p => p.Code == playCode);
+        var grid = await TestApp.OnMain(() =>
+        {
+            view.PageVm.SelectedPlay = play;
+            ((IButtonController)view.GetVisualTreeDescendants().OfType<Button>().Single(b => b.Text == Lang.Tool_Prediction_BtnGenerate)).SendClicked();
+            return view.FindByName<Grid>("RecommendedNumbersGrid");
+        });
+        await Wait.Until(() => grid.Children.Count == play.PickCount);
+        return await TestApp.OnMain(() => grid.Children.Cast<View>().ToList());
+    }
 }

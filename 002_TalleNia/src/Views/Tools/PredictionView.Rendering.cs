@@ -493,6 +493,8 @@ public partial class PredictionView : ContentView
             WidthRequest = 52,
             HeightRequest = 52
         };
+        Grid.SetRow(ball, row);
+        Grid.SetColumn(ball, col);
         // The accessible name passes the play code through GetNumberForE, so property and animal
         // plays announce the mapped value.
         AutomationProperties.SetName(ball, Lang.UI_A11y_BetSelectionToggle(index, GetNumberForE(playCode), number));
