@@ -59,6 +59,14 @@ public class PredictionToolTests(StandInServerFixture server)
         Assert.Equal(12, balls.Select(b => (Grid.GetRow(b), Grid.GetColumn(b))).Distinct().Count());
     }
 
+    [Fact]
+    public async Task CombinationPair_ShowsTheChipBesideTheBall()
+    {
+        var pairs = await RecommendedFor("Z2");
+
+        Assert.All(pairs, p => Assert.Equal(new[] { 0, 1 }, ((Grid)p).Children.Select(c => Grid.GetColumn((BindableObject)c))));
+    }
+
     /// <summary>The recommended numbers' views after one run of the given play.</summary>
     static async Task<List<View>> RecommendedFor(string playCode)
     {

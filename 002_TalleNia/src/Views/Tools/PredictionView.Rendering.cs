@@ -424,6 +424,8 @@ public partial class PredictionView : ContentView
             View element;
             if (gridLayout)
             {
+                var chip = CreateCombinationChip(number);
+                Grid.SetColumn(chip, 1);
                 element = new Grid
                 {
                     ColumnDefinitions =
@@ -436,7 +438,7 @@ public partial class PredictionView : ContentView
                     Children =
                     {
                         CreateNumberBall(number, playCode, index, 0, 0),
-                        CreateCombinationChip(number)
+                        chip
                     }
                 };
                 // The pair spans two columns starting at col, while balls are placed one per
