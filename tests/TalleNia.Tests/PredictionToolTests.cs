@@ -67,6 +67,17 @@ public class PredictionToolTests(StandInServerFixture server)
         Assert.All(pairs, p => Assert.Equal(new[] { 0, 1 }, ((Grid)p).Children.Select(c => Grid.GetColumn((BindableObject)c))));
     }
 
+    [Fact]
+    public async Task CombinationPairs_DoNotShareColumns()
+    {
+        var pairs = await RecommendedFor("Z4");
+
+        // Six pairs, each spanning two of the grid's seven columns: no column holds two pairs of one row.
+        var cells = pairs.SelectMany(p => Enumerable.Range(Grid.GetColumn(p), Grid.GetColumnSpan(p)).Select(c => (Grid.GetRow(p), c))).ToList();
+        Assert.Equal(12, cells.Distinct().Count());
+        Assert.All(cells, c => Assert.InRange(c.c, 0, 6));
+    }
+
     /// <summary>The recommended numbers' views after one run of the given play.</summary>
     static async Task<List<View>> RecommendedFor(string playCode)
     {

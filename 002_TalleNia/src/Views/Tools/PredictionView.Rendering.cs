@@ -441,11 +441,10 @@ public partial class PredictionView : ContentView
                         chip
                     }
                 };
-                // The pair spans two columns starting at col, while balls are placed one per
-                // column.
+                // A pair spans two of the six columns balls use, so a row holds three pairs.
                 Grid.SetColumnSpan(element, 2);
-                Grid.SetRow(element, row);
-                Grid.SetColumn(element, col);
+                Grid.SetRow(element, index / 3);
+                Grid.SetColumn(element, index % 3 * 2);
             }
             else
             {
